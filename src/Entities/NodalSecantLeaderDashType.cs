@@ -1,0 +1,8 @@
+namespace Telrarex.Entities
+{
+    public enum NodalSecantLeaderDashType
+    {
+        Solid = 0,
+        Discrete
+    }
+}

@@ -1,0 +1,17 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Telrarex.Entities;
+using Telrarex.UI;
+using System;
+using System.ComponentModel;
+using System.Drawing.Design;
+
+namespace Telrarex.Styles
+{
+	[Serializable, SibClassName("NodalLeader"), TypeConverter(typeof(PropertiesSubgroupConverter))]
+	internal class NodalLeaderStyle : NodalCommonStyle, INodalLeaderStyle
+	{
+		public NodalLeaderStyle()
+		{
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Telrarex.Entities
+{
+    public interface IWeldLegStyle : ICommonStyle
+    {
+        /// <summary>
+        /// Высота катета углового сварного шва
+        /// </summary>
+        double LegLength { get; set; }
+    }
+}

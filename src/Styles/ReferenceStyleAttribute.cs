@@ -1,0 +1,8 @@
+using System;
+
+namespace Telrarex.Styles
+{
+    class ReferencedStyleAttribute : System.Attribute
+    {
+    }
+}
