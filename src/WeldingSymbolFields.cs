@@ -1,7 +1,6 @@
 using System;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using SpdsExtProxy;
 
 namespace Telrarex.Entities
 {

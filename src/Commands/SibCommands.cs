@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Telrarex.Entities;
-using Telrarex.Format;
 using Telrarex.Helpers;
 using Telrarex.Properties;
 using Telrarex.Styles;

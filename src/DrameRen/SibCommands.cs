@@ -10,8 +10,6 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 using Telrarex.Entities;
-using Telrarex.Utility;
-using Telrarex.Dialogs;
 using Telrarex.Properties;
 
 namespace Telrarex.Commands
@@ -28,7 +26,7 @@ namespace Telrarex.Commands
         {
             protected override bool WorldDraw(Autodesk.AutoCAD.GraphicsInterface.WorldDraw draw)
             {
-                if (_maskingType == BreakingMaskingType.Standard)
+                if (_maskingType == BreakingMaskingType.Inner)
                 {
                     if (_step == 0)
                     {

@@ -10,13 +10,8 @@ namespace Telrarex.Entities
 	using Autodesk.AutoCAD.Geometry;
 	using Autodesk.AutoCAD.GraphicsInterface;
 	using Autodesk.AutoCAD.Runtime;
-	using Entities.Base;
-	using Exceptions;
 	using GripPoints;
-	using BlocksConverter;
 	using Helpers;
-	using Registrator;
-	using Attributes;
 	using System.Text.RegularExpressions;
 
 	/// <summary>

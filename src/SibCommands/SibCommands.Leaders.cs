@@ -10,7 +10,7 @@ using Telrarex.Helpers;
 
 namespace Telrarex.Commands
 {
-    public partial class SibCommands : IExtensionApplication
+    public partial class SibCommands
     {
         #region Jigs
         private partial class ChainLeaderJig : EntityJig

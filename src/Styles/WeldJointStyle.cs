@@ -1,6 +1,5 @@
 using Telrarex.Entities;
 using Telrarex.UI;
-using Telrarex.Graphics;
 
 namespace Telrarex.Styles
 {

@@ -11,20 +11,14 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Microsoft.Win32;
-using Telrarex.Dynamic;
 using Telrarex.Entities;
 using Telrarex.UI;
-using Telrarex.Utils;
 using Autodesk.AutoCAD.Windows;
 using Telrarex.Helpers;
-using Telrarex.Settings;
 using Telrarex.Styles;
 using Telrarex.Properties;
-using Label=Telrarex.Entities.Label;
 using Application=Autodesk.AutoCAD.ApplicationServices.Application;
 using TransactionManager=Autodesk.AutoCAD.DatabaseServices.TransactionManager;
-using Telrarex.Xml.OutNorm.FullReport;
-using Telrarex.Xml.OutNorm.HiddenParts;
 
 
 #endregion
@@ -93,7 +87,7 @@ namespace Telrarex.Commands
             if (rs.Status == PromptStatus.OK)
             {
                 WeldAssemblyType weldAssemblyType = WeldAssembly.GetWeldAssemblyTypeFromInput(cmdInput);
-                if (weldAssemblyType == WeldAssemblyType.None)
+                if (weldAssemblyType == WeldAssemblyType.Wrong)
                 {
                     return;
                 }

@@ -6,14 +6,12 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
 using Telrarex.Entities;
-using Telrarex.FARExt;
 using Telrarex.Properties;
 using Telrarex.Styles;
 using System;
 using System.Collections.Generic;
 using System.Windows.Interop;
 using System.Windows;
-using Telrarex.Fitting.Fittings;
 using AcAp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace Telrarex.Commands
@@ -26,14 +24,14 @@ namespace Telrarex.Commands
         #region SibOrthogonalGridPlan
         static int GetMarkersCount(OrthogonalGridPlan.AxisOrientation orient, int index, List<int> HC, List<int> VC)
         {
-            if (orient == OrthogonalGridPlan.AxisOrientation.Horisontal)
+            if (orient == OrthogonalGridPlan.AxisOrientation.Horizontal)
                 return HC[index];
             else
                 return VC[index];
         }
         static void SetMarkersCount(OrthogonalGridPlan.AxisOrientation orient, int index, List<int> HC, List<int> VC, int newVal)
         {
-            if (orient == OrthogonalGridPlan.AxisOrientation.Horisontal)
+            if (orient == OrthogonalGridPlan.AxisOrientation.Horizontal)
                 HC[index] = newVal;
             else
                 VC[index] = newVal;

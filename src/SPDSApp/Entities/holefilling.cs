@@ -12,18 +12,6 @@ using Telrarex.GripPoints;
 
 namespace Telrarex.Entities
 {
-  /// <summary>
-  /// "Отверстие" представляет собой окружность, на которой может быть нарисована резьба
-  /// </summary>
-  public interface IHoleFilling: IExact
-  {
-    HoleFillingType FillingType {get; set;}
-    Point3d Position { get; set; }
-    Point3d Direction {get; set;}
-    double Diameter {get; set;}
-    double ScrewOffset {get; set;}
-    bool ShowScrew {get; set;}
-  }
 
   public class HoleFilling : ExactWrapper<Circle>, IHoleFilling, IMoniker
   {

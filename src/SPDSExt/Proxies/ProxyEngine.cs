@@ -7,6 +7,9 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
+using Exception = System.Exception;
+using SpdsExtProxy;
+using Telrarex.Entities;
 
 namespace Telrarex.Proxies
 {

@@ -22,8 +22,6 @@ namespace Telrarex.Commands
 	{
 		#region Static fields
 
-		private static StylesForm _stylesForm;
-
 		#endregion
 
 		#region Telrarex command methods

@@ -16,16 +16,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 
 namespace Telrarex.Entities
 {
-    public enum FormatDesignation : int
-    {
-        A0, A1, A2, A3, A4, A5
-    }
-
-    public enum FormatOrientation
-    {
-        Portrait, Landscape
-    }
-
     public class Format : ExactWrapper<BlockReference>, IFormat
     {
         private const double A0Max = 1189;

@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.Runtime;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Drawing.Design;
+using Exception = System.Exception;
 
 namespace Telrarex.Styles
 {

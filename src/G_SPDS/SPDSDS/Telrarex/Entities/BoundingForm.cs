@@ -6,16 +6,11 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 using Telrarex.GripPoints;
 using Telrarex.Helpers;
-using Telrarex.Lib;
 using Autodesk.AutoCAD.BoundaryRepresentation;
 using Telrarex.Properties;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
 using ArgumentException = System.ArgumentException;
 
-using Telrarex.Lib.Moniker;
-using Telrarex.Lib.Moniker.Sample_Implementation;
-using Telrarex.Messages;
-using Telrarex.Dialogs;
 
 namespace Telrarex.Entities {
 	/// <summary>
@@ -103,7 +98,7 @@ namespace Telrarex.Entities {
 			set {
 				OnProperty();
 				// Люди не работают без дефолта
-				if (m_boundaryType != BoundingFormType.None) {
+				if (m_boundaryType != BoundingFormType.Wrong) {
 					BoundingFormType = value;
 				}
 				m_boundaryType = value;

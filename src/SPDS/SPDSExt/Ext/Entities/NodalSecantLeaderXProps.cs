@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 
-using Telrarex.BaseTypes;
 using Telrarex.GripPoints;
 using Telrarex.Helpers;
 using Telrarex.Styles;

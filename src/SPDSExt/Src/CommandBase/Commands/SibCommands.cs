@@ -8,18 +8,8 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using Telrarex.Helpers;
-using Telrarex.Exceptions;
-using Telrarex.Dialogs;
-using Dialog;
-using Dbms;
-using GdsLib;
 using Telrarex.Properties;
-using Telrarex.GdsLib;
 using Telrarex.Entities;
-using Telrarex.Construction;
-using Telrarex.SPDS;
-using Telrarex.SettingsManaging;
-using Telrarex.Layers;
 
 namespace Telrarex.Commands
 {

@@ -243,7 +243,7 @@ using System.Linq;
         FirstConnectionPoint = value;
       }
     }
-    [Telrarex.XProperty(1041)]
+    [XProperty(1041)]
     public double NodeXRadius
     {
       get
@@ -260,7 +260,7 @@ using System.Linq;
         }
       }
     }
-    [Telrarex.XProperty(1041)]
+    [XProperty(1041)]
     public double NodeYRadius
     {
       get
