@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using System.Diagnostics;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
@@ -29,6 +30,7 @@ namespace Telrarex.Entities
 
         private Extents3d m_BB;
         private Matrix3d m_tr;
+        private enum GripPoint { Start, Middle, End }
 
         /// <summary>
         /// Создание экземпляра.

@@ -43,6 +43,16 @@ namespace Telrarex.Entities
 			_typeCode = typeCode;
 			_defValue = null;
 		}
+
+		/// <summary>
+		/// Creates new x-property custom attribute
+		/// </summary>
+		/// <param name="typeCode">Type code</param>
+		/// <param name="defValue">Default value</param>
+		public XPropertyAttribute(DxfCode typeCode, object defValue)
+			: this((short)typeCode, defValue)
+		{
+		}
 		#endregion
 
 		#region PROPERTIES
@@ -61,5 +71,21 @@ namespace Telrarex.Entities
 			get { return _defValue; }
 		}
 		#endregion
+	}
+
+	/// <summary>
+	/// X-property type codes
+	/// </summary>
+	internal static class XPropTypeCode
+	{
+		public const short Real = 1040;
+	}
+
+	/// <summary>
+	/// X-property type codes of particular properties
+	/// </summary>
+	internal enum XPropID : short
+	{
+		WeldAssemblyType = 1071
 	}
 }

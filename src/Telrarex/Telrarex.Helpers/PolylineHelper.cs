@@ -9,9 +9,9 @@ using Acad = Autodesk.AutoCAD.Runtime;
 
 namespace Telrarex.Helpers
 {
-    class PolylineHelper
+    static class PolylineHelper
     {
-        public static Point2d Convert3dPoint(Polyline pline, Point3d point)
+        public static Point2d Convert3dPoint(this Polyline pline, Point3d point)
         {
             Autodesk.AutoCAD.Geometry.Plane plane = pline.GetPlane();
             Point3d pointOnPlane = plane.GetCoordinateSystem().Origin;
@@ -85,7 +85,7 @@ namespace Telrarex.Helpers
             return length;
         }
 
-        public static void AddPointToPolyline(Polyline pline, Point2d point, double bulge)
+        public static void AddPointToPolyline(this Polyline pline, Point2d point, double bulge = 0)
         {
             pline.AddVertexAt(pline.NumberOfVertices, point, bulge, 0, 0);
         }
@@ -118,7 +118,7 @@ namespace Telrarex.Helpers
             }
         }
 
-        public static Polyline ConstructPolylineFromBasePolyline(Polyline basePolyline)
+        public static Polyline ConstructPolylineFromBasePolyline(this Polyline basePolyline)
         {
             Polyline pline = new Polyline(basePolyline.NumberOfVertices);
             Plane plane = basePolyline.GetPlane();
@@ -298,6 +298,29 @@ namespace Telrarex.Helpers
                 }
             }
             return new Vector2d();
+        }
+
+        public static Vector3d GetOrthoAtPoint(Polyline pline, int index, Point3d point)
+        {
+            if (index < GetSegmentsNumber(pline))
+            {
+                Vector3d vect;
+                SegmentType segmType = pline.GetSegmentType(index);
+                if (segmType == SegmentType.Line)
+                {
+                    LineSegment3d line = pline.GetLineSegmentAt(index);
+                    vect = pline.Normal.CrossProduct(line.Direction).GetNormal();
+                    return vect;
+                }
+                else if (segmType == SegmentType.Arc)
+                {
+                    CircularArc3d arc = pline.GetArcSegmentAt(index);
+                    vect = point - arc.Center;
+                    vect = vect.GetNormal() * (double)IsArcClockwise(pline, index);
+                    return vect;
+                }
+            }
+            return new Vector3d();
         }
 
         public static Vector2d GetSegmentsOrthoVector(Curve2d curve, bool isStart)
@@ -639,7 +662,7 @@ namespace Telrarex.Helpers
             double endDist, double offset, int segmentIndex);
 
         public static void DrawOffsetForm(DBObjectCollection entitySet, Polyline baseEntity, double offset,
-            BulgeVertexCollection loop, DrawOffsetFormSegment segmentMethod)
+            BulgeVertexCollection loop, DrawOffsetFormSegment segmentMethod = null)
         {
             Point2d startPoint = new Point2d();
             Point2d endPoint;

@@ -24,6 +24,7 @@ namespace Telrarex.Entities
     private ContentAttachmentType _contType = ContentAttachmentType.Last;
     private bool _showFirstRowBoundary = false;
     private double _currentScale = 1.0;
+    private enum Gps { ConnectionPoint, ContentsPosition, TextBBox }
 
     public StageLeader(Entity acadEnt) : base(acadEnt)
     {

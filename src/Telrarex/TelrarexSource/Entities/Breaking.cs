@@ -730,7 +730,7 @@ namespace Telrarex.Entities
             return bb;
         }
 
-        public static List<BulgeVertex> GetBreakLine(BreakingType type, Point2d startPoint, Vector2d direction, IBreakingStyle style, bool forJig, bool left, double scale,bool isHatch)
+        public static List<BulgeVertex> GetBreakLine(BreakingType type, Point2d startPoint, Vector2d direction, IBreakingStyle style, bool forJig, bool left, double scale,bool isHatch = false)
         {
             if (!left)
             {

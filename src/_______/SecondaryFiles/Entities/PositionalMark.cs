@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using Telrarex.Helpers;
 
 namespace Telrarex.Entities

@@ -727,5 +727,10 @@ namespace Telrarex.Entities
         {
             get { return string.Empty; }
         }
+
+        public virtual string ReferenceToGOST
+        {
+            get { return string.Empty; }
+        }
     }
 }

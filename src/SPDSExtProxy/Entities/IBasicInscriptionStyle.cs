@@ -1,0 +1,9 @@
+namespace Telrarex.Entities
+{
+    /// <summary>
+    /// Стиль объекта BasicInscription
+    /// </summary>
+    public interface IBasicInscriptionStyle : ICommonStyle
+    {
+    }
+}

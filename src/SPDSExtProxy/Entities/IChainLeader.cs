@@ -1,0 +1,6 @@
+namespace Telrarex.Entities
+{
+    public interface IChainLeader : IMoniker, IMultiLeader, IArrowLeader
+    {
+    }
+}

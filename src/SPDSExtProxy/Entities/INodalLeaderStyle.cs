@@ -1,0 +1,9 @@
+namespace Telrarex.Entities
+{
+    /// <summary>
+    /// Стиль объекта NodalLeader
+    /// </summary>
+    public interface INodalLeaderStyle : ICommonStyle, ITextualSubStyle, ITextualOffsetsSubStyle, ITextualAlignedSubStyle, ITextualSecondarySubStyle, ITextualGapSubStyle
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Telrarex.Entities
+{
+    /// <summary>
+    /// Стиль объекта PositionalLeader
+    /// </summary>
+    public interface IPositionalLeaderStyle : ICommonStyle, ITextualSubStyle, ITextualOffsetsSubStyle, ITextualAlignedSubStyle, ILeaderArrowSubStyle
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Telrarex.Entities
+{
+    /// <summary>
+    /// Стиль объекта PositionalMark
+    /// </summary>
+    public interface IPositionalMarkStyle : ICommonStyle, ITextualSubStyle
+    {
+    }
+}

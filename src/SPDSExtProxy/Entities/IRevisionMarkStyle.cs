@@ -1,0 +1,9 @@
+namespace Telrarex.Entities
+{
+    /// <summary>
+    /// Стиль объекта RevisionMark
+    /// </summary>
+    public interface IRevisionMarkStyle : ICommonStyle, ITextualSubStyle, ITextualOffsetsSubStyle, ITextualSecondarySubStyle
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Telrarex.Entities
+{
+    /// <summary>
+    /// Стиль объекта WeldAssembly
+    /// </summary>
+    public interface IWeldAssemblyStyle : ICommonStyle
+    {
+    }
+}

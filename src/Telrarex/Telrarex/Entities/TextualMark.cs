@@ -1,0 +1,119 @@
+using System;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
+
+namespace Telrarex.Entities
+{
+	/// <summary>
+	/// Текстовая метка без выноски (NodeMark, PositionalMark): MLeader с невидимой выноской,
+	/// "носитель" и текст которого рисует сама метка в точке MarkPosition.
+	/// </summary>
+	public abstract class TextualMark : MLeaderWrapper, ITextualMark
+	{
+		private double _markSize;
+		protected internal TextualMark(Entity acadEnt)
+			: base(acadEnt)
+		{
+		}
+		protected internal TextualMark(Entity acadEnt, Overrule overrule)
+			: base(acadEnt, overrule)
+		{
+		}
+
+		/// <summary>
+		/// Плановая точка расположения метки
+		/// </summary>
+		public Point3d MarkPosition
+		{
+			get
+			{
+				return BaseEntity.TextLocation;
+			}
+			set
+			{
+				BaseEntity.TextLocation = value;
+			}
+		}
+
+		/// <summary>
+		/// Размер "носителя" метки
+		/// </summary>
+		[XProperty(1040, 10.0)]
+		public double MarkSize
+		{
+			get
+			{
+				OnProperty();
+				return _markSize;
+			}
+			set
+			{
+				OnProperty();
+				if (value <= 4.94E-324)
+				{
+					throw new global::Autodesk.AutoCAD.Runtime.Exception((ErrorStatus)151);
+				}
+				_markSize = value;
+			}
+		}
+
+		/// <summary>
+		/// Размер "носителя" метки в единицах чертежа
+		/// </summary>
+		protected double ScaledMarkSize
+		{
+			get
+			{
+				return MarkSize * _overallScale;
+			}
+		}
+
+		public override bool Validate()
+		{
+			if (!base.Validate())
+			{
+				return false;
+			}
+			MLeader obj = BaseEntity;
+
+			obj.LeaderLineType = LeaderType.InVisibleLeader;
+			obj.EnableDogleg = false;
+			obj.EnableLanding = false;
+
+			if (obj.ContentType != ContentType.MTextContent)
+			{
+				obj.ContentType = ContentType.MTextContent;
+				using (MText mText = new MText())
+				{
+					obj.MText = mText;
+				}
+			}
+			else
+			{
+				MText mText = null;
+				try
+				{
+					mText = obj.MText;
+				}
+				catch (System.Exception)
+				{
+					mText = new MText();
+					obj.MText = mText;
+				}
+				finally
+				{
+					if (mText != null)
+					{
+						mText.Dispose();
+					}
+				}
+			}
+			if (obj.TextHeight <= 0.0)
+			{
+				obj.TextHeight = 1.0;
+			}
+			return true;
+		}
+	}
+}

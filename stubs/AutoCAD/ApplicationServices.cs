@@ -1,0 +1,310 @@
+// Stand-in for AutoCAD's .NET API (Autodesk.AutoCAD.ApplicationServices, .Windows, .Internal, .Customization):
+// one active document, system variables, the events the plug-in subscribes to, dialogs and palettes as WinForms windows.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    public class CommandEventArgs : EventArgs { public CommandEventArgs(string name) { GlobalCommandName = name; } public string GlobalCommandName { get; } }
+    public delegate void CommandEventHandler(object sender, CommandEventArgs e);
+    public class DocumentCollectionEventArgs : EventArgs { public DocumentCollectionEventArgs(Document d) { Document = d; } public Document Document { get; } }
+    public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
+    public class DocumentLockModeWillChangeEventArgs : EventArgs
+    {
+        public DocumentLockModeWillChangeEventArgs(Document d, string command) { Document = d; GlobalCommandName = command; }
+        public Document Document { get; }
+        public string GlobalCommandName { get; }
+        public DocumentLockMode CurrentMode => DocumentLockMode.Write;
+        public DocumentLockMode MyNewMode => DocumentLockMode.Write;
+    }
+    public delegate void DocumentLockModeWillChangeEventHandler(object sender, DocumentLockModeWillChangeEventArgs e);
+    public class SystemVariableChangedEventArgs : EventArgs { public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; } public string Name { get; } public bool Changed { get; } }
+    public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
+    public enum DocumentLockMode { NotLocked = 0, Write = 4 }
+
+    public sealed class DocumentLock : IDisposable { public void Dispose() { } }
+
+    public class Document
+    {
+        internal Document(Database db, string name) { Database = db; Name = name; Editor = new Editor(this); }
+        public Database Database { get; internal set; }
+        public Editor Editor { get; }
+        public string Name { get; internal set; }
+        public Autodesk.AutoCAD.DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
+        public Hashtable UserData { get; } = new Hashtable();
+        public bool IsActive => Application.DocumentManager.MdiActiveDocument == this;
+        public string CommandInProgress { get; internal set; } = "";
+        public DocumentLock LockDocument() => new DocumentLock();
+        public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails) => new DocumentLock();
+        /// <summary>Queues the string as typed input, run once the current command ends.</summary>
+        public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => HostInput.Send(command);
+
+        public event CommandEventHandler CommandWillStart;
+        public event CommandEventHandler CommandEnded;
+        public event CommandEventHandler CommandCancelled;
+        public event CommandEventHandler CommandFailed;
+        public event EventHandler ImpliedSelectionChanged;
+        internal void RaiseCommandWillStart(string n) { CommandInProgress = n; CommandWillStart?.Invoke(this, new CommandEventArgs(n)); }
+        internal void RaiseCommandEnded(string n) { CommandEnded?.Invoke(this, new CommandEventArgs(n)); CommandInProgress = ""; }
+        internal void RaiseCommandCancelled(string n) { CommandCancelled?.Invoke(this, new CommandEventArgs(n)); CommandInProgress = ""; }
+        internal void RaiseCommandFailed(string n) { CommandFailed?.Invoke(this, new CommandEventArgs(n)); CommandInProgress = ""; }
+        internal void RaiseImpliedSelectionChanged() => ImpliedSelectionChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    public class DocumentCollection : IEnumerable
+    {
+        readonly List<Document> _docs = new List<Document>();
+        public Document MdiActiveDocument { get; internal set; }
+        public int Count => _docs.Count;
+        public event DocumentCollectionEventHandler DocumentCreated;
+        public event DocumentCollectionEventHandler DocumentActivated;
+        public event DocumentCollectionEventHandler DocumentToBeDestroyed;
+        public event DocumentLockModeWillChangeEventHandler DocumentLockModeWillChange;
+        public IEnumerator GetEnumerator() => _docs.GetEnumerator();
+        /// <summary>Makes a new drawing the active document, raising the events AutoCAD raises.</summary>
+        internal Document Add(Database db, string name)
+        {
+            var d = new Document(db, name);
+            _docs.Add(d);
+            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(d));
+            MdiActiveDocument = d;
+            DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(d));
+            return d;
+        }
+        internal void Close(Document d)
+        {
+            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(d));
+            _docs.Remove(d);
+            if (MdiActiveDocument == d) MdiActiveDocument = _docs.LastOrDefault();
+            d.Database.Dispose();
+        }
+        internal void RaiseLockModeWillChange(Document d, string command) => DocumentLockModeWillChange?.Invoke(this, new DocumentLockModeWillChangeEventArgs(d, command));
+    }
+
+    /// <summary>The COM-style application object (AcadApplication): menu groups and the menu bar.</summary>
+    public class AcadApplicationObject
+    {
+        public AcadMenuGroups MenuGroups { get; } = new AcadMenuGroups();
+        public AcadMenuBar MenuBar { get; } = new AcadMenuBar();
+    }
+    public class AcadMenuGroups
+    {
+        internal readonly List<AcadMenuGroup> Groups = new List<AcadMenuGroup>();
+        public int Count => Groups.Count;
+        /// <summary>Loads a menu file: its menu group name and pop-up menus are read from the file.</summary>
+        public AcadMenuGroup Load(string menuFileName, object baseMenu)
+        {
+            var g = Customization.CustomizationSection.ReadMenuFile(HostFiles.Resolve(menuFileName));
+            Groups.Add(g);
+            HostOutput.Write("Menu group " + g.Name + " loaded from " + Path.GetFileName(menuFileName) + "\n");
+            return g;
+        }
+    }
+    public class AcadMenuGroup
+    {
+        public string Name { get; internal set; }
+        public string MenuFileName { get; internal set; }
+        public AcadPopupMenus Menus { get; } = new AcadPopupMenus();
+    }
+    public class AcadPopupMenus
+    {
+        internal readonly List<AcadPopupMenu> List = new List<AcadPopupMenu>();
+        public int Count => List.Count;
+        public AcadPopupMenu Item(object index) => index is int i ? List[i] : List.First(m => m.Name == (string)index);
+    }
+    public class AcadPopupMenu
+    {
+        public string Name { get; internal set; }
+        public List<string> Items { get; } = new List<string>();
+        public void InsertInMenuBar(object index) { Application.MenuBarItems.Insert(Math.Min((int)index, Application.MenuBarItems.Count), this); HostOutput.Write("Menu " + Name + " added to the menu bar\n"); }
+    }
+    public class AcadMenuBar { public int Count => Application.MenuBarItems.Count; }
+
+    /// <summary>The COM-style preferences object: Files.SupportPath.</summary>
+    public class AcadPreferences { public AcadPreferencesFiles Files { get; } = new AcadPreferencesFiles(); }
+    public class AcadPreferencesFiles { public string SupportPath { get => HostFiles.SupportPath; set => HostFiles.SupportPath = value; } }
+
+    public static class Application
+    {
+        static readonly Dictionary<string, object> _sysvars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "MENUNAME", "" }, { "ANNOALLVISIBLE", (short)1 }, { "VPMAXIMIZEDSTATE", (short)0 }, { "WSCURRENT", "Drafting & Annotation" },
+            { "CMDNAMES", "" }, { "INSUNITS", (short)4 }, { "CELTYPE", "ByLayer" }, { "CLAYER", "0" }, { "OSMODE", (short)0 },
+        };
+        internal static readonly List<AcadPopupMenu> MenuBarItems = new List<AcadPopupMenu>();
+        internal static readonly List<(RXClass cls, Windows.ContextMenuExtension menu)> ContextMenus = new List<(RXClass, Windows.ContextMenuExtension)>();
+        public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
+        public static object AcadApplication { get; } = new AcadApplicationObject();
+        public static object Preferences { get; } = new AcadPreferences();
+        public static event SystemVariableChangedEventHandler SystemVariableChanged;
+        public static event EventHandler QuitWillStart;
+        public static event EventHandler Idle;
+
+        public static object GetSystemVariable(string name)
+        {
+            var db = DocumentManager.MdiActiveDocument?.Database;
+            if (db != null)
+                switch (name.ToUpperInvariant())
+                {
+                    case "CELTYPE": return (db.Celtype.Obj as SymbolTableRecord)?.Name ?? "ByLayer";
+                    case "CLAYER": return (db.Clayer.Obj as SymbolTableRecord)?.Name ?? "0";
+                    case "INSUNITS": return (short)db.Insunits;
+                    case "CANNOSCALE": return db.Cannoscale?.Name;
+                    case "ORTHOMODE": return (short)(db.Orthomode ? 1 : 0);
+                }
+            if (_sysvars.TryGetValue(name, out var v)) return v;
+            throw new Runtime.Exception(ErrorStatus.InvalidInput, name);
+        }
+        public static void SetSystemVariable(string name, object value)
+        {
+            var db = DocumentManager.MdiActiveDocument?.Database;
+            switch (name.ToUpperInvariant())
+            {
+                case "CELTYPE": db.Celtype = ((LinetypeTable)db.LinetypeTableId.Obj)[(string)value]; break;
+                case "CLAYER": db.Clayer = ((LayerTable)db.LayerTableId.Obj)[(string)value]; break;
+                case "INSUNITS": db.Insunits = (UnitsValue)Convert.ToInt32(value); break;
+                case "ORTHOMODE": db.Orthomode = Convert.ToInt32(value) != 0; break;
+                default: _sysvars[name] = value; break;
+            }
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), true));
+        }
+        public static void ShowAlertDialog(string message) => HostOutput.Write("[Alert] " + message + "\n");
+        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form formToShow) => formToShow.ShowDialog();
+        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window owner, System.Windows.Forms.Form formToShow) => formToShow.ShowDialog(owner);
+        public static void ShowModelessDialog(System.Windows.Forms.Form formToShow) => formToShow.Show();
+        public static void AddObjectContextMenuExtension(RXClass runtimeClass, Windows.ContextMenuExtension menuExtension) => ContextMenus.Add((runtimeClass, menuExtension));
+        public static void RemoveObjectContextMenuExtension(RXClass runtimeClass, Windows.ContextMenuExtension menuExtension) => ContextMenus.RemoveAll(c => c.menu == menuExtension);
+        public static void UpdateScreen() { }
+    }
+
+    /// <summary>Where the stand-in writes what AutoCAD shows on its command line.</summary>
+    internal static class HostOutput
+    {
+        internal static TextWriter Writer = Console.Out;
+        internal static void Write(string s) => Writer.Write(s);
+    }
+
+    /// <summary>The typed input: lines queued by SendStringToExecute come first, then the host's reader.</summary>
+    internal static class HostInput
+    {
+        internal static TextReader Reader = Console.In;
+        internal static readonly LinkedList<string> Pending = new LinkedList<string>();
+        internal static Jig CurrentJig;
+        internal static string ReadLine()
+        {
+            if (Pending.Count > 0) { var s = Pending.First.Value; Pending.RemoveFirst(); return s; }
+            return Reader.ReadLine();
+        }
+        /// <summary>Each space or newline of a sent string is an Enter, as on AutoCAD's command line.</summary>
+        internal static void Send(string command)
+        {
+            var parts = command.Replace("\r", "").Split(' ', '\n');
+            // a trailing separator ends the last token; it is not an extra Enter
+            int n = parts.Length; if (n > 0 && parts[n - 1] == "") n--;
+            var node = Pending.First;
+            for (int i = 0; i < n; i++) { if (node == null) Pending.AddLast(parts[i]); else Pending.AddBefore(node, parts[i]); }
+        }
+    }
+}
+
+namespace Autodesk.AutoCAD.ApplicationServices.Core { internal static class Marker { } }
+
+namespace Autodesk.AutoCAD.Windows
+{
+    /// <summary>A palette set shown as a plain window holding its palettes' controls in tabs.</summary>
+    public class PaletteSet : IDisposable
+    {
+        readonly System.Windows.Forms.Form _form;
+        readonly System.Windows.Forms.TabControl _tabs = new System.Windows.Forms.TabControl { Dock = System.Windows.Forms.DockStyle.Fill };
+        public PaletteSet(string name) { Name = name; _form = new System.Windows.Forms.Form { Text = name, Width = 320, Height = 480 }; _form.Controls.Add(_tabs); _form.FormClosing += (s, e) => { e.Cancel = true; _form.Hide(); }; }
+        public PaletteSet(string name, Guid toolID) : this(name) { }
+        public string Name { get; set; }
+        public int Count => _tabs.TabPages.Count;
+        public bool IsDisposed => _form.IsDisposed;
+        public System.Windows.Forms.Form Window => _form;
+        public bool Visible { get => _form.Visible; set { if (value) _form.Show(); else _form.Hide(); } }
+        public System.Drawing.Size Size { get => _form.Size; set => _form.Size = value; }
+        public System.Drawing.Size MinimumSize { get => _form.MinimumSize; set => _form.MinimumSize = value; }
+        public int Add(string name, System.Windows.Forms.Control control)
+        {
+            var page = new System.Windows.Forms.TabPage(name); control.Dock = System.Windows.Forms.DockStyle.Fill; page.Controls.Add(control); _tabs.TabPages.Add(page);
+            return _tabs.TabPages.Count - 1;
+        }
+        public void Dispose() => _form.Dispose();
+    }
+
+    public class MenuItem
+    {
+        public MenuItem(string text) { Text = text; }
+        public string Text { get; set; }
+        public bool Enabled { get; set; } = true;
+        public event EventHandler Click;
+        internal void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
+    }
+    public class MenuItemCollection : List<MenuItem> { }
+    public class ContextMenuExtension
+    {
+        public string Title { get; set; }
+        public MenuItemCollection MenuItems { get; } = new MenuItemCollection();
+    }
+}
+
+namespace Autodesk.AutoCAD.Internal
+{
+    public static class Utils
+    {
+        /// <summary>True while the named command runs (the host's own commands included).</summary>
+        public static bool IsCommandActive(string name) =>
+            string.Equals(ApplicationServices.Application.DocumentManager.MdiActiveDocument?.CommandInProgress, name, StringComparison.OrdinalIgnoreCase);
+    }
+    public static class ObjectContexts
+    {
+        public static List<ObjectContext> GetContexts(DBObject obj, string collectionName)
+        {
+            var c = obj.Database?.ObjectContextManager.GetContextCollection(collectionName);
+            return c?.CurrentContext == null ? new List<ObjectContext>() : new List<ObjectContext> { c.CurrentContext };
+        }
+    }
+    /// <summary>The line-weight combo box.</summary>
+    public class LineWeightPicker : System.Windows.Forms.ComboBox
+    {
+        public LineWeightPicker()
+        {
+            DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            var conv = new LineWeightConverter();
+            foreach (LineWeight lw in Enum.GetValues(typeof(LineWeight))) Items.Add(conv.ConvertTo(lw, typeof(string)));
+            SelectedIndexChanged += (s, e) => SelectionChanged?.Invoke(this, e);
+        }
+        public event EventHandler SelectionChanged;
+    }
+}
+
+namespace Autodesk.AutoCAD.Windows
+{
+    /// <summary>The linetype picker: lists the drawing's linetypes and reads the chosen name from the input.</summary>
+    public class LinetypeDialog
+    {
+        public bool IncludeByBlockByLayer { get; set; }
+        public ObjectId Linetype { get; set; }
+        public System.Windows.Forms.DialogResult ShowDialog()
+        {
+            var db = ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
+            var table = (SymbolTable)db.LinetypeTableId.Obj;
+            var names = table.Records.Where(r => !r.IsErased).Select(r => ((SymbolTableRecord)r.Obj).Name)
+                .Where(n => IncludeByBlockByLayer || (n != "ByBlock" && n != "ByLayer")).ToList();
+            ApplicationServices.HostOutput.Write("Linetypes: " + string.Join(", ", names) + "\n");
+            var line = ApplicationServices.HostInput.ReadLine();
+            ApplicationServices.HostOutput.Write("Select linetype: " + (line ?? "*cancel*") + "\n");
+            var rec = line == null ? null : table.Find(line.Trim());
+            if (rec == null) return System.Windows.Forms.DialogResult.Cancel;
+            Linetype = rec.ObjectId;
+            return System.Windows.Forms.DialogResult.OK;
+        }
+    }
+}

@@ -1,0 +1,233 @@
+// Stand-in for AutoCAD's .NET API (Autodesk.AutoCAD.DatabaseServices): symbol tables and their records,
+// transactions and the Database itself. Written from the Telrarex plug-in's calls.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
+using Exception = Autodesk.AutoCAD.Runtime.Exception;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public abstract class SymbolTableRecord : DBObject
+    {
+        string _name = "";
+        public string Name { get => _name; set { _name = value; RaiseModified(); } }
+        public bool IsDependent => false;
+        public bool IsResolved => true;
+    }
+
+    public abstract class SymbolTable : DBObject, IEnumerable
+    {
+        internal readonly List<ObjectId> Records = new List<ObjectId>();
+        public bool Has(string name) => Find(name) != null;
+        public bool Has(ObjectId id) => Records.Contains(id) && !id.IsErased;
+        public ObjectId this[string name] => Find(name)?.ObjectId ?? throw new Exception(ErrorStatus.KeyNotFound, name);
+        internal SymbolTableRecord Find(string name) =>
+            Records.Select(r => r.Obj as SymbolTableRecord).FirstOrDefault(r => r != null && !r.IsErased && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
+        public ObjectId Add(SymbolTableRecord record)
+        {
+            if (record.Name != "" && !record.Name.StartsWith("*") && Has(record.Name)) throw new Exception(ErrorStatus.DuplicateKey, record.Name);
+            if (record is BlockTableRecord b && b.Name.StartsWith("*U", StringComparison.OrdinalIgnoreCase) && b.Name.Length == 2) b.Name = "*U" + (Records.Count + 1);
+            Database.AddObject(record, ObjectId);
+            Records.Add(record.ObjectId);
+            return record.ObjectId;
+        }
+        public SymbolTableEnumerator GetEnumerator() => new SymbolTableEnumerator(Records.Where(r => !r.IsErased).ToList());
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public SymbolTable IncludingErased => this;
+    }
+
+    public class SymbolTableEnumerator : IEnumerator
+    {
+        readonly List<ObjectId> _ids; int _i = -1;
+        internal SymbolTableEnumerator(List<ObjectId> ids) { _ids = ids; }
+        public ObjectId Current => _ids[_i];
+        object IEnumerator.Current => Current;
+        public bool MoveNext() => ++_i < _ids.Count;
+        public void Reset() { _i = -1; }
+    }
+
+    public class BlockTable : SymbolTable { public new BlockTable IncludingErased => this; }
+    public class LayerTable : SymbolTable { }
+    public class TextStyleTable : SymbolTable { }
+    public class LinetypeTable : SymbolTable { }
+    public class DimStyleTable : SymbolTable { }
+    public class RegAppTable : SymbolTable { }
+    public class UcsTable : SymbolTable { }
+    public class ViewTable : SymbolTable { }
+
+    public class RegAppTableRecord : SymbolTableRecord { }
+    public class LayerTableRecord : SymbolTableRecord
+    {
+        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
+        public ObjectId LinetypeObjectId { get; set; }
+        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
+        public bool IsOff { get; set; }
+        public bool IsFrozen { get; set; }
+        public bool IsLocked { get; set; }
+        public bool IsPlottable { get; set; } = true;
+        public string Description { get; set; }
+    }
+    public class TextStyleTableRecord : SymbolTableRecord
+    {
+        public string FileName { get; set; } = "txt";
+        public string BigFontFileName { get; set; } = "";
+        public double TextSize { get; set; }
+        public double XScale { get; set; } = 1;
+        public double ObliquingAngle { get; set; }
+        public bool IsShapeFile { get; set; }
+        public bool IsVertical { get; set; }
+    }
+    public class LinetypeTableRecord : SymbolTableRecord
+    {
+        public string AsciiDescription { get; set; } = "";
+        public string Comments { get; set; } = "";
+        public double PatternLength { get; set; }
+        public int NumDashes { get; set; }
+        internal List<double> Dashes = new List<double>();
+        public double DashLengthAt(int index) => Dashes[index];
+        public void SetDashLengthAt(int index, double value) { while (Dashes.Count <= index) Dashes.Add(0); Dashes[index] = value; }
+        protected internal override void CloneState(DBObject source) { Dashes = new List<double>(Dashes); }
+    }
+    public class DimStyleTableRecord : SymbolTableRecord
+    {
+        public double Dimscale { get; set; } = 1;
+        public double Dimtxt { get; set; } = 2.5;
+        public double Dimasz { get; set; } = 2.5;
+        public ObjectId Dimtxsty { get; set; }
+        public ObjectId Dimblk { get; set; }
+        public ObjectId Dimldrblk { get; set; }
+        public Color Dimclrd { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);
+        public Color Dimclrt { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);
+    }
+
+    public class BlockTableRecord : SymbolTableRecord, IEnumerable
+    {
+        public const string ModelSpace = "*Model_Space";
+        public const string PaperSpace = "*Paper_Space";
+        internal readonly List<ObjectId> Entities = new List<ObjectId>();
+        internal readonly List<ObjectId> References = new List<ObjectId>();
+        public Point3d Origin { get; set; }
+        public string Comments { get; set; } = "";
+        public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
+        public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
+        public bool IsFromExternalReference => false;
+        public bool IsFromOverlayReference => false;
+        public bool IsDynamicBlock => false;
+        public bool HasAttributeDefinitions => false;
+        public bool Explodable { get; set; } = true;
+        public ObjectId LayoutId { get; set; }
+        public BlockScaling BlockScaling { get; set; }
+        public UnitsValue Units { get; set; }
+        public ObjectId AppendEntity(Entity entity)
+        {
+            if (entity.ObjectId.IsNull) Database.AddObject(entity, ObjectId);
+            else entity.OwnerId = ObjectId;
+            entity.BlockId = ObjectId;
+            Entities.Add(entity.ObjectId);
+            (entity as BlockReference)?.Register();
+            Database.RaiseObjectAppended(entity);
+            return entity.ObjectId;
+        }
+        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) => new ObjectIdCollection(References.Where(r => !r.IsErased).ToArray());
+        public ObjectIdCollection GetAnonymousBlockIds() => new ObjectIdCollection();
+        public BlockTableRecordEnumerator GetEnumerator() => new BlockTableRecordEnumerator(Entities.Where(e => !e.IsErased).ToList());
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public BlockTableRecord IncludingErased => this;
+    }
+    public enum BlockScaling { Any = 0, Uniform = 1 }
+    public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Millimeters = 4, Centimeters = 5, Meters = 6 }
+
+    public class BlockTableRecordEnumerator : IEnumerator
+    {
+        readonly List<ObjectId> _ids; int _i = -1;
+        internal BlockTableRecordEnumerator(List<ObjectId> ids) { _ids = ids; }
+        public ObjectId Current => _ids[_i];
+        object IEnumerator.Current => Current;
+        public bool MoveNext() => ++_i < _ids.Count;
+        public void Reset() { _i = -1; }
+    }
+
+    public class Layout : DBObject
+    {
+        public Point2d PlotOrigin { get; set; }
+        public Extents2d PlotPaperMargins { get; set; }
+        public PlotPaperUnit PlotPaperUnits { get; set; } = PlotPaperUnit.Millimeters;
+        public PlotRotation PlotRotation { get; set; }
+        public string LayoutName { get; set; }
+        public ObjectId BlockTableRecordId { get; set; }
+        public int TabOrder { get; set; }
+    }
+
+    /// <summary>
+    /// A transaction resolves ids to objects and remembers what it added; Abort (or Dispose before Commit)
+    /// takes those objects out of the database again.
+    /// </summary>
+    public class Transaction : DisposableWrapper
+    {
+        readonly TransactionManager _tm;
+        internal readonly List<DBObject> Added = new List<DBObject>();
+        internal readonly List<DBObject> Opened = new List<DBObject>();
+        bool _done;
+        internal Transaction(TransactionManager tm) { _tm = tm; }
+        public TransactionManager TransactionManager => _tm;
+        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
+        {
+            if (id.IsNull) throw new Exception(ErrorStatus.NullObjectId);
+            if (id.IsErased && !openErased) throw new Exception(ErrorStatus.WasErased);
+            var o = id.Obj;
+            o.Mode = mode;
+            if (mode == OpenMode.ForWrite && !Opened.Contains(o)) Opened.Add(o);
+            return o;
+        }
+        public void AddNewlyCreatedDBObject(DBObject obj, bool add) { if (add) { Added.Add(obj); obj.IsNewObject = true; } }
+        public void Commit()
+        {
+            if (_done) return; _done = true;
+            foreach (var o in Added) o.IsNewObject = false;
+            foreach (var o in Opened) if (!o.IsErased && !Added.Contains(o)) o.RaiseModified();
+            _tm.End(this);
+        }
+        public void Abort()
+        {
+            if (_done) return; _done = true;
+            for (int i = Added.Count - 1; i >= 0; i--) Added[i].Database?.Unadd(Added[i]);
+            _tm.End(this);
+        }
+        public override void Dispose() { if (!_done) Abort(); base.Dispose(); }
+        public ObjectId[] GetAllObjects() => Added.Select(o => o.ObjectId).ToArray();
+    }
+    public class OpenCloseTransaction : Transaction
+    {
+        public OpenCloseTransaction() : base(TransactionManager.ForOpenClose) { }
+    }
+
+    public class TransactionManager : RXObject
+    {
+        internal static readonly TransactionManager ForOpenClose = new TransactionManager(null);
+        readonly List<Transaction> _stack = new List<Transaction>();
+        internal TransactionManager(Database db) { Database = db; }
+        internal Database Database { get; }
+        public Transaction StartTransaction() { var t = new Transaction(this); _stack.Add(t); return t; }
+        public OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction();
+        public Transaction TopTransaction => _stack.LastOrDefault();
+        public int NumberOfActiveTransactions => _stack.Count;
+        internal void End(Transaction t) { _stack.Remove(t); }
+        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        {
+            if (id.IsNull) throw new Exception(ErrorStatus.NullObjectId);
+            if (id.IsErased && !openErased) throw new Exception(ErrorStatus.WasErased);
+            id.Obj.Mode = mode;
+            return id.Obj;
+        }
+        public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
+        public void QueueForGraphicsFlush() { }
+        public void FlushGraphics() { }
+    }
+}
