@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using AcadHost;
+using Xunit;
+
+namespace Telrarex.Tests
+{
+    /// <summary>One host for the test run: Telrarex is loaded once, as NETLOAD does; each test works in a new drawing.</summary>
+    public sealed class HostFixture : IDisposable
+    {
+        public Host Host { get; }
+        public string LoadOutput { get; }
+        public HostFixture()
+        {
+            var sw = new StringWriter();
+            Host = new Host(new StringReader(""), sw);
+            Host.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Telrarex.dll"));
+            LoadOutput = sw.ToString();
+        }
+        /// <summary>Runs the script in a new drawing and returns the host's print-out.</summary>
+        public string Run(string script)
+        {
+            Host.NewDrawing();
+            return Host.RunScript(script.Replace("\r", ""));
+        }
+        public void Dispose() => Host.Terminate();
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<HostFixture> { }
+}
