@@ -203,8 +203,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected DBObject() { UnmanagedObject = NewPtr(this); }
         /// <summary>Each object gets a fake native pointer, by which RXObject.Create and ObjectId(IntPtr) find it again.</summary>
         internal static readonly Dictionary<IntPtr, WeakReference> Native = new Dictionary<IntPtr, WeakReference>();
-        static IntPtr NewPtr(DBObject o) { var p = new IntPtr(System.Threading.Interlocked.Increment(ref _nextPtr)); lock (Native) Native[p] = new WeakReference(o); return p; }
-        internal static DBObject FromPtr(IntPtr p) { lock (Native) return Native.TryGetValue(p, out var w) ? w.Target as DBObject : null; }
+        internal static IntPtr NewPtr(object o) { var p = new IntPtr(System.Threading.Interlocked.Increment(ref _nextPtr)); lock (Native) Native[p] = new WeakReference(o); return p; }
+        internal static DBObject FromPtr(IntPtr p) => FromPtrAny(p) as DBObject;
+        internal static object FromPtrAny(IntPtr p) { lock (Native) return Native.TryGetValue(p, out var w) ? w.Target : null; }
 
         public ObjectId ObjectId { get; internal set; }
         public ObjectId Id => ObjectId;

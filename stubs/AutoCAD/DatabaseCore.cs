@@ -33,6 +33,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             TransactionManager = new TransactionManager(this);
+            UnmanagedObject = DBObject.NewPtr(this);
             if (buildDefaultDrawing) Seed();
             DatabaseConstructed?.Invoke(this, EventArgs.Empty);
         }

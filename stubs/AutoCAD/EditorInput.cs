@@ -197,10 +197,11 @@ namespace Autodesk.AutoCAD.EditorInput
         static string Ask(string prompt)
         {
             var line = HostInput.ReadLine();
-            HostOutput.Write(prompt + ": " + (line ?? "*cancel*") + "\n");
+            HostOutput.Write(Echo(prompt) + (line ?? "*cancel*") + "\n");
             if (line == null || line.Trim().Equals("*cancel*", StringComparison.OrdinalIgnoreCase)) return null;
             return line.Trim();
         }
+        static string Echo(string prompt) { prompt = prompt.TrimEnd(); return prompt.EndsWith(":") ? prompt + " " : prompt + ": "; }
         internal static bool TryPoint(string s, out Point3d p)
         {
             p = Point3d.Origin;
@@ -252,7 +253,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptStringResult GetString(PromptStringOptions options)
         {
             var line = HostInput.ReadLine();
-            HostOutput.Write(options.Text + ": " + (line ?? "*cancel*") + "\n");
+            HostOutput.Write(Echo(options.Text) + (line ?? "*cancel*") + "\n");
             if (line == null || line.Trim().Equals("*cancel*", StringComparison.OrdinalIgnoreCase)) return new PromptStringResult(PromptStatus.Cancel, null);
             if (line == "" && options.UseDefaultValue) line = options.DefaultValue;
             return new PromptStringResult(PromptStatus.OK, line);

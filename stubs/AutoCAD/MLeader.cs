@@ -178,6 +178,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var d = (toward - tip); if (d.Length < 1e-9) return; d = d.GetNormal();
             var s = ArrowSize * Scale; var p = Normal.CrossProduct(d) * (s / 6);
+            if (ArrowSymbolId.Obj is BlockTableRecord block)
+            {
+                // the block's −X body lies along the leader, its origin at the tip
+                var m = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, tip, -d * s, Normal.CrossProduct(-d) * s, Normal * s);
+                foreach (var id in block.Entities) if (!id.IsErased) ((Entity)id.Obj).GetTransformedCopy(m).WorldDraw(wd);
+                return;
+            }
             var old = wd.SubEntityTraits.FillType; wd.SubEntityTraits.FillType = FillType.FillAlways;
             wd.Geometry.Polygon(new Point3dCollection(new[] { tip, tip + d * s + p, tip + d * s - p }));
             wd.SubEntityTraits.FillType = old;
