@@ -122,13 +122,13 @@ namespace Telrarex.Entities
       GetAxisDirections(out xAxis, out yAxis);
       sweepAngle = 0;
       startVectors.Clear();
-      if (FillingType == (HoleFillingType.TLQuarter | HoleFillingType.BRQuarter))
+      if (FillingType == (HoleFillingType.TRQuarter | HoleFillingType.BLQuarter))
       {
         sweepAngle = System.Math.PI/2;
         startVectors.Add(xAxis);
         startVectors.Add(-xAxis);
       } else
-      if (FillingType == (HoleFillingType.TRQuarter | HoleFillingType.BLQuarter))
+      if (FillingType == (HoleFillingType.TLQuarter | HoleFillingType.BRQuarter))
       {
         sweepAngle = System.Math.PI/2;
         startVectors.Add(yAxis);
