@@ -81,7 +81,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
                 p => Primitive.Inside(pts, p) ? 0 : Primitive.ToPath(pts.Concat(pts.Take(1)).ToArray(), p));
             return true;
         }
-        public bool Circle(Point3d center, double radius, Vector3d normal) { Add("circle " + F(center) + " r=" + F2(radius), p => Math.Abs(Primitive.Flat(center).DistanceTo(p) - radius)); return true; }
+        public bool Circle(Point3d center, double radius, Vector3d normal) { Add("circle " + F(center) + " r=" + F2(radius) + (_owner.SubEntityTraits.FillType == FillType.FillAlways ? " filled" : ""), p => Math.Abs(Primitive.Flat(center).DistanceTo(p) - radius)); return true; }
         public bool CircularArc(Point3d center, double radius, Vector3d normal, Vector3d startVector, double sweepAngle, ArcType arcType)
         {
             var sv = startVector.GetNormal();
