@@ -262,7 +262,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (var g in Groups(value == null ? null : new ResultBuffer(value.AsArray().Select(TypedValue.Normalize).ToArray()))) groups[(string)g.Value[0].Value] = g.Value;
                 // an application group with nothing but its name removes it
                 _xdata = new ResultBuffer(groups.Where(g => g.Value.Count > 1).SelectMany(g => g.Value).ToArray());
-                RaiseModified();
+                // as AutoCAD: an object a transaction holds open for write notifies when that transaction commits
+                if (Database?.TransactionManager.Holds(this) == true || TransactionManager.ForOpenClose.Holds(this)) IsModified = true; else RaiseModified();
             }
         }
         static Dictionary<string, List<TypedValue>> Groups(ResultBuffer rb)

@@ -76,7 +76,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 case IDictionary dict: return "[" + string.Join(",", dict.Keys.Cast<object>().Select(k => Val(k, typeof(object)) + ":" + Val(dict[k], typeof(object)))) + "]";
                 case Array a when a.Rank == 2:
                     return "[" + a.GetLength(0) + "," + a.GetLength(1) + string.Concat(a.Cast<object>().Select(x => "," + Val(x, a.GetType().GetElementType()))) + "]";
-                case IEnumerable list when !(v is string):
+                case IList list: // other collections (AttributeCollection...) are written by their fields
                     var et = declared.IsArray ? declared.GetElementType() : declared.IsGenericType ? declared.GetGenericArguments()[0] : typeof(object);
                     return "[" + string.Join(",", list.Cast<object>().Select(x => Val(x, et))) + "]";
                 default: return Obj(v, declared, false);

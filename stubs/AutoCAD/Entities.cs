@@ -912,7 +912,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var d = Direction.TransformBy(m); double k = d.Length;
             Position = Position.TransformBy(m); Direction = d.GetNormal(); Normal = Normal.TransformBy(m).GetNormal();
-            ScaleFactors = new Scale3d(ScaleFactors.X * k, ScaleFactors.X * k, ScaleFactors.X * k);
+            _rows = _rows.Select(h => h * k).ToArray(); _cols = _cols.Select(w => w * k).ToArray(); CellTextHeight *= k; // as AutoCAD: scaling resizes the cells
         }
         protected internal override void SubExplode(DBObjectCollection set)
         {

@@ -204,7 +204,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
     public class OpenCloseTransaction : Transaction
     {
-        public OpenCloseTransaction() : base(TransactionManager.ForOpenClose) { }
+        public OpenCloseTransaction() : base(TransactionManager.ForOpenClose) { TransactionManager.ForOpenClose.Started(this); }
     }
 
     public class TransactionManager : RXObject
@@ -218,6 +218,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transaction TopTransaction => _stack.LastOrDefault();
         public int NumberOfActiveTransactions => _stack.Count;
         internal void End(Transaction t) { _stack.Remove(t); }
+        internal void Started(Transaction t) => _stack.Add(t);
+        internal bool Holds(DBObject o) => _stack.Any(t => t.Opened.Contains(o));
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
         {
