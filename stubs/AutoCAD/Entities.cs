@@ -567,6 +567,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Position = AlignmentPoint - x * dx - y * dy;
         }
         protected internal override bool SubWorldDraw(WorldDraw wd) { wd.Geometry.Text(TextString, Position, Height); return true; }
+        // the plug-in also draws its DBTexts through ViewportDraw (DrawHelper.DrawDisposeAction): the same text
+        protected internal override void SubViewportDraw(ViewportDraw vd) => SubWorldDraw(new WorldDraw(vd));
         protected internal override void SubTransformBy(Matrix3d m)
         {
             var x = X.TransformBy(m);
