@@ -128,6 +128,8 @@ namespace Telrarex
 
          Overrule.Overruling = true;
 
+         OGPMenu.Attach();
+
          // Add support path
          try
          {
@@ -165,6 +167,8 @@ namespace Telrarex
 
          foreach (KeyValuePair<Type, Overrule> kvp in _aOverrules)
             Overrule.RemoveOverrule(RXObject.GetClass(kvp.Key), kvp.Value);
+
+         OGPMenu.Detach();
 
          AppDomain.CurrentDomain.AssemblyResolve -= OnAssemblyResolve;
 
@@ -512,7 +516,7 @@ namespace Telrarex
 
          public static void Detach()
          {
-            RXClass rxClass = RXObject.GetClass(typeof(Entity));
+            RXClass rxClass = RXObject.GetClass(typeof(BlockReference));
             AcadApp.RemoveObjectContextMenuExtension(rxClass, cme);
          }
 

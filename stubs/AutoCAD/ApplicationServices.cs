@@ -179,7 +179,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window owner, System.Windows.Forms.Form formToShow) => formToShow.ShowDialog(owner);
         public static void ShowModelessDialog(System.Windows.Forms.Form formToShow) => formToShow.Show();
         public static void AddObjectContextMenuExtension(RXClass runtimeClass, Windows.ContextMenuExtension menuExtension) => ContextMenus.Add((runtimeClass, menuExtension));
-        public static void RemoveObjectContextMenuExtension(RXClass runtimeClass, Windows.ContextMenuExtension menuExtension) => ContextMenus.RemoveAll(c => c.menu == menuExtension);
+        public static void RemoveObjectContextMenuExtension(RXClass runtimeClass, Windows.ContextMenuExtension menuExtension) => ContextMenus.RemoveAll(c => c.cls == runtimeClass && c.menu == menuExtension);
         public static void UpdateScreen() { }
     }
 
