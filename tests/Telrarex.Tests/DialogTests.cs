@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using AcadHost;
+using Xunit;
+
+namespace Telrarex.Tests
+{
+    /// <summary>The dialogs run in the host's thread: a WinForms timer finds the form once it is shown, drives it like a user
+    /// (grid value, check box, button) and lets it close. Options.xml and UserProfile.xml go to a temporary folder.</summary>
+    [Collection("host")]
+    public class DialogTests : IDisposable
+    {
+        readonly HostFixture _f;
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "telrarex-dialogs-" + Guid.NewGuid().ToString("N"));
+        readonly string _oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        readonly object _options;
+        readonly Dictionary<PropertyInfo, object> _oldOptions = new Dictionary<PropertyInfo, object>();
+        readonly object _oldDefaultStyle = DefaultLevelMarkStyle;
+
+        public DialogTests(HostFixture f)
+        {
+            _f = f;
+            Directory.CreateDirectory(_dir);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
+            _options = OptionsType.GetProperty("Instance").GetValue(null);
+            foreach (var p in OptionsType.GetProperties().Where(p => p.CanWrite)) _oldOptions[p] = p.GetValue(_options);
+            OptionsType.GetProperty("UserProfilePath").SetValue(_options, Path.Combine(_dir, "UserProfile.xml"));
+        }
+
+        public void Dispose()
+        {
+            // a saved edit of the default style leaves the edited style default: give the next tests the old one back
+            _oldDefaultStyle.GetType().GetProperty("IsDefault").SetValue(_oldDefaultStyle, true);
+            foreach (var kv in _oldOptions) kv.Key.SetValue(_options, kv.Value);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfig);
+            Directory.Delete(_dir, true);
+        }
+
+        static object DefaultLevelMarkStyle => Type.GetType("Telrarex.Styles.StyleManager, Telrarex", true)
+            .GetMethod("GetDefaultStyle").Invoke(null, new object[] { Type.GetType("Telrarex.Entities.LevelMarkOnPlan, Telrarex", true) });
+        static Type OptionsType => Type.GetType("Telrarex.Common.UserOptions, Telrarex", true);
+
+        /// <summary>Runs the script (in the current drawing); when a form of the named type is shown, <paramref name="drive"/> works it (on the UI loop).</summary>
+        string RunWithForm(string script, string formType, Action<Form> drive)
+        {
+            Exception error = null; bool driven = false;
+            var deadline = DateTime.Now.AddSeconds(30);
+            var timer = new Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == formType && x.Visible);
+                if (form == null) { if (DateTime.Now > deadline) timer.Stop(); return; }
+                timer.Stop(); driven = true;
+                try { drive(form); } catch (Exception x) { error = x; }
+                if (form.Visible && form.Modal) form.Close();
+            };
+            timer.Start();
+            string output;
+            try { output = _f.Host.RunScript(script); } finally { timer.Dispose(); }
+            Assert.True(driven, formType + " was not shown:\n" + output);
+            if (error != null) throw new Exception("while driving " + formType + ":\n" + output, error);
+            return output;
+        }
+
+        static T Find<T>(Control parent, string name) where T : Control => (T)parent.Controls.Find(name, true).Single();
+
+        static IEnumerable<GridItem> Items(GridItem item) => new[] { item }.Concat(item.GridItems.Cast<GridItem>().SelectMany(Items));
+
+        /// <summary>Types a value into a row of the property grid, as the user does (converter, PropertyValueChanged).</summary>
+        static void SetGridValue(PropertyGrid grid, string property, string text)
+        {
+            var root = grid.SelectedGridItem;
+            while (root.Parent != null) root = root.Parent;
+            var item = Items(root).First(i => i.PropertyDescriptor?.Name == property);
+            var args = new object[] { text, null };
+            var ok = (bool)item.GetType().GetMethod("SetValue", new[] { typeof(object), typeof(string).MakeByRefType() }).Invoke(item, args);
+            Assert.True(ok, "grid rejected " + property + "=" + text + ": " + args[1]);
+        }
+
+        static Entity LastEntity(Database db)
+        {
+            var space = (BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead);
+            return space.Cast<ObjectId>().Select(id => (Entity)id.GetObject(OpenMode.ForRead)).Last();
+        }
+
+        /// <summary>Creates a level mark, selects it and opens the palette with sibProperties; returns the shown palette.</summary>
+        Form OpenPaletteOnNewLevelMark()
+        {
+            _f.Run("sibLevelMarkOnPlan\n10,10\nSELECT\nL\n\nsibProperties\n");
+            for (int i = 0; i < 10; i++) Application.DoEvents();
+            return Application.OpenForms.Cast<Form>().Single(x => x.Visible && x.Controls.Find("propertyCtrl", true).Any());
+        }
+
+        /// <summary>In the palette: types the text gap, ticks Apply to all, clicks Save (which sends REGEN); then hides the palette.</summary>
+        void SaveGapInPalette(Form palette, string gap)
+        {
+            SetGridValue(Find<PropertyGrid>(palette, "propertyGrid"), "Gap", gap);
+            Find<CheckBox>(palette, "checkBox_ApplyToAll").Checked = true;
+            Find<Button>(palette, "button_Save").PerformClick();
+            for (int i = 0; i < 10; i++) Application.DoEvents();
+            palette.Hide();
+            Assert.Contains("Command: regen", _f.Host.RunScript(""));
+        }
+
+        [Fact]
+        public void PropertiesPaletteShowsTheStyleOfTheSelectedEntityAndSavesAChangeToIt()
+        {
+            var palette = OpenPaletteOnNewLevelMark();
+            var combo = (ToolStripComboBox)Find<ToolStrip>(palette, "toolStrip").Items["toolStripComboBox_Entity"];
+            Assert.Equal("Level mark on plan", combo.Text);
+            var shown = Assert.Single(Find<PropertyGrid>(palette, "propertyGrid").SelectedObjects);
+            var entity = LastEntity(_f.Host.Document.Database);
+            Assert.Equal(entity.GetXDataForApplication("Telrarex").AsArray()[3].Value, shown.GetType().GetProperty("Id").GetValue(shown).ToString());
+
+            SaveGapInPalette(palette, "2");
+            // the frame around "0,000" (text at 11.5,9.5) now keeps the gap 2 instead of 0.9
+            var mark = Host.Describe(entity);
+            Assert.DoesNotContain("[Predefined]", mark); // a style of the drawing now
+            Assert.Contains("line 9.500,7.500 25.750,7.500", mark);
+        }
+
+        [Fact]
+        public void StylesEditorSavesAChangedStyleToTheEntitiesOfThatStyle()
+        {
+            SaveGapInPalette(OpenPaletteOnNewLevelMark(), "2"); // the mark gets a style of the drawing (gap 2)
+            var output = RunWithForm("sibStyles\n", "StylesForm", form =>
+            {
+                var tree = Find<TreeView>(form, "treeView");
+                Assert.Contains("Level mark on plan [Predefined]", tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Select(n => n.Text));
+                tree.SelectedNode = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Single(n => n.Text == "Level mark on plan");
+                SetGridValue(Find<PropertyGrid>(form, "propertyGrid"), "Gap", "3");
+                Find<CheckBox>(form, "checkBox_ApplyToAll").Checked = true;
+                Find<Button>(form, "button_Save").PerformClick();
+            });
+            var change = output.Split(new[] { "Command: sibStyles" }, StringSplitOptions.None)[1];
+            Assert.Contains("changed 34 MLeader layer=0 class=LevelMarkOnPlan style=\"Level mark on plan\"", change);
+            Assert.Contains("line 8.500,6.500 26.750,6.500", change);
+            Assert.True(File.Exists(Path.Combine(_dir, "UserProfile.xml")), "closing the editor saves the user profile");
+        }
+
+        [Fact]
+        public void OptionsFormSavesAChangedOptionToOptionsXml()
+        {
+            var old = (bool)OptionsType.GetProperty("ApplyToAllDrawings").GetValue(_options);
+            RunWithForm("sibOptions\n", "OptionsForm", form =>
+            {
+                Assert.Equal(Path.Combine(_dir, "UserProfile.xml"), Find<TextBox>(form, "textBox_UserProfilePath").Text);
+                Find<CheckBox>(form, "checkBox_ApplyToAllDrawings").Checked = !old;
+                Find<Button>(form, "button_OK").PerformClick();
+            });
+            var file = Path.Combine(_dir, "SPDS Extension", "Options.xml");
+            Assert.Contains("<ApplyToAllDrawings>" + !old + "</ApplyToAllDrawings>", File.ReadAllText(file));
+            var readBack = Activator.CreateInstance(OptionsType, true);
+            OptionsType.GetMethod("Load").Invoke(readBack, null);
+            Assert.Equal(!old, OptionsType.GetProperty("ApplyToAllDrawings").GetValue(readBack));
+        }
+    }
+}
