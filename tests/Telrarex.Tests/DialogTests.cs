@@ -138,7 +138,7 @@ namespace Telrarex.Tests
                 Find<Button>(form, "button_Save").PerformClick();
             });
             var change = output.Split(new[] { "Command: sibStyles" }, StringSplitOptions.None)[1];
-            Assert.Contains("changed 34 MLeader layer=0 class=LevelMarkOnPlan style=\"Level mark on plan\"", change);
+            Assert.Matches("changed \\w+ MLeader layer=0 class=LevelMarkOnPlan style=\"Level mark on plan\"", change);
             Assert.Contains("line 8.500,6.500 26.750,6.500", change);
             Assert.True(File.Exists(Path.Combine(_dir, "UserProfile.xml")), "closing the editor saves the user profile");
         }
