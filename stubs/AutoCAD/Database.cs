@@ -262,7 +262,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (var g in Groups(value == null ? null : new ResultBuffer(value.AsArray().Select(TypedValue.Normalize).ToArray()))) groups[(string)g.Value[0].Value] = g.Value;
                 // an application group with nothing but its name removes it
                 _xdata = new ResultBuffer(groups.Where(g => g.Value.Count > 1).SelectMany(g => g.Value).ToArray());
-                RaiseModified();
+                IsModified = true; // as in AutoCAD, Modified is raised when the object is closed (the transaction commits)
             }
         }
         static Dictionary<string, List<TypedValue>> Groups(ResultBuffer rb)

@@ -76,7 +76,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 case IDictionary dict: return "[" + string.Join(",", dict.Keys.Cast<object>().Select(k => Val(k, typeof(object)) + ":" + Val(dict[k], typeof(object)))) + "]";
                 case Array a when a.Rank == 2:
                     return "[" + a.GetLength(0) + "," + a.GetLength(1) + string.Concat(a.Cast<object>().Select(x => "," + Val(x, a.GetType().GetElementType()))) + "]";
-                case IEnumerable list when !(v is string):
+                case IEnumerable list when v is Array || v is IList: // other collections are written by their fields
                     var et = declared.IsArray ? declared.GetElementType() : declared.IsGenericType ? declared.GetGenericArguments()[0] : typeof(object);
                     return "[" + string.Join(",", list.Cast<object>().Select(x => Val(x, et))) + "]";
                 default: return Obj(v, declared, false);
@@ -177,6 +177,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (!type.IsValueType) InitFields(o);
                     Fields(o);
                     _i++; // }
+                    // XData values are boxed (object): a number comes back as its text; box it as its group code wants
+                    if (o is TypedValue tv && tv.Value is string num && !(TypedValue.Normalize(new TypedValue(tv.TypeCode, 0)).Value is string)
+                        && double.TryParse(num, NumberStyles.Float, Inv, out var d)) o = TypedValue.Normalize(new TypedValue(tv.TypeCode, d));
+                    if (o is TypedValue chunk && chunk.TypeCode == 1004 && chunk.Value is List<object> bytes) o = new TypedValue(1004, bytes.Select(x => byte.Parse((string)x, Inv)).ToArray());
                     return o;
                 }
                 if (Peek == '[')
@@ -201,7 +205,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     while (Peek != ']') { items.Add(Value(et)); if (Peek == ',') _i++; }
                     _i++;
                     if (t.IsArray) { var arr = Array.CreateInstance(et, items.Count); for (int k = 0; k < items.Count; k++) arr.SetValue(items[k], k); return arr; }
-                    var list = (IList)Activator.CreateInstance(t, true);
+                    if (t == typeof(ResultBuffer)) return new ResultBuffer(items.Cast<TypedValue>().ToArray());
+                    var list = t == typeof(object) ? new List<object>() : (IList)Activator.CreateInstance(t, true);
                     foreach (var x in items) list.Add(x);
                     return list;
                 }

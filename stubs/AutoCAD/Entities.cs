@@ -398,8 +398,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var pts = _v.Select(v => W(v.P).TransformBy(m)).ToList();
             bool mirrored = m.CoordinateSystem3d.Xaxis.CrossProduct(m.CoordinateSystem3d.Yaxis).DotProduct(m.CoordinateSystem3d.Zaxis) < 0;
             double scale = m.GetScale();
-            var n = Normal.TransformBy(m).GetNormal();
-            if (mirrored) n = -n;
+            var n = Normal.TransformBy(m).GetNormal(); // a mirror keeps the normal and reverses the arcs (bulges below)
             Normal = n;
             Elevation = 0;
             if (pts.Count > 0) Elevation = new Plane(Point3d.Origin, Normal).IsOn(pts[0]) ? 0 : (pts[0] - Point3d.Origin).DotProduct(Normal);
@@ -743,7 +742,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 Rotation = Angles.Between(Vector3d.XAxis.TransformBy(Matrix3d.PlaneToWorld(Normal)), x, Normal);
             }
             get => Matrix3d.Displacement(Position - Point3d.Origin) * Matrix3d.PlaneToWorld(Normal) * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin)
-                   * Matrix3d.Scaling(ScaleFactors.X, Point3d.Origin) * Matrix3d.Displacement(Point3d.Origin - ((_btr.Obj as BlockTableRecord)?.Origin ?? Point3d.Origin));
+                   * new Matrix3d(new[] { ScaleFactors.X, 0, 0, 0, 0, ScaleFactors.Y, 0, 0, 0, 0, ScaleFactors.Z, 0, 0, 0, 0, 1 }) * Matrix3d.Displacement(Point3d.Origin - ((_btr.Obj as BlockTableRecord)?.Origin ?? Point3d.Origin));
         }
         internal void Register() { if (_btr.Obj is BlockTableRecord b && !b.References.Contains(ObjectId)) b.References.Add(ObjectId); }
         IEnumerable<Entity> Content() => (_btr.Obj as BlockTableRecord)?.Entities.Where(e => !e.IsErased).Select(e => (Entity)e.Obj) ?? Enumerable.Empty<Entity>();
@@ -758,6 +757,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var x = Vector3d.XAxis.RotateBy(Rotation, Normal).TransformBy(m);
             Position = Position.TransformBy(m); Normal = Normal.TransformBy(m).GetNormal();
             double s = x.Length; ScaleFactors = new Scale3d(ScaleFactors.X * s, ScaleFactors.Y * s, ScaleFactors.Z * s);
+            if (m.GetDeterminant() < 0) { x = -x; ScaleFactors = new Scale3d(-ScaleFactors.X, ScaleFactors.Y, ScaleFactors.Z); } // a mirror: X scale negative, as AutoCAD does
             Rotation = Angles.Between(Vector3d.XAxis.TransformBy(Matrix3d.PlaneToWorld(Normal)), x, Normal);
         }
         protected internal override void SubExplode(DBObjectCollection set)

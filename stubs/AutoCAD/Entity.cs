@@ -160,7 +160,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void TransformBy(Matrix3d transform)
         {
             var ov = Overrule.Find<TransformOverrule>(this);
-            if (ov != null) Overrule.Run(ov, this, () => ov.TransformBy(this, transform)); else SubTransformBy(transform);
+            if (ov != null) Overrule.Run(ov, this, () => ov.TransformBy(this, transform)); else OwnTransformBy(transform);
+        }
+        /// <summary>The entity's own transform; as in AutoCAD its XData 1011 (position), 1012 (displacement), 1013 (direction),
+        /// 1041 (distance) and 1042 (scale factor) follow the matrix.</summary>
+        internal void OwnTransformBy(Matrix3d m)
+        {
+            SubTransformBy(m);
+            if (RawXData == null) return;
+            double s = m.GetScale();
+            RawXData = new ResultBuffer(RawXData.AsArray().Select(tv =>
+                tv.TypeCode == 1011 ? new TypedValue(1011, ((Point3d)tv.Value).TransformBy(m))
+                : tv.TypeCode == 1012 ? new TypedValue(1012, Point3d.Origin + ((Point3d)tv.Value - Point3d.Origin).TransformBy(m))
+                : tv.TypeCode == 1013 ? new TypedValue(1013, Point3d.Origin + ((Point3d)tv.Value - Point3d.Origin).TransformBy(m).GetNormal())
+                : tv.TypeCode == 1041 || tv.TypeCode == 1042 ? new TypedValue(tv.TypeCode, (double)tv.Value * s) : tv).ToArray());
         }
         public Entity GetTransformedCopy(Matrix3d transform)
         {
@@ -323,7 +336,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public abstract class TransformOverrule : Overrule
     {
-        public virtual void TransformBy(Entity entity, Matrix3d transform) => entity.SubTransformBy(transform);
+        public virtual void TransformBy(Entity entity, Matrix3d transform) => entity.OwnTransformBy(transform);
         public virtual Entity GetTransformedCopy(Entity entity, Matrix3d transform) => entity.SubGetTransformedCopy(transform);
         public virtual void Explode(Entity entity, DBObjectCollection entitySet) => entity.SubExplode(entitySet);
         public virtual bool CloneMeForDragging(Entity entity) => true;

@@ -195,7 +195,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var s = m.GetScale();
             if (_mtext != null) _mtext.TransformBy(m);
             ArrowSize *= s; DoglegLength *= s; LandingGap *= s; _textHeight *= s;
-            _plane = new Plane(_plane.PointOnPlane.TransformBy(m), _plane.Normal.TransformBy(m).GetNormal());
+            // the plane turns with the entity (its Y axis and normal follow the matrix, so a mirror keeps the normal)
+            Vector3d n = _plane.Normal.TransformBy(m).GetNormal(), v = _plane.GetCoordinateSystem().Yaxis.TransformBy(m).GetNormal();
+            _plane = new Plane(_plane.PointOnPlane.TransformBy(m), v.CrossProduct(n), v);
         }
         protected internal override void SubExplode(DBObjectCollection set)
         {
