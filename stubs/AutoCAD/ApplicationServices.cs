@@ -196,10 +196,18 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal static TextReader Reader = Console.In;
         internal static readonly LinkedList<string> Pending = new LinkedList<string>();
         internal static Jig CurrentJig;
+        static (TextReader reader, System.Threading.Tasks.Task<string> line) _waiting;
         internal static string ReadLine()
         {
             if (Pending.Count > 0) { var s = Pending.First.Value; Pending.RemoveFirst(); return s; }
-            return Reader.ReadLine();
+            if (System.Windows.Forms.Application.OpenForms.Count == 0 && _waiting.line == null) return Reader.ReadLine();
+            // a palette is open: keep its window painted and working while the next line is awaited
+            var reader = Reader;
+            if (_waiting.reader != reader || _waiting.line == null) _waiting = (reader, System.Threading.Tasks.Task.Run(() => reader.ReadLine()));
+            while (!_waiting.line.Wait(20)) System.Windows.Forms.Application.DoEvents();
+            var line = _waiting.line.Result;
+            _waiting = default;
+            return line;
         }
         /// <summary>Each space or newline of a sent string is an Enter, as on AutoCAD's command line.</summary>
         internal static void Send(string command)
