@@ -68,52 +68,5 @@ namespace Telrarex.Entities
 				return MarkSize * _overallScale;
 			}
 		}
-
-		public override bool Validate()
-		{
-			if (!base.Validate())
-			{
-				return false;
-			}
-			MLeader obj = BaseEntity;
-
-			obj.LeaderLineType = LeaderType.InVisibleLeader;
-			obj.EnableDogleg = false;
-			obj.EnableLanding = false;
-
-			if (obj.ContentType != ContentType.MTextContent)
-			{
-				obj.ContentType = ContentType.MTextContent;
-				using (MText mText = new MText())
-				{
-					obj.MText = mText;
-				}
-			}
-			else
-			{
-				MText mText = null;
-				try
-				{
-					mText = obj.MText;
-				}
-				catch (System.Exception)
-				{
-					mText = new MText();
-					obj.MText = mText;
-				}
-				finally
-				{
-					if (mText != null)
-					{
-						mText.Dispose();
-					}
-				}
-			}
-			if (obj.TextHeight <= 0.0)
-			{
-				obj.TextHeight = 1.0;
-			}
-			return true;
-		}
 	}
 }
