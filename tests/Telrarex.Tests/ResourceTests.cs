@@ -31,7 +31,7 @@ namespace Telrarex.Tests
                 .Where(a => names.Contains(a.AttributeType.Name) && a.ConstructorArguments.Count > 0)
                 .Select(a => a.ConstructorArguments[0].Value as string).Where(k => k != null).Distinct().ToList();
             Assert.NotEmpty(keys);
-            Assert.Empty(keys.Where(k => Telrarex.Properties.Resources.ResourceManager.GetString(k) == null));
+            Assert.DoesNotContain(keys, k => Telrarex.Properties.Resources.ResourceManager.GetString(k) == null);
         }
 
         [Fact]
@@ -55,7 +55,7 @@ namespace Telrarex.Tests
                 .SelectMany(m => m.GetCustomAttributes<CommandMethodAttribute>()).Select(a => a.LocalizedNameId).Where(i => i != null).ToList();
             Assert.Equal(39, ids.Count);
             var commands = new System.Resources.ResourceManager("Telrarex.Commands.Commands", Plugin);
-            Assert.Empty(ids.Where(i => commands.GetString(i) == null));
+            Assert.DoesNotContain(ids, i => commands.GetString(i) == null);
         }
     }
 }

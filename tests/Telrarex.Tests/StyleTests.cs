@@ -53,6 +53,30 @@ namespace Telrarex.Tests
             Assert.NotEqual(style.Hash, back.Hash);
         }
 
+        [Fact]
+        public void AUserProfileStyleLoadsBackEqualAfterARestart()
+        {
+            var managerType = Plugin.GetType("Telrarex.Styles.StyleManager");
+            var profile = Plugin.GetType("Telrarex.Common.UserProfile");
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+            var style = ((Style)Activator.CreateInstance(PredefinedTypes.First(t => t.Name == "PredefinedNodeMarkStyle"), true)).Clone();
+            style.Name = "Profile round trip";
+            style.GetType().GetProperty("TextHeight").SetValue(style, 4.5);
+            var manager = Activator.CreateInstance(managerType);
+            managerType.GetMethod("AddToUserProfile").Invoke(manager, new object[] { style });
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            var user = profile.GetProperty("Default").GetValue(null);
+            profile.GetMethod("Save", flags).Invoke(user, new[] { manager, file });
+
+            var restarted = Activator.CreateInstance(managerType);
+            profile.GetMethod("Load", flags).Invoke(user, new object[] { restarted, file, Enum.ToObject(profile.GetNestedType("LoadFlags"), 0) });
+            System.IO.File.Delete(file);
+            var back = ((IEnumerable<Style>)restarted).Single(s => s.Id == style.Id);
+            Assert.True(back.FromUserProfile);
+            Assert.Equal(style.ContentHash, back.ContentHash);
+            Assert.Equal(4.5, (double)back.GetType().GetProperty("TextHeight").GetValue(back));
+        }
+
         static Dictionary<string, string> DrawingStyles(Database db)
         {
             var nod = (DBDictionary)db.NamedObjectsDictionaryId.GetObject(OpenMode.ForRead);
