@@ -102,7 +102,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var g = Customization.CustomizationSection.ReadMenuFile(HostFiles.Resolve(menuFileName));
             Groups.Add(g);
-            HostOutput.Write("Menu group " + g.Name + " loaded from " + Path.GetFileName(menuFileName) + "\n");
+            HostOutput.Line("Menu group " + g.Name + " loaded from " + Path.GetFileName(menuFileName));
             return g;
         }
     }
@@ -187,7 +187,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
     internal static class HostOutput
     {
         internal static TextWriter Writer = Console.Out;
-        internal static void Write(string s) => Writer.Write(s);
+        static bool _open;
+        internal static void Write(string s) { Writer.Write(s); if (!string.IsNullOrEmpty(s)) _open = !s.EndsWith("\n"); }
+        /// <summary>A line of the host's own, begun on a new line.</summary>
+        internal static void Line(string s) => Write((_open ? "\n" : "") + s + "\n");
     }
 
     /// <summary>The typed input: lines queued by SendStringToExecute come first, then the host's reader.</summary>
