@@ -44,7 +44,7 @@ namespace Telrarex.Tests
         }
 
         [Fact]
-        public void SaveWithProxyGraphicsWritesProxiesAndKeepsTheEntitiesInTheDrawing()
+        public void SaveWithProxyGraphicsWritesProxiesAndOpeningUnwrapsThem()
         {
             var options = Type.GetType("Telrarex.Common.UserOptions, Telrarex");
             var instance = options.GetProperty("Instance").GetValue(null);
@@ -61,6 +61,13 @@ namespace Telrarex.Tests
                 Assert.Contains(" SpdsExtProxy.ProxyEnt ", text);
                 Assert.Contains("\"SPDSExt proxy block\"", text);
                 Assert.Contains("\"LevelMarkOnPlan\"", text);
+
+                // opening it unwraps the proxies again
+                _f.Host.RunScript("OPEN\n" + file + "\n");
+                var ms = (BlockTableRecord)_f.Host.Document.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
+                var opened = ms.Cast<ObjectId>().Select(id => (Entity)id.GetObject(OpenMode.ForRead)).ToList();
+                Assert.DoesNotContain(opened, e => e is SpdsExtProxy.ProxyEnt);
+                Assert.Contains(opened, e => e is MLeader && AcadHost.Host.Describe(e).Contains("class=LevelMarkOnPlan"));
             }
             finally { save.SetValue(instance, false); File.Delete(file); }
         }
