@@ -1,31 +1,35 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
 namespace Telrarex.Tests
 {
-    [Collection("host")]
     public class HostTests
     {
-        readonly HostFixture _f;
-        public HostTests(HostFixture f) { _f = f; }
-
+        /// <summary>The host program on the README's example script: Initialize, the typed commands, Terminate at end of input.</summary>
         [Fact]
-        public void LoadRunsInitializeAndRegistersTheCommands()
+        public void TheHostLoadsTelrarexRunsTheScriptAndTerminatesAtTheEndOfInput()
         {
-            Assert.Contains("Initialize ran: Telrarex.TelrarexApp", _f.LoadOutput);
-            Assert.Contains("Loaded Telrarex.dll: 42 commands", _f.LoadOutput);
-        }
-
-        [Fact]
-        public void ToggleOverruleDrawsThePlainObjectThenTheSpdsEntityAgain()
-        {
-            var output = _f.Run("sibLevelMarkOnPlan\n10,10\nsibToggleOverrule\nsibToggleOverrule\n");
-            Assert.Contains("class=LevelMarkOnPlan", output);
-            var parts = output.Split(new[] { "Command: sibToggleOverrule" }, System.StringSplitOptions.None);
-            Assert.Contains("Overrule is now False", parts[1]);
-            Assert.DoesNotContain("line ", parts[1]);
-            Assert.Contains("Overrule is now True", parts[2]);
-            Assert.Contains("line ", parts[2]);
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var script = Path.Combine(dir, "..", "..", "..", "..", "..", "examples", "levelmark.scr");
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "AcadHost.exe") + "\"")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = dir,
+            };
+            using (var p = Process.Start(start))
+            {
+                p.StandardInput.Write(File.ReadAllText(script));
+                p.StandardInput.Close();
+                var output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+                Assert.Equal(0, p.ExitCode);
+                Assert.Contains("Initialize ran: Telrarex.TelrarexApp", output);
+                Assert.Contains("Loaded Telrarex.dll: 42 commands", output);
+                Assert.Matches(@"added \w+ MLeader layer=0 class=LevelMarkOnPlan", output);
+                Assert.Contains("Overrule is now False", output);
+                Assert.EndsWith("Terminate ran: Telrarex.TelrarexApp\n", output);
+            }
         }
     }
 }

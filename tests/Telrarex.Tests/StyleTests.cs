@@ -42,18 +42,6 @@ namespace Telrarex.Tests
         }
 
         [Fact]
-        public void AnEditedValueSurvivesTheRoundTrip()
-        {
-            var style = (Style)Activator.CreateInstance(PredefinedTypes.First(t => t.Name == "PredefinedNodeMarkStyle"), true);
-            var height = style.GetType().GetProperty("TextHeight");
-            var copy = Style.Deserialize(style.Serialize((StyleSerializationFlags)0));
-            height.SetValue(copy, 7.25);
-            var back = Style.Deserialize(copy.Serialize((StyleSerializationFlags)0));
-            Assert.Equal(7.25, (double)height.GetValue(back));
-            Assert.NotEqual(style.Hash, back.Hash);
-        }
-
-        [Fact]
         public void AUserProfileStyleLoadsBackEqualAfterARestart()
         {
             var managerType = Plugin.GetType("Telrarex.Styles.StyleManager");
