@@ -198,7 +198,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         internal static TextReader Reader = Console.In;
         internal static readonly LinkedList<string> Pending = new LinkedList<string>();
-        internal static Jig CurrentJig;
         static (TextReader reader, System.Threading.Tasks.Task<string> line) _waiting;
         internal static string ReadLine()
         {

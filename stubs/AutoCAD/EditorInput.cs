@@ -223,11 +223,10 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (s == "") { if (options.AllowNone) return new PromptPointResult(PromptStatus.None, "", default); continue; }
                 var k = options.Keywords.Match(s);
                 if (k != null) return new PromptPointResult(PromptStatus.Keyword, k.GlobalName, default);
-                if (TryPoint(s, out var p)) { LastPoint = p; return new PromptPointResult(PromptStatus.OK, null, p); }
+                if (TryPoint(s, out var p)) return new PromptPointResult(PromptStatus.OK, null, p);
                 WriteMessage("Point or option keyword required.\n");
             }
         }
-        internal static Point3d LastPoint;
 
         public PromptResult GetKeywords(string message, params string[] globalKeywords) { var o = new PromptKeywordOptions(message); foreach (var k in globalKeywords) o.Keywords.Add(k); return GetKeywords(o); }
         public PromptResult GetKeywords(PromptKeywordOptions options)
@@ -361,17 +360,12 @@ namespace Autodesk.AutoCAD.EditorInput
         /// <summary>Runs a jig as AutoCAD does: each input line is the cursor's final position, given to the jig's Sampler, then Update/WorldDraw.</summary>
         public PromptResult Drag(Jig jig)
         {
-            HostInput.CurrentJig = jig;
-            try
-            {
-                var status = jig.RunSampler(new JigPrompts(this));
-                var res = JigPrompts.LastResult;
-                if (res != null && res.Status != PromptStatus.OK) return res;
-                if (status == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
-                jig.RunUpdate(Document.Database);
-                return new PromptResult(PromptStatus.OK, res?.StringResult);
-            }
-            finally { HostInput.CurrentJig = null; }
+            var status = jig.RunSampler(new JigPrompts(this));
+            var res = JigPrompts.LastResult;
+            if (res != null && res.Status != PromptStatus.OK) return res;
+            if (status == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
+            jig.RunUpdate(Document.Database);
+            return new PromptResult(PromptStatus.OK, res?.StringResult);
         }
         public PromptResult Drag(SelectionSet selection, string message, DragCallback callback) => new PromptResult(PromptStatus.Cancel, null);
     }

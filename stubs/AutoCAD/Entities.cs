@@ -229,25 +229,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public LineSegment2d GetLineSegment2dAt(int index) => new LineSegment2d(_v[index].P, _v[(index + 1) % _v.Count].P);
         public LineSegment3d GetLineSegmentAt(int index) => new LineSegment3d(W(_v[index].P), W(_v[(index + 1) % _v.Count].P));
-        public CircularArc2d GetArcSegment2dAt(int index)
-        {
-            var a = _v[index].P; var b = _v[(index + 1) % _v.Count].P; double bulge = _v[index].Bulge;
-            double theta = 4 * Math.Atan(bulge);
-            var mid = new Point2d((a.X + b.X) / 2, (a.Y + b.Y) / 2);
-            var chord = b - a; double c = chord.Length;
-            double sagitta = bulge * c / 2;
-            var perp = new Vector2d(chord.Y, -chord.X).GetNormal();
-            var onArc = mid + perp * sagitta;
-            return new CircularArc2d(a, onArc, b);
-        }
-        public CircularArc3d GetArcSegmentAt(int index)
-        {
-            var a2 = GetArcSegment2dAt(index);
-            var a = W(_v[index].P); var b = W(_v[(index + 1) % _v.Count].P);
-            var m = W(a2.EvaluatePoint((a2.StartAngle + a2.EndAngle) / 2));
-            var mid2 = MidOfArc(index);
-            return new CircularArc3d(a, W(mid2), b);
-        }
+        public CircularArc2d GetArcSegment2dAt(int index) => new CircularArc2d(_v[index].P, MidOfArc(index), _v[(index + 1) % _v.Count].P);
+        public CircularArc3d GetArcSegmentAt(int index) => new CircularArc3d(W(_v[index].P), W(MidOfArc(index)), W(_v[(index + 1) % _v.Count].P));
+        /// <summary>The middle of an arc segment: the chord's midpoint moved by the sagitta (bulge × half chord).</summary>
         Point2d MidOfArc(int index)
         {
             var a = _v[index].P; var b = _v[(index + 1) % _v.Count].P; double bulge = _v[index].Bulge;
@@ -918,7 +902,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         protected internal override void SubExplode(DBObjectCollection set)
         {
-            var wd = new WorldDraw((Database)null);
             var o = Position; double s = ScaleFactors.X;
             double y = 0;
             for (int r = 0; r <= NumRows; r++) { set.Add(new Line(o - Y * y * s, o + X * Width * s - Y * y * s)); if (r < NumRows) y += _rows[r]; }

@@ -151,8 +151,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var c = new Cluster { Dogleg = direction };
             return ConnectionFor(c);
         }
-        public void AdjustContentsAttachment(Vector3d direction, Vector3d unused) { }
-        public void CorrectContentsPosition() { }
 
         protected internal override bool SubWorldDraw(WorldDraw wd)
         {
