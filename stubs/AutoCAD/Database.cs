@@ -141,15 +141,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ResultBuffer Copy() => new ResultBuffer(_values.ToArray());
     }
 
-    public class ResultBufferEnumerator : IEnumerator
+    /// <summary>The enumerators the stand-in's collections hand out: a snapshot list walked in order.</summary>
+    public abstract class ListEnumerator<T> : IEnumerator
     {
-        readonly List<TypedValue> _values; int _i = -1;
-        internal ResultBufferEnumerator(List<TypedValue> values) { _values = values; }
-        public TypedValue Current => _values[_i];
+        readonly IList<T> _items; int _i = -1;
+        internal ListEnumerator(IList<T> items) { _items = items; }
+        public T Current => _items[_i];
         object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_i < _values.Count;
+        public bool MoveNext() => ++_i < _items.Count;
         public void Reset() { _i = -1; }
     }
+    public class ResultBufferEnumerator : ListEnumerator<TypedValue> { internal ResultBufferEnumerator(List<TypedValue> values) : base(values) { } }
 
     public class IdPair
     {
@@ -379,14 +381,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void CloneState(DBObject source) { }
     }
 
-    public class DbDictionaryEnumerator : IEnumerator
+    public class DbDictionaryEnumerator : ListEnumerator<DBDictionaryEntry>
     {
-        readonly List<KeyValuePair<string, ObjectId>> _items; int _i = -1;
-        internal DbDictionaryEnumerator(List<KeyValuePair<string, ObjectId>> items) { _items = items; }
-        public DBDictionaryEntry Current => new DBDictionaryEntry(_items[_i].Key, _items[_i].Value);
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_i < _items.Count;
-        public void Reset() { _i = -1; }
+        internal DbDictionaryEnumerator(List<KeyValuePair<string, ObjectId>> items) : base(items.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList()) { }
     }
 
     public struct DBDictionaryEntry

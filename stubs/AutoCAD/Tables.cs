@@ -40,15 +40,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public SymbolTable IncludingErased => this;
     }
 
-    public class SymbolTableEnumerator : IEnumerator
-    {
-        readonly List<ObjectId> _ids; int _i = -1;
-        internal SymbolTableEnumerator(List<ObjectId> ids) { _ids = ids; }
-        public ObjectId Current => _ids[_i];
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_i < _ids.Count;
-        public void Reset() { _i = -1; }
-    }
+    public class SymbolTableEnumerator : ListEnumerator<ObjectId> { internal SymbolTableEnumerator(List<ObjectId> ids) : base(ids) { } }
 
     public class BlockTable : SymbolTable { public new BlockTable IncludingErased => this; }
     public class LayerTable : SymbolTable { }
@@ -141,15 +133,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum BlockScaling { Any = 0, Uniform = 1 }
     public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Millimeters = 4, Centimeters = 5, Meters = 6 }
 
-    public class BlockTableRecordEnumerator : IEnumerator
-    {
-        readonly List<ObjectId> _ids; int _i = -1;
-        internal BlockTableRecordEnumerator(List<ObjectId> ids) { _ids = ids; }
-        public ObjectId Current => _ids[_i];
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_i < _ids.Count;
-        public void Reset() { _i = -1; }
-    }
+    public class BlockTableRecordEnumerator : ListEnumerator<ObjectId> { internal BlockTableRecordEnumerator(List<ObjectId> ids) : base(ids) { } }
 
     public class Layout : DBObject
     {
