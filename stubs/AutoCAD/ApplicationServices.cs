@@ -20,8 +20,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public DocumentLockModeWillChangeEventArgs(Document d, string command) { Document = d; GlobalCommandName = command; }
         public Document Document { get; }
         public string GlobalCommandName { get; }
-        public DocumentLockMode CurrentMode => DocumentLockMode.Write;
-        public DocumentLockMode MyNewMode => DocumentLockMode.Write;
     }
     public delegate void DocumentLockModeWillChangeEventHandler(object sender, DocumentLockModeWillChangeEventArgs e);
     public class SystemVariableChangedEventArgs : EventArgs { public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; } public string Name { get; } public bool Changed { get; } }
@@ -37,8 +35,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Editor Editor { get; }
         public string Name { get; internal set; }
         public Autodesk.AutoCAD.DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
-        public Hashtable UserData { get; } = new Hashtable();
-        public bool IsActive => Application.DocumentManager.MdiActiveDocument == this;
         public string CommandInProgress { get; internal set; } = "";
         public DocumentLock LockDocument() => new DocumentLock();
         public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails) => new DocumentLock();
@@ -161,26 +157,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
             if (_sysvars.TryGetValue(name, out var v)) return v;
             throw new Runtime.Exception(ErrorStatus.InvalidInput, name);
         }
-        public static void SetSystemVariable(string name, object value)
-        {
-            var db = DocumentManager.MdiActiveDocument?.Database;
-            switch (name.ToUpperInvariant())
-            {
-                case "CELTYPE": db.Celtype = ((LinetypeTable)db.LinetypeTableId.Obj)[(string)value]; break;
-                case "CLAYER": db.Clayer = ((LayerTable)db.LayerTableId.Obj)[(string)value]; break;
-                case "INSUNITS": db.Insunits = (UnitsValue)Convert.ToInt32(value); break;
-                case "ORTHOMODE": db.Orthomode = Convert.ToInt32(value) != 0; break;
-                default: _sysvars[name] = value; break;
-            }
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), true));
-        }
         public static void ShowAlertDialog(string message) => HostOutput.Write("[Alert] " + message + "\n");
-        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form formToShow) => formToShow.ShowDialog();
-        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window owner, System.Windows.Forms.Form formToShow) => formToShow.ShowDialog(owner);
-        public static void ShowModelessDialog(System.Windows.Forms.Form formToShow) => formToShow.Show();
         public static void AddObjectContextMenuExtension(RXClass runtimeClass, Windows.ContextMenuExtension menuExtension) => ContextMenus.Add((runtimeClass, menuExtension));
         public static void RemoveObjectContextMenuExtension(RXClass runtimeClass, Windows.ContextMenuExtension menuExtension) => ContextMenus.RemoveAll(c => c.cls == runtimeClass && c.menu == menuExtension);
-        public static void UpdateScreen() { }
     }
 
     /// <summary>Where the stand-in writes what AutoCAD shows on its command line.</summary>
@@ -237,7 +216,6 @@ namespace Autodesk.AutoCAD.Windows
         public string Name { get; set; }
         public int Count => _tabs.TabPages.Count;
         public bool IsDisposed => _form.IsDisposed;
-        public System.Windows.Forms.Form Window => _form;
         public bool Visible { get => _form.Visible; set { if (value) _form.Show(); else _form.Hide(); } }
         public System.Drawing.Size Size { get => _form.Size; set => _form.Size = value; }
         public System.Drawing.Size MinimumSize { get => _form.MinimumSize; set => _form.MinimumSize = value; }

@@ -34,12 +34,7 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public EntityColor EntityColor => ColorMethod == ColorMethod.ByColor ? new EntityColor(Red, Green, Blue) : ColorMethod == ColorMethod.ByAci ? new EntityColor(ColorIndex) : new EntityColor(ColorMethod);
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
-        public string ColorNameForDisplay => ToString();
         public override string ToString() => ColorMethod == ColorMethod.ByLayer ? "BYLAYER" : ColorMethod == ColorMethod.ByBlock ? "BYBLOCK"
             : ColorMethod == ColorMethod.ByAci ? ColorIndex.ToString() : $"{Red},{Green},{Blue}";
         public override bool Equals(object obj) => obj is Color c && c.ColorMethod == ColorMethod && c.ColorIndex == ColorIndex && c.Red == Red && c.Green == Green && c.Blue == Blue;

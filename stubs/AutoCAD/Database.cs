@@ -13,7 +13,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
     public enum DuplicateRecordCloning { NotApplicable = 0, Ignore = 1, Replace = 2, XrefMangleName = 3, MangleName = 4 }
-    public enum SaveType { Unknown = -1 }
     public enum DwgVersion { Current = 33, AC1024 = 29, AC1027 = 31, AC1032 = 33, Newest = 33 }
 
     public enum DxfCode : short
@@ -49,7 +48,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => Obj == null;
         public bool IsValid => Obj != null && Obj.Database != null;
         public bool IsErased => Obj != null && Obj.IsErased;
-        public bool IsEffectivelyErased => IsErased;
         public Database Database => Obj?.Database;
         public Handle Handle => Obj?.Handle ?? default;
         public RXClass ObjectClass => Obj == null ? null : RXClass.Get(Obj.GetType());
@@ -159,8 +157,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Key { get; }
         public ObjectId Value { get; }
         public bool IsCloned { get; }
-        public bool IsPrimary => true;
-        public bool IsOwnerXlated => true;
     }
 
     public class IdMapping : DisposableWrapper, IEnumerable
@@ -218,14 +214,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased { get; internal set; }
         public bool IsNewObject { get; internal set; }
         public bool IsWriteEnabled => Mode == OpenMode.ForWrite;
-        public bool IsReadEnabled => true;
-        public bool IsNotifyEnabled => Mode == OpenMode.ForNotify;
         public bool IsModified { get; internal set; }
-        public bool IsUndoing => false;
-        public bool IsCancelling => false;
-        public bool IsAProxy => false;
         public bool IsPersistent => Database != null && !ObjectId.IsNull;
-        public bool IsTransactionResident => IsPersistent;
         public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
 
         public event ObjectEventHandler Modified;
@@ -236,10 +226,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void UpgradeOpen() { Mode = OpenMode.ForWrite; }
         public void DowngradeOpen() { Mode = OpenMode.ForRead; }
-        public void UpgradeFromNotify() { Mode = OpenMode.ForWrite; }
-        public void DowngradeToNotify(bool wasWritable) { Mode = OpenMode.ForNotify; }
-        public void AssertWriteEnabled() { }
-        public void AssertReadEnabled() { }
         public void RecordGraphicsModified(bool setModified) { if (setModified) RaiseModified(); }
         public void Close() { var ov = Overrule.Find<ObjectOverrule>(this); if (ov != null) Overrule.Run(ov, this, () => ov.Close(this)); else SubClose(); }
         public void Cancel() { }
@@ -286,15 +272,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return g.TryGetValue(applicationName, out var l) ? new ResultBuffer(l.ToArray()) : null;
         }
         internal ResultBuffer RawXData { get => _xdata; set => _xdata = value; }
-
-        public void CreateExtensionDictionary()
-        {
-            if (!ExtensionDictionary.IsNull) return;
-            var d = new DBDictionary();
-            Database.AddObject(d, ObjectId);
-            ExtensionDictionary = d.ObjectId;
-        }
-        public void ReleaseExtensionDictionary() { ExtensionDictionary = ObjectId.Null; }
 
         /// <summary>A copy that belongs to no database.</summary>
         public virtual object Clone()
@@ -352,7 +329,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         ResultBuffer _data;
         public ResultBuffer Data { get => _data; set => _data = value == null ? null : new ResultBuffer(value.AsArray().Select(TypedValue.Normalize).ToArray()); }
-        public bool XlateReferences { get; set; } = true;
         protected internal override void CloneState(DBObject source) { Data = Data?.Copy(); }
     }
 

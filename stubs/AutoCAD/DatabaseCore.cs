@@ -83,8 +83,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Objects.Remove(obj);
             obj.IsErased = true;
         }
-        public ObjectId GetObjectId(bool createIfNotFound, Handle handle, int reserved) =>
-            Objects.FirstOrDefault(o => o.Handle == handle)?.ObjectId ?? ObjectId.Null;
         internal void RaiseObjectAppended(DBObject obj) => ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
         internal void RaiseObjectModified(DBObject obj) => ObjectModified?.Invoke(this, new ObjectEventArgs(obj));
         internal void RaiseObjectErased(DBObject obj, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(obj, erased));
@@ -102,7 +100,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId TableStyleDictionaryId { get; private set; }
         public ObjectId CurrentSpaceId { get; set; }
         public string Filename { get; private set; } = "";
-        public string OriginalFileName => Filename;
 
         // System variables kept by the drawing.
         public ObjectId Clayer { get; set; }
@@ -114,9 +111,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
         public bool Orthomode { get; set; }
         public bool TileMode { get; set; } = true;
-        public double Ltscale { get; set; } = 1;
         public double Celtscale { get; set; } = 1;
-        public double Textsize { get; set; } = 2.5;
         public Point3d Ucsorg { get; set; } = Point3d.Origin;
         public Vector3d Ucsxdir { get; set; } = Vector3d.XAxis;
         public Vector3d Ucsydir { get; set; } = Vector3d.YAxis;
@@ -260,7 +255,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class ObjectContext : RXObject
     {
         public string Name { get; set; }
-        public string CollectionName => "ACDB_ANNOTATIONSCALES";
     }
     public class AnnotationScale : ObjectContext
     {

@@ -57,7 +57,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public string Message { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
         public bool AppendKeywordsToMessage { get; set; } = true;
-        public bool IsReadOnly => false;
         public void SetMessageAndKeywords(string messageAndKeywords, string globalKeywords)
         {
             Message = messageAndKeywords;
@@ -86,8 +85,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowArbitraryInput { get; set; }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
-        public bool LimitsChecked { get; set; }
     }
     public class PromptKeywordOptions : PromptOptions
     {
@@ -106,7 +103,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowObjectOnLockedLayer { get; set; }
         public void SetRejectMessage(string message) { RejectMessage = message; }
         public void AddAllowedClass(Type type, bool exactMatch) => Allowed.Add((type, exactMatch));
-        public void RemoveAllowedClass(Type type) => Allowed.RemoveAll(a => a.type == type);
     }
     public class PromptStringOptions : PromptOptions
     {
@@ -140,8 +136,6 @@ namespace Autodesk.AutoCAD.EditorInput
     }
     public class PromptSelectionOptions
     {
-        public string MessageForAdding { get; set; }
-        public bool SingleOnly { get; set; }
     }
 
     public class PromptResult
@@ -163,7 +157,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         readonly List<ObjectId> _ids;
         internal SelectionSet(IEnumerable<ObjectId> ids) { _ids = ids.ToList(); }
-        public static SelectionSet FromObjectIds(ObjectId[] ids) => new SelectionSet(ids);
         public int Count => _ids.Count;
         public SelectedObject this[int i] => new SelectedObject(_ids[i]);
         public ObjectId[] GetObjectIds() => _ids.ToArray();
@@ -184,14 +177,10 @@ namespace Autodesk.AutoCAD.EditorInput
         public event SelectionRemovedEventHandler SelectionRemoved;
         public bool IsQuiescent { get; internal set; } = true;
         internal void RaiseQuiescent() { IsQuiescent = true; EnteringQuiescentState?.Invoke(this, EventArgs.Empty); }
-        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
-        public bool UseCommandLineInterface => true;
 
         public void WriteMessage(string message) => HostOutput.Write(message);
         public void WriteMessage(string message, params object[] parameter) => HostOutput.Write(string.Format(message, parameter));
         public void Regen() { }
-        public void UpdateScreen() { }
-        public void UpdateTiledViewportsFromDatabase() { }
 
         /// <summary>Reads one answer for a prompt: returns null for Esc or end of input.</summary>
         static string Ask(string prompt)
@@ -282,7 +271,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 WriteMessage("Requires numeric value.\n");
             }
         }
-        public PromptDoubleResult GetDistance(string message) => GetDouble(new PromptDoubleOptions(message));
 
         public PromptIntegerResult GetInteger(string message) => GetInteger(new PromptIntegerOptions(message));
         public PromptIntegerResult GetInteger(PromptIntegerOptions options)
@@ -355,7 +343,6 @@ namespace Autodesk.AutoCAD.EditorInput
             Implied.Count == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(Implied.Where(i => !i.IsErased)));
         public void SetImpliedSelection(ObjectId[] ids) { Implied = ids.ToList(); Document.RaiseImpliedSelectionChanged(); }
         public void SetImpliedSelection(SelectionSet set) => SetImpliedSelection(set?.GetObjectIds() ?? new ObjectId[0]);
-        public PromptSelectionResult GetSelection() => SelectImplied();
 
         /// <summary>Runs a jig as AutoCAD does: each input line is the cursor's final position, given to the jig's Sampler, then Update/WorldDraw.</summary>
         public PromptResult Drag(Jig jig)
@@ -376,7 +363,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public string Message { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
         public UserInputControls UserInputControls { get; set; }
-        public CursorType Cursor { get; set; }
         public bool AppendKeywordsToMessage { get; set; } = true;
         public void SetMessageAndKeywords(string messageAndKeywords, string globalKeywords)
         {

@@ -19,7 +19,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double StartParam => 0;
         public virtual double EndParam => 1;
         public virtual bool Closed { get => false; set { } }
-        public virtual bool IsPeriodic => false;
         public virtual double Area => 0;
         public virtual Point3d GetPointAtParameter(double value) => Point3d.Origin;
         public virtual double GetParameterAtPoint(Point3d point) => 0;
@@ -31,7 +30,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d GetFirstDerivative(Point3d point) => GetFirstDerivative(GetParameterAtPoint(point));
         public virtual Point3d GetClosestPointTo(Point3d givenPoint, bool extend) => givenPoint;
         public Point3d GetClosestPointTo(Point3d givenPoint, Vector3d direction, bool extend) => GetClosestPointTo(givenPoint, extend);
-        public virtual DBObjectCollection GetOffsetCurves(double offsetDist) => new DBObjectCollection();
         public virtual Curve3d GetGeCurve() => null;
         protected internal override IEnumerable<Curve3d> Outline() { var c = GetGeCurve(); return c == null ? Enumerable.Empty<Curve3d>() : new[] { c }; }
     }
@@ -44,8 +42,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Point3d StartPoint { get => _s; set => _s = value; }
         public override Point3d EndPoint { get => _e; set => _e = value; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Thickness { get; set; }
-        public Vector3d Delta => _e - _s;
         public double Length => _s.DistanceTo(_e);
         public double Angle { get { var a = Math.Atan2(_e.Y - _s.Y, _e.X - _s.X); return a < 0 ? a + 2 * Math.PI : a; } }
         public override double EndParam => Length;
@@ -86,8 +82,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Radius { get; set; }
         public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
-        public double Thickness { get; set; }
-        public double Circumference => 2 * Math.PI * Radius;
         public override bool Closed { get => true; set { } }
         public override double Area => Math.PI * Radius * Radius;
         public override double EndParam => 2 * Math.PI;
@@ -190,13 +184,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Polyline(int vertices) { }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Elevation { get; set; }
-        public double Thickness { get; set; }
-        public double ConstantWidth { get => _v.Count == 0 ? 0 : _v[0].Sw; set { foreach (var v in _v) { v.Sw = v.Ew = value; } } }
-        public bool Plinegen { get; set; }
         public override bool Closed { get => _closed; set => _closed = value; }
         public int NumberOfVertices => _v.Count;
         public bool HasBulges => _v.Any(v => Math.Abs(v.Bulge) > 1e-12);
-        public bool HasWidth => _v.Any(v => v.Sw != 0 || v.Ew != 0);
         public bool IsOnlyLines => !HasBulges;
         int Segs => _closed ? _v.Count : Math.Max(0, _v.Count - 1);
         public double Length => Enumerable.Range(0, Segs).Sum(SegLen);
@@ -216,10 +206,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double GetBulgeAt(int index) => _v[index].Bulge;
         public void SetBulgeAt(int index, double bulge) => _v[index].Bulge = bulge;
         public double GetStartWidthAt(int index) => _v[index].Sw;
-        public double GetEndWidthAt(int index) => _v[index].Ew;
         public void SetStartWidthAt(int index, double w) => _v[index].Sw = w;
-        public void SetEndWidthAt(int index, double w) => _v[index].Ew = w;
-        public bool OnSegmentAt(int index, Point2d pt2d, double value) => GetSegmentType(index) == SegmentType.Line ? GetLineSegment2dAt(index).IsOn(pt2d) : GetArcSegment2dAt(index).IsOn(pt2d);
         public SegmentType GetSegmentType(int index)
         {
             if (index < 0 || index >= Segs) return SegmentType.Empty;
@@ -430,7 +417,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class MText : Entity
     {
         public const string LineBreak = "\\P";
-        public const string ParagraphBreak = "\\P";
         public const string BlockBegin = "{";
         public const string BlockEnd = "}";
         public string Contents { get; set; } = "";
@@ -444,10 +430,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Rotation { get => Angles.Between(Vector3d.XAxis, Direction, Normal); set => Direction = Vector3d.XAxis.RotateBy(value, Normal); }
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
         public ObjectId TextStyleId { get; set; }
-        public bool BackgroundFill { get; set; }
-        public bool UseBackgroundColor { get; set; }
-        public double BackgroundScaleFactor { get; set; } = 1.5;
-        public Color BackgroundFillColor { get; set; }
         public double LineSpacingFactor { get; set; } = 1;
         public LineSpacingStyle LineSpacingStyle { get; set; }
         public FlowDirection FlowDirection { get; set; }
@@ -531,12 +513,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; } = 2.5;
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1;
-        public double Oblique { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId TextStyleId { get; set; }
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
-        public bool IsMirroredInX { get; set; }
         public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
         double Width => TextString.Length * Height * 0.7 * WidthFactor;
         Vector3d X => Vector3d.XAxis.RotateBy(Rotation, Normal);
@@ -569,8 +549,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly Point3d[] _p = new Point3d[4];
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Thickness { get; set; }
-        public Point3d GetPointAt(short index) => _p[index];
         public void SetPointAt(short index, Point3d value) => _p[index] = value;
         protected internal override void CloneState(DBObject source) { }
         public override object Clone() { var c = (Solid)base.Clone(); Array.Copy(_p, c._p, 4); return c; }
@@ -593,7 +571,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public HatchLoop(HatchLoopTypes type) { LoopType = type; }
         public HatchLoopTypes LoopType { get; }
         public BulgeVertexCollection Polyline { get; } = new BulgeVertexCollection();
-        public bool IsPolyline => (LoopType & HatchLoopTypes.Polyline) != 0;
     }
 
     public class Hatch : Entity
@@ -605,12 +582,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
         public double PatternScale { get; set; } = 1;
         public double PatternAngle { get; set; }
-        public double PatternSpace { get; set; } = 1;
-        public bool PatternDouble { get; set; }
-        public bool Associative { get; set; }
         public HatchStyle HatchStyle { get; set; }
         public bool IsSolidFill => PatternName == "SOLID";
-        public int NumberOfLoops => _loops.Count;
         public void SetHatchPattern(HatchPatternType type, string name) { PatternType = type; PatternName = name; }
         public void AppendLoop(HatchLoop loop) => _loops.Add(loop);
         public void AppendLoop(HatchLoopTypes type, Point2dCollection vertices, DoubleCollection bulges)
@@ -629,8 +602,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     _loops.Add(l);
                 }
         }
-        public HatchLoop GetLoopAt(int index) => _loops[index];
-        public void RemoveLoopAt(int index) => _loops.RemoveAt(index);
         public void EvaluateHatch(bool underEstimateNumLines) { }
         public double Area => _loops.Sum(l => { double a = 0; var v = l.Polyline; for (int i = 0; i < v.Count; i++) { var p = v[i].Vertex; var q = v[(i + 1) % v.Count].Vertex; a += p.X * q.Y - q.X * p.Y; } return Math.Abs(a / 2); });
         protected internal override void CloneState(DBObject source)
@@ -673,10 +644,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected List<Point2d> _clip = new List<Point2d>();
         public Matrix3d PixelToModelTransform => _pixelToModel;
         public CoordinateSystem3d Orientation => _pixelToModel.CoordinateSystem3d;
-        public bool ImageFrameVisible { get; set; }
-        public bool ShowImage { get; set; } = true;
         public Point2dCollection GetClipBoundary() => new Point2dCollection(_clip.ToArray());
-        public Point3dCollection GetVertices() => new Point3dCollection(_clip.Select(W).ToArray());
         protected Point3d W(Point2d p) => _pixelToModel * new Point3d(p.X, p.Y, 0);
         protected internal override void CloneState(DBObject source) { _clip = new List<Point2d>(_clip); }
         protected internal override void SubTransformBy(Matrix3d m) { _pixelToModel = m * _pixelToModel; }
@@ -686,7 +654,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>A masking frame: a closed boundary that hides what lies under it.</summary>
     public class Wipeout : RasterImage
     {
-        public bool IsFrame => true;
         /// <summary>The boundary's points lie in the plane of the normal; pixels are that plane's units.</summary>
         public void SetFrom(Point2dCollection points, Vector3d normal)
         {
@@ -716,7 +683,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public string Name => (_btr.Obj as BlockTableRecord)?.Name;
         public bool IsDynamicBlock => false;
-        public ObjectId DynamicBlockTableRecord => _btr;
         public AttributeCollection AttributeCollection { get; } = new AttributeCollection();
         public Matrix3d BlockTransform
         {
@@ -759,7 +725,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Content().SelectMany(e => { try { var x = e.GeometricExtents; x.TransformBy(m); return new[] { x.MinPoint, x.MaxPoint }; } catch { return new Point3d[0]; } });
         }
         protected internal override void SubTranslateIds(Func<ObjectId, ObjectId> map) { _btr = map(_btr); }
-        public DBObjectCollection ExplodeToOwnerSpace() { var s = new DBObjectCollection(); Explode(s); return s; }
     }
 
     public class AttributeCollection : IEnumerable
@@ -785,7 +750,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void RecomputeDimensionBlock(bool forceUpdate) { }
         public double Dimscale { get; set; } = 1;
         public double Dimtxt { get; set; } = 2.5;
-        public double Dimasz { get; set; } = 2.5;
         public double Measurement { get { var d = Vector3d.XAxis.RotateBy(Rotation, Normal); return Math.Abs((XLine2Point - XLine1Point).DotProduct(d)); } }
         (Point3d, Point3d) DimLine()
         {
@@ -958,10 +922,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public const string LinetypeContinuousName = "Continuous";
-        public const string LinetypeByLayerName = "ByLayer";
-        public const string LinetypeByBlockName = "ByBlock";
-        public const string LayerZeroName = "0";
-        public static bool IsLinetypeContinuousName(string name) => string.Equals(name, LinetypeContinuousName, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>The host's services: the working database and the product's registry key.</summary>
@@ -970,7 +930,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static HostApplicationServices Current { get; } = new HostApplicationServices();
         public static Database WorkingDatabase { get => Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Database; set { } }
         public string RegistryProductRootKey => @"Software\Autodesk\AutoCAD\R24.0\ACAD-7101:409";
-        public string FindFile(string fileName, Database database, FindFileHint hint) => HostFiles.FindSupportFile(fileName) ?? throw new Exception(ErrorStatus.FileNotFound, fileName);
     }
     public enum FindFileHint { Default = 0, FontFile = 1, CompiledShapeFile = 2, TrueTypeFontFile = 3, EmbeddedImageFile = 4, XRefDrawing = 5, PatternFile = 6, ArxApplication = 7 }
 }

@@ -58,12 +58,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [Flags] public enum Context { None = 0, MultiHotGrip = 1 }
         public Point3d GripPoint { get; set; }
         public Point3d? AlternateBasePoint { get; set; }
-        public bool ForcedPickOn { get; set; }
-        public bool GizmosEnabled { get; set; }
         public bool SkipWhenShared { get; set; }
         public virtual bool ViewportDraw(ViewportDraw worldDraw, ObjectId entityId, DrawType type, Point3d? imageGripPoint, int gripSizeInPixels) => false;
         public virtual ReturnValue OnHotGrip(ObjectId entityId, Context contextFlags) => ReturnValue.ReturnOK;
-        public virtual string GetTooltip() => null;
     }
 
     public class GripDataCollection : IEnumerable
@@ -114,9 +111,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double LinetypeScale { get; set; } = 1;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public bool Visible { get; set; } = true;
-        public bool CastShadows { get; set; }
-        public virtual bool IsPlanar => true;
-        public virtual Matrix3d Ecs => Matrix3d.Identity;
 
         /// <summary>The database of the active document, for entities that belong to none yet.</summary>
         internal static Func<Database> ActiveDatabase;
@@ -320,13 +314,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The entity's outline as geometry curves (for intersections).</summary>
         internal protected virtual IEnumerable<Curve3d> Outline() => Enumerable.Empty<Curve3d>();
 
-        public void Highlight() { }
-        public void Unhighlight() { }
         public void Draw() { }
         public virtual Plane GetPlane() => new Plane(Point3d.Origin, Vector3d.ZAxis);
         public bool HasContext(ObjectContext context) => context is AnnotationScale;
         public void AddContext(ObjectContext context) { }
-        public void RemoveContext(ObjectContext context) { }
     }
 
     internal static class Curves

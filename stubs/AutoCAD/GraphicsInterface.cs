@@ -40,7 +40,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public short Color { get; set; }
         public ObjectId LineType { get; set; }
         public ObjectId Layer { get; set; }
-        public double LineTypeScale { get; set; } = 1;
         public LineWeight LineWeight { get; set; }
         public void SetSelectionMarker(IntPtr marker) { }
         public void SetSelectionMarker(int marker) { }
@@ -98,8 +97,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
             Add("text \"" + text + "\" at " + F(position) + " h=" + F2(height), p => Primitive.Inside(box, p) ? 0 : Primitive.ToPath(box.Concat(box.Take(1)).ToArray(), p));
         }
         public bool Draw(Drawable value) => value.WorldDraw(_owner as WorldDraw ?? new WorldDraw(_owner));
-        public bool PushModelTransform(Matrix3d matrix) => true;
-        public bool PopModelTransform() => true;
     }
 
     /// <summary>One drawn primitive: its printed form and its distance from a point (in the XY plane).</summary>
@@ -139,7 +136,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public RegenType RegenType { get; set; } = RegenType.StandardDisplay;
         public bool IsDragging { get; set; }
         public Context Context { get; }
-        public bool RegenAbort => false;
     }
 
     public class WorldDraw : CommonDraw

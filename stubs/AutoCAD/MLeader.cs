@@ -37,8 +37,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ContentType ContentType { get; set; } = ContentType.MTextContent;
         public LeaderType LeaderLineType { get; set; } = LeaderType.StraightLeader;
         public ObjectId LeaderLineTypeId { get; set; }
-        public LineWeight LeaderLineWeight { get; set; } = LineWeight.ByBlock;
-        public Autodesk.AutoCAD.Colors.Color LeaderLineColor { get; set; }
         public ObjectId ArrowSymbolId { get; set; }
         public double ArrowSize { get; set; } = 4;
         public double TextHeight { get => _mtext?.TextHeight ?? _textHeight; set { _textHeight = value; if (_mtext != null) _mtext.TextHeight = value; } }
@@ -50,15 +48,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double DoglegLength { get; set; } = 8;
         public double LandingGap { get; set; } = 2;
         public bool EnableFrameText { get; set; }
-        public bool ExtendLeaderToText { get; set; }
         public double Scale { get; set; } = 1;
         public TextAttachmentDirection TextAttachmentDirection { get; set; }
         public TextAttachmentType TextAttachmentType { get; set; } = TextAttachmentType.AttachmentMiddle;
         public TextAlignmentType TextAlignmentType { get; set; }
-        public AngleConstraint FirstSegmentAngleConstraint { get; set; }
-        public AngleConstraint SecondSegmentAngleConstraint { get; set; }
         public ObjectId MLeaderStyle { get; set; }
-        public ObjectId BlockContentId { get; set; }
         public Vector3d Normal => _plane.Normal;
         public int LeaderCount => _leaders.Count;
         public int LeaderLineCount => _leaders.Sum(l => l.Lines.Count);
@@ -112,7 +106,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void RemoveLeader(int leaderIndex) => _leaders.RemoveAll(c => c.Index == leaderIndex);
         public ArrayList GetLeaderIndexes() => new ArrayList(_leaders.Select(c => c.Index).ToList());
         public ArrayList GetLeaderLineIndexes(int leaderIndex) => new ArrayList(Leader(leaderIndex).Lines.Select(l => l.Index).ToList());
-        public int LeaderIndex(int leaderLineIndex) => Owner(leaderLineIndex).Index;
 
         public int VerticesCount(int leaderLineIndex) => Line(leaderLineIndex).V.Count;
         public Point3d GetFirstVertex(int leaderLineIndex) => Line(leaderLineIndex).V[0];
@@ -123,12 +116,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetVertex(int leaderLineIndex, int index, Point3d point) => Line(leaderLineIndex).V[index] = point;
         public void AddFirstVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).V.Insert(0, point);
         public void AddLastVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).V.Add(point);
-        public void RemoveFirstVertex(int leaderLineIndex) => Line(leaderLineIndex).V.RemoveAt(0);
         public void RemoveLastVertex(int leaderLineIndex) { var l = Line(leaderLineIndex); l.V.RemoveAt(l.V.Count - 1); }
 
         public void SetDogleg(int leaderIndex, Vector3d direction) => Leader(leaderIndex).Dogleg = direction;
-        public Vector3d GetDogleg(int leaderIndex) => Leader(leaderIndex).Dogleg;
-        public void SetDoglegLength(int leaderIndex, double length) => Leader(leaderIndex).DoglegLength = length;
         public double GetDoglegLength(int leaderIndex) { var d = Leader(leaderIndex).DoglegLength; return d < 0 ? DoglegLength : d; }
         public void SetTextAttachmentType(TextAttachmentType type, LeaderDirectionType direction) => _attach[direction] = type;
         public TextAttachmentType GetTextAttachmentType(LeaderDirectionType direction) => _attach.TryGetValue(direction, out var t) ? t : TextAttachmentType;

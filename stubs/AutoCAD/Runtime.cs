@@ -44,7 +44,6 @@ namespace Autodesk.AutoCAD.Runtime
         public static RXClass GetClass(Type type) => RXClass.Get(type);
         /// <summary>The managed object of a native pointer.</summary>
         public static RXObject Create(IntPtr unmanagedPointer, bool autoDelete) => DBObject.FromPtr(unmanagedPointer);
-        public virtual RXClass GetRXClass() => RXClass.Get(GetType());
     }
 
     public class DisposableWrapper : MarshalByRefObject, IDisposable
@@ -64,8 +63,6 @@ namespace Autodesk.AutoCAD.Runtime
             return c;
         }
         public string Name => "AcDb" + Type.Name;
-        public string DxfName => Type.Name.ToUpperInvariant();
-        public bool IsDerivedFrom(RXClass other) => other != null && other.Type.IsAssignableFrom(Type);
     }
 
     public static class ExtensionLoader

@@ -16,7 +16,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         string _name = "";
         public string Name { get => _name; set { _name = value; RaiseModified(); } }
         public bool IsDependent => false;
-        public bool IsResolved => true;
     }
 
     public abstract class SymbolTable : DBObject, IEnumerable
@@ -57,30 +56,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
         public ObjectId LinetypeObjectId { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
-        public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public string Description { get; set; }
     }
     public class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "txt";
-        public string BigFontFileName { get; set; } = "";
-        public double TextSize { get; set; }
-        public double XScale { get; set; } = 1;
-        public double ObliquingAngle { get; set; }
-        public bool IsShapeFile { get; set; }
-        public bool IsVertical { get; set; }
     }
     public class LinetypeTableRecord : SymbolTableRecord
     {
         public string AsciiDescription { get; set; } = "";
-        public string Comments { get; set; } = "";
         public double PatternLength { get; set; }
         public int NumDashes { get; set; }
         internal List<double> Dashes = new List<double>();
-        public double DashLengthAt(int index) => Dashes[index];
         public void SetDashLengthAt(int index, double value) { while (Dashes.Count <= index) Dashes.Add(0); Dashes[index] = value; }
         protected internal override void CloneState(DBObject source) { Dashes = new List<double>(Dashes); }
     }
@@ -88,12 +74,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public double Dimscale { get; set; } = 1;
         public double Dimtxt { get; set; } = 2.5;
-        public double Dimasz { get; set; } = 2.5;
         public ObjectId Dimtxsty { get; set; }
-        public ObjectId Dimblk { get; set; }
-        public ObjectId Dimldrblk { get; set; }
-        public Color Dimclrd { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);
-        public Color Dimclrt { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);
     }
 
     public class BlockTableRecord : SymbolTableRecord, IEnumerable
@@ -103,15 +84,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<ObjectId> Entities = new List<ObjectId>();
         internal readonly List<ObjectId> References = new List<ObjectId>();
         public Point3d Origin { get; set; }
-        public string Comments { get; set; } = "";
         public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
         public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
         public bool IsFromExternalReference => false;
         public bool IsFromOverlayReference => false;
         public bool IsDynamicBlock => false;
-        public bool HasAttributeDefinitions => false;
-        public bool Explodable { get; set; } = true;
-        public ObjectId LayoutId { get; set; }
         public BlockScaling BlockScaling { get; set; }
         public UnitsValue Units { get; set; }
         public ObjectId AppendEntity(Entity entity)
@@ -125,7 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return entity.ObjectId;
         }
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) => new ObjectIdCollection(References.Where(r => !r.IsErased).ToArray());
-        public ObjectIdCollection GetAnonymousBlockIds() => new ObjectIdCollection();
         public BlockTableRecordEnumerator GetEnumerator() => new BlockTableRecordEnumerator(Entities.Where(e => !e.IsErased).ToList());
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public BlockTableRecord IncludingErased => this;
@@ -142,8 +118,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public PlotPaperUnit PlotPaperUnits { get; set; } = PlotPaperUnit.Millimeters;
         public PlotRotation PlotRotation { get; set; }
         public string LayoutName { get; set; }
-        public ObjectId BlockTableRecordId { get; set; }
-        public int TabOrder { get; set; }
     }
 
     /// <summary>
@@ -184,7 +158,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _tm.End(this);
         }
         public override void Dispose() { if (!_done) Abort(); base.Dispose(); }
-        public ObjectId[] GetAllObjects() => Added.Select(o => o.ObjectId).ToArray();
     }
     public class OpenCloseTransaction : Transaction
     {
@@ -200,7 +173,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transaction StartTransaction() { var t = new Transaction(this); _stack.Add(t); return t; }
         public OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction();
         public Transaction TopTransaction => _stack.LastOrDefault();
-        public int NumberOfActiveTransactions => _stack.Count;
         internal void End(Transaction t) { _stack.Remove(t); }
         internal void Started(Transaction t) => _stack.Add(t);
         internal bool Holds(DBObject o) => _stack.Any(t => t.Opened.Contains(o));
@@ -214,6 +186,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
         public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
     }
 }
