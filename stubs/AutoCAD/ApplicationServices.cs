@@ -80,7 +80,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             if (MdiActiveDocument == d) MdiActiveDocument = _docs.LastOrDefault();
             d.Database.Dispose();
         }
-        internal void RaiseLockModeWillChange(Document d, string command) => DocumentLockModeWillChange?.Invoke(this, new DocumentLockModeWillChangeEventArgs(d, command));
     }
 
     /// <summary>The COM-style application object (AcadApplication): menu groups and the menu bar.</summary>

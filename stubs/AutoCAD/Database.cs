@@ -179,7 +179,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class ObjectErasedEventArgs : ObjectEventArgs { public ObjectErasedEventArgs(DBObject obj, bool erased) : base(obj) { Erased = erased; } public bool Erased { get; } }
     public class IdMappingEventArgs : EventArgs { public IdMappingEventArgs(IdMapping m) { IdMapping = m; } public IdMapping IdMapping { get; } }
     public class DatabaseIOEventArgs : EventArgs { public DatabaseIOEventArgs(string fileName) { FileName = fileName; } public string FileName { get; } }
-    public class DatabaseSaveEventArgs : EventArgs { }
     public class ProxyResurrectionCompletedEventArgs : EventArgs
     {
         public ProxyResurrectionCompletedEventArgs(string appName, ObjectIdCollection ids) { ApplicationName = appName; Ids = ids; }
@@ -215,14 +214,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNewObject { get; internal set; }
         public bool IsWriteEnabled => Mode == OpenMode.ForWrite;
         public bool IsModified { get; internal set; }
-        public bool IsPersistent => Database != null && !ObjectId.IsNull;
         public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
 
         public event ObjectEventHandler Modified;
         public event ObjectErasedEventHandler Erased;
         public event ObjectEventHandler SubObjectModified;
         internal void RaiseModified() { IsModified = true; Modified?.Invoke(this, new ObjectEventArgs(this)); Database?.RaiseObjectModified(this); }
-        internal void RaiseSubObjectModified(DBObject sub) => SubObjectModified?.Invoke(this, new ObjectEventArgs(sub));
 
         public void UpgradeOpen() { Mode = OpenMode.ForWrite; }
         public void DowngradeOpen() { Mode = OpenMode.ForRead; }

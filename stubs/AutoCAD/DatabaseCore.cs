@@ -86,7 +86,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void RaiseObjectAppended(DBObject obj) => ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
         internal void RaiseObjectModified(DBObject obj) => ObjectModified?.Invoke(this, new ObjectEventArgs(obj));
         internal void RaiseObjectErased(DBObject obj, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(obj, erased));
-        internal void RaiseProxyResurrectionCompleted(string app, ObjectIdCollection ids) => ProxyResurrectionCompleted?.Invoke(this, new ProxyResurrectionCompletedEventArgs(app, ids));
 
         public TransactionManager TransactionManager { get; }
         public ObjectId BlockTableId { get; private set; }

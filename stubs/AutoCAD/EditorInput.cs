@@ -17,7 +17,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public enum PromptStatus { None = 5000, Modeless = 5027, Other = 5028, OK = 5100, Keyword = -5005, Cancel = -5002, Error = -5001 }
     public enum SamplerStatus { OK = 0, NoChange = 1, Cancel = 2 }
     [Flags] public enum UserInputControls { Accept = 0, NullResponseAccepted = 8, GovernedByOrthoMode = 1, DoNotEchoCancelForCtrlC = 4, DoNotUpdateLastPoint = 16, Accept3dCoordinates = 128, AcceptOtherInputString = 2048, NoZeroResponseAccepted = 64, NoNegativeResponseAccepted = 32 }
-    public enum CursorType { Crosshair = 0, RubberBand = 1, NoSpecialCursor = -1 }
 
     public class Keyword
     {
@@ -134,10 +133,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public int LowerLimit { get; set; } = int.MinValue;
         public int UpperLimit { get; set; } = int.MaxValue;
     }
-    public class PromptSelectionOptions
-    {
-    }
-
     public class PromptResult
     {
         internal PromptResult(PromptStatus status, string s) { Status = status; StringResult = s; }
@@ -420,7 +415,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         protected EntityJig(Entity entity) { Entity = entity; }
         protected Entity Entity { get; set; }
-        internal Entity JiggedEntity => Entity;
         protected abstract bool Update();
         internal override void RunUpdate(Database db) { Update(); }
     }

@@ -19,7 +19,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double StartParam => 0;
         public virtual double EndParam => 1;
         public virtual bool Closed { get => false; set { } }
-        public virtual double Area => 0;
         public virtual Point3d GetPointAtParameter(double value) => Point3d.Origin;
         public virtual double GetParameterAtPoint(Point3d point) => 0;
         public virtual double GetDistanceAtParameter(double value) => 0;
@@ -83,7 +82,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Radius { get; set; }
         public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
         public override bool Closed { get => true; set { } }
-        public override double Area => Math.PI * Radius * Radius;
         public override double EndParam => 2 * Math.PI;
         Vector3d RefX => Normal.GetPerpendicularVector().GetNormal();
         public override Point3d GetPointAtParameter(double v) => Center + RefX.RotateBy(v, Normal) * Radius;
@@ -313,15 +311,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return d.Length < 1e-15 ? Vector3d.XAxis : d.GetNormal() * SegLen(i);
         }
         public override Point3d GetClosestPointTo(Point3d p, bool extend) => GetPointAtParameter(GetParameterAtPoint(p));
-        public override double Area
-        {
-            get
-            {
-                double a = 0; int n = _v.Count;
-                for (int i = 0; i < n; i++) { var p = _v[i].P; var q = _v[(i + 1) % n].P; a += p.X * q.Y - q.X * p.Y; }
-                return Math.Abs(a / 2);
-            }
-        }
         public override Plane GetPlane() => new Plane(_v.Count > 0 ? GetPoint3dAt(0) : Point3d.Origin + Normal * Elevation, Normal);
         public override Curve3d GetGeCurve() => null;
         protected internal override IEnumerable<Curve3d> Outline()
@@ -603,7 +592,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 }
         }
         public void EvaluateHatch(bool underEstimateNumLines) { }
-        public double Area => _loops.Sum(l => { double a = 0; var v = l.Polyline; for (int i = 0; i < v.Count; i++) { var p = v[i].Vertex; var q = v[(i + 1) % v.Count].Vertex; a += p.X * q.Y - q.X * p.Y; } return Math.Abs(a / 2); });
         protected internal override void CloneState(DBObject source)
         {
             _loops = _loops.Select(l => { var n = new HatchLoop(l.LoopType); foreach (BulgeVertex b in l.Polyline) n.Polyline.Add(b); return n; }).ToList();
@@ -813,17 +801,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int NumColumns => _cols.Length;
         public double Width => _cols.Sum();
         public double Height => _rows.Sum();
-        public void SetSize(int rows, int columns)
-        {
-            _rows = Enumerable.Repeat(8.0, rows).ToArray(); _cols = Enumerable.Repeat(30.0, columns).ToArray();
-            _text = new string[rows, columns];
-        }
-        public void SetRowHeight(int row, double height) => _rows[row] = height;
-        public void SetColumnWidth(int col, double width) => _cols[col] = width;
-        public double RowHeight(int row) => _rows[row];
-        public double ColumnWidth(int col) => _cols[col];
-        public string TextString(int row, int col) => _text[row, col] ?? "";
-        public void SetTextString(int row, int col, string s) => _text[row, col] = s;
         protected internal override void CloneState(DBObject source)
         {
             _rows = (double[])_rows.Clone(); _cols = (double[])_cols.Clone(); _text = (string[,])_text.Clone();
@@ -931,5 +908,4 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static Database WorkingDatabase { get => Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Database; set { } }
         public string RegistryProductRootKey => @"Software\Autodesk\AutoCAD\R24.0\ACAD-7101:409";
     }
-    public enum FindFileHint { Default = 0, FontFile = 1, CompiledShapeFile = 2, TrueTypeFontFile = 3, EmbeddedImageFile = 4, XRefDrawing = 5, PatternFile = 6, ArxApplication = 7 }
 }

@@ -47,8 +47,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class LinetypeTable : SymbolTable { }
     public class DimStyleTable : SymbolTable { }
     public class RegAppTable : SymbolTable { }
-    public class UcsTable : SymbolTable { }
-    public class ViewTable : SymbolTable { }
 
     public class RegAppTableRecord : SymbolTableRecord { }
     public class LayerTableRecord : SymbolTableRecord
