@@ -97,6 +97,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var g = Customization.CustomizationSection.ReadMenuFile(HostFiles.Resolve(menuFileName));
             Groups.Add(g);
+            global::Autodesk.Windows.ComponentManager.Build();
             HostOutput.Line("Menu group " + g.Name + " loaded from " + Path.GetFileName(menuFileName));
             return g;
         }
@@ -155,6 +156,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 }
             if (_sysvars.TryGetValue(name, out var v)) return v;
             throw new Runtime.Exception(ErrorStatus.InvalidInput, name);
+        }
+        /// <summary>A new workspace (WSCURRENT) rebuilds the ribbon before the change is reported.</summary>
+        public static void SetSystemVariable(string name, object value)
+        {
+            if (!_sysvars.ContainsKey(name)) throw new Runtime.Exception(ErrorStatus.InvalidInput, name);
+            _sysvars[name] = value;
+            if (name.Equals("WSCURRENT", StringComparison.OrdinalIgnoreCase)) global::Autodesk.Windows.ComponentManager.Build();
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), true));
         }
         public static void ShowAlertDialog(string message) => HostOutput.Write("[Alert] " + message + "\n");
         public static void AddObjectContextMenuExtension(RXClass runtimeClass, Windows.ContextMenuExtension menuExtension) => ContextMenus.Add((runtimeClass, menuExtension));

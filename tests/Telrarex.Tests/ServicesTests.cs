@@ -140,6 +140,16 @@ namespace Telrarex.Tests
         }
 
         [Fact]
+        public void RibbonTabTooltipsNameTheHelpBesideThePlugInAfterEachRebuild()
+        {
+            var line = "Ribbon tab SPDS_EXTENSION.ID_TabSPDS: 33 items, tooltips name " + Bin + @"\Help\SPDSExtension.chm" + "\n";
+            Assert.Contains(line, _f.LoadOutput);
+            var output = _f.Run("RIBBON\nSETVAR\nWSCURRENT\n3D Modeling\nSETVAR\nWSCURRENT\nDrafting & Annotation\n");
+            Assert.Equal(3, Regex.Matches(output, Regex.Escape(line)).Count);
+            Assert.True(File.Exists(Path.Combine(Bin, "Help", "SPDSExtension.chm")));
+        }
+
+        [Fact]
         public void NotImplementedYetShowsTheHostAlert()
         {
             Assert.Contains("[Alert] This command is not implemented yet.", _f.Run("sibNotImplementedYet\n"));
