@@ -185,6 +185,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         internal static TextReader Reader = Console.In;
         internal static readonly LinkedList<string> Pending = new LinkedList<string>();
+        /// <summary>What F1 typed at a command's prompt does (the host opens the command's help).</summary>
+        internal static Action Help;
         static (TextReader reader, System.Threading.Tasks.Task<string> line) _waiting;
         internal static string ReadLine()
         {

@@ -180,10 +180,20 @@ namespace Autodesk.AutoCAD.EditorInput
         /// <summary>Reads one answer for a prompt: returns null for Esc or end of input.</summary>
         static string Ask(string prompt)
         {
-            var line = HostInput.ReadLine();
-            HostOutput.Write(Echo(prompt) + (line ?? "*cancel*") + "\n");
+            var line = Read(prompt);
             if (line == null || line.Trim().Equals("*cancel*", StringComparison.OrdinalIgnoreCase)) return null;
             return line.Trim();
+        }
+        /// <summary>Reads and echoes a prompt's line; F1 opens the running command's help and asks again.</summary>
+        static string Read(string prompt)
+        {
+            while (true)
+            {
+                var line = HostInput.ReadLine();
+                HostOutput.Write(Echo(prompt) + (line ?? "*cancel*") + "\n");
+                if (line?.Trim().Equals("F1", StringComparison.OrdinalIgnoreCase) != true || HostInput.Help == null) return line;
+                HostInput.Help();
+            }
         }
         static string Echo(string prompt) { prompt = prompt.TrimEnd(); return prompt.EndsWith(":") ? prompt + " " : prompt + ": "; }
         internal static bool TryPoint(string s, out Point3d p)
@@ -235,8 +245,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptStringResult GetString(string message) => GetString(new PromptStringOptions(message));
         public PromptStringResult GetString(PromptStringOptions options)
         {
-            var line = HostInput.ReadLine();
-            HostOutput.Write(Echo(options.Text) + (line ?? "*cancel*") + "\n");
+            var line = Read(options.Text);
             if (line == null || line.Trim().Equals("*cancel*", StringComparison.OrdinalIgnoreCase)) return new PromptStringResult(PromptStatus.Cancel, null);
             if (line == "" && options.UseDefaultValue) line = options.DefaultValue;
             return new PromptStringResult(PromptStatus.OK, line);

@@ -96,10 +96,10 @@ namespace Telrarex.Tests
             Assert.Null(Registry.LocalMachine.OpenSubKey(key));
         }
 
-        [Fact]
-        public void HelpHandsTheChmAndItsTopicToTheHelpViewer()
+        /// <summary>Runs the script with MONO_HELP_VIEWER naming a script that keeps its arguments (Mono's Help.ShowHelp
+        /// starts that program with "&lt;chm&gt;::/&lt;topic&gt;"); returns the print-out and those arguments.</summary>
+        (string output, string args) RunWithHelpViewer(string script)
         {
-            // Mono's Help.ShowHelp starts the program MONO_HELP_VIEWER names with "<chm>::/<topic>"
             var dir = Path.Combine(Path.GetTempPath(), "telrarex-help-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var viewer = Path.Combine(dir, "viewer.sh");
@@ -110,13 +110,29 @@ namespace Telrarex.Tests
             Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", viewer);
             try
             {
-                _f.Run("sibHelp\n");
+                var output = _f.Run(script);
                 for (int i = 0; i < 100 && !File.Exists(args); i++) Thread.Sleep(100);
-                var chm = Path.Combine(Bin, "Help", "SPDSExtension.chm");
-                Assert.Equal(chm + @"::/Html\Introduction.htm", File.ReadAllText(args));
-                Assert.True(File.Exists(chm));
+                return (output, File.ReadAllText(args));
             }
             finally { Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", old); Directory.Delete(dir, true); }
+        }
+        static readonly string Chm = Path.Combine(Bin, "Help", "SPDSExtension.chm");
+
+        [Fact]
+        public void HelpHandsTheChmAndItsTopicToTheHelpViewer()
+        {
+            Assert.Equal(Chm + @"::/Html\Introduction.htm", RunWithHelpViewer("sibHelp\n").args);
+            Assert.True(File.Exists(Chm));
+        }
+
+        [Fact]
+        public void F1AtAPromptOpensTheCommandsHelpTopicThenAsksAgain()
+        {
+            var (output, args) = RunWithHelpViewer("sibChainLeader\nF1\n0,0\n10,0\n\n20,10\n");
+            Assert.Equal(Chm + @"::/Html\Chain Leader", args);
+            Assert.Contains("Pick connection points or [Undo]: F1\nHelp: " + Chm + @", topic Html\Chain Leader" + "\nPick connection points or [Undo]: 0,0\n", output);
+            Assert.Matches("added [0-9A-F]+ MLeader layer=0 class=ChainLeader", output);
+            Assert.Contains("/Html/Chain Leader.htm", File.ReadAllText(Chm, System.Text.Encoding.GetEncoding(28591)));
         }
 
         [Fact]
