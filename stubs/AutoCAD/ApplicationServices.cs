@@ -151,10 +151,28 @@ namespace Autodesk.AutoCAD.ApplicationServices
                     case "CLAYER": return (db.Clayer.Obj as SymbolTableRecord)?.Name ?? "0";
                     case "INSUNITS": return (short)db.Insunits;
                     case "CANNOSCALE": return db.Cannoscale?.Name;
+                    case "CTAB": return LayoutManager.Current.CurrentLayout;
                     case "ORTHOMODE": return (short)(db.Orthomode ? 1 : 0);
                 }
             if (_sysvars.TryGetValue(name, out var v)) return v;
             throw new Runtime.Exception(ErrorStatus.InvalidInput, name);
+        }
+        /// <summary>Sets a variable as SETVAR does: CANNOSCALE by a scale's name in the drawing's list, CTAB by a layout's name.</summary>
+        public static void SetSystemVariable(string name, object value)
+        {
+            var db = DocumentManager.MdiActiveDocument.Database;
+            var old = GetSystemVariable(name);
+            switch (name.ToUpperInvariant())
+            {
+                case "CANNOSCALE": db.Cannoscale = db.ObjectContextManager.Scales.GetContext((string)value) as AnnotationScale ?? throw new Runtime.Exception(ErrorStatus.InvalidInput, "no scale " + value + " in the drawing's list"); break;
+                case "CTAB": LayoutManager.Current.CurrentLayout = (string)value; break;
+                case "CELTYPE": db.Celtype = ((LinetypeTable)db.LinetypeTableId.Obj)[(string)value]; break;
+                case "CLAYER": db.Clayer = ((LayerTable)db.LayerTableId.Obj)[(string)value]; break;
+                case "INSUNITS": db.Insunits = (UnitsValue)(short)value; break;
+                case "ORTHOMODE": db.Orthomode = (short)value != 0; break;
+                default: _sysvars[name] = value; break;
+            }
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), !Equals(old, GetSystemVariable(name))));
         }
         public static void ShowAlertDialog(string message) => HostOutput.Write("[Alert] " + message + "\n");
         public static void AddObjectContextMenuExtension(RXClass runtimeClass, Windows.ContextMenuExtension menuExtension) => ContextMenus.Add((runtimeClass, menuExtension));
@@ -255,7 +273,7 @@ namespace Autodesk.AutoCAD.Internal
         public static List<ObjectContext> GetContexts(DBObject obj, string collectionName)
         {
             var c = obj.Database?.ObjectContextManager.GetContextCollection(collectionName);
-            return c?.CurrentContext == null ? new List<ObjectContext>() : new List<ObjectContext> { c.CurrentContext };
+            return c == null || !(obj is Entity e) ? new List<ObjectContext>() : e.AnnoScales.Select(c.GetContext).Where(x => x != null).ToList();
         }
     }
     /// <summary>The line-weight combo box.</summary>

@@ -52,7 +52,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TableStyleDictionaryId = nod.SetAt("ACAD_TABLESTYLE", new DBDictionary());
             var ms = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
             ((SymbolTable)bt).Add(ms); CurrentSpaceId = ms.ObjectId;
-            ((SymbolTable)bt).Add(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
+            var ps = new BlockTableRecord { Name = BlockTableRecord.PaperSpace }; ((SymbolTable)bt).Add(ps);
+            // the layouts: Model, and one sheet, ISO A3 landscape with the printer's margins
+            var layouts = new DBDictionary(); LayoutDictionaryId = nod.SetAt("ACAD_LAYOUT", layouts);
+            layouts.SetAt("Model", new Layout { LayoutName = "Model", BlockTableRecordId = ms.ObjectId });
+            layouts.SetAt("Layout1", new Layout { LayoutName = "Layout1", BlockTableRecordId = ps.ObjectId, PaperSize = new Point2d(420, 297), PlotPaperMargins = new Extents2d(5, 10, 5, 10) });
             var lt = (SymbolTable)LinetypeTableId.Obj;
             foreach (var n in new[] { "ByBlock", "ByLayer", "Continuous" }) lt.Add(new LinetypeTableRecord { Name = n });
             Celtype = ((LinetypeTable)lt)["ByLayer"];
@@ -97,6 +101,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId NamedObjectsDictionaryId { get; private set; }
         public ObjectId MLeaderStyleDictionaryId { get; private set; }
         public ObjectId TableStyleDictionaryId { get; private set; }
+        internal ObjectId LayoutDictionaryId { get; private set; }
         public ObjectId CurrentSpaceId { get; set; }
         public string Filename { get; private set; } = "";
 
@@ -114,8 +119,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Ucsorg { get; set; } = Point3d.Origin;
         public Vector3d Ucsxdir { get; set; } = Vector3d.XAxis;
         public Vector3d Ucsydir { get; set; } = Vector3d.YAxis;
-        public Point2d Plimmin { get; set; } = new Point2d(0, 0);
-        public Point2d Plimmax { get; set; } = new Point2d(420, 297);
+        /// <summary>The paper-space limits: the sheet of the layout that paper space belongs to.</summary>
+        public Point2d Plimmin => PaperLayout?.Limits.MinPoint ?? Point2d.Origin;
+        public Point2d Plimmax => PaperLayout?.Limits.MaxPoint ?? Point2d.Origin;
+        Layout PaperLayout => LayoutDictionaryId.Obj is DBDictionary d ? d.Entries.Values.Select(i => i.Obj as Layout)
+            .FirstOrDefault(l => (l?.BlockTableRecordId.Obj as BlockTableRecord)?.Name == BlockTableRecord.PaperSpace) : null;
         public bool DisableUndoRecording(bool disable) { var was = !UndoRecording; UndoRecording = !disable; return was; }
         public bool UndoRecording { get; set; } = true;
         public AnnotationScale Cannoscale { get => ObjectContextManager.Scales.CurrentContext as AnnotationScale; set => ObjectContextManager.Scales.CurrentContext = value; }

@@ -888,12 +888,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
     public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
 
-    /// <summary>Layouts: the stand-in's drawings have only the Model layout in use.</summary>
+    /// <summary>The working drawing's layouts (its ACAD_LAYOUT dictionary); the current one is the one whose block is the current space.</summary>
     public class LayoutManager
     {
         public static LayoutManager Current { get; } = new LayoutManager();
-        public string CurrentLayout { get; set; } = "Model";
-        public ObjectId GetLayoutId(string name) => ObjectId.Null;
+        static Database Db => HostApplicationServices.WorkingDatabase;
+        static IEnumerable<Layout> Layouts => Db?.LayoutDictionaryId.Obj is DBDictionary d ? d.Entries.Values.Select(i => (Layout)i.Obj) : Enumerable.Empty<Layout>();
+        public string CurrentLayout
+        {
+            get => Layouts.FirstOrDefault(l => l.BlockTableRecordId == Db.CurrentSpaceId)?.LayoutName ?? "Model";
+            set
+            {   // CTAB: the layout's block becomes the current space
+                var l = Layouts.FirstOrDefault(x => string.Equals(x.LayoutName, value, StringComparison.OrdinalIgnoreCase)) ?? throw new Exception(ErrorStatus.InvalidInput, "no layout " + value);
+                Db.CurrentSpaceId = l.BlockTableRecordId;
+                Db.TileMode = ((BlockTableRecord)l.BlockTableRecordId.Obj).Name == BlockTableRecord.ModelSpace;
+            }
+        }
+        public ObjectId GetLayoutId(string name) => Layouts.FirstOrDefault(l => string.Equals(l.LayoutName, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
     }
 
     public static class SymbolUtilityServices

@@ -316,8 +316,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Draw() { }
         public virtual Plane GetPlane() => new Plane(Point3d.Origin, Vector3d.ZAxis);
-        public bool HasContext(ObjectContext context) => context is AnnotationScale;
-        public void AddContext(ObjectContext context) { }
+        /// <summary>The annotation scales (by name) an annotative entity supports; a new list on each change, so clones don't share it.</summary>
+        internal List<string> AnnoScales = new List<string>();
+        public bool HasContext(ObjectContext context) => context is AnnotationScale && AnnoScales.Contains(context.Name);
+        public void AddContext(ObjectContext context) { if (!HasContext(context) && context is AnnotationScale) AnnoScales = new List<string>(AnnoScales) { context.Name }; }
     }
 
     internal static class Curves

@@ -94,6 +94,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (entity.ObjectId.IsNull) Database.AddObject(entity, ObjectId);
             else entity.OwnerId = ObjectId;
             entity.BlockId = ObjectId;
+            if (entity.Annotative == AnnotativeStates.True && entity.AnnoScales.Count == 0 && Database.Cannoscale != null) entity.AddContext(Database.Cannoscale); // a new annotative object gets CANNOSCALE
             Entities.Add(entity.ObjectId);
             (entity as BlockReference)?.Register();
             Database.RaiseObjectAppended(entity);
@@ -116,6 +117,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public PlotPaperUnit PlotPaperUnits { get; set; } = PlotPaperUnit.Millimeters;
         public PlotRotation PlotRotation { get; set; }
         public string LayoutName { get; set; }
+        internal ObjectId BlockTableRecordId { get; set; }
+        /// <summary>The sheet (mm, as the paper lies unturned).</summary>
+        internal Point2d PaperSize;
+        /// <summary>The sheet in paper-space units, turned as plotted, the printable area's lower-left corner at the plot origin.</summary>
+        internal Extents2d Limits
+        {
+            get
+            {
+                var m = PlotPaperMargins; double u = PlotPaperUnits == PlotPaperUnit.Inches ? 25.4 : 1;
+                bool turned = PlotRotation == PlotRotation.Degrees090 || PlotRotation == PlotRotation.Degrees270;
+                var near = PlotRotation == PlotRotation.Degrees000 ? m.MinPoint : PlotRotation == PlotRotation.Degrees180 ? m.MaxPoint
+                    : PlotRotation == PlotRotation.Degrees090 ? new Point2d(m.MinPoint.Y, m.MinPoint.X) : new Point2d(m.MaxPoint.Y, m.MaxPoint.X);
+                var min = PlotOrigin - (near - Point2d.Origin) / u;
+                return new Extents2d(min, min + (turned ? new Vector2d(PaperSize.Y, PaperSize.X) : PaperSize - Point2d.Origin) / u);
+            }
+        }
     }
 
     /// <summary>

@@ -121,5 +121,14 @@ namespace Telrarex.Tests
             Assert.Equal(new[] { 1701.0, 60.0 }, new[] { t.Position.X, t.Position.Y });
             Assert.Contains("class=BasicInscription", output);
         }
+
+        [Fact]
+        public void FormatInAPaperLayoutOffersItsSheetAndSitsOnThePaperCorner()
+        {
+            var output = _f.Run("SETVAR\nCTAB\nLayout1\nsibFormat\n\n\n");
+            Assert.Contains("Create format A3 Landscape or specify", output);   // Layout1: ISO A3 420 x 297, margins 5/10 mm
+            Assert.Contains("pline -5.000,-10.000 415.000,-10.000 415.000,287.000 -5.000,287.000 -5.000,-10.000", output);
+            Assert.Equal(BlockTableRecord.PaperSpace, ((BlockTableRecord)Last<BlockReference>().OwnerId.GetObject(OpenMode.ForRead)).Name);
+        }
     }
 }

@@ -25,6 +25,14 @@ namespace Telrarex.Tests
         }
 
         [Fact]
+        public void ChainLeaderAtAnnotationScale1To100Draws100TimesLarger()
+        {
+            var o = _f.Run("SETVAR\nCANNOSCALE\n1:100\nsibChainLeader\n0,0\n1000,0\n\n2000,1000\n");
+            Assert.Contains("polygon 1000.000,0.000 1300.000,-50.000 1300.000,50.000 filled", o);   // 1:1: 10,0 13,-0.5 13,0.5
+            Assert.Contains("text \"1\" at 2150.000,90.000 h=350.000", o);                          // 1:1: 21.5,0.9 h=3.5
+        }
+
+        [Fact]
         public void CrestedLeaderWithVerticalCrestRunsItsLeadersAt45DegreesToTheCrest()
         {
             var o = _f.Run("sibCrestedLeader\n\nCRestAngle\nV\n0,0\n10,0\n\n20,10\n");
