@@ -56,7 +56,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return GetPointAtParameter(t);
         }
         public override Curve3d GetGeCurve() => new LineSegment3d(_s, _e);
-        public override Plane GetPlane() => new Plane(_s, Normal);
+        /// <summary>A plane that holds the line: its normal is the part of Normal across the line (any perpendicular if none).</summary>
+        public override Plane GetPlane()
+        {
+            var d = Length < 1e-12 ? Vector3d.XAxis : (_e - _s).GetNormal(); var n = Normal - d * Normal.DotProduct(d);
+            return new Plane(_s, n.Length < 1e-9 ? d.GetPerpendicularVector() : n);
+        }
         protected internal override bool SubWorldDraw(WorldDraw wd) { wd.Geometry.Polyline(new Point3dCollection(new[] { _s, _e }), Normal, IntPtr.Zero); return true; }
         protected internal override void SubTransformBy(Matrix3d m) { _s = _s.TransformBy(m); _e = _e.TransformBy(m); Normal = Normal.TransformBy(m).GetNormal(); }
         protected internal override void SubExplode(DBObjectCollection set) => set.Add((Line)Clone());

@@ -60,7 +60,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The content; reading gives a copy, as in AutoCAD, and setting replaces it.</summary>
         public MText MText
         {
-            get => (MText)_mtext?.Clone();
+            get => (MText)Placed()?.Clone();
             set
             {
                 _mtext = value == null ? null : (MText)value.Clone();
@@ -69,8 +69,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public Point3d TextLocation
         {
-            get => _mtext?.Location ?? Point3d.Origin;
-            set { if (_mtext == null) _mtext = new MText { TextHeight = _textHeight, TextStyleId = _textStyle }; _mtext.Location = value; }
+            get => Placed()?.Location ?? Point3d.Origin;
+            set
+            {
+                if (_mtext == null) _mtext = new MText { TextHeight = _textHeight, TextStyleId = _textStyle };
+                // the leaders' last vertices follow the content, as in AutoCAD
+                var d = value - Placed().Location; _mtext.Location = value;
+                foreach (var l in _leaders.SelectMany(c => c.Lines).Where(l => l.V.Count > 1)) l.V[l.V.Count - 1] += d;
+            }
         }
         public override Plane GetPlane() => _plane;
         public void SetPlane(Plane plane) => _plane = plane;
@@ -98,8 +104,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (_leaders.Count == 0) AddLeader();
             int i = AddLeaderLine(_leaders[0].Index);
             var l = Line(i);
+            Placed();
             l.V.Add(point);
-            l.V.Add(ConnectionFor(_leaders[0]));
+            l.V.Add(Landing(_leaders[0]));
             return i;
         }
         public void RemoveLeaderLine(int leaderLineIndex) { var c = Owner(leaderLineIndex); c.Lines.RemoveAll(l => l.Index == leaderLineIndex); }
@@ -112,7 +119,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d GetLastVertex(int leaderLineIndex) => Line(leaderLineIndex).V.Last();
         public Point3d GetVertex(int leaderLineIndex, int index) => Line(leaderLineIndex).V[index];
         public void SetFirstVertex(int leaderLineIndex, Point3d point) { var l = Line(leaderLineIndex); if (l.V.Count == 0) l.V.Add(point); else l.V[0] = point; }
-        public void SetLastVertex(int leaderLineIndex, Point3d point) { var l = Line(leaderLineIndex); if (l.V.Count == 0) l.V.Add(point); else l.V[l.V.Count - 1] = point; }
+        /// <summary>The last vertex is the leader's landing, shared by its lines (the content follows it).</summary>
+        public void SetLastVertex(int leaderLineIndex, Point3d point)
+        {
+            var l = Line(leaderLineIndex); if (l.V.Count == 0) l.V.Add(point); else l.V[l.V.Count - 1] = point;
+            foreach (var k in Owner(leaderLineIndex).Lines.Where(k => k.V.Count > 1)) k.V[k.V.Count - 1] = point;
+        }
         public void SetVertex(int leaderLineIndex, int index, Point3d point) => Line(leaderLineIndex).V[index] = point;
         public void AddFirstVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).V.Insert(0, point);
         public void AddLastVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).V.Add(point);
@@ -123,37 +135,52 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetTextAttachmentType(TextAttachmentType type, LeaderDirectionType direction) => _attach[direction] = type;
         public TextAttachmentType GetTextAttachmentType(LeaderDirectionType direction) => _attach.TryGetValue(direction, out var t) ? t : TextAttachmentType;
 
-        /// <summary>Where the leader's last vertex meets the content: beside the text on the side of the leader.</summary>
+        /// <summary>Where the leader's landing meets the content as it lies: beside the text, on the side the dogleg comes from.</summary>
         Point3d ConnectionFor(Cluster c)
         {
-            if (_mtext == null || ContentType != ContentType.MTextContent) return TextLocation;
+            if (_mtext == null || ContentType != ContentType.MTextContent) return _mtext?.Location ?? Point3d.Origin;
             var x = _mtext.Direction.GetNormal(); var y = Normal.CrossProduct(x);
             var tl = _mtext.TopLeft(); double w = _mtext.ActualWidth, h = _mtext.ActualHeight;
             bool left = c.Dogleg.DotProduct(x) >= 0;
             var dir = left ? LeaderDirectionType.LeftLeader : LeaderDirectionType.RightLeader;
             var att = GetTextAttachmentType(dir);
-            double dy = att == TextAttachmentType.AttachmentTopOfTop ? 0 : att == TextAttachmentType.AttachmentBottomOfBottom || att == TextAttachmentType.AttachmentBottomLine ? h : h / 2;
+            double th = _mtext.TextHeight, dy;
+            switch (att)
+            {
+                case TextAttachmentType.AttachmentTopOfTop: dy = 0; break;
+                case TextAttachmentType.AttachmentMiddleOfTop: dy = th / 2; break;
+                case TextAttachmentType.AttachmentBottomOfTop: case TextAttachmentType.AttachmentBottomOfTopLine: dy = th; break;
+                case TextAttachmentType.AttachmentMiddleOfBottom: dy = h - th / 2; break;
+                case TextAttachmentType.AttachmentBottomOfBottom: case TextAttachmentType.AttachmentBottomLine: case TextAttachmentType.AttachmentAllLine: dy = h; break;
+                default: dy = h / 2; break;
+            }
             var p = tl - y * dy + (left ? Vector3d.XAxis * 0 : x * w);
             return p - x * ((left ? 1 : -1) * (LandingGap * Scale));
         }
-        public Point3d ConnectionPoint(Vector3d direction)
+        /// <summary>The connection on the content's side toward the direction (a leader there has its dogleg the other way).</summary>
+        public Point3d ConnectionPoint(Vector3d direction) { Placed(); return ConnectionFor(new Cluster { Dogleg = -direction }); }
+        /// <summary>Where the leader lines of the cluster end: a dogleg's length short of the connection.</summary>
+        Point3d Landing(Cluster c) => ConnectionFor(c) - c.Dogleg.GetNormal() * (EnableDogleg && EnableLanding ? GetDoglegLength(c.Index) * Scale : 0);
+        /// <summary>The content, placed where the first leader line lands when there is one (it follows that last vertex, as in AutoCAD).</summary>
+        MText Placed()
         {
-            var c = new Cluster { Dogleg = direction };
-            return ConnectionFor(c);
+            var c = _leaders.FirstOrDefault(k => k.Lines.Any(l => l.V.Count > 1));
+            if (_mtext != null && c != null) _mtext.Location += c.Lines.First(l => l.V.Count > 1).V.Last() - Landing(c);
+            return _mtext;
         }
 
         protected internal override bool SubWorldDraw(WorldDraw wd)
         {
+            Placed();
             foreach (var c in _leaders)
             {
                 var conn = ConnectionFor(c);
-                var dl = EnableDogleg && EnableLanding ? GetDoglegLength(c.Index) * Scale : 0;
-                var doglegStart = conn - c.Dogleg.GetNormal() * dl;
+                var doglegStart = Landing(c); var dl = conn.DistanceTo(doglegStart);
                 foreach (var l in c.Lines)
                 {
                     if (LeaderLineType == LeaderType.InVisibleLeader || l.V.Count == 0) continue;
                     var pts = new Point3dCollection(l.V.ToArray());
-                    if (EnableLanding && !pts[pts.Count - 1].IsEqualTo(doglegStart)) pts.Add(doglegStart);
+                    if (!pts[pts.Count - 1].IsEqualTo(doglegStart)) pts.Add(doglegStart);
                     if (pts.Count > 1) wd.Geometry.Polyline(pts, Normal, IntPtr.Zero);
                     if (ArrowSize > 0 && pts.Count > 1) Arrow(wd, pts[0], pts[1]);
                 }
@@ -192,12 +219,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var c in _leaders)
                 foreach (var l in c.Lines)
                     for (int i = 0; i + 1 < l.V.Count; i++) { var ln = new Line(l.V[i], l.V[i + 1]); ln.SetPropertiesFrom(this); set.Add(ln); }
-            if (_mtext != null && ContentType == ContentType.MTextContent) { var t = (MText)_mtext.Clone(); t.SetPropertiesFrom(this); set.Add(t); }
+            if (_mtext != null && ContentType == ContentType.MTextContent) { var t = (MText)Placed().Clone(); t.SetPropertiesFrom(this); set.Add(t); }
         }
         protected internal override Point3d[] GripPointsOf()
         {
             var pts = _leaders.SelectMany(c => c.Lines.SelectMany(l => l.V)).ToList();
-            if (_mtext != null) pts.Add(_mtext.Location);
+            if (_mtext != null) pts.Add(Placed().Location);
             return pts.ToArray();
         }
         protected internal override void SubMoveGripPointsAt(IntegerCollection idx, Vector3d off)
@@ -205,12 +232,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var all = _leaders.SelectMany(c => c.Lines.SelectMany(l => l.V.Select((p, k) => (l, k)))).ToList();
             foreach (int i in idx)
                 if (i < all.Count) all[i].l.V[all[i].k] += off;
-                else if (_mtext != null) _mtext.Location += off;
+                else if (_mtext != null) TextLocation += off;
         }
         protected internal override IEnumerable<Point3d> ExtentPoints()
         {
             var pts = _leaders.SelectMany(c => c.Lines.SelectMany(l => l.V)).ToList();
-            if (_mtext != null && ContentType == ContentType.MTextContent) pts.AddRange(_mtext.GetBoundingPoints().Cast<Point3d>());
+            if (_mtext != null && ContentType == ContentType.MTextContent) pts.AddRange(Placed().GetBoundingPoints().Cast<Point3d>());
             return pts;
         }
         protected internal override void SubTranslateIds(Func<ObjectId, ObjectId> map)

@@ -118,10 +118,10 @@ namespace Telrarex.Tests
             Assert.Equal(entity.GetXDataForApplication("Telrarex").AsArray()[3].Value, shown.GetType().GetProperty("Id").GetValue(shown).ToString());
 
             SaveGapInPalette(palette, "2");
-            // the frame around "0,000" (text at 11.5,9.5) now keeps the gap 2 instead of 0.9
+            // the frame around "0,000" (text at 12,9) now keeps the gap 2 instead of 0.9
             var mark = Host.Describe(entity);
             Assert.DoesNotContain("[Predefined]", mark); // a style of the drawing now
-            Assert.Contains("line 9.500,7.500 25.750,7.500", mark);
+            Assert.Contains("line 10.000,7.000 26.250,7.000", mark);
         }
 
         [Fact]
@@ -139,7 +139,7 @@ namespace Telrarex.Tests
             });
             var change = output.Split(new[] { "Command: sibStyles" }, StringSplitOptions.None)[1];
             Assert.Matches("changed \\w+ MLeader layer=0 class=LevelMarkOnPlan style=\"Level mark on plan\"", change);
-            Assert.Contains("line 8.500,6.500 26.750,6.500", change);
+            Assert.Contains("line 9.000,6.000 27.250,6.000", change);
             Assert.True(File.Exists(Path.Combine(_dir, "UserProfile.xml")), "closing the editor saves the user profile");
         }
 

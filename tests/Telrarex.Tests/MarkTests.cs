@@ -93,6 +93,14 @@ namespace Telrarex.Tests
         }
 
         [Fact]
+        public void DipMarkRefusesALineOffTheDrawingPlane()
+        {
+            var output = _f.Run("LINE\n600,0,0\n700,0,50\nsibDipMark\n650,0,25\n");
+            Assert.Contains("Entity is located on a different plane.", output);
+            Assert.Empty(Marks("DipKey"));
+        }
+
+        [Fact]
         public void DipMarkOnALineAndACircleShowsTheGradientOfTheTangent()
         {
             var output = _f.Run("LINE\n0,0\n100,50\nCIRCLE\n200,0\n20\nsibDipMark\n50,25\n60,40\n60,30\n220,0\n230,10\n*cancel*\n");

@@ -31,7 +31,7 @@ namespace Telrarex.Tests
             Assert.Equal(2, added.Length);
             Assert.Contains("\nOK\n", parts[1]);
             Assert.Equal(added, Handles(parts[1], "changed", "ProxyEnt"));
-            Assert.Contains("text \"0,000\" at 31.500,9.500", parts[1]);
+            Assert.Contains("text \"0,000\" at 32.000,9.000", parts[1]);
             Assert.Contains("\nOK\n", parts[2]);
             Assert.Equal(added, Handles(parts[2], "changed", "MLeader layer=0 class=LevelMarkOnPlan"));
 
