@@ -354,7 +354,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     var c = W(ArcCenter(i)); var s = GetPoint3dAt(i);
                     wd.Geometry.CircularArc(c, c.DistanceTo(s), Normal, s - c, 4 * Math.Atan(_v[i].Bulge) * (Normal.Z >= 0 ? 1 : -1), ArcType.ArcSimple);
                 }
-                else wd.Geometry.Polyline(new Point3dCollection(new[] { PointOnSeg(i, 0), PointOnSeg(i, 1) }), Normal, IntPtr.Zero);
+                else if (GetSegmentType(i) == SegmentType.Line) wd.Geometry.Polyline(new Point3dCollection(new[] { PointOnSeg(i, 0), PointOnSeg(i, 1) }), Normal, IntPtr.Zero);
             }
             return true;
         }
@@ -605,7 +605,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override bool SubWorldDraw(WorldDraw wd)
         {
             if (IsSolidFill) wd.SubEntityTraits.FillType = FillType.FillAlways;
-            foreach (var l in _loops) wd.Geometry.Polygon(new Point3dCollection(l.Polyline.Cast<BulgeVertex>().Select(b => W(b.Vertex)).ToArray()));
+            foreach (var l in _loops)
+                if (l.Polyline.Cast<BulgeVertex>().Any(b => Math.Abs(b.Bulge) > 1e-12)) LoopCurve(l).SubWorldDraw(wd); // arcs, as the polyline draws them
+                else wd.Geometry.Polygon(new Point3dCollection(l.Polyline.Cast<BulgeVertex>().Select(b => W(b.Vertex)).ToArray()));
             wd.SubEntityTraits.FillType = FillType.FillNever;
             return true;
         }
@@ -620,12 +622,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         protected internal override void SubExplode(DBObjectCollection set)
         {
-            foreach (var l in _loops)
-            {
-                var pl = new Polyline { Normal = Normal, Elevation = Elevation, Closed = true };
-                int i = 0; foreach (BulgeVertex b in l.Polyline) pl.AddVertexAt(i++, b.Vertex, b.Bulge, 0, 0);
-                pl.SetPropertiesFrom(this); set.Add(pl);
-            }
+            foreach (var l in _loops) { var pl = LoopCurve(l); pl.SetPropertiesFrom(this); set.Add(pl); }
+        }
+        /// <summary>The loop as the closed polyline it outlines.</summary>
+        Polyline LoopCurve(HatchLoop l)
+        {
+            var pl = new Polyline { Normal = Normal, Elevation = Elevation, Closed = true };
+            int i = 0; foreach (BulgeVertex b in l.Polyline) pl.AddVertexAt(i++, b.Vertex, b.Bulge, 0, 0);
+            return pl;
         }
         protected internal override Point3d[] GripPointsOf() => _loops.SelectMany(l => l.Polyline.Cast<BulgeVertex>().Select(b => W(b.Vertex))).ToArray();
     }

@@ -53,7 +53,8 @@ namespace Telrarex.Tests
             var o = _f.Run("PLINE\n0,50\n100,50\n100,60\n0,60\n0,50\n\nPLINE\n40,60\n50,60\n50,110\n40,110\n40,60\n\n" +
                            "sibWeldAssembly\nT\n70,50\n50,100\n30,80\n\n\n\nA\n");
             Assert.Contains("class=WeldAssembly", o);
-            Assert.Contains("polygon 50.000,60.000 60.000,60.000 50.000,70.000 50.000,60.000 40.000,60.000 30.000,60.000 40.000,70.000 40.000,60.000 50.000,60.000 filled", o);
+            Assert.Contains("arc 42.929,52.929 r=18.478 from 60.000,60.000 to 50.000,70.000", o);
+            Assert.Contains("arc 47.071,52.929 r=18.478 from 30.000,60.000 to 40.000,70.000", o);
         }
 
         [Fact]
