@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Telrarex.Entities;
 using Telrarex.Overrules;
@@ -17,6 +18,17 @@ namespace Telrarex.UI
         /// Вызов синхронный, из SaveXProp (в том числе внутри транзакций и при применении стилей самой палитрой).
         /// </summary>
         internal static event EventHandler SelectionSetUpdated;
+
+        /// <summary>
+        /// Изменение подразумеваемого набора любого документа (Document.ImpliedSelectionChanged) тоже передается палитре.
+        /// </summary>
+        static StyleSelector()
+        {
+            DocumentCollection docs = Application.DocumentManager;
+            foreach (Document doc in docs)
+                doc.ImpliedSelectionChanged += (s, e) => UpdateSelectionSet();
+            docs.DocumentCreated += (s, e) => e.Document.ImpliedSelectionChanged += (s2, e2) => UpdateSelectionSet();
+        }
 
         /// <summary>
         /// Сообщает палитре стилей об изменении объектов. Ничего не делает, если палитра не открыта; не бросает исключений.

@@ -91,14 +91,42 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public class AcadMenuGroups
     {
         internal readonly List<AcadMenuGroup> Groups = new List<AcadMenuGroup>();
+        /// <summary>The main customization file MENUNAME names (less ".cuix"), kept in the user's settings as AutoCAD keeps it:
+        /// its partial list holds the menu groups loaded, and they load again when the next session starts.</summary>
+        internal static readonly string MainFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AcadHost", "acad.cuix");
         public int Count => Groups.Count;
-        /// <summary>Loads a menu file: its menu group name and pop-up menus are read from the file.</summary>
+        /// <summary>Loads a menu file: its menu group name and pop-up menus are read from the file; it joins the main file's partial list.</summary>
         public AcadMenuGroup Load(string menuFileName, object baseMenu)
         {
             var g = Customization.CustomizationSection.ReadMenuFile(HostFiles.Resolve(menuFileName));
             Groups.Add(g);
+            SaveMainFile();
             HostOutput.Line("Menu group " + g.Name + " loaded from " + Path.GetFileName(menuFileName));
             return g;
+        }
+        /// <summary>The session starts: the partial menus the main file lists load, their pop-up menus on the menu bar.</summary>
+        internal void LoadMainFile()
+        {
+            if (!File.Exists(MainFile)) { SaveMainFile(); return; }
+            foreach (var f in new Customization.CustomizationSection(MainFile).PartialCuiFiles.Where(File.Exists))
+                foreach (var m in Load(f, null).Menus.List) m.InsertInMenuBar(Application.MenuBarItems.Count);
+        }
+        /// <summary>CUIUNLOAD: the group and its pop-up menus go, and it leaves the main file's partial list.</summary>
+        internal bool Unload(string name)
+        {
+            var g = Groups.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (g == null) return false;
+            Groups.Remove(g);
+            SaveMainFile();
+            foreach (var m in g.Menus.List) if (Application.MenuBarItems.Remove(m)) HostOutput.Line("Menu " + m.Name + " removed from the menu bar");
+            HostOutput.Line("Menu group " + g.Name + " unloaded");
+            return true;
+        }
+        void SaveMainFile()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(MainFile));
+            new System.Xml.Linq.XElement("CustomizationSection", new System.Xml.Linq.XAttribute("MenuGroup", "ACAD"),
+                Groups.Select(g => new System.Xml.Linq.XElement("PartialCui", new System.Xml.Linq.XAttribute("File", g.MenuFileName)))).Save(MainFile);
         }
     }
     public class AcadMenuGroup
@@ -129,7 +157,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         static readonly Dictionary<string, object> _sysvars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
-            { "MENUNAME", "" }, { "ANNOALLVISIBLE", (short)1 }, { "VPMAXIMIZEDSTATE", (short)0 }, { "WSCURRENT", "Drafting & Annotation" },
+            { "MENUNAME", Path.ChangeExtension(AcadMenuGroups.MainFile, null) }, { "ANNOALLVISIBLE", (short)1 }, { "VPMAXIMIZEDSTATE", (short)0 }, { "WSCURRENT", "Drafting & Annotation" },
             { "CMDNAMES", "" }, { "INSUNITS", (short)4 }, { "CELTYPE", "ByLayer" }, { "CLAYER", "0" }, { "OSMODE", (short)0 },
         };
         internal static readonly List<AcadPopupMenu> MenuBarItems = new List<AcadPopupMenu>();
@@ -192,9 +220,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>Each space or newline of a sent string is an Enter, as on AutoCAD's command line.</summary>
         internal static void Send(string command)
         {
-            var parts = command.Replace("\r", "").Split(' ', '\n');
+            // a parenthesised (AutoLISP) expression is one line, its spaces included
+            var parts = new List<string> { "" }; int depth = 0;
+            foreach (var c in command.Replace("\r", ""))
+                if ((c == ' ' || c == '\n') && depth <= 0) parts.Add("");
+                else { depth += c == '(' ? 1 : c == ')' ? -1 : 0; parts[parts.Count - 1] += c; }
             // a trailing separator ends the last token; it is not an extra Enter
-            int n = parts.Length; if (n > 0 && parts[n - 1] == "") n--;
+            int n = parts.Count; if (n > 0 && parts[n - 1] == "") n--;
             var node = Pending.First;
             for (int i = 0; i < n; i++) { if (node == null) Pending.AddLast(parts[i]); else Pending.AddBefore(node, parts[i]); }
         }

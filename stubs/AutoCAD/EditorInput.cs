@@ -28,8 +28,10 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool Enabled { get; set; } = true;
         internal bool Matches(string s)
         {
-            if (string.Equals(s, LocalName, StringComparison.OrdinalIgnoreCase) || string.Equals(s, GlobalName, StringComparison.OrdinalIgnoreCase)) return true;
-            var caps = new string(LocalName.Where(char.IsUpper).ToArray());
+            var name = s.StartsWith("_") ? GlobalName : LocalName; // "_X": the global keyword, as sent by code
+            s = s.TrimStart('_');
+            if (string.Equals(s, name, StringComparison.OrdinalIgnoreCase) || string.Equals(s, GlobalName, StringComparison.OrdinalIgnoreCase)) return true;
+            var caps = new string(name.Where(char.IsUpper).ToArray());
             return caps.Length > 0 && string.Equals(s, caps, StringComparison.OrdinalIgnoreCase);
         }
     }

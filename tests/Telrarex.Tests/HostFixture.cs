@@ -12,6 +12,8 @@ namespace Telrarex.Tests
         public string LoadOutput { get; }
         public HostFixture()
         {
+            // the user's settings (the host's main customization file among them) go to a folder of the test run's own
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "telrarex-config-" + Guid.NewGuid().ToString("N")));
             var sw = new StringWriter();
             Host = new Host(new StringReader(""), sw);
             Host.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Telrarex.dll"));
