@@ -88,34 +88,52 @@ namespace Telrarex.Tests
             return space.Cast<ObjectId>().Select(id => (Entity)id.GetObject(OpenMode.ForRead)).Last();
         }
 
-        /// <summary>Creates a level mark, selects it and opens the palette with sibProperties; returns the shown palette.</summary>
-        Form OpenPaletteOnNewLevelMark()
+        /// <summary>Creates a level mark (after what <paramref name="first"/> draws), opens the palette with sibProperties and selects the mark; returns the shown palette.</summary>
+        Form OpenPaletteOnNewLevelMark(string first = "")
         {
-            _f.Run("sibLevelMarkOnPlan\n10,10\nSELECT\nL\n\nsibProperties\n");
+            _f.Run(first + "sibLevelMarkOnPlan\n10,10\nsibProperties\nSELECT\nL\n\n");
             for (int i = 0; i < 10; i++) Application.DoEvents();
             return Application.OpenForms.Cast<Form>().Single(x => x.Visible && x.Controls.Find("propertyCtrl", true).Any());
         }
 
-        /// <summary>In the palette: types the text gap, ticks Apply to all, clicks Save (which sends REGEN); then hides the palette.</summary>
-        void SaveGapInPalette(Form palette, string gap)
+        /// <summary>Clicks Save in the palette (with or without Apply to all) and returns what the REGEN it sends prints before its command line.</summary>
+        string SaveInPalette(Form palette, bool applyToAll)
         {
-            SetGridValue(Find<PropertyGrid>(palette, "propertyGrid"), "Gap", gap);
-            Find<CheckBox>(palette, "checkBox_ApplyToAll").Checked = true;
+            Find<CheckBox>(palette, "checkBox_ApplyToAll").Checked = applyToAll;
             Find<Button>(palette, "button_Save").PerformClick();
             for (int i = 0; i < 10; i++) Application.DoEvents();
             palette.Hide();
-            Assert.Contains("Command: regen", _f.Host.RunScript(""));
+            var output = _f.Host.RunScript("");
+            Assert.Contains("Command: regen", output);
+            return output.Substring(0, output.IndexOf("Command: regen")); // the entities the save changed outside a command
+        }
+
+        /// <summary>In the palette: types the text gap, saves it with Apply to all: the level mark's frame keeps the gap.</summary>
+        void SaveGapInPalette(Form palette, string gap)
+        {
+            SetGridValue(Find<PropertyGrid>(palette, "propertyGrid"), "Gap", gap);
+            Assert.Matches("changed \\w+ MLeader layer=0 class=LevelMarkOnPlan", SaveInPalette(palette, true));
         }
 
         [Fact]
         public void PropertiesPaletteShowsTheStyleOfTheSelectedEntityAndSavesAChangeToIt()
         {
-            var palette = OpenPaletteOnNewLevelMark();
+            var palette = OpenPaletteOnNewLevelMark("sibNodeMark\n50,10\n*cancel*\nsibNodeMark\n80,10\n*cancel*\n");
             var combo = (ToolStripComboBox)Find<ToolStrip>(palette, "toolStrip").Items["toolStripComboBox_Entity"];
             Assert.Equal("Level mark on plan", combo.Text);
             var shown = Assert.Single(Find<PropertyGrid>(palette, "propertyGrid").SelectedObjects);
             var entity = LastEntity(_f.Host.Document.Database);
             Assert.Equal(entity.GetXDataForApplication("Telrarex").AsArray()[3].Value, shown.GetType().GetProperty("Id").GetValue(shown).ToString());
+
+            // the palette follows another selection; saved without Apply to all, the change goes to the selected node mark alone
+            _f.Host.RunScript("SELECT\n80,10\n\n");
+            for (int i = 0; i < 10; i++) Application.DoEvents();
+            Assert.Equal("Node mark", combo.Text);
+            SetGridValue(Find<PropertyGrid>(palette, "propertyGrid"), "TextHeight", "5");
+            var saved = SaveInPalette(palette, false); // one entity changed: the node mark at 80,10 now has a style of the drawing
+            Assert.Matches("^  changed \\w+ MLeader layer=0 class=NodeMark style=\"Node mark\" {[-0-9a-f]+}\n    circle 80.000,10.000 r=5.000 filled\n(    .*\n)*$", saved);
+            _f.Host.RunScript("sibProperties\nSELECT\nL\n\n"); // the level mark again
+            for (int i = 0; i < 10; i++) Application.DoEvents();
 
             SaveGapInPalette(palette, "2");
             // the frame around "0,000" (text at 11.5,9.5) now keeps the gap 2 instead of 0.9

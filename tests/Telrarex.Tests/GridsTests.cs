@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
 
@@ -87,13 +88,14 @@ namespace Telrarex.Tests
         [Fact]
         public void OgpEditChangesDistanceMarkersAndNamesOfTheSelectedGrid()
         {
-            var output = _f.Run("sibOrthogonalGridPlan\n0,0\n3\n6000\n2\n5000\nSELECT\nL\n\n" +
-                                "sibOGPEdit\nV\n1\n01\n3000\n" +       // axis 2 at 3000 from axis 1: axis 3 follows to 9000
+            var output = _f.Run("sibOrthogonalGridPlan\n0,0\n3\n6000\n2\n5000\n" +
+                                "GRIPMOVE\nL\n11\n01\n3000\n" +          // the edit grip of axis 2 starts sibOGPEdit on it: axis 2 at 3000, axis 3 follows to 9000
                                 "sibOGPEdit\nH\n0\n02\n2\nYes\n" +     // axis А gets 2 markers, the next axis is renamed
                                 "sibOGPEdit\nV\n2\n04\nД\nNo\n" +      // this axis only
                                 "sibOGPEdit\nV\n0\n03\nx\nYes\n" +     // this and the following axes
                                 "sibOGPEdit\nV\n1\n04\nЗ\n");          // a name axes never take
-            var runs = output.Split(new[] { "Command: sibOGPEdit" }, StringSplitOptions.None);
+            Assert.Contains("Grip number: 11\nCommand: SIBOGPEDIT\nEnter option [Horizontalaxisedit/Verticalaxisedit]: _V\nEnter axis number: 1\n", output);
+            var runs = Regex.Split(output, "Command: sibOGPEdit", RegexOptions.IgnoreCase);
             Assert.Contains("line 9000.000,5005.000 9000.000,-20.000", runs[1]);
             Assert.Contains("line 9005.000,0.000 -20.000,0.000", runs[1]);
             Assert.Contains("text \"9000\" at 4500.000,-27.000", runs[1]);

@@ -130,7 +130,7 @@ namespace Telrarex.Tests
             }
             output = _f.Host.RunScript("sibSeparateAxis\n220,0\n220,50\nsibSeparateAxis\n240,0\n*cancel*\nsibSeparateAxis\n260,0\n260,50\n");
             Assert.Equal(3, Marks("SeparateAxis").Count);
-            Assert.Equal(new[] { "И", "К" }, Texts(output));                  // З and Й are skipped
+            Assert.Equal(new[] { "Ж", "И", "К" }, Texts(output));             // the rename prints first, made outside a command; З and Й are skipped
         }
 
         [Fact]

@@ -72,15 +72,37 @@ namespace Telrarex.Tests
             finally { save.SetValue(instance, false); File.Delete(file); }
         }
 
+        /// <summary>Runs the host program on the script, its user settings (the main customization file) in <paramref name="config"/>.</summary>
+        static string RunHost(string config, string script)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "AcadHost.exe") + "\"")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = Bin,
+            };
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
+            using (var p = System.Diagnostics.Process.Start(start))
+            {
+                p.StandardInput.Write(script);
+                p.StandardInput.Close();
+                var output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+                return output;
+            }
+        }
+
         [Fact]
-        public void RegisterThenUnregisterWritesAndRemovesTheDemandLoadKey()
+        public void RegisterThenUnregisterWritesAndRemovesTheDemandLoadKeyAndTheMenu()
         {
             // Mono keeps HKLM under MONO_REGISTRY_PATH (default /etc/mono/registry): a folder of the test's own
             var store = Path.Combine(Path.GetTempPath(), "telrarex-registry");
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", store);
             var key = HostApplicationServices.Current.RegistryProductRootKey + @"\Applications\Autodesk SPDS Extension";
+            var config = Path.Combine(Path.GetTempPath(), "telrarex-menu-" + Guid.NewGuid().ToString("N"));
 
-            var output = _f.Run("sibRegister\n");
+            // a new main customization file: the plug-in loads its menu, which the file then lists
+            var output = RunHost(config, "sibRegister\n");
+            Assert.Contains("Loaded Telrarex.dll: 42 commands\n" + Bin + @"\UI\EN\SPDS Extension.cuix" +
+                            "\nMenu group SPDS_EXTENSION loaded from SPDS Extension.cuix\nMenu SPDS added to the menu bar\n", output);
             Assert.Contains("SPDS Extension successfully registered.", output);
             using (var k = Registry.LocalMachine.OpenSubKey(key))
             {
@@ -90,10 +112,15 @@ namespace Telrarex.Tests
                 Assert.Equal(2, k.GetValue("LOADCTRLS"));
             }
 
-            output = _f.Run("sibUnregister\nsibUnregister\n");
-            Assert.Contains("SPDS Extension successfully unregistered.", output);
-            Assert.Contains("SPDS Extension is not registered.", output);
+            // the next session starts with the listed menu; LoadCUI finds it loaded; sibUnregister unloads it
+            output = RunHost(config, "sibUnregister\nsibUnregister\n");
+            Assert.StartsWith("Menu group SPDS_EXTENSION loaded from SPDS Extension.cuix\nMenu SPDS added to the menu bar\nSPDS Extension loaded.\n" +
+                              "Initialize ran: Telrarex.TelrarexApp\nLoaded Telrarex.dll: 42 commands\nCommand: sibUnregister\nSPDS Extension successfully unregistered.\n" +
+                              "Command: CUIUNLOAD\nEnter name of customization group to unload: SPDS_EXTENSION\nMenu SPDS removed from the menu bar\nMenu group SPDS_EXTENSION unloaded\n" +
+                              "Command: sibUnregister\nSPDS Extension is not registered.", output);
             Assert.Null(Registry.LocalMachine.OpenSubKey(key));
+            Assert.DoesNotContain("<PartialCui", File.ReadAllText(Path.Combine(config, "AcadHost", "acad.cuix")));
+            Directory.Delete(config, true);
         }
 
         [Fact]
