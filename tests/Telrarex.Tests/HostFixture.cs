@@ -10,10 +10,11 @@ namespace Telrarex.Tests
     {
         public Host Host { get; }
         public string LoadOutput { get; }
+        readonly string _config = Path.Combine(Path.GetTempPath(), "telrarex-config-" + Guid.NewGuid().ToString("N"));
         public HostFixture()
         {
             // the user's settings (the host's main customization file among them) go to a folder of the test run's own
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "telrarex-config-" + Guid.NewGuid().ToString("N")));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
             var sw = new StringWriter();
             Host = new Host(new StringReader(""), sw);
             Host.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Telrarex.dll"));
@@ -25,7 +26,7 @@ namespace Telrarex.Tests
             Host.NewDrawing();
             return Host.RunScript(script.Replace("\r", ""));
         }
-        public void Dispose() => Host.Terminate();
+        public void Dispose() { Host.Terminate(); Directory.Delete(_config, true); }
     }
 
     [CollectionDefinition("host")]
