@@ -348,7 +348,7 @@ namespace Telrarex.Styles
         [SibCategory("Overridable"),
         SibDisplayName("Color"),
         TypeConverter(typeof(ColorConverter)),
-        Editor(typeof(Telrarex.UI.ColorEditor), typeof(UITypeEditor))]
+        Editor(typeof(ColorEditor), typeof(UITypeEditor))]
         public Autodesk.AutoCAD.Colors.Color Color {
             get { return _color; }
             set { _color = value; }
