@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Runtime;
 using Microsoft.Win32;
 using Xunit;
 
@@ -132,11 +131,14 @@ namespace Telrarex.Tests
             Assert.Contains(Bin + @"\Help", support);
             Assert.Contains(Bin + @"\Support", support);
 
-            var ogp = Application.ContextMenus.Single(c => c.cls == RXObject.GetClass(typeof(BlockReference))).menu.MenuItems.Single();
-            Assert.Equal("Edit orthogonal grid plan", ogp.Text);
-            _f.Host.NewDrawing();
-            ogp.PerformClick();
-            Assert.Contains("Command: sibOGPEdit", _f.Host.RunScript(""));
+            // right-click on the grid: its item runs sibOGPEdit on it (axis 3 follows axis 2 to 9000); a circle has no SPDS item
+            var runs = _f.Run("sibOrthogonalGridPlan\n0,0\n3\n6000\n2\n5000\nRIGHTCLICK\nL\nEdit orthogonal grid plan\nV\n1\n01\n3000\n" +
+                              "CIRCLE\n50000,0\n100\nRIGHTCLICK\nL\n").Split(new[] { "Command: " }, StringSplitOptions.None);
+            Assert.Contains("item: Edit orthogonal grid plan", runs[2]);
+            Assert.StartsWith("sibOGPEdit", runs[3]);
+            Assert.Contains("line 9000.000,5005.000 9000.000,-20.000", runs[3]);
+            Assert.Contains("no plug-in items", runs[5]);
+            Assert.DoesNotContain("item:", runs[5]);
         }
 
         [Fact]
