@@ -318,7 +318,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             idMap.Add(new IdPair(ObjectId, c.ObjectId, true));
             return c;
         }
-        protected internal virtual DBObject SubWblockClone(RXObject owner, IdMapping idMap, bool isPrimary) => SubDeepClone(owner as DBObject, idMap, isPrimary);
+        /// <summary>Into another drawing (the owner that drawing, or one of its objects) the copy goes as WblockCloneObjects copies.</summary>
+        protected internal virtual DBObject SubWblockClone(RXObject owner, IdMapping idMap, bool isPrimary) =>
+            owner is Database || owner is DBObject o && o.Database != Database ? Cloner.CloneInto(ObjectId, owner as DBObject, idMap, idMap.DuplicateRecordCloning).Obj : SubDeepClone(owner as DBObject, idMap, isPrimary);
         public override void Dispose() { base.Dispose(); }
     }
 
@@ -331,7 +333,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class DBDictionary : DBObject, IEnumerable
     {
-        internal readonly SortedDictionary<string, ObjectId> Entries = new SortedDictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
+        internal SortedDictionary<string, ObjectId> Entries = new SortedDictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
         public bool TreatElementsAsHard { get; set; }
         public int Count => Entries.Count;
         public bool Contains(string key) => Entries.ContainsKey(key);
@@ -351,7 +353,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId this[string key] => GetAt(key);
         public DbDictionaryEnumerator GetEnumerator() => new DbDictionaryEnumerator(Entries.Where(e => !e.Value.IsErased).ToList());
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        protected internal override void CloneState(DBObject source) { }
+        protected internal override void CloneState(DBObject source) { Entries = new SortedDictionary<string, ObjectId>(Entries, StringComparer.OrdinalIgnoreCase); }
+        /// <summary>Cloned into another drawing, a dictionary takes copies of its entries along.</summary>
+        internal override void TranslateIds(Func<ObjectId, ObjectId> map) { foreach (var k in Entries.Keys.ToList()) Entries[k] = map(Entries[k]); }
     }
 
     public class DbDictionaryEnumerator : ListEnumerator<DBDictionaryEntry>

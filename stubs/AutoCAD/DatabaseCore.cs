@@ -116,6 +116,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Ucsydir { get; set; } = Vector3d.YAxis;
         public Point2d Plimmin { get; set; } = new Point2d(0, 0);
         public Point2d Plimmax { get; set; } = new Point2d(420, 297);
+        public Point3d Insbase { get; set; }
         public bool DisableUndoRecording(bool disable) { var was = !UndoRecording; UndoRecording = !disable; return was; }
         public bool UndoRecording { get; set; } = true;
         public AnnotationScale Cannoscale { get => ObjectContextManager.Scales.CurrentContext as AnnotationScale; set => ObjectContextManager.Scales.CurrentContext = value; }
@@ -178,15 +179,34 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         // ---- cloning between databases ----
-        public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
+        public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation) =>
+            CloneTo(identifiers, id, mapping, cloning, DeepCloneType.WblockObjects);
+        void CloneTo(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, DeepCloneType context)
         {
             var dest = id.Database;
             mapping.OriginalDatabase = this; mapping.DestinationDatabase = dest; mapping.DuplicateRecordCloning = cloning;
-            mapping.DeepCloneContext = DeepCloneType.WblockObjects;
+            mapping.DeepCloneContext = context;
+            if (!mapping.Contains(NamedObjectsDictionaryId)) mapping.Add(new IdPair(NamedObjectsDictionaryId, dest.NamedObjectsDictionaryId, false)); // merged, not copied
             dest.BeginDeepClone?.Invoke(dest, new IdMappingEventArgs(mapping));
             foreach (ObjectId src in identifiers) Cloner.CloneInto(src, id.Obj, mapping, cloning);
             dest.BeginDeepCloneTranslation?.Invoke(dest, new IdMappingEventArgs(mapping));
             dest.DeepCloneEnded?.Invoke(dest, new IdMappingEventArgs(mapping));
+        }
+        /// <summary>WBLOCK of objects: a new drawing holding their copies.</summary>
+        public Database Wblock(ObjectIdCollection outObjIds, Point3d basePoint)
+        {
+            var dest = new Database(true, true) { Insbase = basePoint };
+            CloneTo(outObjIds, dest.CurrentSpaceId, new IdMapping(), DuplicateRecordCloning.Ignore, DeepCloneType.Wblock);
+            return dest;
+        }
+        /// <summary>INSERT of a drawing: its model space becomes a new block of this one, based at its Insbase.</summary>
+        public ObjectId Insert(string blockName, Database dataBase, bool preserveSourceDatabase)
+        {
+            var btr = new BlockTableRecord { Name = blockName, Origin = dataBase.Insbase };
+            ((SymbolTable)BlockTableId.Obj).Add(btr);
+            var ids = new ObjectIdCollection(((BlockTableRecord)dataBase.CurrentSpaceId.Obj).Entities.Where(e => !e.IsErased).ToArray());
+            dataBase.CloneTo(ids, btr.ObjectId, new IdMapping(), DuplicateRecordCloning.Ignore, preserveSourceDatabase ? DeepCloneType.InsertCopy : DeepCloneType.Insert);
+            return btr.ObjectId;
         }
         public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferTranslation)
         {
@@ -230,6 +250,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             else
             {
                 var dictOwner = owner as DBDictionary ?? (o.OwnerId.Obj is DBDictionary sd ? (DBDictionary)CloneInto(sd.ObjectId, null, map, cloning).Obj : null);
+                // as for table records: an entry of that name the target dictionary has already is kept (unless Replace);
+                // a dictionary kept so takes the entries it lacks
+                if (dictOwner != null && o.OwnerId.Obj is DBDictionary named && cloning != DuplicateRecordCloning.Replace
+                    && named.NameAt(src) is string key && dictOwner.Entries.TryGetValue(key, out var have) && have.Database == dest && !have.IsErased)
+                {
+                    map.Add(new IdPair(src, have, false));
+                    if (o is DBDictionary from && have.Obj is DBDictionary into) foreach (var e in from.Entries.Values.Where(e => !e.IsErased).ToList()) CloneInto(e, into, map, cloning);
+                    return have;
+                }
                 dest.AddObject(copy, dictOwner?.ObjectId ?? ObjectId.Null);
                 map.Add(new IdPair(src, copy.ObjectId, true));
                 if (dictOwner != null && o.OwnerId.Obj is DBDictionary srcDict) dictOwner.Entries[srcDict.NameAt(src)] = copy.ObjectId;

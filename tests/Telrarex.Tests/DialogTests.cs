@@ -144,6 +144,40 @@ namespace Telrarex.Tests
         }
 
         [Fact]
+        public void WblockAndInsertCarryTheDrawingStylesOfALevelMarkAndAChainLeader()
+        {
+            // the mark's style of its own (from the palette) edited in sibStyles to gap 3; with a chain leader, WBLOCK to a file
+            SaveGapInPalette(OpenPaletteOnNewLevelMark(), "2");
+            var mark = new Guid((string)LastEntity(_f.Host.Document.Database).GetXDataForApplication("Telrarex").AsArray()[3].Value);
+            RunWithForm("sibStyles\n", "StylesForm", form =>
+            {
+                var tree = Find<TreeView>(form, "treeView");
+                tree.SelectedNode = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>())
+                    .Single(n => n.Tag != null && ((Telrarex.Styles.Style)n.Tag.GetType().GetProperty("Style").GetValue(n.Tag)).Id == mark);
+                SetGridValue(Find<PropertyGrid>(form, "propertyGrid"), "Gap", "3");
+                Find<CheckBox>(form, "checkBox_ApplyToAll").Checked = true;
+                Find<Button>(form, "button_Save").PerformClick();
+            });
+            var file = Path.Combine(_dir, "carried.dwg");
+            _f.Host.RunScript("sibChainLeader\n30,0\n40,0\n\n50,10\n*cancel*\nWBLOCK\n15,6.5\n40,0\n\n0,0\n" + file + "\n");
+            var space = (BlockTableRecord)_f.Host.Document.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
+            var used = space.Cast<ObjectId>().Select(id => (string)((Entity)id.GetObject(OpenMode.ForRead)).GetXDataForApplication("Telrarex").AsArray()[3].Value).ToList();
+            ICollection<string> inFile;
+            using (var saved = new Database(false, true)) { saved.ReadDwgFile(file, FileShare.Read, true, ""); inFile = StyleTests.DrawingStyles(saved).Keys; }
+            Assert.All(used, g => Assert.Contains(g, inFile));
+
+            // a new drawing that has a chain leader already: INSERT the file, EXPLODE it; each style kept once
+            var exploded = _f.Run("sibChainLeader\n100,0\n110,0\n\n120,10\n*cancel*\nINSERT\n" + file + "\n200,100\nEXPLODE\nL\n")
+                .Split(new[] { "Command: EXPLODE" }, StringSplitOptions.None)[1];
+            Assert.Matches("class=LevelMarkOnPlan style=\"Level mark on plan[^[\"]*\" \\{" + used[0] + "\\}", exploded); // named: the drawing has it
+            Assert.Contains("line 208.500,106.500 226.750,106.500", exploded);
+            Assert.Contains("class=ChainLeader style=\"Chain leader [Predefined]\" {" + used[1] + "}", exploded);
+            var db = _f.Host.Document.Database;
+            Assert.All(inFile, g => Assert.Contains(g, StyleTests.DrawingStyles(db).Keys)); // the ones no entity uses too
+            Assert.All(used, g => Assert.Single(db.Objects.OfType<Xrecord>(), x => !x.IsErased && x.Data?.AsArray()[0].Value is string xml && xml.Contains("Id=\"" + g + "\"")));
+        }
+
+        [Fact]
         public void OptionsFormSavesAChangedOptionToOptionsXml()
         {
             var old = (bool)OptionsType.GetProperty("ApplyToAllDrawings").GetValue(_options);

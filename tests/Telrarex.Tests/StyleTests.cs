@@ -65,7 +65,7 @@ namespace Telrarex.Tests
             Assert.Equal(4.5, (double)back.GetType().GetProperty("TextHeight").GetValue(back));
         }
 
-        static Dictionary<string, string> DrawingStyles(Database db)
+        internal static Dictionary<string, string> DrawingStyles(Database db)
         {
             var nod = (DBDictionary)db.NamedObjectsDictionaryId.GetObject(OpenMode.ForRead);
             var styles = (DBDictionary)((DBDictionary)nod.GetAt("Telrarex").GetObject(OpenMode.ForRead)).GetAt("Styles").GetObject(OpenMode.ForRead);
