@@ -17,11 +17,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
     public class DocumentLockModeWillChangeEventArgs : EventArgs
     {
-        public DocumentLockModeWillChangeEventArgs(Document d, string command) { Document = d; GlobalCommandName = command; }
         public Document Document { get; }
         public string GlobalCommandName { get; }
     }
-    public delegate void DocumentLockModeWillChangeEventHandler(object sender, DocumentLockModeWillChangeEventArgs e);
     public class SystemVariableChangedEventArgs : EventArgs { public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; } public string Name { get; } public bool Changed { get; } }
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
     public enum DocumentLockMode { NotLocked = 0, Write = 4 }
@@ -61,7 +59,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentActivated;
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
-        public event DocumentLockModeWillChangeEventHandler DocumentLockModeWillChange;
         public IEnumerator GetEnumerator() => _docs.GetEnumerator();
         /// <summary>Makes a new drawing the active document, raising the events AutoCAD raises.</summary>
         internal Document Add(Database db, string name)
@@ -168,8 +165,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static object AcadApplication { get; } = new AcadApplicationObject();
         public static object Preferences { get; } = new AcadPreferences();
         public static event SystemVariableChangedEventHandler SystemVariableChanged;
-        public static event EventHandler QuitWillStart;
-        public static event EventHandler Idle;
 
         public static object GetSystemVariable(string name)
         {

@@ -33,8 +33,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Equals(object obj) => obj is Handle h && h.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value.ToString("X");
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
     }
 
     /// <summary>An id names one object of one database; Null names none.</summary>
@@ -54,15 +52,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public IntPtr OldIdPtr => Obj == null ? IntPtr.Zero : Obj.UnmanagedObject;
         public DBObject GetObject(OpenMode mode) => Database.TransactionManager.GetObject(this, mode);
         public DBObject GetObject(OpenMode mode, bool openErased) => Database.TransactionManager.GetObject(this, mode, openErased);
-        public DBObject Open(OpenMode mode) => GetObject(mode, false);
         public bool Equals(ObjectId other) => ReferenceEquals(Slot, other.Slot);
         public override bool Equals(object obj) => obj is ObjectId id && Equals(id);
         public override int GetHashCode() => Slot == null ? 0 : Slot.GetHashCode();
         public int CompareTo(ObjectId other) => Handle.Value.CompareTo(other.Handle.Value);
         public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
         public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
-        public static bool operator <(ObjectId a, ObjectId b) => a.CompareTo(b) < 0;
-        public static bool operator >(ObjectId a, ObjectId b) => a.CompareTo(b) > 0;
         public override string ToString() => "(" + Handle.Value + ")";
     }
 
@@ -77,11 +72,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => _ids.Count;
         public ObjectId this[int i] { get => _ids[i]; set => _ids[i] = value; }
         public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
-        public void Remove(ObjectId id) => _ids.Remove(id);
-        public void RemoveAt(int i) => _ids.RemoveAt(i);
-        public bool Contains(ObjectId id) => _ids.Contains(id);
-        public int IndexOf(ObjectId id) => _ids.IndexOf(id);
-        public void Clear() => _ids.Clear();
         public void CopyTo(ObjectId[] array, int index) => _ids.CopyTo(array, index);
         public IEnumerator GetEnumerator() => _ids.GetEnumerator();
     }
@@ -92,12 +82,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => _objs.Count;
         public DBObject this[int i] { get => _objs[i]; set => _objs[i] = value; }
         public int Add(DBObject o) { _objs.Add(o); return _objs.Count - 1; }
-        public void Remove(DBObject o) => _objs.Remove(o);
         public void RemoveAt(int i) => _objs.RemoveAt(i);
-        public bool Contains(DBObject o) => _objs.Contains(o);
-        public int IndexOf(DBObject o) => _objs.IndexOf(o);
         public void Clear() => _objs.Clear();
-        public void CopyTo(DBObject[] array, int index) => _objs.CopyTo(array, index);
         public IEnumerator GetEnumerator() => _objs.GetEnumerator();
         public void Dispose() { }
     }
@@ -171,7 +157,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DeepCloneType DeepCloneContext { get; internal set; }
         public DuplicateRecordCloning DuplicateRecordCloning { get; internal set; }
         public IEnumerator GetEnumerator() => Pairs.Values.GetEnumerator();
-        public void CopyTo(IdPair[] array, int index) => Pairs.Values.CopyTo(array, index);
     }
     public enum DeepCloneType { Copy = 0, Explode = 1, Block = 2, Xref = 3, Wblock = 4, Insert = 5, WblockObjects = 6, InsertNoErase = 7, InsertCopy = 8 }
 
@@ -224,9 +209,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void UpgradeOpen() { Mode = OpenMode.ForWrite; }
         public void DowngradeOpen() { Mode = OpenMode.ForRead; }
         public void RecordGraphicsModified(bool setModified) { if (setModified) RaiseModified(); }
-        public void Close() { var ov = Overrule.Find<ObjectOverrule>(this); if (ov != null) Overrule.Run(ov, this, () => ov.Close(this)); else SubClose(); }
-        public void Cancel() { }
-        protected internal virtual void SubClose() { }
 
         public void Erase() => Erase(true);
         public void Erase(bool erasing)

@@ -304,7 +304,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Name => "ACDB_ANNOTATIONSCALES";
         public ObjectContext CurrentContext { get; set; }
         public void AddContext(ObjectContext context) => Items.Add(context);
-        public bool HasContext(string name) => Items.Any(c => c.Name == name);
         public ObjectContext GetContext(string name) => Items.FirstOrDefault(c => c.Name == name);
         public System.Collections.IEnumerator GetEnumerator() => Items.GetEnumerator();
     }

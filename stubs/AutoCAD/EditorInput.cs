@@ -360,9 +360,7 @@ namespace Autodesk.AutoCAD.EditorInput
             jig.RunUpdate(Document.Database);
             return new PromptResult(PromptStatus.OK, res?.StringResult);
         }
-        public PromptResult Drag(SelectionSet selection, string message, DragCallback callback) => new PromptResult(PromptStatus.Cancel, null);
     }
-    public delegate SamplerStatus DragCallback(Point3d current, ref Matrix3d transformation);
 
     public class JigPromptOptions
     {

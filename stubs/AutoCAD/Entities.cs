@@ -171,7 +171,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => _items.Count;
         public BulgeVertex this[int i] { get => _items[i]; set => _items[i] = value; }
         public int Add(BulgeVertex v) { _items.Add(v); return _items.Count - 1; }
-        public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -202,7 +201,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) => _v.Insert(index, new Vtx { P = pt, Bulge = bulge, Sw = startWidth, Ew = endWidth });
         public void RemoveVertexAt(int index) => _v.RemoveAt(index);
-        public void Reset(bool reuse, int vertices) { if (!reuse) _v.Clear(); else if (vertices < _v.Count) _v.RemoveRange(vertices, _v.Count - vertices); }
         public Point2d GetPoint2dAt(int index) => _v[index].P;
         public Point3d GetPoint3dAt(int index) => W(_v[index].P);
         public void SetPointAt(int index, Point2d pt) => _v[index].P = pt;
@@ -317,7 +315,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public override Point3d GetClosestPointTo(Point3d p, bool extend) => GetPointAtParameter(GetParameterAtPoint(p));
         public override Plane GetPlane() => new Plane(_v.Count > 0 ? GetPoint3dAt(0) : Point3d.Origin + Normal * Elevation, Normal);
-        public override Curve3d GetGeCurve() => null;
         protected internal override IEnumerable<Curve3d> Outline()
         {
             for (int i = 0; i < Segs; i++)
@@ -403,8 +400,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if ((m & ObjectSnapModes.ModeEnd) != 0) foreach (var p in GripPointsOf()) pts.Add(p);
             if ((m & ObjectSnapModes.ModeMid) != 0) for (int i = 0; i < Segs; i++) pts.Add(PointOnSeg(i, 0.5));
         }
-        public void ConvertFrom(Entity entity, bool transferId) { }
-        public Entity ConvertTo(bool transferId) => (Entity)Clone();
     }
 
     /// <summary>Multiline text. Text is the plain text of Contents (MText codes removed).</summary>

@@ -69,8 +69,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => _items.Count;
         public GripData this[int i] { get => _items[i]; set => _items[i] = value; }
         public int Add(GripData g) { _items.Add(g); return _items.Count - 1; }
-        public void Remove(GripData g) => _items.Remove(g);
-        public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -148,7 +146,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var ov = Overrule.Find<DrawableOverrule>(this);
             if (ov != null) Overrule.Run(ov, this, () => ov.ViewportDraw(this, vd)); else SubViewportDraw(vd);
         }
-        public int SetAttributes(DrawableTraits traits) { var ov = Overrule.Find<DrawableOverrule>(this); return ov != null ? Overrule.Run(ov, this, () => ov.SetAttributes(this, traits)) : SubSetAttributes(traits); }
 
         // ---- transforms ----
         public void TransformBy(Matrix3d transform)
@@ -179,16 +176,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var ov = Overrule.Find<TransformOverrule>(this);
             if (ov != null) Overrule.Run(ov, this, () => ov.Explode(this, entitySet)); else SubExplode(entitySet);
         }
-        public bool CloneMeForDragging()
-        {
-            var ov = Overrule.Find<TransformOverrule>(this);
-            return ov != null ? Overrule.Run(ov, this, () => ov.CloneMeForDragging(this)) : true;
-        }
-        public bool HideMeForDragging()
-        {
-            var ov = Overrule.Find<TransformOverrule>(this);
-            return ov != null ? Overrule.Run(ov, this, () => ov.HideMeForDragging(this)) : true;
-        }
         protected internal virtual void SubTransformBy(Matrix3d transform) { }
         protected internal virtual Entity SubGetTransformedCopy(Matrix3d transform) { var c = (Entity)Clone(); c.TransformBy(transform); return c; }
         protected internal virtual void SubExplode(DBObjectCollection entitySet) { throw new Exception(ErrorStatus.NotApplicable); }
@@ -218,18 +205,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (ov != null) Overrule.Run(ov, this, () => ov.MoveGripPointsAt(this, indices, offset));
             else SubMoveGripPointsAt(indices, offset);
         }
-        public void GetStretchPoints(Point3dCollection stretchPoints)
-        {
-            var ov = Overrule.Find<GripOverrule>(this);
-            if (ov != null) Overrule.Run(ov, this, () => ov.GetStretchPoints(this, stretchPoints));
-            else foreach (var p in GripPointsOf()) stretchPoints.Add(p);
-        }
-        public void MoveStretchPointsAt(IntegerCollection indices, Vector3d offset)
-        {
-            var ov = Overrule.Find<GripOverrule>(this);
-            if (ov != null) Overrule.Run(ov, this, () => ov.MoveStretchPointsAt(this, indices, offset));
-            else SubMoveGripPointsAt(indices, offset);
-        }
         public void OnGripStatusChanged(GripStatus status)
         {
             var ov = Overrule.Find<GripOverrule>(this);
@@ -256,11 +231,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var ov = Overrule.Find<OsnapOverrule>(this);
             if (ov != null) Overrule.Run(ov, this, () => ov.GetObjectSnapPoints(this, snapMode, new IntPtr(gsSelectionMark), pickPoint, lastPoint, viewTransform, snapPoints, geometryIds));
             else SubGetObjectSnapPoints(snapMode, pickPoint, lastPoint, snapPoints);
-        }
-        public bool IsContentSnappable()
-        {
-            var ov = Overrule.Find<OsnapOverrule>(this);
-            return ov != null ? Overrule.Run(ov, this, () => ov.IsContentSnappable(this)) : false;
         }
         protected internal virtual void SubGetObjectSnapPoints(ObjectSnapModes snapMode, Point3d pickPoint, Point3d lastPoint, Point3dCollection snapPoints)
         {
@@ -291,12 +261,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         protected internal virtual void SubList() => Autodesk.AutoCAD.ApplicationServices.HostOutput.Write(ListText());
         internal string ListText() => GetType().Name.ToUpperInvariant() + "  Layer: \"" + Layer + "\"  Handle = " + Handle + "\n";
-        public Guid GetClassID()
-        {
-            var ov = Overrule.Find<PropertiesOverrule>(this);
-            return ov != null ? Overrule.Run(ov, this, () => ov.GetClassID(this)) : SubGetClassID();
-        }
-        protected internal virtual Guid SubGetClassID() => Guid.Empty;
 
         public virtual void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
         {
@@ -314,7 +278,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The entity's outline as geometry curves (for intersections).</summary>
         internal protected virtual IEnumerable<Curve3d> Outline() => Enumerable.Empty<Curve3d>();
 
-        public void Draw() { }
         public virtual Plane GetPlane() => new Plane(Point3d.Origin, Vector3d.ZAxis);
         /// <summary>The annotation scales (by name) an annotative entity supports; a new list on each change, so clones don't share it.</summary>
         internal List<string> AnnoScales = new List<string>();
@@ -348,7 +311,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
     public abstract class ObjectOverrule : Overrule
     {
-        public virtual void Close(DBObject dbObject) => dbObject.SubClose();
+        public virtual void Close(DBObject dbObject) { }
         public virtual DBObject DeepClone(DBObject dbObject, DBObject ownerObject, IdMapping idMap, bool isPrimary) => dbObject.SubDeepClone(ownerObject, idMap, isPrimary);
         public virtual DBObject WblockClone(DBObject dbObject, RXObject ownerObject, IdMapping idMap, bool isPrimary) => dbObject.SubWblockClone(ownerObject, idMap, isPrimary);
         public virtual void Erase(DBObject dbObject, bool erasing) { }
@@ -357,7 +320,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
     public abstract class PropertiesOverrule : Overrule
     {
-        public virtual Guid GetClassID(DBObject dbObject) => (dbObject as Entity)?.SubGetClassID() ?? Guid.Empty;
+        public virtual Guid GetClassID(DBObject dbObject) => Guid.Empty;
         public virtual void List(Entity entity) => entity.SubList();
     }
     public abstract class OsnapOverrule : Overrule

@@ -23,7 +23,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         internal virtual void DispatchViewportDraw(ViewportDraw vd) => SubViewportDraw(vd);
         protected internal virtual bool SubWorldDraw(WorldDraw wd) => true;
         protected internal virtual void SubViewportDraw(ViewportDraw vd) { }
-        protected internal virtual int SubSetAttributes(DrawableTraits traits) => 0;
         protected internal virtual int SubViewportDrawLogicalFlags(ViewportDraw vd) => 0;
     }
 
@@ -162,7 +161,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         public virtual bool WorldDraw(Drawable drawable, WorldDraw wd) => drawable.SubWorldDraw(wd);
         public virtual void ViewportDraw(Drawable drawable, ViewportDraw vd) => drawable.SubViewportDraw(vd);
-        public virtual int SetAttributes(Drawable drawable, DrawableTraits traits) => drawable.SubSetAttributes(traits);
+        public virtual int SetAttributes(Drawable drawable, DrawableTraits traits) => 0;
         public virtual int ViewportDrawLogicalFlags(Drawable drawable, ViewportDraw vd) => drawable.SubViewportDrawLogicalFlags(vd);
     }
 }

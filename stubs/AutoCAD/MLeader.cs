@@ -128,7 +128,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetVertex(int leaderLineIndex, int index, Point3d point) => Line(leaderLineIndex).V[index] = point;
         public void AddFirstVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).V.Insert(0, point);
         public void AddLastVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).V.Add(point);
-        public void RemoveLastVertex(int leaderLineIndex) { var l = Line(leaderLineIndex); l.V.RemoveAt(l.V.Count - 1); }
 
         public void SetDogleg(int leaderIndex, Vector3d direction) => Leader(leaderIndex).Dogleg = direction;
         public double GetDoglegLength(int leaderIndex) { var d = Leader(leaderIndex).DoglegLength; return d < 0 ? DoglegLength : d; }

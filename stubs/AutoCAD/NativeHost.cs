@@ -78,7 +78,7 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>AutoCAD's predefined arrowhead blocks: unit size, tip at the origin, body along −X.</summary>
     internal static class Arrows
     {
-        static readonly string[] Names = { "_None", "_Open", "_Open90", "_Open30", "_Dot", "_DotSmall", "_DotBlank", "_Closed", "_ClosedBlank", "_Oblique", "_ArchTick", "_Small", "_Origin", "_Integral" };
+        static readonly string[] Names = { "_None", "_Open", "_Open90", "_Dot" }; // the ones the plug-in's arrowheads name
         internal static bool IsBuiltIn(string name) => name == "" || Names.Any(n => string.Equals(n, BlockName(name), StringComparison.OrdinalIgnoreCase));
         internal static string BlockName(string name) => name == "" ? "" : (name.StartsWith("_") ? name : "_" + name);
         internal static BlockTableRecord Create(Database db, string name)
@@ -90,12 +90,7 @@ namespace Autodesk.AutoCAD.Runtime
             {
                 case "_OPEN": btr.AppendEntity(new Line(P(-1, 1.0 / 6), P(0, 0))); btr.AppendEntity(new Line(P(0, 0), P(-1, -1.0 / 6))); break;
                 case "_OPEN90": btr.AppendEntity(new Line(P(-0.5, 0.5), P(0, 0))); btr.AppendEntity(new Line(P(0, 0), P(-0.5, -0.5))); break;
-                case "_OPEN30": btr.AppendEntity(new Line(P(-1, 0.268), P(0, 0))); btr.AppendEntity(new Line(P(0, 0), P(-1, -0.268))); break;
-                case "_DOT": case "_DOTSMALL": case "_DOTBLANK": case "_ORIGIN": btr.AppendEntity(new Circle(Point3d.Origin, Vector3d.ZAxis, btr.Name.ToUpperInvariant() == "_DOTSMALL" ? 0.125 : 0.25)); break;
-                case "_OBLIQUE": case "_ARCHTICK": btr.AppendEntity(new Line(P(-0.5, -0.5), P(0.5, 0.5))); break;
-                case "_CLOSED": case "_CLOSEDBLANK": case "_SMALL":
-                    btr.AppendEntity(new Line(P(-1, 1.0 / 6), P(0, 0))); btr.AppendEntity(new Line(P(0, 0), P(-1, -1.0 / 6))); btr.AppendEntity(new Line(P(-1, -1.0 / 6), P(-1, 1.0 / 6))); break;
-                case "_INTEGRAL": btr.AppendEntity(new Arc(P(0.44, -0.09), 0.45, 1.77, 2.94)); btr.AppendEntity(new Arc(P(-0.44, 0.09), 0.45, 4.91, 6.08)); break;
+                case "_DOT": btr.AppendEntity(new Circle(Point3d.Origin, Vector3d.ZAxis, 0.25)); break;
             }
             return btr;
         }

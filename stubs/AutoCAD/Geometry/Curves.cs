@@ -222,7 +222,6 @@ namespace Autodesk.AutoCAD.Geometry
         public PointOnCurve2d GetClosestPointTo(Point2d p) => new PointOnCurve2d(P2(G.GetClosestPointTo(P3(p)).Point));
         public double GetParameterOf(Point2d p) => G.GetParameterOf(P3(p));
         public double GetLength(double fromParameter, double toParameter) => G.Length(fromParameter, toParameter);
-        public bool IsOn(Point2d p) => G.IsOn(P3(p));
     }
 
     public sealed class PointOnCurve2d
