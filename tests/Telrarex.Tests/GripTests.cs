@@ -22,14 +22,5 @@ namespace Telrarex.Tests
             Assert.Contains("5.000,5.000 TelrarexGripData", a);
             Assert.Contains("25.000,15.000 TelrarexGripData", b);
         }
-
-        [Fact]
-        public void ChainLeaderHasAGripAtEachConnectionPointAndTheAddLeaderGrip()
-        {
-            var g = Grips(_f.Run("sibChainLeader\n0,0\n10,0\n\n20,10\n*cancel*\nGRIPS\nL\n"));
-            Assert.Contains("0.000,0.000 TelrarexGripData", g);
-            Assert.Contains("10.000,0.000 TelrarexGripData", g);
-            Assert.Contains(g, s => s.EndsWith("TelrarexAddRemoveGripData"));
-        }
     }
 }

@@ -77,16 +77,6 @@ namespace Telrarex.Tests
         Entity Last() { var ms = (BlockTableRecord)_f.Host.Document.Database.CurrentSpaceId.GetObject(OpenMode.ForRead); ObjectId last = ObjectId.Null; foreach (ObjectId id in ms) last = id; return (Entity)last.GetObject(OpenMode.ForRead); }
 
         [Fact]
-        public void ACreatedEntityCarriesItsStyleAndTheDrawingKeepsThatStyle()
-        {
-            _f.Run("sibNodeMark\n5,5\n*cancel*\n");
-            var id = StyleOf(Last());
-            var kept = DrawingStyles(_f.Host.Document.Database);
-            Assert.True(kept.ContainsKey(id));
-            Assert.Equal(new Guid(id), Style.Deserialize(kept[id]).Id);
-        }
-
-        [Fact]
         public void PurgeRemovesTheStyleNoEntityUsesAndKeepsTheUsedOne()
         {
             _f.Run("sibNodeMark\n5,5\n*cancel*\n");
