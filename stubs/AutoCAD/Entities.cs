@@ -463,7 +463,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var tl = TopLeft(); var x = Direction.GetNormal(); var y = Normal.CrossProduct(x);
             var lines = Lines;
             for (int i = 0; i < lines.Length; i++)
-                wd.Geometry.Text(lines[i], tl - y * (TextHeight * (1 + i * 1.667 * LineSpacingFactor)), TextHeight);
+                if (lines[i] != "") wd.Geometry.Text(lines[i], tl - y * (TextHeight * (1 + i * 1.667 * LineSpacingFactor)), TextHeight);
             return true;
         }
         protected internal override void SubTransformBy(Matrix3d m)
