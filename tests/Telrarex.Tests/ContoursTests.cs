@@ -18,6 +18,9 @@ namespace Telrarex.Tests
             Assert.Contains("Wipeout layer=0 class=Breaking", o);
             Assert.Contains("pline -3.000,10.000 12.500,10.000 13.750,15.000 16.250,5.000 17.500,10.000 33.000,10.000", o);
             Assert.Contains("pline 33.000,14.000 17.500,14.000 16.250,9.000 13.750,19.000 12.500,14.000 -3.000,14.000", o);
+            // drawn right to left: the mask still closes on its own first vertex
+            o = _f.Run("sibBreaking\n440,0\n400,0\n420,10\n");
+            Assert.Contains("polygon 400.000,0.000 417.500,0.000 418.750,5.000 421.250,-5.000 422.500,0.000 440.000,0.000 440.000,10.000 422.500,10.000 421.250,5.000 418.750,15.000 417.500,10.000 400.000,10.000 400.000,0.000 filled", o);
         }
 
         [Fact]

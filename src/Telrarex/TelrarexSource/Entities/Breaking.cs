@@ -595,7 +595,7 @@ namespace Telrarex.Entities
                         hl.Polyline.Add(bv);
                     }
 
-                    hl.Polyline.Add(new BulgeVertex(p1, 0));
+                    hl.Polyline.Add(new BulgeVertex(hl.Polyline[0].Vertex, 0));
 
                     Hatch hat;
                     hat = new Hatch();
