@@ -40,6 +40,15 @@ namespace Telrarex.Tests
         }
 
         [Fact]
+        public void RotateByANegativeAngleTurnsTheHoleSectorsAndScrewClockwise()
+        {
+            var o = After(_f.Run("sibHoleFilling\nS\nY\n0,0\n*cancel*\nROTATE\nL\n0,0\n-45\n"), "ROTATE");
+            Assert.Contains("arc 0.000,0.000 r=5.000 from 3.536,3.536 to -3.536,3.536 sector", o);
+            Assert.Contains("arc 0.000,0.000 r=5.000 from -3.536,-3.536 to 3.536,-3.536 sector", o);
+            Assert.Contains("arc 0.000,0.000 r=5.500 from 4.505,-3.155 to -3.155,-4.505", o);
+        }
+
+        [Fact]
         public void ScaleGrowsTheHoleThroughOverallScale()
         {
             var o = After(_f.Run(Hole + "SCALE\nL\n0,0\n2\n"), "SCALE");

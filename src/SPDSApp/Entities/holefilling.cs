@@ -164,7 +164,7 @@ namespace Telrarex.Entities
     {
       CoordinateSystem3d ocs = BaseEntity.GetPlane().GetCoordinateSystem();
       Vector3d zAxis = ocs.Xaxis.CrossProduct(ocs.Yaxis);
-      double ang = Direction.GetAsVector().GetAngleTo(new Vector3d(1,0,0));
+      double ang = new Vector3d(1,0,0).GetAngleTo(Direction.GetAsVector(), zAxis);
       xAxis = ocs.Xaxis.RotateBy(ang, zAxis);
       yAxis = ocs.Yaxis.RotateBy(ang, zAxis);
     }
@@ -316,7 +316,7 @@ namespace Telrarex.Entities
         }
         if (ShowScrew)
         {
-          double ang = hfStyle.ScrewAngle + (Direction.GetAsVector().GetAngleTo(new Vector3d(1,0,0)));
+          double ang = hfStyle.ScrewAngle + (new Vector3d(1,0,0).GetAngleTo(Direction.GetAsVector(), BaseEntity.Normal));
           entity = new Arc(BaseEntity.Center, BaseEntity.Normal, (BaseEntity.Radius + ScrewOffset) * OverallScale, ang, ang + 3*Math.PI/2.0);
           entity.SetPropertiesFrom(BaseEntity);
           entitySet.Add(entity);

@@ -88,6 +88,8 @@ namespace Autodesk.AutoCAD.Geometry
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public double GetAngleTo(Vector3d v) => Math.Atan2(CrossProduct(v).Length, DotProduct(v));
+        // 0..2π, counter-clockwise seen from the reference vector
+        public double GetAngleTo(Vector3d v, Vector3d reference) { double a = GetAngleTo(v); return reference.DotProduct(CrossProduct(v)) < 0 ? 2 * Math.PI - a : a; }
         public double AngleOnPlane(PlanarEntity plane) => Convert2d(plane).Angle;
         public Vector2d Convert2d(PlanarEntity plane) { plane.Solve(this, out double a, out double b); return new Vector2d(a, b); }
 
