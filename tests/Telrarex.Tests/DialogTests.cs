@@ -53,11 +53,15 @@ namespace Telrarex.Tests
             var timer = new Timer { Interval = 200 };
             timer.Tick += (s, e) =>
             {
+                // a message box fails the test and is answered No, so that the dialog still closes
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == "MessageBoxForm");
+                if (box != null) { error = error ?? new Exception("message box: " + box.Text); box.DialogResult = DialogResult.No; return; }
+                if (driven) return;
                 var form = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == formType && x.Visible);
                 if (form == null) { if (DateTime.Now > deadline) timer.Stop(); return; }
-                timer.Stop(); driven = true;
+                driven = true;
                 try { drive(form); } catch (Exception x) { error = x; }
-                if (form.Visible && form.Modal) form.Close();
+                if (form.Visible && form.Modal) form.BeginInvoke((Action)form.Close); // outside this tick, which a box would block
             };
             timer.Start();
             string output;
@@ -141,6 +145,32 @@ namespace Telrarex.Tests
             Assert.Matches("changed \\w+ MLeader layer=0 class=LevelMarkOnPlan style=\"Level mark on plan\"", change);
             Assert.Contains("line 8.500,6.500 26.750,6.500", change);
             Assert.True(File.Exists(Path.Combine(_dir, "UserProfile.xml")), "closing the editor saves the user profile");
+        }
+
+        [Fact]
+        public void StylesEditorEditsAPredefinedStyleThroughItsClone()
+        {
+            string predefinedId = _oldDefaultStyle.GetType().GetProperty("Id").GetValue(_oldDefaultStyle).ToString();
+            var output = RunWithForm("sibLevelMarkOnPlan\n10,10\nsibStyles\n", "StylesForm", form =>
+            {
+                var tree = Find<TreeView>(form, "treeView");
+                tree.SelectedNode = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Single(n => n.Text == "Level mark on plan [Predefined]");
+                var grid = Find<PropertyGrid>(form, "propertyGrid");
+                SetGridValue(grid, "TextHeight", "5");
+                Find<Button>(Find<Control>(form, "propertyCtrl"), "button_Cancel").PerformClick();
+                Assert.Equal(3.5, grid.SelectedObject.GetType().GetProperty("TextHeight").GetValue(grid.SelectedObject));
+                SetGridValue(grid, "TextHeight", "5");
+                Find<CheckBox>(form, "checkBox_ApplyToAll").Checked = true;
+                Find<Button>(form, "button_Save").PerformClick();
+            });
+            // the mark is re-pointed to the edited style (its own Id); the predefined style keeps its text height
+            var change = output.Split(new[] { "Command: sibStyles" }, StringSplitOptions.None)[1];
+            var edited = System.Text.RegularExpressions.Regex.Match(change, @"changed \w+ MLeader .*\{(.+)\}").Groups[1].Value;
+            Assert.NotEqual(predefinedId, edited);
+            Assert.Equal(3.5, _oldDefaultStyle.GetType().GetProperty("TextHeight").GetValue(_oldDefaultStyle));
+            var mark = _f.Host.RunScript("sibLevelMarkOnPlan\n50,50\n");
+            Assert.Contains("{" + edited + "}", mark);
+            Assert.Contains("h=5.000", mark);
         }
 
         [Fact]

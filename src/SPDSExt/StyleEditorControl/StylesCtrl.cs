@@ -1085,8 +1085,8 @@ namespace Telrarex.UI
 				return;
 			}
 			// no user directly modifies predefined styles
-			if (!style.IsPredefined)
-				style=style.Clone(false, true);
+			if (style.IsPredefined)
+				style=style.Clone(false);
 			StyleChanger changer = new StyleChanger(style);
 			changer.TreeNode=node;
 			node.Tag = changer;
