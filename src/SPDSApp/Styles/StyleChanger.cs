@@ -182,7 +182,7 @@ namespace Telrarex.Styles
             if (m_style.IsChanged)
             {
                 bool isDef = m_style.IsDefault;
-                if (!m_initialCopy.IsPredefined)
+                if (m_manager[m_initialCopy.Id] == null || !m_manager[m_initialCopy.Id].IsPredefined)
                 {
                     m_manager.Remove(m_initialCopy.Id, false);
                 }
