@@ -601,8 +601,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (IsSolidFill) wd.SubEntityTraits.FillType = FillType.FillAlways;
             foreach (var l in _loops)
-                if (l.Polyline.Cast<BulgeVertex>().Any(b => Math.Abs(b.Bulge) > 1e-12)) LoopCurve(l).SubWorldDraw(wd); // arcs, as the polyline draws them
+            {
+                var pl = LoopCurve(l);
+                if (pl.HasBulges) pl.SubWorldDraw(wd); // arcs, as the polyline draws them
                 else wd.Geometry.Polygon(new Point3dCollection(l.Polyline.Cast<BulgeVertex>().Select(b => W(b.Vertex)).ToArray()));
+            }
             wd.SubEntityTraits.FillType = FillType.FillNever;
             return true;
         }
