@@ -727,7 +727,7 @@ namespace Telrarex.Entities
         {
             double dAnnoScale = 1.0;
 
-            if (BaseEntity.Annotative != AnnotativeStates.NotApplicable)
+            if (BaseEntity.Annotative != AnnotativeStates.True)
             {
                 return dAnnoScale;
             }
@@ -1010,7 +1010,7 @@ namespace Telrarex.Entities
 
                 text.Position = new Point3d(sx, sy + textVOffset, sz);
                 
-                m_BB.AddExtents(text.Bounds.Value);
+                m_BB = text.Bounds.Value;
                 text.TransformBy(context.textTransform);
             }
             if (text2 != null)
@@ -1020,7 +1020,10 @@ namespace Telrarex.Entities
 
                 text2.Position = new Point3d(sx, sy - TextHeight - textVOffset, sz);
 
-                m_BB.AddExtents(text2.Bounds.Value);
+                if (text == null)
+                    m_BB = text2.Bounds.Value;
+                else
+                    m_BB.AddExtents(text2.Bounds.Value);
                 text2.TransformBy(context.textTransform);
             }
         }
