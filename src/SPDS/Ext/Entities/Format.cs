@@ -818,18 +818,25 @@ namespace Telrarex.Entities
                         }
                     }
 
-                    fText.TextString = data.FormatText;
                     Point3d location = new Point3d(xMaxI - 50, 1, 0);
-                    fText.Position = location;
-                    cText.TextString = data.CopyText;
+                    if (fText != null)
+                    {
+                        fText.TextString = data.FormatText;
+                        fText.Position = location;
+                    }
                     location = new Point3d(xMaxI - 120, 1, 0);
-                    cText.Position = location;
+                    if (cText != null)
+                    {
+                        cText.TextString = data.CopyText;
+                        cText.Position = location;
+                    }
 
                     trans.Commit();
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                Trace.WriteLine(ex.ToString());
             }
         }
 
