@@ -167,9 +167,15 @@ namespace Telrarex.Entities
             if (!m_bLoaded && !m_bLoading)
             {
                 m_bLoading = true;
-                LoadXProp();
-                m_bLoaded = true;
-                m_bLoading = false;
+                try
+                {
+                    LoadXProp();
+                    m_bLoaded = true;
+                }
+                finally
+                {
+                    m_bLoading = false;
+                }
             }
         }
 
