@@ -204,7 +204,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
 
         public override void GetObjectSnapPoints(ObjectSnapModes snapMode, IntPtr gsSelectionMark, Point3d pickPoint, Point3d lastPoint, Matrix3d viewTransform, Point3dCollection snapPoints, IntegerCollection geometryIds)
         {
-            double gap = (this.Style as LevelMarkOnPlanStyle).Gap;
+            double gap = (this.Style as LevelMarkOnPlanStyle).Gap * OverallScale;
 
             Plane graphPlane = new Plane(BaseEntity.GetPlane().PointOnPlane, BaseEntity.Normal);
 
@@ -215,7 +215,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                 DBText text = new DBText();
                 text.TextString = DisplayValue;
                 text.TextStyleId = BaseEntity.TextStyleId;
-                text.Height = this.TextHeight;
+                text.Height = this.TextHeight * OverallScale;
 
                 double textWidth = text.GeometricExtents.MaxPoint.X - text.GeometricExtents.MinPoint.X;
                 text.Position = ContentsPosition;
@@ -367,7 +367,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
         {
             Plane graphPlane = new Plane(BaseEntity.GetPlane().PointOnPlane, BaseEntity.Normal);
 
-            CoordinateSystem3d cs = graphPlane.GetCoordinateSystem();
+            CoordinateSystem3d cs = BaseEntity.GetPlane().GetCoordinateSystem();
             CoordinateSystem3d baseCS = BaseEntity.GetPlane().GetCoordinateSystem();
 
             double escaleOwner = new Vector3d(graphPlane, Vector2d.XAxis).Length;
@@ -384,6 +384,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
             double textWidth = text.GeometricExtents.MaxPoint.X - text.GeometricExtents.MinPoint.X;
             text.Normal = graphPlane.Normal;
             text.Position = ContentsPosition;
+            text.Rotation = cs.Xaxis.AngleOnPlane(graphPlane);
 
             entitySet.Add(text);
                         
