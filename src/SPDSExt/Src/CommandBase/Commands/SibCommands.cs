@@ -458,6 +458,10 @@ namespace Telrarex.Commands
                     {
                         while (NotAcceptAxisSymbols.Contains(nextSym.ToString()))
                             nextSym = (char)((int)nextSym + 1);
+                        if ((int)nextSym == small_en_z + 1)
+                            return GetNextSym((char)small_en_z);
+                        if ((int)nextSym == big_en_z + 1)
+                            return GetNextSym((char)big_en_z);
                     }
                     else
                         if (retIntVal == small_ru_ya)
