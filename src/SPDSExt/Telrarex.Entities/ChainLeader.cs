@@ -208,7 +208,7 @@ namespace Telrarex.Entities
                                 Point3d farLeader = cache.leaders[cache.iFarIndex];
                                 Vector3d vTraject = farLeader - newPos;
                                 bool bCollinear = false;
-                                if (dSnapDist > 0)
+                                if (dSnapDist > 0 && !cache.vArrowDir.IsZeroLength())
                                 {               // Try to snap contents pos to main leader  
                                         double crossLength = Math.Abs(vTraject.CrossProduct(cache.vArrowDir).DotProduct(cache.P.Normal));
                                         if (crossLength <= dSnapDist)
