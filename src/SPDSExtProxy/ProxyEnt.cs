@@ -27,7 +27,10 @@ namespace SpdsExtProxy
 		{
 			if (MasterId.IsNull || MasterId.IsErased)
 				return true;
-			return MasterId.GetObject(OpenMode.ForRead).WorldDraw(wd);
+			using (var tr = MasterId.Database.TransactionManager.StartOpenCloseTransaction())
+			{
+				return tr.GetObject(MasterId, OpenMode.ForRead).WorldDraw(wd);
+			}
 		}
 	}
 }
