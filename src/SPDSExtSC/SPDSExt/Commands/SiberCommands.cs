@@ -404,6 +404,7 @@ namespace Telrarex.Commands
 						{
 							if(transaction1 != null)
 							  transaction1.Dispose();
+							db.Dispose();
 						}
 					}
 					transaction.Commit();
