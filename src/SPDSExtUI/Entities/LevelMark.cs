@@ -363,6 +363,8 @@ namespace Telrarex.Entities
         public override void Explode(DBObjectCollection entitySet)
         {
             ILevelMarkStyle lStyle = Style as ILevelMarkStyle;
+            if (lStyle == null)
+                return;
 
             double lOverallScale = new Vector3d(BaseEntity.GetPlane(), Vector2d.XAxis).Length;
             Plane lPlane = new Plane(BaseEntity.GetPlane().PointOnPlane, BaseEntity.Normal);
