@@ -65,7 +65,7 @@ class AcDmUtils
     {
         idBlock = ObjectId.Null;
         IntPtr pObjectId = IntPtr.Zero;
-        ErrorStatus es = (ErrorStatus)getArrowId(name, ref pObjectId, Db.UnmanagedObject);
+        ErrorStatus es = (ErrorStatus)findArrowId(name, ref pObjectId, Db.UnmanagedObject);
         if (es != ErrorStatus.OK)
             return false;
         idBlock = new ObjectId(pObjectId);
