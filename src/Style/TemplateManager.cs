@@ -214,7 +214,7 @@ namespace Telrarex.Styles
                                     {
                                         ObjectId destId = GetContainerId(db, pair.Key);
                                         if (!destId.IsNull)
-                                            db.WblockCloneObjects(insertIds, destId, ids,
+                                            dbTemplate.WblockCloneObjects(insertIds, destId, ids,
                                                 DuplicateRecordCloning.Ignore, false);
                                     }
                                 }
