@@ -48,8 +48,8 @@ namespace Telrarex.Commands
                 List<int> oldVertMarkCount = new List<int>();
                 using (trans)
                 {
-                    BlockReference ogp = (BlockReference)trans.GetObject(objId, OpenMode.ForRead);
-                    ResultBuffer buffer = ogp.GetXDataForApplication(TelrarexApp.AppName);
+                    BlockReference ogp = trans.GetObject(objId, OpenMode.ForRead) as BlockReference;
+                    ResultBuffer buffer = ogp == null ? null : ogp.GetXDataForApplication(TelrarexApp.AppName);
 
                     if (buffer == null)
                     {
@@ -139,6 +139,8 @@ namespace Telrarex.Commands
                 #region 2 step request number of axis
                 int axisIndex = 0;
                 PromptIntegerOptions pIntOpts = new PromptIntegerOptions(Telrarex.Properties.Resources.OGPAxisNumber);
+                pIntOpts.LowerLimit = 0;
+                pIntOpts.UpperLimit = (orien == OrthogonalGridPlan.AxisOrientation.Horizontal ? horNum : vertNum) - 1;
                 PromptIntegerResult pIntRes = ed.GetInteger(pIntOpts);
                 if (pIntRes.Status != PromptStatus.OK)
                 {
