@@ -43,6 +43,7 @@ namespace Telrarex.Entities
     {
       public Extents3d BB;
       public Matrix3d Transform;
+      private bool m_empty;
       public Mask(Extents3d bb, Matrix3d tr)
       {
         BB = bb;
@@ -51,18 +52,35 @@ namespace Telrarex.Entities
       public Mask(Matrix3d tr)
       {
         BB = new Extents3d();
+        m_empty = true;
         Transform = tr;
       }
       public void Add(Extents3d? bb)
       {
         if (bb.HasValue)
         {
-          BB.AddExtents(bb.Value);
+          if (m_empty)
+          {
+            BB = bb.Value;
+            m_empty = false;
+          }
+          else
+          {
+            BB.AddExtents(bb.Value);
+          }
         }
       }
       public void Add(Point3d pt)
       {
-        BB.AddPoint(pt);
+        if (m_empty)
+        {
+          BB = new Extents3d(pt, pt);
+          m_empty = false;
+        }
+        else
+        {
+          BB.AddPoint(pt);
+        }
       }
       public void Draw(CommonDraw cd)
       {
@@ -1070,6 +1088,8 @@ namespace Telrarex.Entities
         Color = BaseEntity.Color
       };
       mainText.SetDatabaseDefaults();
+      mainText.TextStyleId = TextStyle;
+      mainText.Color = BaseEntity.Color;
       entities.Add(mainText);
       double mainText_width = GetTextLength(mainText);
       horOffsSummary += mainText_width;
@@ -1086,6 +1106,8 @@ namespace Telrarex.Entities
         };
         additionalText = text;
         additionalText.SetDatabaseDefaults();
+        additionalText.TextStyleId = TextStyle;
+        additionalText.Color = BaseEntity.Color;
         entities.Add(additionalText);
         double additional_text_width = GetTextLength(additionalText);
         horOffsSummary += additional_text_width;
@@ -1104,6 +1126,8 @@ namespace Telrarex.Entities
         };
         bottomText = text;
         bottomText.SetDatabaseDefaults();
+        bottomText.TextStyleId = TextStyle;
+        bottomText.Color = BaseEntity.Color;
         entities.Add(bottomText);
         botTxtWidth = GetTextLength(bottomText);
       }
@@ -1164,7 +1188,7 @@ namespace Telrarex.Entities
       
       double xBase = flip ? startLocal.X + height / 2 : startLocal.X - height / 2;
 
-      Mask mask = new Mask(new Extents3d(), tran1);
+      Mask mask = new Mask(tran1);
       
       DBText topText = null;
       if (!string.IsNullOrEmpty(rightSide))
@@ -1178,6 +1202,8 @@ namespace Telrarex.Entities
         };
         topText = _topText;
         topText.SetDatabaseDefaults();
+        topText.TextStyleId = TextStyle;
+        topText.Color = BaseEntity.Color;
         entities.Add(topText);
         double topTextLength = GetTextLength(topText);
         double x = xBase - topTextLength / 2;
@@ -1205,6 +1231,8 @@ namespace Telrarex.Entities
         };
         bottomText = _bottomText;
         bottomText.SetDatabaseDefaults();
+        bottomText.TextStyleId = TextStyle;
+        bottomText.Color = BaseEntity.Color;
         entities.Add(bottomText);
         double bottomTextLength = GetTextLength(bottomText);
         double x = xBase - bottomTextLength / 2;
