@@ -497,7 +497,7 @@ namespace Telrarex.Entities
                 if (isVisible)
                 {
                     double startSeriesOffset = pos + step / 2 + startOffset;
-                    while (startSeriesOffset < posEnd)
+                    while (step > 0 && startSeriesOffset < posEnd)
                     {
                         Point3d startSeries = BaseEntity.GetPointAtDist(startSeriesOffset);
 
@@ -716,7 +716,7 @@ namespace Telrarex.Entities
                     if (similarity > 0 && curdir > 0)
                     {
                         Curve2d cur = GetOffsetCurve(nextCurve, -offset, cw3);
-                        BulgeVertex edge = PolylineHelper.GetOffsetSegment(cur, curCurve, Point2d.Origin, offset, cw2, cw3);
+                        BulgeVertex edge = PolylineHelper.GetOffsetSegment(curCurve, cur, Point2d.Origin, offset, cw2, cw3);
                         if (edge != null)
                         {
                             end = edge.Vertex;
