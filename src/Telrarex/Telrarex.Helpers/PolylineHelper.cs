@@ -277,6 +277,27 @@ namespace Telrarex.Helpers
             return startIndex;
         }
 
+        private static int GetPrevSegment(Polyline pline, int startIndex, out Curve2d segment)
+        {
+            segment = null;
+            while (startIndex >= 0)
+            {
+                SegmentType segmType = pline.GetSegmentType(startIndex);
+                if (segmType == SegmentType.Line)
+                {
+                    segment = pline.GetLineSegment2dAt(startIndex);
+                    return startIndex;
+                }
+                else if (segmType == SegmentType.Arc)
+                {
+                    segment = pline.GetArcSegment2dAt(startIndex);
+                    return startIndex;
+                }
+                startIndex--;
+            }
+            return startIndex;
+        }
+
         public static Vector2d GetSegmentsOrthoVector(Polyline pline, int index)
         {
             if (index < GetSegmentsNumber(pline))
@@ -792,10 +813,10 @@ namespace Telrarex.Helpers
             {
                 int lastClockwise = IsArcClockwise(baseEntity, lastSegm);
                 int firstClockwise = IsArcClockwise(baseEntity, firstSegm);
-                var startSegm = GetOffsetSegment(curCurve, nextCurve, new Point2d(), offset, lastClockwise, firstClockwise);
+                var startSegm = GetOffsetSegment(curCurve, nextCurve, new Point2d(), offset, firstClockwise, lastClockwise);
                 if (startSegm != null)
                 {
-                    endPoint = new LineSegment2d(curCurve.EndPoint, startSegm.Vertex).GetClosestPointTo(curCurve.EndPoint);
+                    endPoint = new LineSegment2d(curCurve.EndPoint, startSegm.Vertex).GetClosestPointTo(curCurve.EndPoint).Point;
                 }
                 else
                 {
@@ -811,7 +832,7 @@ namespace Telrarex.Helpers
 
             for (int i = firstSegm; i >= lastSegm;)
             {
-                segmLength -= GetLengthOfSegments(baseEntity, i);
+                segmLength = GetLengthOfSegments(baseEntity, i);
                 startPoint = endPoint;
                 nextCurve = curCurve;
                 int curClockwise = IsArcClockwise(baseEntity, i);
@@ -832,13 +853,13 @@ namespace Telrarex.Helpers
                 }
                 else
                 {
-                    i = GetLastSegment(baseEntity, out curCurve);
+                    i = GetPrevSegment(baseEntity, i - 1, out curCurve);
                     nextInd = i;
                 }
                 int nextClockwise = IsArcClockwise(baseEntity, nextInd);
 
                 //trying to draw offset form
-                BulgeVertex Offset = GetOffsetSegment(curCurve, nextCurve, startPoint, offset, curClockwise, nextClockwise);
+                BulgeVertex Offset = GetOffsetSegment(curCurve, nextCurve, startPoint, offset, nextClockwise, curClockwise);
 
                 Point2d startIntPr = nextCurve.GetClosestPointTo(startPoint).Point;
                 Point2d endIntPr;
@@ -847,7 +868,7 @@ namespace Telrarex.Helpers
                 {
                     //trying to make rounding between segments
                     Offset = ConstructRounding(entitySet, loop, curCurve, nextCurve,
-                        ref startPoint, true, offset, curClockwise, nextClockwise);
+                        ref startPoint, true, offset, nextClockwise, curClockwise);
                     //if impossible
                     if (Offset == null)
                     {
@@ -866,8 +887,8 @@ namespace Telrarex.Helpers
                 {
                     double nextParamStart = nextCurve.GetParameterOf(startIntPr);
                     double nextParamEnd = nextCurve.GetParameterOf(endIntPr);
-                    double totalLengthStart = segmLength + nextParamStart;
-                    double totalLengthEnd = segmLength + nextParamEnd;
+                    double totalLengthStart = segmLength + nextCurve.GetLength(nextCurve.GetInterval().LowerBound, nextParamStart);
+                    double totalLengthEnd = segmLength + nextCurve.GetLength(nextCurve.GetInterval().LowerBound, nextParamEnd);
                     segmentMethod(entitySet, totalLengthStart, totalLengthEnd, offset, nextInd);
                 }
                 //drawing segment

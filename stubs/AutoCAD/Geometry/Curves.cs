@@ -222,14 +222,19 @@ namespace Autodesk.AutoCAD.Geometry
         public PointOnCurve2d GetClosestPointTo(Point2d p) => new PointOnCurve2d(P2(G.GetClosestPointTo(P3(p)).Point));
         public double GetParameterOf(Point2d p) => G.GetParameterOf(P3(p));
         public double GetLength(double fromParameter, double toParameter) => G.Length(fromParameter, toParameter);
+        public Interval GetInterval() => new Interval(G.Lo);
+    }
+
+    public sealed class Interval
+    {
+        internal Interval(double lowerBound) { LowerBound = lowerBound; }
+        public double LowerBound { get; }
     }
 
     public sealed class PointOnCurve2d
     {
         internal PointOnCurve2d(Point2d point) { Point = point; }
         public Point2d Point { get; }
-        // PolylineHelper.DrawReverseOffsetForm assigns GetClosestPointTo's result to a Point2d
-        public static implicit operator Point2d(PointOnCurve2d p) => p.Point;
     }
 
     public abstract class LinearEntity2d : Curve2d
