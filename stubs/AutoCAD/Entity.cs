@@ -279,6 +279,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal protected virtual IEnumerable<Curve3d> Outline() => Enumerable.Empty<Curve3d>();
 
         public virtual Plane GetPlane() => new Plane(Point3d.Origin, Vector3d.ZAxis);
+        /// <summary>Every entity of the stand-in lies in one plane.</summary>
+        public bool IsPlanar => true;
         /// <summary>The annotation scales (by name) an annotative entity supports; a new list on each change, so clones don't share it.</summary>
         internal List<string> AnnoScales = new List<string>();
         public bool HasContext(ObjectContext context) => context is AnnotationScale && AnnoScales.Contains(context.Name);

@@ -250,7 +250,7 @@ namespace Telrarex.Commands
 				{
 					return;
 				}
-				if (!curve.GetPlane().IsCoplanarTo(plane))
+				if (!curve.IsPlanar || !curve.GetPlane().IsCoplanarTo(plane))
 				{
 					ed.WriteMessage (Resources.EntityIsLocatedOnDifferentPlane);
 					return;

@@ -438,8 +438,8 @@ namespace Telrarex.Commands
                     if (obj == null || !(obj is Curve))
                         break;
                     Curve c = obj as Curve;
-                    Plane plane2 = c.GetPlane();
-                    if (!plane2.IsCoplanarTo(plane))
+                    Plane plane2 = c.IsPlanar ? c.GetPlane() : null;
+                    if (plane2 == null || !plane2.IsCoplanarTo(plane))
                     {
                         ed.WriteMessage(Resources.EntityIsLocatedOnDifferentPlane);
                         break;
