@@ -149,6 +149,7 @@ namespace Telrarex.Commands
                             pdo.DefaultValue = r * 2;
                             pdo.UseDefaultValue = true;
                             PromptDoubleResult pdr = ed.GetDouble(pdo);
+                            ps = pdr.Status;
                             if (pdr.Status == PromptStatus.OK)
                             {
                                 r = pdr.Value / 2;
@@ -179,6 +180,7 @@ namespace Telrarex.Commands
                                 PromptKeywordOptions pko = new PromptKeywordOptions(str, keywords);
 
                                 PromptResult pres = ed.GetKeywords(pko);
+                                ps = pres.Status;
                                 if (pres.Status == PromptStatus.OK)
                                 {
                                     i = int.Parse(pres.StringResult);
@@ -249,6 +251,7 @@ namespace Telrarex.Commands
                                     PromptKeywordOptions pko = new PromptKeywordOptions(str, "Yes No");
 
                                     PromptResult pres = ed.GetKeywords(pko);
+                                    ps = pres.Status;
                                     if (pres.Status == PromptStatus.OK)
                                     {
                                         showScrew = pres.StringResult.Equals("Yes");
@@ -264,6 +267,7 @@ namespace Telrarex.Commands
                                         pdo.DefaultValue = screwOffset;
                                         pdo.UseDefaultValue = true;
                                         PromptDoubleResult pdr = ed.GetDouble(pdo);
+                                        ps = pdr.Status;
                                         if (pdr.Status == PromptStatus.OK)
                                         {
                                             screwOffset = pdr.Value;
