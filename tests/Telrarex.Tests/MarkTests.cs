@@ -139,6 +139,13 @@ namespace Telrarex.Tests
             output = _f.Host.RunScript("sibSeparateAxis\n220,0\n220,50\nsibSeparateAxis\n240,0\n*cancel*\nsibSeparateAxis\n260,0\n260,50\n");
             Assert.Equal(3, Marks("SeparateAxis").Count);
             Assert.Equal(new[] { "Ж", "И", "К" }, Texts(output));             // the rename prints first, made outside a command; З and Й are skipped
+            using (var tr = _f.Host.Document.Database.TransactionManager.StartTransaction())
+            {
+                new SeparateAxis(Marks("SeparateAxis")[0]).AxisName1 = "Y";
+                tr.Commit();
+            }
+            output = _f.Host.RunScript("sibSeparateAxis\n280,0\n280,50\n");
+            Assert.Equal(new[] { "Y", "AA" }, Texts(output));                  // Z is skipped, and past the last letter they double
         }
 
         [Fact]
