@@ -91,6 +91,7 @@ namespace Telrarex.Tests
         [InlineData("sibBreaking\n5,5\n5,5\n5,5\n", "Breaking is too thin.")]
         [InlineData("LINE\n0,20,5\n50,20,5\nsibAllocationRange\n20,20\n", "Entity is located on a different plane.")]
         [InlineData("LINE\n0,40\n50,40\nsibEndMarker\n25,40\n*cancel*\n", "Selected object is not a polyline.")]
+        [InlineData("LINE\n0,60\n50,60\nSELECT\nL\n\nsibOGPEdit\n", "Select an orthogonal grid plan.")]
         public void AMistakeIsToldAndMakesNothing(string script, string message)
         {
             var o = _f.Run(script);

@@ -93,7 +93,8 @@ namespace Telrarex.Tests
                                 "sibOGPEdit\nH\n0\n02\n2\nYes\n" +     // axis А gets 2 markers, the next axis is renamed
                                 "sibOGPEdit\nV\n2\n04\nД\nNo\n" +      // this axis only
                                 "sibOGPEdit\nV\n0\n03\nx\nYes\n" +     // this and the following axes
-                                "sibOGPEdit\nV\n1\n04\nЗ\n");          // a name axes never take
+                                "sibOGPEdit\nV\n1\n04\nЗ\n" +         // a name axes never take
+                                "sibOGPEdit\nH\n2\n1\n01\n2000\n");   // there is no third horizontal axis: asked again
             Assert.Contains("Grip number: 11\nCommand: SIBOGPEDIT\nEnter option [Horizontalaxisedit/Verticalaxisedit]: _V\nEnter axis number: 1\n", output);
             var runs = Regex.Split(output, "Command: sibOGPEdit", RegexOptions.IgnoreCase);
             Assert.Contains("line 9000.000,5005.000 9000.000,-20.000", runs[1]);
@@ -109,6 +110,7 @@ namespace Telrarex.Tests
             Assert.Contains("text \"xД\" at", runs[4]);
             Assert.DoesNotContain("Perform iteration", runs[5]);
             Assert.DoesNotContain("changed", runs[5]);
+            Assert.Contains("line 9005.000,2000.000 -20.000,2000.000", runs[6]);
         }
 
         [Fact]
