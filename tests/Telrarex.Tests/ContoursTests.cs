@@ -1,3 +1,6 @@
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Telrarex.Entities;
 using Xunit;
 
 namespace Telrarex.Tests
@@ -40,6 +43,19 @@ namespace Telrarex.Tests
             Assert.Contains("class=WeldJoint", o);
             Assert.Contains("arc 40.000,20.000 r=20.000 from 40.000,0.000 to 60.000,20.000", o);
             Assert.Contains("line 39.000,0.000 39.000,2.000", o);
+            // a stripe step of 0, as the palette may set it: the joint draws without ticks instead of hanging
+            var db = _f.Host.Document.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
+                var joint = new WeldJoint((Polyline)tr.GetObject(space.Cast<ObjectId>().Last(), OpenMode.ForWrite));
+                joint.StripeStep = 0;
+                joint.SaveXProp();
+                tr.Commit();
+            }
+            o = _f.RunWithin("REGEN\n", 20);
+            Assert.Contains("class=WeldJoint", o);
+            Assert.DoesNotContain("line 39.000,0.000 39.000,2.000", o);
         }
 
         [Fact]

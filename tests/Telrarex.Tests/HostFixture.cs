@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using AcadHost;
 using Xunit;
 
@@ -25,6 +26,13 @@ namespace Telrarex.Tests
         {
             Host.NewDrawing();
             return Host.RunScript(script.Replace("\r", ""));
+        }
+        /// <summary>Runs the script in the same drawing; fails when the host has not come back to the command line within the time.</summary>
+        public string RunWithin(string script, int seconds)
+        {
+            var run = Task.Run(() => Host.RunScript(script));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(seconds)), "the host never came back to the command line");
+            return run.Result;
         }
         public void Dispose() { Host.Terminate(); Directory.Delete(_config, true); }
     }
