@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
 using Telrarex.Entities;
 using Xunit;
@@ -101,6 +102,10 @@ namespace Telrarex.Tests
             Assert.Contains("arc 0.000,0.000 r=5.000 from 0.000,5.000 to -5.000,0.000 sector", o);
             Assert.Contains("arc 0.000,0.000 r=5.000 from 0.000,-5.000 to 5.000,0.000 sector", o);
             Assert.Matches(@"changed \w+ Circle layer=0 class=HoleFilling", o);
+            // Esc at an option's own prompt ends the command
+            o = _f.RunWithin("sibHoleFilling\nD\n*cancel*\nsibHoleFilling\n20,0\n*cancel*\n", 20);
+            Assert.Single(Regex.Matches(o, "Specify hole diameter"));
+            Assert.Matches(@"added \w+ Circle layer=0 class=HoleFilling", o);
         }
 
         [Theory]
