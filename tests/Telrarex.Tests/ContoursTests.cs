@@ -1,3 +1,7 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Autodesk.AutoCAD.DatabaseServices;
+using Telrarex.Entities;
 using Xunit;
 
 namespace Telrarex.Tests
@@ -40,6 +44,19 @@ namespace Telrarex.Tests
             Assert.Contains("class=WeldJoint", o);
             Assert.Contains("arc 40.000,20.000 r=20.000 from 40.000,0.000 to 60.000,20.000", o);
             Assert.Contains("line 39.000,0.000 39.000,2.000", o);
+            // a stripe step of 0, as the palette may set it: the joint draws without ticks instead of hanging
+            var db = _f.Host.Document.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
+                var joint = new WeldJoint((Polyline)tr.GetObject(space.Cast<ObjectId>().Last(), OpenMode.ForWrite));
+                joint.StripeStep = 0;
+                joint.SaveXProp();
+                tr.Commit();
+            }
+            o = _f.RunWithin("REGEN\n", 20);
+            Assert.Contains("class=WeldJoint", o);
+            Assert.DoesNotContain("line 39.000,0.000 39.000,2.000", o);
         }
 
         [Fact]
@@ -85,12 +102,17 @@ namespace Telrarex.Tests
             Assert.Contains("arc 0.000,0.000 r=5.000 from 0.000,5.000 to -5.000,0.000 sector", o);
             Assert.Contains("arc 0.000,0.000 r=5.000 from 0.000,-5.000 to 5.000,0.000 sector", o);
             Assert.Matches(@"changed \w+ Circle layer=0 class=HoleFilling", o);
+            // Esc at an option's own prompt ends the command
+            o = _f.RunWithin("sibHoleFilling\nD\n*cancel*\nsibHoleFilling\n20,0\n*cancel*\n", 20);
+            Assert.Single(Regex.Matches(o, "Specify hole diameter"));
+            Assert.Matches(@"added \w+ Circle layer=0 class=HoleFilling", o);
         }
 
         [Theory]
         [InlineData("sibBreaking\n5,5\n5,5\n5,5\n", "Breaking is too thin.")]
         [InlineData("LINE\n0,20,5\n50,20,5\nsibAllocationRange\n20,20\n", "Entity is located on a different plane.")]
         [InlineData("LINE\n0,40\n50,40\nsibEndMarker\n25,40\n*cancel*\n", "Selected object is not a polyline.")]
+        [InlineData("LINE\n0,60\n50,60\nSELECT\nL\n\nsibOGPEdit\n", "Select an orthogonal grid plan.")]
         public void AMistakeIsToldAndMakesNothing(string script, string message)
         {
             var o = _f.Run(script);
