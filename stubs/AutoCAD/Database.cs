@@ -1,354 +1,321 @@
-// Stand-in for AutoCAD's .NET API (Autodesk.AutoCAD.DatabaseServices): the in-memory drawing database,
-// its objects, ids, transactions, symbol tables, dictionaries, Xrecords and XData. Written from the Telrarex plug-in's calls.
+// Stand-in for AutoCAD's .NET API (Autodesk.AutoCAD.DatabaseServices): the Database, seeded as a new drawing
+// is, with its events, system variables, cloning between databases and linetype files. Written from the Telrarex plug-in's calls.
 using System;
-using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
-    public enum DuplicateRecordCloning { NotApplicable = 0, Ignore = 1, Replace = 2, XrefMangleName = 3, MangleName = 4 }
-    public enum DwgVersion { Current = 33, AC1024 = 29, AC1027 = 31, AC1032 = 33, Newest = 33 }
-
-    public enum DxfCode : short
+    public class Database : RXObject
     {
-        Text = 1, XTextString = 300, Int16 = 70, Int32 = 90, Real = 40, XCoordinate = 10,
-        ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataControlString = 1002,
-        ExtendedDataLayerName = 1003, ExtendedBinaryChunk = 1004, ExtendedDataHandle = 1005,
-        ExtendedDataXCoordinate = 1010, ExtendedDataWorldXCoordinate = 1011, ExtendedDataWorldXDisp = 1012, ExtendedDataWorldXDir = 1013,
-        ExtendedDataReal = 1040, ExtendedDataDist = 1041, ExtendedDataScale = 1042,
-        ExtendedDataInteger16 = 1070, ExtendedDataInteger32 = 1071,
-    }
+        long _nextHandle = 0x20;
+        internal readonly List<DBObject> Objects = new List<DBObject>();
 
-    public struct Handle : IEquatable<Handle>
-    {
-        public Handle(long value) { Value = value; }
-        public long Value { get; }
-        public bool Equals(Handle other) => Value == other.Value;
-        public override bool Equals(object obj) => obj is Handle h && h.Value == Value;
-        public override int GetHashCode() => Value.GetHashCode();
-        public override string ToString() => Value.ToString("X");
-    }
+        public static event EventHandler DatabaseConstructed;
+        public event ObjectEventHandler ObjectAppended;
+        public event ObjectEventHandler ObjectModified;
+        public event ObjectErasedEventHandler ObjectErased;
+        public event DatabaseIOEventHandler BeginSave;
+        public event DatabaseIOEventHandler SaveComplete;
+        public event EventHandler AbortSave;
+        public event IdMappingEventHandler BeginDeepCloneTranslation;
+        public event IdMappingEventHandler BeginDeepClone;
+        public event IdMappingEventHandler DeepCloneEnded;
+        public event EventHandler DatabaseToBeDestroyed;
+        public event EventHandler InitialDwgFileOpenComplete;
+        public event ProxyResurrectionCompletedEventHandler ProxyResurrectionCompleted;
 
-    /// <summary>An id names one object of one database; Null names none.</summary>
-    public struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
-    {
-        internal readonly IdSlot Slot;
-        internal ObjectId(IdSlot slot) { Slot = slot; }
-        public ObjectId(IntPtr oldIdPtr) { Slot = DBObject.FromPtr(oldIdPtr)?.ObjectId.Slot; }
-        internal DBObject Obj => Slot?.Obj;
-        public static ObjectId Null => default;
-        public bool IsNull => Obj == null;
-        public bool IsValid => Obj != null && Obj.Database != null;
-        public bool IsErased => Obj != null && Obj.IsErased;
-        public Database Database => Obj?.Database;
-        public Handle Handle => Obj?.Handle ?? default;
-        public RXClass ObjectClass => Obj == null ? null : RXClass.Get(Obj.GetType());
-        public IntPtr OldIdPtr => Obj == null ? IntPtr.Zero : Obj.UnmanagedObject;
-        public DBObject GetObject(OpenMode mode) => Database.TransactionManager.GetObject(this, mode);
-        public DBObject GetObject(OpenMode mode, bool openErased) => Database.TransactionManager.GetObject(this, mode, openErased);
-        public bool Equals(ObjectId other) => ReferenceEquals(Slot, other.Slot);
-        public override bool Equals(object obj) => obj is ObjectId id && Equals(id);
-        public override int GetHashCode() => Slot == null ? 0 : Slot.GetHashCode();
-        public int CompareTo(ObjectId other) => Handle.Value.CompareTo(other.Handle.Value);
-        public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
-        public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
-        public override string ToString() => "(" + Handle.Value + ")";
-    }
-
-    /// <summary>What an id points at; SwapIdWith swaps the objects of two slots.</summary>
-    internal sealed class IdSlot { internal DBObject Obj; }
-
-    public class ObjectIdCollection : IEnumerable
-    {
-        readonly List<ObjectId> _ids = new List<ObjectId>();
-        public ObjectIdCollection() { }
-        public ObjectIdCollection(ObjectId[] ids) { _ids.AddRange(ids); }
-        public int Count => _ids.Count;
-        public ObjectId this[int i] { get => _ids[i]; set => _ids[i] = value; }
-        public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
-        public void CopyTo(ObjectId[] array, int index) => _ids.CopyTo(array, index);
-        public IEnumerator GetEnumerator() => _ids.GetEnumerator();
-    }
-
-    public class DBObjectCollection : IEnumerable, IDisposable
-    {
-        readonly List<DBObject> _objs = new List<DBObject>();
-        public int Count => _objs.Count;
-        public DBObject this[int i] { get => _objs[i]; set => _objs[i] = value; }
-        public int Add(DBObject o) { _objs.Add(o); return _objs.Count - 1; }
-        public void RemoveAt(int i) => _objs.RemoveAt(i);
-        public void Clear() => _objs.Clear();
-        public IEnumerator GetEnumerator() => _objs.GetEnumerator();
-        public void Dispose() { }
-    }
-
-    public struct TypedValue
-    {
-        public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(int typeCode) : this(typeCode, null) { }
-        public short TypeCode { get; }
-        public object Value { get; }
-        /// <summary>The value boxed as the drawing keeps it for its group code (1070 short, 1071 int, 1040 double, 1010 point, 1000 string…).</summary>
-        internal static TypedValue Normalize(TypedValue tv)
+        public Database(bool buildDefaultDrawing, bool noDocument)
         {
-            int c = tv.TypeCode; object v = tv.Value;
-            if (v == null) return tv;
-            if (v is bool b) v = b ? 1 : 0;
-            if (v is Enum) v = Convert.ToInt32(v);
-            bool Between(int lo, int hi) => c >= lo && c <= hi;
-            if (c == 1070 || Between(60, 79) || Between(170, 179) || Between(270, 289)) v = Convert.ToInt16(v);
-            else if (c == 1071 || Between(90, 99)) v = Convert.ToInt32(v);
-            else if (Between(1040, 1042) || Between(40, 59) || Between(140, 149)) v = Convert.ToDouble(v);
-            else if (Between(1010, 1013) || Between(10, 18)) v = v is Vector3d vec ? new Point3d(vec.X, vec.Y, vec.Z) : v is Point2d p2 ? new Point3d(p2.X, p2.Y, 0) : v;
-            else if (Between(1000, 1003) || Between(300, 309) || Between(1, 9)) v = v.ToString();
-            return new TypedValue(c, v);
-        }
-        public override string ToString() => "(" + TypeCode + "," + Value + ")";
-    }
-
-    public class ResultBuffer : DisposableWrapper, IEnumerable
-    {
-        readonly List<TypedValue> _values = new List<TypedValue>();
-        public ResultBuffer() { }
-        public ResultBuffer(params TypedValue[] values) { _values.AddRange(values); }
-        public void Add(TypedValue value) => _values.Add(value);
-        public void Add(object value) => _values.Add((TypedValue)value);
-        public TypedValue[] AsArray() => _values.ToArray();
-        public ResultBufferEnumerator GetEnumerator() => new ResultBufferEnumerator(_values);
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        internal ResultBuffer Copy() => new ResultBuffer(_values.ToArray());
-    }
-
-    /// <summary>The enumerators the stand-in's collections hand out: a snapshot list walked in order.</summary>
-    public abstract class ListEnumerator<T> : IEnumerator
-    {
-        readonly IList<T> _items; int _i = -1;
-        internal ListEnumerator(IList<T> items) { _items = items; }
-        public T Current => _items[_i];
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_i < _items.Count;
-        public void Reset() { _i = -1; }
-    }
-    public class ResultBufferEnumerator : ListEnumerator<TypedValue> { internal ResultBufferEnumerator(List<TypedValue> values) : base(values) { } }
-
-    public class IdPair
-    {
-        internal IdPair(ObjectId key, ObjectId value, bool isCloned) { Key = key; Value = value; IsCloned = isCloned; }
-        public ObjectId Key { get; }
-        public ObjectId Value { get; }
-        public bool IsCloned { get; }
-    }
-
-    public class IdMapping : DisposableWrapper, IEnumerable
-    {
-        internal readonly Dictionary<ObjectId, IdPair> Pairs = new Dictionary<ObjectId, IdPair>();
-        public IdPair this[ObjectId key] => Pairs[key];
-        public IdPair Lookup(ObjectId key) => Pairs.TryGetValue(key, out var p) ? p : new IdPair(key, ObjectId.Null, false);
-        public bool Contains(ObjectId key) => Pairs.ContainsKey(key);
-        public void Add(IdPair pair) => Pairs[pair.Key] = pair;
-        public Database OriginalDatabase { get; internal set; }
-        public Database DestinationDatabase { get; internal set; }
-        public DeepCloneType DeepCloneContext { get; internal set; }
-        public DuplicateRecordCloning DuplicateRecordCloning { get; internal set; }
-        public IEnumerator GetEnumerator() => Pairs.Values.GetEnumerator();
-    }
-    public enum DeepCloneType { Copy = 0, Explode = 1, Block = 2, Xref = 3, Wblock = 4, Insert = 5, WblockObjects = 6, InsertNoErase = 7, InsertCopy = 8 }
-
-    public class ObjectEventArgs : EventArgs { public ObjectEventArgs(DBObject obj) { DBObject = obj; } public DBObject DBObject { get; } }
-    public class ObjectErasedEventArgs : ObjectEventArgs { public ObjectErasedEventArgs(DBObject obj, bool erased) : base(obj) { Erased = erased; } public bool Erased { get; } }
-    public class IdMappingEventArgs : EventArgs { public IdMappingEventArgs(IdMapping m) { IdMapping = m; } public IdMapping IdMapping { get; } }
-    public class DatabaseIOEventArgs : EventArgs { public DatabaseIOEventArgs(string fileName) { FileName = fileName; } public string FileName { get; } }
-    public class ProxyResurrectionCompletedEventArgs : EventArgs
-    {
-        public ProxyResurrectionCompletedEventArgs(string appName, ObjectIdCollection ids) { ApplicationName = appName; Ids = ids; }
-        public string ApplicationName { get; }
-        public ObjectIdCollection Ids { get; }
-    }
-    public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
-    public delegate void ObjectErasedEventHandler(object sender, ObjectErasedEventArgs e);
-    public delegate void IdMappingEventHandler(object sender, IdMappingEventArgs e);
-    public delegate void DatabaseIOEventHandler(object sender, DatabaseIOEventArgs e);
-    public delegate void ProxyResurrectionCompletedEventHandler(object sender, ProxyResurrectionCompletedEventArgs e);
-
-    /// <summary>Every object of a drawing: identity, ownership, XData, extension dictionary and the open state.</summary>
-    public abstract class DBObject : Drawable
-    {
-        static long _nextPtr = 0x10000;
-        ResultBuffer _xdata;
-        internal OpenMode Mode = OpenMode.ForWrite;
-        protected DBObject() { UnmanagedObject = NewPtr(this); }
-        /// <summary>Each object gets a fake native pointer, by which RXObject.Create and ObjectId(IntPtr) find it again.</summary>
-        internal static readonly Dictionary<IntPtr, WeakReference> Native = new Dictionary<IntPtr, WeakReference>();
-        internal static IntPtr NewPtr(object o) { var p = new IntPtr(System.Threading.Interlocked.Increment(ref _nextPtr)); lock (Native) Native[p] = new WeakReference(o); return p; }
-        internal static DBObject FromPtr(IntPtr p) => FromPtrAny(p) as DBObject;
-        internal static object FromPtrAny(IntPtr p) { lock (Native) return Native.TryGetValue(p, out var w) ? w.Target : null; }
-
-        public ObjectId ObjectId { get; internal set; }
-        public ObjectId Id => ObjectId;
-        public Handle Handle { get; internal set; }
-        public Database Database { get; internal set; }
-        public ObjectId OwnerId { get; set; }
-        public ObjectId ExtensionDictionary { get; internal set; }
-        public bool IsErased { get; internal set; }
-        public bool IsNewObject { get; internal set; }
-        public bool IsWriteEnabled => Mode == OpenMode.ForWrite;
-        public bool IsModified { get; internal set; }
-        public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
-
-        public event ObjectEventHandler Modified;
-        public event ObjectErasedEventHandler Erased;
-        public event ObjectEventHandler SubObjectModified;
-        internal void RaiseModified() { IsModified = true; Modified?.Invoke(this, new ObjectEventArgs(this)); Database?.RaiseObjectModified(this); }
-
-        public void UpgradeOpen() { Mode = OpenMode.ForWrite; }
-        public void DowngradeOpen() { Mode = OpenMode.ForRead; }
-        public void RecordGraphicsModified(bool setModified) { if (setModified) RaiseModified(); }
-
-        public void Erase() => Erase(true);
-        public void Erase(bool erasing)
-        {
-            if (IsErased == erasing) return;
-            IsErased = erasing;
-            Erased?.Invoke(this, new ObjectErasedEventArgs(this, erasing));
-            Database?.RaiseObjectErased(this, erasing);
+            TransactionManager = new TransactionManager(this);
+            UnmanagedObject = DBObject.NewPtr(this);
+            if (buildDefaultDrawing) Seed();
+            DatabaseConstructed?.Invoke(this, EventArgs.Empty);
         }
 
-        public ResultBuffer XData
+        void Seed()
         {
-            get => _xdata?.Copy();
-            set
+            T AddRoot<T>() where T : DBObject, new() { var t = new T(); AddObject(t, ObjectId.Null); return t; }
+            var bt = AddRoot<BlockTable>(); BlockTableId = bt.ObjectId;
+            LayerTableId = AddRoot<LayerTable>().ObjectId;
+            TextStyleTableId = AddRoot<TextStyleTable>().ObjectId;
+            LinetypeTableId = AddRoot<LinetypeTable>().ObjectId;
+            DimStyleTableId = AddRoot<DimStyleTable>().ObjectId;
+            RegAppTableId = AddRoot<RegAppTable>().ObjectId;
+            var nod = AddRoot<DBDictionary>(); NamedObjectsDictionaryId = nod.ObjectId;
+            MLeaderStyleDictionaryId = nod.SetAt("ACAD_MLEADERSTYLE", new DBDictionary());
+            TableStyleDictionaryId = nod.SetAt("ACAD_TABLESTYLE", new DBDictionary());
+            var ms = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
+            ((SymbolTable)bt).Add(ms); CurrentSpaceId = ms.ObjectId;
+            var ps = new BlockTableRecord { Name = BlockTableRecord.PaperSpace }; ((SymbolTable)bt).Add(ps);
+            // the layouts: Model, and one sheet, ISO A3 landscape with the printer's margins
+            var layouts = new DBDictionary(); LayoutDictionaryId = nod.SetAt("ACAD_LAYOUT", layouts);
+            layouts.SetAt("Model", new Layout { LayoutName = "Model", BlockTableRecordId = ms.ObjectId });
+            layouts.SetAt("Layout1", new Layout { LayoutName = "Layout1", BlockTableRecordId = ps.ObjectId, PaperSize = new Point2d(420, 297), PlotPaperMargins = new Extents2d(5, 10, 5, 10) });
+            var lt = (SymbolTable)LinetypeTableId.Obj;
+            foreach (var n in new[] { "ByBlock", "ByLayer", "Continuous" }) lt.Add(new LinetypeTableRecord { Name = n });
+            Celtype = ((LinetypeTable)lt)["ByLayer"];
+            var layer0 = new LayerTableRecord { Name = "0", LinetypeObjectId = ((LinetypeTable)lt)["Continuous"] };
+            ((SymbolTable)LayerTableId.Obj).Add(layer0); Clayer = layer0.ObjectId;
+            var st = new TextStyleTableRecord { Name = "Standard" }; ((SymbolTable)TextStyleTableId.Obj).Add(st); Textstyle = st.ObjectId;
+            var ds = new DimStyleTableRecord { Name = "Standard", Dimtxsty = st.ObjectId }; ((SymbolTable)DimStyleTableId.Obj).Add(ds); Dimstyle = ds.ObjectId;
+            ((SymbolTable)RegAppTableId.Obj).Add(new RegAppTableRecord { Name = "ACAD" });
+            var mls = new MLeaderStyle { Name = "Standard" }; ((DBDictionary)MLeaderStyleDictionaryId.Obj).SetAt("Standard", mls); MLeaderstyle = mls.ObjectId;
+            var ts = new TableStyle { Name = "Standard" }; ((DBDictionary)TableStyleDictionaryId.Obj).SetAt("Standard", ts); Tablestyle = ts.ObjectId;
+        }
+
+        /// <summary>Gives an object its id and handle in this database.</summary>
+        internal void AddObject(DBObject obj, ObjectId owner)
+        {
+            obj.Database = this;
+            obj.Handle = new Handle(_nextHandle++);
+            obj.ObjectId = new ObjectId(new IdSlot { Obj = obj });
+            obj.OwnerId = owner;
+            Objects.Add(obj);
+        }
+        /// <summary>Takes an object that a transaction added back out (Abort).</summary>
+        internal void Unadd(DBObject obj)
+        {
+            if (obj.OwnerId.Obj is BlockTableRecord btr) btr.Entities.Remove(obj.ObjectId);
+            if (obj.OwnerId.Obj is SymbolTable st) st.Records.Remove(obj.ObjectId);
+            if (obj.OwnerId.Obj is DBDictionary d) d.Remove(obj.ObjectId);
+            Objects.Remove(obj);
+            obj.IsErased = true;
+        }
+        internal void RaiseObjectAppended(DBObject obj) => ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
+        internal void RaiseObjectModified(DBObject obj) => ObjectModified?.Invoke(this, new ObjectEventArgs(obj));
+        internal void RaiseObjectErased(DBObject obj, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(obj, erased));
+
+        public TransactionManager TransactionManager { get; }
+        public ObjectId BlockTableId { get; private set; }
+        public ObjectId LayerTableId { get; private set; }
+        public ObjectId TextStyleTableId { get; private set; }
+        public ObjectId LinetypeTableId { get; private set; }
+        public ObjectId DimStyleTableId { get; private set; }
+        public ObjectId RegAppTableId { get; private set; }
+        public ObjectId NamedObjectsDictionaryId { get; private set; }
+        public ObjectId MLeaderStyleDictionaryId { get; private set; }
+        public ObjectId TableStyleDictionaryId { get; private set; }
+        internal ObjectId LayoutDictionaryId { get; private set; }
+        public ObjectId CurrentSpaceId { get; set; }
+        public string Filename { get; private set; } = "";
+
+        // System variables kept by the drawing.
+        public ObjectId Clayer { get; set; }
+        public ObjectId Celtype { get; set; }
+        public ObjectId Textstyle { get; set; }
+        public ObjectId Dimstyle { get; set; }
+        public ObjectId MLeaderstyle { get; set; }
+        public ObjectId Tablestyle { get; set; }
+        public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
+        public bool Orthomode { get; set; }
+        public bool TileMode { get; set; } = true;
+        public double Celtscale { get; set; } = 1;
+        public Point3d Ucsorg { get; set; } = Point3d.Origin;
+        public Vector3d Ucsxdir { get; set; } = Vector3d.XAxis;
+        public Vector3d Ucsydir { get; set; } = Vector3d.YAxis;
+        /// <summary>The paper-space limits: the sheet of the layout that paper space belongs to.</summary>
+        public Point2d Plimmin => PaperLayout?.Limits.MinPoint ?? Point2d.Origin;
+        public Point2d Plimmax => PaperLayout?.Limits.MaxPoint ?? Point2d.Origin;
+        Layout PaperLayout => LayoutDictionaryId.Obj is DBDictionary d ? d.Entries.Values.Select(i => i.Obj as Layout)
+            .FirstOrDefault(l => (l?.BlockTableRecordId.Obj as BlockTableRecord)?.Name == BlockTableRecord.PaperSpace) : null;
+        public Point3d Insbase { get; set; }
+        public bool DisableUndoRecording(bool disable) { var was = !UndoRecording; UndoRecording = !disable; return was; }
+        public bool UndoRecording { get; set; } = true;
+        public AnnotationScale Cannoscale { get => ObjectContextManager.Scales.CurrentContext as AnnotationScale; set => ObjectContextManager.Scales.CurrentContext = value; }
+        public ObjectContextManager ObjectContextManager { get; } = new ObjectContextManager();
+
+        public override void Dispose()
+        {
+            if (!IsDisposed) DatabaseToBeDestroyed?.Invoke(this, EventArgs.Empty);
+            base.Dispose();
+        }
+
+        // ---- files ----
+        public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string password)
+        {
+            fileName = HostFiles.Resolve(fileName);
+            if (!File.Exists(fileName)) throw new Exception(ErrorStatus.FileNotFound, fileName);
+            DwgFile.Read(this, fileName);
+            Filename = fileName;
+            InitialDwgFileOpenComplete?.Invoke(this, EventArgs.Empty);
+        }
+        public void SaveAs(string fileName, DwgVersion version)
+        {
+            fileName = HostFiles.Resolve(fileName);
+            BeginSave?.Invoke(this, new DatabaseIOEventArgs(fileName));
+            try { DwgFile.Write(this, fileName); }
+            catch { AbortSave?.Invoke(this, EventArgs.Empty); throw; }
+            Filename = fileName;
+            SaveComplete?.Invoke(this, new DatabaseIOEventArgs(fileName));
+        }
+
+        /// <summary>Loads the named linetypes ("*" for all) from a .lin file found on the support path.</summary>
+        public void LoadLineTypeFile(string ltypeName, string fileName)
+        {
+            var path = HostFiles.FindSupportFile(fileName) ?? throw new Exception(ErrorStatus.FileNotFound, fileName);
+            var table = (LinetypeTable)LinetypeTableId.Obj;
+            LinetypeTableRecord rec = null;
+            foreach (var raw in File.ReadAllLines(path))
             {
-                // As in AutoCAD: each application's group in the value replaces that application's group.
-                var groups = Groups(_xdata);
-                foreach (var g in Groups(value == null ? null : new ResultBuffer(value.AsArray().Select(TypedValue.Normalize).ToArray()))) groups[(string)g.Value[0].Value] = g.Value;
-                // an application group with nothing but its name removes it
-                _xdata = new ResultBuffer(groups.Where(g => g.Value.Count > 1).SelectMany(g => g.Value).ToArray());
-                // as AutoCAD: an object a transaction holds open for write notifies when that transaction commits
-                if (Database?.TransactionManager.Holds(this) == true || TransactionManager.ForOpenClose.Holds(this)) IsModified = true; else RaiseModified();
+                var line = raw.Trim();
+                if (line.StartsWith("*"))
+                {
+                    var comma = line.IndexOf(',');
+                    var name = comma < 0 ? line.Substring(1) : line.Substring(1, comma - 1);
+                    rec = null;
+                    if ((ltypeName == "*" || string.Equals(ltypeName, name, StringComparison.OrdinalIgnoreCase)) && !table.Has(name))
+                    {
+                        rec = new LinetypeTableRecord { Name = name, AsciiDescription = comma < 0 ? "" : line.Substring(comma + 1) };
+                        table.Add(rec);
+                    }
+                }
+                else if (rec != null && line.StartsWith("A,", StringComparison.OrdinalIgnoreCase))
+                {
+                    var dashes = line.Substring(2).Split(',').Select(s => double.Parse(s.Trim(), System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    rec.NumDashes = dashes.Length;
+                    for (int i = 0; i < dashes.Length; i++) rec.SetDashLengthAt(i, dashes[i]);
+                    rec.PatternLength = dashes.Sum(Math.Abs);
+                }
+            }
+            if (ltypeName != "*" && !table.Has(ltypeName)) throw new Exception(ErrorStatus.KeyNotFound, ltypeName);
+        }
+
+        // ---- cloning between databases ----
+        public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation) =>
+            CloneTo(identifiers, id, mapping, cloning, DeepCloneType.WblockObjects);
+        void CloneTo(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, DeepCloneType context)
+        {
+            var dest = id.Database;
+            mapping.OriginalDatabase = this; mapping.DestinationDatabase = dest; mapping.DuplicateRecordCloning = cloning;
+            mapping.DeepCloneContext = context;
+            if (!mapping.Contains(NamedObjectsDictionaryId)) mapping.Add(new IdPair(NamedObjectsDictionaryId, dest.NamedObjectsDictionaryId, false)); // merged, not copied
+            dest.BeginDeepClone?.Invoke(dest, new IdMappingEventArgs(mapping));
+            foreach (ObjectId src in identifiers) Cloner.CloneInto(src, id.Obj, mapping, cloning);
+            dest.BeginDeepCloneTranslation?.Invoke(dest, new IdMappingEventArgs(mapping));
+            dest.DeepCloneEnded?.Invoke(dest, new IdMappingEventArgs(mapping));
+        }
+        /// <summary>WBLOCK of objects: a new drawing holding their copies.</summary>
+        public Database Wblock(ObjectIdCollection outObjIds, Point3d basePoint)
+        {
+            var dest = new Database(true, true) { Insbase = basePoint };
+            CloneTo(outObjIds, dest.CurrentSpaceId, new IdMapping(), DuplicateRecordCloning.Ignore, DeepCloneType.Wblock);
+            return dest;
+        }
+        /// <summary>INSERT of a drawing: its model space becomes a new block of this one, based at its Insbase.</summary>
+        public ObjectId Insert(string blockName, Database dataBase, bool preserveSourceDatabase)
+        {
+            var btr = new BlockTableRecord { Name = blockName, Origin = dataBase.Insbase };
+            ((SymbolTable)BlockTableId.Obj).Add(btr);
+            var ids = new ObjectIdCollection(((BlockTableRecord)dataBase.CurrentSpaceId.Obj).Entities.Where(e => !e.IsErased).ToArray());
+            dataBase.CloneTo(ids, btr.ObjectId, new IdMapping(), DuplicateRecordCloning.Ignore, preserveSourceDatabase ? DeepCloneType.InsertCopy : DeepCloneType.Insert);
+            return btr.ObjectId;
+        }
+        public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferTranslation)
+        {
+            mapping.OriginalDatabase = this; mapping.DestinationDatabase = this; mapping.DeepCloneContext = DeepCloneType.Copy;
+            BeginDeepClone?.Invoke(this, new IdMappingEventArgs(mapping));
+            foreach (ObjectId src in identifiers) src.Obj.DeepClone(id.Obj, mapping, true);
+            BeginDeepCloneTranslation?.Invoke(this, new IdMappingEventArgs(mapping));
+            DeepCloneEnded?.Invoke(this, new IdMappingEventArgs(mapping));
+        }
+    }
+
+    /// <summary>Copies objects of one database into another and points the copies' references at the target's records.</summary>
+    internal static class Cloner
+    {
+        internal static ObjectId CloneInto(ObjectId src, DBObject owner, IdMapping map, DuplicateRecordCloning cloning)
+        {
+            if (src.IsNull) return src;
+            if (map.Contains(src)) return map[src].Value;
+            var dest = owner?.Database ?? map.DestinationDatabase;
+            if (src.Database == dest) return src;
+            var o = src.Obj;
+            if (o is SymbolTableRecord rec)
+            {
+                var table = (SymbolTable)TableOf(dest, rec);
+                var existing = rec is BlockTableRecord b && b.IsAnonymous ? null : table.Find(rec.Name);
+                if (existing != null && cloning != DuplicateRecordCloning.Replace)
+                {
+                    map.Add(new IdPair(src, existing.ObjectId, false));
+                    return existing.ObjectId;
+                }
+                var c = (SymbolTableRecord)rec.Clone();
+                table.Add(c);
+                map.Add(new IdPair(src, c.ObjectId, true));
+                c.TranslateIds(x => CloneInto(x, null, map, cloning));
+                if (rec is BlockTableRecord srcBtr)
+                    foreach (var e in srcBtr.Entities.Where(e => !e.IsErased).ToList()) CloneInto(e, c, map, cloning);
+                return c.ObjectId;
+            }
+            var copy = (DBObject)o.Clone();
+            if (owner is BlockTableRecord btr && copy is Entity ent) { dest.AddObject(copy, btr.ObjectId); map.Add(new IdPair(src, copy.ObjectId, true)); copy.TranslateIds(x => CloneInto(x, null, map, cloning)); btr.AppendEntity(ent); }
+            else
+            {
+                var dictOwner = owner as DBDictionary ?? (o.OwnerId.Obj is DBDictionary sd ? (DBDictionary)CloneInto(sd.ObjectId, null, map, cloning).Obj : null);
+                // as for table records: an entry of that name the target dictionary has already is kept (unless Replace);
+                // a dictionary kept so takes the entries it lacks
+                if (dictOwner != null && o.OwnerId.Obj is DBDictionary named && cloning != DuplicateRecordCloning.Replace
+                    && named.NameAt(src) is string key && dictOwner.Entries.TryGetValue(key, out var have) && have.Database == dest && !have.IsErased)
+                {
+                    map.Add(new IdPair(src, have, false));
+                    if (o is DBDictionary from && have.Obj is DBDictionary into) foreach (var e in from.Entries.Values.Where(e => !e.IsErased).ToList()) CloneInto(e, into, map, cloning);
+                    return have;
+                }
+                dest.AddObject(copy, dictOwner?.ObjectId ?? ObjectId.Null);
+                map.Add(new IdPair(src, copy.ObjectId, true));
+                if (dictOwner != null && o.OwnerId.Obj is DBDictionary srcDict) dictOwner.Entries[srcDict.NameAt(src)] = copy.ObjectId;
+                copy.TranslateIds(x => CloneInto(x, null, map, cloning));
+            }
+            return copy.ObjectId;
+        }
+        static DBObject TableOf(Database db, SymbolTableRecord r)
+        {
+            switch (r)
+            {
+                case BlockTableRecord _: return db.BlockTableId.Obj;
+                case LayerTableRecord _: return db.LayerTableId.Obj;
+                case TextStyleTableRecord _: return db.TextStyleTableId.Obj;
+                case LinetypeTableRecord _: return db.LinetypeTableId.Obj;
+                case DimStyleTableRecord _: return db.DimStyleTableId.Obj;
+                default: return db.RegAppTableId.Obj;
             }
         }
-        static Dictionary<string, List<TypedValue>> Groups(ResultBuffer rb)
-        {
-            var d = new Dictionary<string, List<TypedValue>>();
-            if (rb == null) return d;
-            List<TypedValue> cur = null;
-            foreach (TypedValue tv in rb)
-            {
-                if (tv.TypeCode == 1001) d[(string)tv.Value] = cur = new List<TypedValue>();
-                cur?.Add(tv);
-            }
-            return d;
-        }
-        public ResultBuffer GetXDataForApplication(string applicationName)
-        {
-            var g = Groups(_xdata);
-            return g.TryGetValue(applicationName, out var l) ? new ResultBuffer(l.ToArray()) : null;
-        }
-        internal ResultBuffer RawXData { get => _xdata; set => _xdata = value; }
-
-        /// <summary>A copy that belongs to no database.</summary>
-        public virtual object Clone()
-        {
-            var c = (DBObject)MemberwiseClone();
-            c.ObjectId = ObjectId.Null; c.Handle = default; c.Database = null; c.IsErased = false; c.Mode = OpenMode.ForWrite;
-            c.ExtensionDictionary = ObjectId.Null; c.Modified = null; c.Erased = null; c.SubObjectModified = null;
-            c.UnmanagedObject = NewPtr(c);
-            c._xdata = _xdata?.Copy();
-            c.CloneState(this);
-            return c;
-        }
-        /// <summary>Deep-copies the mutable state a clone must not share.</summary>
-        protected internal virtual void CloneState(DBObject source) { }
-        /// <summary>Points the ids this object holds at their copies (cloning into another database).</summary>
-        internal virtual void TranslateIds(Func<ObjectId, ObjectId> map) { }
-
-        public void SwapIdWith(ObjectId otherId, bool swapXdata, bool swapExtDict)
-        {
-            var other = otherId.Obj;
-            var (myId, myHandle, myOwner) = (ObjectId, Handle, OwnerId);
-            ObjectId = otherId; Handle = other.Handle; OwnerId = other.OwnerId;
-            other.ObjectId = myId; other.Handle = myHandle; other.OwnerId = myOwner;
-            ObjectId.Slot.Obj = this; other.ObjectId.Slot.Obj = other;
-            if (this is Entity a && other is Entity b) { var blk = a.BlockId; a.BlockId = b.BlockId; b.BlockId = blk; }
-            if (swapXdata) { var x = _xdata; _xdata = other._xdata; other._xdata = x; }
-            if (swapExtDict) { var e = ExtensionDictionary; ExtensionDictionary = other.ExtensionDictionary; other.ExtensionDictionary = e; }
-        }
-
-        public DBObject DeepClone(DBObject owner, IdMapping idMap, bool isPrimary)
-        {
-            var ov = Overrule.Find<ObjectOverrule>(this);
-            return ov != null ? Overrule.Run(ov, this, () => ov.DeepClone(this, owner, idMap, isPrimary)) : SubDeepClone(owner, idMap, isPrimary);
-        }
-        public DBObject WblockClone(RXObject owner, IdMapping idMap, bool isPrimary)
-        {
-            var ov = Overrule.Find<ObjectOverrule>(this);
-            return ov != null ? Overrule.Run(ov, this, () => ov.WblockClone(this, owner, idMap, isPrimary)) : SubWblockClone(owner, idMap, isPrimary);
-        }
-        /// <summary>Copies this object into the owner's database (or the mapping's destination) and records the pair.</summary>
-        protected internal virtual DBObject SubDeepClone(DBObject owner, IdMapping idMap, bool isPrimary)
-        {
-            var c = (DBObject)Clone();
-            var db = owner?.Database ?? idMap.DestinationDatabase ?? Database;
-            if (owner is BlockTableRecord btr && c is Entity e) btr.AppendEntity(e);
-            else db.AddObject(c, owner?.ObjectId ?? OwnerId);
-            idMap.Add(new IdPair(ObjectId, c.ObjectId, true));
-            return c;
-        }
-        /// <summary>Into another drawing (the owner that drawing, or one of its objects) the copy goes as WblockCloneObjects copies.</summary>
-        protected internal virtual DBObject SubWblockClone(RXObject owner, IdMapping idMap, bool isPrimary) =>
-            owner is Database || owner is DBObject o && o.Database != Database ? Cloner.CloneInto(ObjectId, owner as DBObject, idMap, idMap.DuplicateRecordCloning).Obj : SubDeepClone(owner as DBObject, idMap, isPrimary);
-        public override void Dispose() { base.Dispose(); }
     }
 
-    public class Xrecord : DBObject
+    public class ObjectContext : RXObject
     {
-        ResultBuffer _data;
-        public ResultBuffer Data { get => _data; set => _data = value == null ? null : new ResultBuffer(value.AsArray().Select(TypedValue.Normalize).ToArray()); }
-        protected internal override void CloneState(DBObject source) { Data = Data?.Copy(); }
+        public string Name { get; set; }
     }
-
-    public class DBDictionary : DBObject, IEnumerable
+    public class AnnotationScale : ObjectContext
     {
-        internal SortedDictionary<string, ObjectId> Entries = new SortedDictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
-        public bool TreatElementsAsHard { get; set; }
-        public int Count => Entries.Count;
-        public bool Contains(string key) => Entries.ContainsKey(key);
-        public bool Contains(ObjectId id) => Entries.ContainsValue(id);
-        public ObjectId GetAt(string key) => Entries.TryGetValue(key, out var id) ? id : throw new Exception(ErrorStatus.KeyNotFound, key);
-        public ObjectId SetAt(string key, DBObject value)
+        public double PaperUnits { get; set; } = 1;
+        public double DrawingUnits { get; set; } = 1;
+        public double Scale => PaperUnits / DrawingUnits;
+    }
+    public class ObjectContextCollection : RXObject, System.Collections.IEnumerable
+    {
+        internal readonly List<ObjectContext> Items = new List<ObjectContext>();
+        public string Name => "ACDB_ANNOTATIONSCALES";
+        public ObjectContext CurrentContext { get; set; }
+        public void AddContext(ObjectContext context) => Items.Add(context);
+        public ObjectContext GetContext(string name) => Items.FirstOrDefault(c => c.Name == name);
+        public System.Collections.IEnumerator GetEnumerator() => Items.GetEnumerator();
+    }
+    public class ObjectContextManager : RXObject
+    {
+        internal readonly ObjectContextCollection Scales = new ObjectContextCollection();
+        internal ObjectContextManager()
         {
-            if (value.ObjectId.IsNull) Database.AddObject(value, ObjectId); else value.OwnerId = ObjectId;
-            Entries[key] = value.ObjectId;
-            RaiseModified();
-            return value.ObjectId;
+            foreach (var (n, p, d) in new[] { ("1:1", 1.0, 1.0), ("1:2", 1.0, 2.0), ("1:5", 1.0, 5.0), ("1:10", 1.0, 10.0), ("1:20", 1.0, 20.0), ("1:50", 1.0, 50.0), ("1:100", 1.0, 100.0), ("2:1", 2.0, 1.0) })
+                Scales.AddContext(new AnnotationScale { Name = n, PaperUnits = p, DrawingUnits = d });
+            Scales.CurrentContext = Scales.Items[0];
         }
-        public ObjectId Remove(string key) { var id = GetAt(key); Entries.Remove(key); RaiseModified(); return id; }
-        public void SetName(string oldName, string newName) { var id = GetAt(oldName); Entries.Remove(oldName); Entries[newName] = id; RaiseModified(); }
-        public void Remove(ObjectId id) { foreach (var k in Entries.Where(e => e.Value == id).Select(e => e.Key).ToList()) Entries.Remove(k); RaiseModified(); }
-        public string NameAt(ObjectId id) => Entries.FirstOrDefault(e => e.Value == id).Key;
-        public ObjectId this[string key] => GetAt(key);
-        public DbDictionaryEnumerator GetEnumerator() => new DbDictionaryEnumerator(Entries.Where(e => !e.Value.IsErased).ToList());
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        protected internal override void CloneState(DBObject source) { Entries = new SortedDictionary<string, ObjectId>(Entries, StringComparer.OrdinalIgnoreCase); }
-        /// <summary>Cloned into another drawing, a dictionary takes copies of its entries along.</summary>
-        internal override void TranslateIds(Func<ObjectId, ObjectId> map) { foreach (var k in Entries.Keys.ToList()) Entries[k] = map(Entries[k]); }
-    }
-
-    public class DbDictionaryEnumerator : ListEnumerator<DBDictionaryEntry>
-    {
-        internal DbDictionaryEnumerator(List<KeyValuePair<string, ObjectId>> items) : base(items.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList()) { }
-    }
-
-    public struct DBDictionaryEntry
-    {
-        public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
-        public string Key { get; }
-        public ObjectId Value { get; }
+        public ObjectContextCollection GetContextCollection(string collectionName) => collectionName == "ACDB_ANNOTATIONSCALES" ? Scales : null;
     }
 }

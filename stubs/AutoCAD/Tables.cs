@@ -1,5 +1,5 @@
 // Stand-in for AutoCAD's .NET API (Autodesk.AutoCAD.DatabaseServices): symbol tables and their records,
-// transactions and the Database itself. Written from the Telrarex plug-in's calls.
+// layouts and transactions. Written from the Telrarex plug-in's calls.
 using System;
 using System.Collections;
 using System.Collections.Generic;
