@@ -44,7 +44,7 @@ namespace Telrarex.Entities
             set
             {
                 OnProperty();
-                BlockReference br = (BlockReference)BaseEntity;
+                BlockReference br = BaseEntity;
                 br.Position = GetPosition(value);
 
             }
@@ -125,16 +125,16 @@ namespace Telrarex.Entities
             switch (BasePoint)
             {
                 case BasicInscriptionAnchorType.TopLeft:
-                    return ((BlockReference)BaseEntity).Position;
+                    return BaseEntity.Position;
                 case BasicInscriptionAnchorType.TopRight:
-                    return ((BlockReference)BaseEntity).Position.Add(new Vector3d(BaseEntity.Width, 0, 0));
+                    return BaseEntity.Position.Add(new Vector3d(BaseEntity.Width, 0, 0));
                 case BasicInscriptionAnchorType.BottomLeft:
-                    return ((BlockReference)BaseEntity).Position.Subtract(new Vector3d(0, BaseEntity.Height, 0));
+                    return BaseEntity.Position.Subtract(new Vector3d(0, BaseEntity.Height, 0));
                 case BasicInscriptionAnchorType.BottomRight:
-                    return ((BlockReference)BaseEntity).Position.Add(new Vector3d(BaseEntity.Width, -BaseEntity.Height, 0));
+                    return BaseEntity.Position.Add(new Vector3d(BaseEntity.Width, -BaseEntity.Height, 0));
 
             }
-            return ((BlockReference)BaseEntity).Position;
+            return BaseEntity.Position;
         }
         public override Guid GetClassID()
         {
@@ -142,7 +142,7 @@ namespace Telrarex.Entities
         }
         public override void GetGripPoints(GripDataCollection grips, double curViewUnitSize, int gripSize, Vector3d curViewDir, GetGripPointsFlags bitFlags)
         {
-            PlanarEntity pEnt = (PlanarEntity)((Entity)BaseEntity).GetPlane();
+            PlanarEntity pEnt = BaseEntity.GetPlane();
             CoordinateSystem3d cs = pEnt.GetCoordinateSystem();
             TelrarexGripData grip = new TelrarexGripData();
             grip.GripPoint = Position;
@@ -152,7 +152,7 @@ namespace Telrarex.Entities
 
         public override void MoveGripPointsAt(GripDataCollection grips, Vector3d offset, MoveGripPointsFlags bitFlags)
         {
-            PlanarEntity pEnt = (PlanarEntity)((Entity)BaseEntity).GetPlane();
+            PlanarEntity pEnt = BaseEntity.GetPlane();
             CoordinateSystem3d cs = pEnt.GetCoordinateSystem();
             foreach (TelrarexGripData grip in grips)
             {

@@ -758,7 +758,7 @@ namespace Telrarex.Entities {
 			double endDist,
 			double offset,
 			int segmentIndex) {
-			var newVertices = new Polyline();
+			var thermoPolyline = new Polyline();
 			Plane plane = BaseEntity.GetPlane();
 			double coef = ScaledStepCoefficient * STEPMULTIPLIER;
 			double bulgeCoef = ScaledBulgeCoefficient * BULGEMULTIPLIER;
@@ -808,15 +808,15 @@ namespace Telrarex.Entities {
 				toFinalPoint1Vector = finalPoint3 - newPoint2;
 				double bulge2 = PolylineHelper.GetBulge(toFinalPoint1Vector, toFirstVertexVector, BaseEntity.Normal, dirMult);
 
-				PolylineHelper.AddPointToPolyline(newVertices, firstPoint.Convert2d(plane), bulge1);
-				PolylineHelper.AddPointToPolyline(newVertices, finalPoint1.Convert2d(plane), 0);
-				PolylineHelper.AddPointToPolyline(newVertices, finalPoint2.Convert2d(plane), bulge2);
-				PolylineHelper.AddPointToPolyline(newVertices, finalPoint3.Convert2d(plane), 0);
-				PolylineHelper.AddPointToPolyline(newVertices, finalPoint4.Convert2d(plane), bulge1);
-				PolylineHelper.AddPointToPolyline(newVertices, thirdPoint.Convert2d(plane), 0);
+				PolylineHelper.AddPointToPolyline(thermoPolyline, firstPoint.Convert2d(plane), bulge1);
+				PolylineHelper.AddPointToPolyline(thermoPolyline, finalPoint1.Convert2d(plane), 0);
+				PolylineHelper.AddPointToPolyline(thermoPolyline, finalPoint2.Convert2d(plane), bulge2);
+				PolylineHelper.AddPointToPolyline(thermoPolyline, finalPoint3.Convert2d(plane), 0);
+				PolylineHelper.AddPointToPolyline(thermoPolyline, finalPoint4.Convert2d(plane), bulge1);
+				PolylineHelper.AddPointToPolyline(thermoPolyline, thirdPoint.Convert2d(plane), 0);
 			}
-			newVertices.TransformBy(Matrix3d.PlaneToWorld(plane));
-			entitySet.Add(newVertices);
+			thermoPolyline.TransformBy(Matrix3d.PlaneToWorld(plane));
+			entitySet.Add(thermoPolyline);
 		}
 
 		private void DrawStripesSegment(

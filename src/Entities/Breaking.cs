@@ -15,7 +15,7 @@ namespace Telrarex.Entities
 {
     public class Breaking : ExactWrapper<Wipeout>, IBreaking, IMoniker
     {
-        Color gBackGround = Color.FromRgb(255, 255, 255);
+        Color _backgroundColor = Color.FromRgb(255, 255, 255);
 
 
         public Breaking(Entity acadEnt)
@@ -89,8 +89,8 @@ namespace Telrarex.Entities
         {
 
             Plane Pla;
-            CoordinateSystem3d coordsys = ((RasterImage)BaseEntity).Orientation;
-            Pla = new Plane(coordsys.Origin, ((RasterImage)BaseEntity).Orientation.Zaxis.GetNormal());
+            CoordinateSystem3d coordsys = BaseEntity.Orientation;
+            Pla = new Plane(coordsys.Origin, BaseEntity.Orientation.Zaxis.GetNormal());
             return Pla;
 
         }
@@ -100,7 +100,7 @@ namespace Telrarex.Entities
         {
             get
             {
-                return ((RasterImage)BaseEntity).PixelToModelTransform * Enlarge2dPoint(((RasterImage)BaseEntity).GetClipBoundary()[0]);
+                return BaseEntity.PixelToModelTransform * To3dPoint(BaseEntity.GetClipBoundary()[0]);
             }
             set
             {
@@ -111,7 +111,7 @@ namespace Telrarex.Entities
         {
             get
             {
-                return ((RasterImage)BaseEntity).PixelToModelTransform * Enlarge2dPoint(((RasterImage)BaseEntity).GetClipBoundary()[1]);
+                return BaseEntity.PixelToModelTransform * To3dPoint(BaseEntity.GetClipBoundary()[1]);
             }
             set
             {
@@ -123,7 +123,7 @@ namespace Telrarex.Entities
         {
             get
             {
-                return ((RasterImage)BaseEntity).PixelToModelTransform *Enlarge2dPoint(((RasterImage)BaseEntity).GetClipBoundary()[2]);
+                return BaseEntity.PixelToModelTransform *To3dPoint(BaseEntity.GetClipBoundary()[2]);
             }
             set
             {
@@ -218,7 +218,7 @@ namespace Telrarex.Entities
                 if (this.Lines == BreakingLines.First || Lines == BreakingLines.Both)
                 {
                     Polyline breakingLine = new Polyline();
-                    breakingLine.SetPropertiesFrom(this.BaseEntity as Entity);
+                    breakingLine.SetPropertiesFrom(this.BaseEntity);
                     List<BulgeVertex> bulVertices = GetBreakLine(Type, p1, p1.GetVectorTo(p2), style, false, left, scale,false);
                     foreach (var v in bulVertices)
                     {
@@ -231,7 +231,7 @@ namespace Telrarex.Entities
                 if (Lines == BreakingLines.Second || Lines == BreakingLines.Both)
                 {
                     Polyline breakingLine2 = new Polyline();
-                    breakingLine2.SetPropertiesFrom(this.BaseEntity as Entity);
+                    breakingLine2.SetPropertiesFrom(this.BaseEntity);
                     List<BulgeVertex> bulVertices = GetBreakLine(Type, p3, p2.GetVectorTo(p1), style, false, left, scale,false);
                     foreach (var v in bulVertices)
                     {
@@ -244,7 +244,7 @@ namespace Telrarex.Entities
             else
             {
                 Polyline breakingLine = new Polyline();
-                breakingLine.SetPropertiesFrom(this.BaseEntity as Entity);
+                breakingLine.SetPropertiesFrom(this.BaseEntity);
                 List<BulgeVertex> bulVertices = GetBreakLine(BreakingType.Linear, p1, p1.GetVectorTo(p2), style, false, left, scale, false);
                 foreach (var v in bulVertices)
                 {
@@ -254,7 +254,7 @@ namespace Telrarex.Entities
                 entitySet.Add(breakingLine);
 
                 Polyline breakingLine1 = new Polyline();
-                breakingLine1.SetPropertiesFrom(this.BaseEntity as Entity);
+                breakingLine1.SetPropertiesFrom(this.BaseEntity);
                 List<BulgeVertex> bulVertices1 = GetBreakLine(BreakingType.Linear, p2, p2.GetVectorTo(p3), style, false, left, scale, false);
                 foreach (var v in bulVertices1)
                 {
@@ -264,7 +264,7 @@ namespace Telrarex.Entities
                 entitySet.Add(breakingLine1);
 
                 Polyline breakingLine2 = new Polyline();
-                breakingLine2.SetPropertiesFrom(this.BaseEntity as Entity);
+                breakingLine2.SetPropertiesFrom(this.BaseEntity);
                 List<BulgeVertex> bulVertices2 = GetBreakLine(BreakingType.Linear, p3, p3.GetVectorTo(p4), style, false, left, scale, false);
                 foreach (var v in bulVertices2)
                 {
@@ -273,7 +273,7 @@ namespace Telrarex.Entities
                 breakingLine2.TransformBy(Matrix3d.PlaneToWorld(breakPlane));
                 entitySet.Add(breakingLine2);
                 Polyline breakingLine3 = new Polyline();
-                breakingLine3.SetPropertiesFrom(this.BaseEntity as Entity);
+                breakingLine3.SetPropertiesFrom(this.BaseEntity);
                 List<BulgeVertex> bulVertices3 = GetBreakLine(BreakingType.Linear, p4, p4.GetVectorTo(p1), style, false, left, scale, false);
                 foreach (var v in bulVertices3)
                 {
@@ -526,7 +526,7 @@ namespace Telrarex.Entities
             {
 
                 EntityColor BgColor = Telrarex.Helpers.BackgroundHelper.GetBgColor(wd);
-                this.gBackGround = Autodesk.AutoCAD.Colors.Color.FromRgb(BgColor.Red, BgColor.Green, BgColor.Blue);
+                this._backgroundColor = Autodesk.AutoCAD.Colors.Color.FromRgb(BgColor.Red, BgColor.Green, BgColor.Blue);
 
                 Plane breakPlane;
                 breakPlane = GetBreakingPlane();
@@ -600,7 +600,7 @@ namespace Telrarex.Entities
                     Hatch hat;
                     hat = new Hatch();
                     hat.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
-                    hat.Color = gBackGround;
+                    hat.Color = _backgroundColor;
                     if (hl.Polyline.Count != 0) hat.AppendLoop(hl);
                     hat.TransformBy(Geo.CSToWorld(cSys.Origin, cSys.Xaxis, cSys.Yaxis));
 
@@ -627,7 +627,7 @@ namespace Telrarex.Entities
                     hl.Polyline.Add(new BulgeVertex(outPoints[0].Convert2d(breakPlane), 0));
                     hat = new Hatch();
                     hat.SetDatabaseDefaults();
-                    hat.Color = gBackGround;
+                    hat.Color = _backgroundColor;
                     hat.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                     if (hl.Polyline.Count != 0) hat.AppendLoop(hl);
                     hat.TransformBy(Geo.CSToWorld(cSys.Origin, cSys.Xaxis, cSys.Yaxis));
@@ -645,7 +645,7 @@ namespace Telrarex.Entities
                     hl.Polyline.Add(new BulgeVertex(outPoints[1].Convert2d(breakPlane), 0));
                     hat = new Hatch();
                     hat.SetDatabaseDefaults();
-                    hat.Color = gBackGround;
+                    hat.Color = _backgroundColor;
                     hat.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                     if (hl.Polyline.Count != 0) hat.AppendLoop(hl);
                     hat.TransformBy(Geo.CSToWorld(cSys.Origin, cSys.Xaxis, cSys.Yaxis));
@@ -663,7 +663,7 @@ namespace Telrarex.Entities
                     hl.Polyline.Add(new BulgeVertex(outPoints[2].Convert2d(breakPlane), 0));
                     hat = new Hatch();
                     hat.SetDatabaseDefaults();
-                    hat.Color = gBackGround;
+                    hat.Color = _backgroundColor;
                     hat.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                     if (hl.Polyline.Count != 0) hat.AppendLoop(hl);
                     hat.TransformBy(Geo.CSToWorld(cSys.Origin, cSys.Xaxis, cSys.Yaxis));
@@ -681,7 +681,7 @@ namespace Telrarex.Entities
                     hl.Polyline.Add(new BulgeVertex(outPoints[3].Convert2d(breakPlane), 0));
                     hat = new Hatch();
                     hat.SetDatabaseDefaults();
-                    hat.Color = gBackGround;
+                    hat.Color = _backgroundColor;
                     hat.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                     if (hl.Polyline.Count != 0) hat.AppendLoop(hl);
                     hat.TransformBy(Geo.CSToWorld(cSys.Origin, cSys.Xaxis, cSys.Yaxis));
@@ -712,19 +712,19 @@ namespace Telrarex.Entities
 
         }
 
-        internal static Point3d Enlarge2dPoint(Point2d p)
+        internal static Point3d To3dPoint(Point2d p)
         {
             return new Point3d(p.X, p.Y, 0);
         }
 
         Point3dCollection GetBoundPoints()
         {
-            Point2dCollection bp = ((RasterImage)BaseEntity).GetClipBoundary();
+            Point2dCollection bp = BaseEntity.GetClipBoundary();
             Point3dCollection bb = new Point3dCollection();
             foreach (Point2d p in bp)
             {
-                Point3d ed = ((RasterImage)BaseEntity).PixelToModelTransform * new Point3d(p.X, p.Y, 0);
-                bb.Add(ed);
+                Point3d modelPoint = BaseEntity.PixelToModelTransform * new Point3d(p.X, p.Y, 0);
+                bb.Add(modelPoint);
             }
             bb[3] = bb[0] + bb[1].GetVectorTo(bb[2]);
             return bb;
@@ -744,25 +744,25 @@ namespace Telrarex.Entities
             Vector2d unitVect = direction / direction.Length;
             if (type == BreakingType.Linear)
             {
-                double lg = style.ZigzagLength * scale;
-                double wd = style.ZigzagWidth * scale;
-                double of = style.Overhang * scale;
+                double zigzagLength = style.ZigzagLength * scale;
+                double zigzagWidth = style.ZigzagWidth * scale;
+                double overhang = style.Overhang * scale;
                 if (!isHatch)
                 {
-                    outList.Add(new BulgeVertex(startPoint - unitVect * of, 0));
+                    outList.Add(new BulgeVertex(startPoint - unitVect * overhang, 0));
                 }
                 else
                 {
                     outList.Add(new BulgeVertex(startPoint, 0));
                 }
-                outList.Add(new BulgeVertex(startPoint + unitVect * (direction.Length - lg) / 2, 0));
-                outList.Add(new BulgeVertex(middlePoint - unitVect * lg / 4 + wd * normal / 2, 0));
-                outList.Add(new BulgeVertex(middlePoint + unitVect * lg / 4 - wd * normal / 2, 0));
-                outList.Add(new BulgeVertex(startPoint + unitVect * (direction.Length + lg) / 2, 0));
+                outList.Add(new BulgeVertex(startPoint + unitVect * (direction.Length - zigzagLength) / 2, 0));
+                outList.Add(new BulgeVertex(middlePoint - unitVect * zigzagLength / 4 + zigzagWidth * normal / 2, 0));
+                outList.Add(new BulgeVertex(middlePoint + unitVect * zigzagLength / 4 - zigzagWidth * normal / 2, 0));
+                outList.Add(new BulgeVertex(startPoint + unitVect * (direction.Length + zigzagLength) / 2, 0));
 
                 if (!isHatch)
                 {
-                    outList.Add(new BulgeVertex(startPoint + direction + unitVect * of, 0));
+                    outList.Add(new BulgeVertex(startPoint + direction + unitVect * overhang, 0));
                 }
                 else
                 {
@@ -771,8 +771,8 @@ namespace Telrarex.Entities
             }
             else if (type == BreakingType.Curvilinear)
             {
-                double cord = direction.Length / style.WaveRatio;
-                double height = (direction.Length * direction.Length / 16 - cord * cord / 4) / cord;
+                double chord = direction.Length / style.WaveRatio;
+                double height = (direction.Length * direction.Length / 16 - chord * chord / 4) / chord;
                 double bulge1 = direction.Length / (4 * height);
                 double bulgeRes1 = Math.Tan(Math.Atan(bulge1) / 2);
                 outList.Add(new BulgeVertex(startPoint, -bulgeRes1));
@@ -781,18 +781,18 @@ namespace Telrarex.Entities
             }
             else if (type == BreakingType.Cylindrical)
             {
-                double cord = direction.Length / (2 * style.WaveRatio);
-                double angle = cord / (direction.Length / 2 - cord);
+                double chord = direction.Length / (2 * style.WaveRatio);
+                double angle = chord / (direction.Length / 2 - chord);
                 double bulge1 = Math.Tan(Math.Atan(angle) / 2);
                 outList.Add(new BulgeVertex(startPoint, -Math.Tan(Math.PI / 8)));
-                outList.Add(new BulgeVertex(startPoint + unitVect * cord + normal * cord, -bulge1));
+                outList.Add(new BulgeVertex(startPoint + unitVect * chord + normal * chord, -bulge1));
                 outList.Add(new BulgeVertex(middlePoint, bulge1));
-                outList.Add(new BulgeVertex(startPoint + direction - unitVect * cord - normal * cord, Math.Tan(Math.PI / 4)));
-                outList.Add(new BulgeVertex(startPoint + direction - unitVect * cord + normal * cord, bulge1));
+                outList.Add(new BulgeVertex(startPoint + direction - unitVect * chord - normal * chord, Math.Tan(Math.PI / 4)));
+                outList.Add(new BulgeVertex(startPoint + direction - unitVect * chord + normal * chord, bulge1));
                 if (!forJig)
                 {
                     outList.Add(new BulgeVertex(middlePoint, -bulge1));
-                    outList.Add(new BulgeVertex(startPoint + direction - unitVect * cord + normal * cord, -Math.Tan(Math.PI / 8)));
+                    outList.Add(new BulgeVertex(startPoint + direction - unitVect * chord + normal * chord, -Math.Tan(Math.PI / 8)));
                     outList.Add(new BulgeVertex(startPoint + direction, 0));
                 }
                 else

@@ -244,9 +244,8 @@ namespace Telrarex.Entities
                                 if (!vTraject.IsZeroLength())
                                 {               // Ensure that contents is at the expected place
                                         double angle = this.ContentsRotation;
-                                        double pi = 0;
                                         Vector2d v2 = vTraject.Convert2d(cache.P);
-                                        if (pi < v2.DotProduct(Vector2d.XAxis.RotateBy(angle)))
+                                        if (0 < v2.DotProduct(Vector2d.XAxis.RotateBy(angle)))
                                                 this.ContentsRotation = angle > Math.PI ? angle - Math.PI : angle + Math.PI;
                                 }
                         }

@@ -153,7 +153,7 @@ namespace Telrarex.Entities
     /// <summary>
     /// Основной угол, указывающий направление выноски
     /// </summary>
-    [XProperty((short)DxfCode.ExtendedDataReal, 0.0)]
+    [XProperty(DxfCode.ExtendedDataReal, 0.0)]
     public double CrestDirection
     {
       get { OnProperty(); return this._crestDirection; }
@@ -163,7 +163,7 @@ namespace Telrarex.Entities
     /// <summary>
     /// Угол "сгиба"
     /// </summary>
-    [XProperty((short)DxfCode.ExtendedDataReal, Math.PI / 4.0)]
+    [XProperty(DxfCode.ExtendedDataReal, Math.PI / 4.0)]
     public double LeadersDirection
     {
       get { OnProperty(); return this._leadersDirection; }
@@ -173,7 +173,7 @@ namespace Telrarex.Entities
     /// <summary>
     /// Тип стрелки выноски
     /// </summary>
-    [XProperty((short)DxfCode.ExtendedDataInteger32, ArrowHeadType.Arrow)]
+    [XProperty(DxfCode.ExtendedDataInteger32, ArrowHeadType.Arrow)]
     public ArrowHeadType ArrowHeadType
     {
       get { OnProperty(); return this._arrowType; }
@@ -389,15 +389,15 @@ namespace Telrarex.Entities
 
       // ручка добавления линии выноски
       double dist = 2.0 * gripSize * curViewUnitSize;
-      double vDir = dist; // >0.0 and * then
+      double dx = dist; // >0.0 and * then
       if (Math.Cos(this.ContentsRotation) >= 0.0) // invert
       {
-        vDir *= -1.0;
+        dx *= -1.0;
       }
       grips.Add(new TelrarexAddRemoveGripData
       {
         Id = 100,
-        GripPoint = ptLastPoint + new Vector3d(plane, new Vector2d(vDir, dist))
+        GripPoint = ptLastPoint + new Vector3d(plane, new Vector2d(dx, dist))
       });
     }
 
@@ -421,12 +421,12 @@ namespace Telrarex.Entities
           double dNew = vCrestDir.Negate().AngleOnPlane(plane);
           this.CrestDirection = dNew;
           //change context angle
-          double dCntextRot = this.ContentsRotation;
-          if (Math.Sign(Math.Cos(dCntextRot) * Math.Cos(dNew)) < 0) // different directions
+          double contentsRotation = this.ContentsRotation;
+          if (Math.Sign(Math.Cos(contentsRotation) * Math.Cos(dNew)) < 0) // different directions
           {
-            this.ContentsRotation = dCntextRot > Math.PI
-              ? dCntextRot - Math.PI
-              : dCntextRot + Math.PI;
+            this.ContentsRotation = contentsRotation > Math.PI
+              ? contentsRotation - Math.PI
+              : contentsRotation + Math.PI;
           }
         }
       }
@@ -462,33 +462,33 @@ namespace Telrarex.Entities
               Point3d ptAdjacencyPoint = bSingleLeader ? cache.ptContents : cache.leaders[cache.iIndexOfMax][1];
 
               // управление углом выноски
-              Vector3d vNewLeadersDir = ptAdjacencyPoint - ptDragPoint;
-              if (!vNewLeadersDir.IsZeroLength())
+              Vector3d vNewCrestDir = ptAdjacencyPoint - ptDragPoint;
+              if (!vNewCrestDir.IsZeroLength())
               {
-                if (Math.Abs(Math.Sin(vNewLeadersDir.AngleOnPlane(plane) - LeadersDirection)) < Math.Sin(0.08552113334772216))
+                if (Math.Abs(Math.Sin(vNewCrestDir.AngleOnPlane(plane) - LeadersDirection)) < Math.Sin(0.08552113334772216))
                 {
                   break;
                 }
-                this.CrestDirection = vNewLeadersDir.AngleOnPlane(plane);
+                this.CrestDirection = vNewCrestDir.AngleOnPlane(plane);
 
                 double dist = ptAdjacencyPoint.DistanceTo(cache.ptContents);
-                this.ContentsPosition = ptAdjacencyPoint + (vNewLeadersDir.GetNormal() * dist);
+                this.ContentsPosition = ptAdjacencyPoint + (vNewCrestDir.GetNormal() * dist);
                 // direction of context not changed if rotation 90 degree
-                double dCntextRot = this.ContentsRotation;
-                if (Math.Sign(Math.Cos(dCntextRot) * Math.Cos(this.CrestDirection)) < 0) // different directions
+                double contentsRotation = this.ContentsRotation;
+                if (Math.Sign(Math.Cos(contentsRotation) * Math.Cos(this.CrestDirection)) < 0) // different directions
                 {
-                  this.ContentsRotation = dCntextRot > Math.PI
-                    ? dCntextRot - Math.PI
-                    : dCntextRot + Math.PI;
+                  this.ContentsRotation = contentsRotation > Math.PI
+                    ? contentsRotation - Math.PI
+                    : contentsRotation + Math.PI;
                 }
               }
               // управление сгибом выноски
               if (bSingleLeader)
               {
-                Vector3d vNewCrestDir = cache.leaders[cache.iIndexOfMin][0] - ptDragPoint;
-                if (!vNewCrestDir.IsZeroLength())
+                Vector3d vNewLeadersDir = cache.leaders[cache.iIndexOfMin][0] - ptDragPoint;
+                if (!vNewLeadersDir.IsZeroLength())
                 {
-                  this.LeadersDirection = vNewCrestDir.AngleOnPlane(plane);
+                  this.LeadersDirection = vNewLeadersDir.AngleOnPlane(plane);
                 }
               }
             }

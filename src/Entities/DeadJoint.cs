@@ -277,10 +277,10 @@ namespace Telrarex.Entities
         MLeader le = BaseEntity;
         int i = le.VerticesCount(0);
         if (i < 3) return true;
-        Matrix3d inverseTransform = GetTransformMatrix();
-        Matrix3d directTransform = inverseTransform.Inverse();
-        Point3d p1 = le.GetVertex(0, 1).TransformBy(directTransform);
-        Point3d p2 = le.GetVertex(0, 2).TransformBy(directTransform);
+        Matrix3d directTransform = GetTransformMatrix();
+        Matrix3d inverseTransform = directTransform.Inverse();
+        Point3d p1 = le.GetVertex(0, 1).TransformBy(inverseTransform);
+        Point3d p2 = le.GetVertex(0, 2).TransformBy(inverseTransform);
         if (p1.X <= p2.X) return true;
         return false;
       }
@@ -1170,14 +1170,14 @@ namespace Telrarex.Entities
       Point3d cornerLocal = CornerPoint.TransformBy(tran.Inverse);
       Vector3d delta = cornerLocal - startLocal;
       if (delta.IsZeroLength()) return;
-      string rightSide = ExternalSideText;
-      string leftSide = InternalSideText;
-      if (string.IsNullOrEmpty(rightSide) && string.IsNullOrEmpty(leftSide))
+      string externalText = ExternalSideText;
+      string internalText = InternalSideText;
+      if (string.IsNullOrEmpty(externalText) && string.IsNullOrEmpty(internalText))
         return;
       
       double deltaAngle = Math.Atan2(delta.Y, delta.X);
-      bool flip = Math.Abs(deltaAngle) <= Math.PI / 2;
-      double angle1 = flip ? deltaAngle : deltaAngle - Math.PI;
+      bool isRight = Math.Abs(deltaAngle) <= Math.PI / 2;
+      double angle1 = isRight ? deltaAngle : deltaAngle - Math.PI;
 
       Matrix3d tran1 = Matrix3d.Rotation(angle1, Vector3d.ZAxis, startLocal);
       tran1 = tran1.PreMultiplyBy(tran.Direct);
@@ -1186,18 +1186,18 @@ namespace Telrarex.Entities
       double height = delta.Length;
       double vertOffs = style.VerticalTextOffset;
       
-      double xBase = flip ? startLocal.X + height / 2 : startLocal.X - height / 2;
+      double xBase = isRight ? startLocal.X + height / 2 : startLocal.X - height / 2;
 
       Mask mask = new Mask(tran1);
       
       DBText topText = null;
-      if (!string.IsNullOrEmpty(rightSide))
+      if (!string.IsNullOrEmpty(externalText))
       {
         var _topText = new DBText()
         {
           TextStyleId = TextStyle,
           Height = TextHeight,
-          TextString = rightSide,
+          TextString = externalText,
           Color = BaseEntity.Color
         };
         topText = _topText;
@@ -1220,13 +1220,13 @@ namespace Telrarex.Entities
       }
       
       DBText bottomText = null;
-      if (!string.IsNullOrEmpty(leftSide))
+      if (!string.IsNullOrEmpty(internalText))
       {
         var _bottomText = new DBText()
         {
           TextStyleId = TextStyle,
           Height = TextHeight,
-          TextString = leftSide,
+          TextString = internalText,
           Color = BaseEntity.Color
         };
         bottomText = _bottomText;

@@ -24,10 +24,10 @@ namespace Telrarex.Entities
 	{
 		private EndMarkerType _startType;
 		private EndMarkerType _endType;
-		private double _astart;
-		private double _bstart;
-		private double _aend;
-		private double _bend;
+		private double _a1;
+		private double _b1;
+		private double _a2;
+		private double _b2;
 		#region Constructors
 		/// <summary>
 		/// Конструктор.
@@ -74,8 +74,8 @@ namespace Telrarex.Entities
 		[XProperty(1040, 3.0)]
 		public double A1
 		{
-			get { OnProperty(); return _astart; }
-			set { OnProperty(); _astart = value; }
+			get { OnProperty(); return _a1; }
+			set { OnProperty(); _a1 = value; }
 		}
 		/// <summary>
 		/// Характерный параметр типа в самом начале.
@@ -83,8 +83,8 @@ namespace Telrarex.Entities
 		[XProperty(1040, 3.5)]
 		public double B1
 		{
-			get { OnProperty(); return _bstart; }
-			set { OnProperty(); _bstart = value; }
+			get { OnProperty(); return _b1; }
+			set { OnProperty(); _b1 = value; }
 		}
 		/// <summary>
 		/// Характерный параметр типа в самом конце.
@@ -92,8 +92,8 @@ namespace Telrarex.Entities
 		[XProperty(1040, 3.0)]
 		public double A2
 		{
-			get { OnProperty(); return _aend; }
-			set { OnProperty(); _aend = value; }
+			get { OnProperty(); return _a2; }
+			set { OnProperty(); _a2 = value; }
 		}
 		/// <summary>
 		/// Характерный параметр типа в самом конце.
@@ -101,8 +101,8 @@ namespace Telrarex.Entities
 		[XProperty(1040, 3.5)]
 		public double B2
 		{
-			get { OnProperty(); return _bend; }
-			set { OnProperty(); _bend = value; }
+			get { OnProperty(); return _b2; }
+			set { OnProperty(); _b2 = value; }
 		}
 
 		/// <summary>

@@ -9,7 +9,7 @@ using Telrarex.Styles;
 using Telrarex.Overrules;
 using Autodesk.AutoCAD.Runtime;
 using System.Collections.Generic;
-using OurException = Autodesk.AutoCAD.Runtime.Exception;
+using AcadException = Autodesk.AutoCAD.Runtime.Exception;
 using Telrarex.UI;
 using Autodesk.AutoCAD.GraphicsInterface;
 using System.Linq;
@@ -62,7 +62,7 @@ namespace Telrarex.Entities
                 if (!value.StartsWith("*"))
                 {      // Ignore pseudolayers
                     ObjectId layerId = BaseEntity.LayerId;
-                    Database db = BaseEntity.Database as Database;
+                    Database db = BaseEntity.Database;
                     if (db == null && !layerId.IsNull)
                     {
                         db = layerId.Database;
@@ -200,7 +200,7 @@ namespace Telrarex.Entities
         {
             if (!BaseEntity.IsWriteEnabled)
             {
-                throw new OurException(ErrorStatus.AccessDenied);
+                throw new AcadException(ErrorStatus.AccessDenied);
             }
             m_bSetToDefaultContext = true;
             InitDefaultStyle();
@@ -235,31 +235,31 @@ namespace Telrarex.Entities
             ResultBufferEnumerator i = rb.GetEnumerator();
             if (!i.MoveNext() || !i.MoveNext())
             {
-                throw new OurException(ErrorStatus.MissingDxfField);
+                throw new AcadException(ErrorStatus.MissingDxfField);
             }
             string className = i.Current.Value as string;
             if (className != this.GetType().Name)
             {
-                throw new OurException(ErrorStatus.MissingDxfField);
+                throw new AcadException(ErrorStatus.MissingDxfField);
             }
 
             // Get version and check validity
 
             if (!i.MoveNext() || i.Current.TypeCode != 1071)
             {
-                throw new OurException(ErrorStatus.MissingDxfField);
+                throw new AcadException(ErrorStatus.MissingDxfField);
             }
             int version = (int) i.Current.Value;
             if ((version >> 8) > (this.CurrentVersion >> 8))
             {
-                throw new OurException(ErrorStatus.OtherVersionData);
+                throw new AcadException(ErrorStatus.OtherVersionData);
             }
 
             // Get style id
 
             if (!i.MoveNext() || i.Current.TypeCode != 1000)
             {
-                throw new OurException(ErrorStatus.MissingDxfField);
+                throw new AcadException(ErrorStatus.MissingDxfField);
             }
             string idString = (string) i.Current.Value;
 
@@ -358,14 +358,14 @@ namespace Telrarex.Entities
         {
             if (!BaseEntity.IsWriteEnabled)
             {
-                throw new OurException(ErrorStatus.NotOpenForWrite);
+                throw new AcadException(ErrorStatus.NotOpenForWrite);
             }
             // Подготовить список параметров в определенном порядке
 
             // Подготовить имя класса и версию описания
 
             ResultBuffer rb = new ResultBuffer();
-            rb.Add(new TypedValue(1001, TelrarexApp.RegAppName(BaseEntity.Database)));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, TelrarexApp.RegAppName(BaseEntity.Database)));
 
             rb.Add(new TypedValue(1000, this.GetType().Name));
             rb.Add(new TypedValue(1071, this.CurrentVersion));
@@ -440,7 +440,7 @@ namespace Telrarex.Entities
                 OnProperty();
                 if (value == null || value.EntityType != this.GetType())
                 {
-                    throw new OurException(ErrorStatus.InvalidInput);
+                    throw new AcadException(ErrorStatus.InvalidInput);
                 }
                 if (_acadEnt.Database == null)
                 {
@@ -451,7 +451,7 @@ namespace Telrarex.Entities
                     Style currStyle = StyleDBManager.Instance.UseStyle(_acadEnt.Database, value.Id);
                     if (currStyle == null)
                     {
-                        throw new OurException(ErrorStatus.StandardStyle);
+                        throw new AcadException(ErrorStatus.StandardStyle);
                     }
                     _style = currStyle;
                 }
@@ -512,7 +512,7 @@ namespace Telrarex.Entities
                 OnProperty();
                 if (value <= Double.Epsilon)
                 {
-                    throw new OurException(ErrorStatus.BadInput);
+                    throw new AcadException(ErrorStatus.BadInput);
                 }
                 double dOldScale = _overallScale;
                 _overallScale = value;

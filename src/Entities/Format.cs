@@ -786,7 +786,7 @@ namespace Telrarex.Entities
                     }
 
                     double xMin, xMax, yMin, yMax;
-                    Point2d origin = new Point2d(0, 0);
+                    Point2d origin = Point2d.Origin;
                     FormatData data = Data;
                     GetCorners(origin, data, out xMin, out xMax, out yMin, out yMax);
                     double xMaxI = xMax;
@@ -853,12 +853,12 @@ namespace Telrarex.Entities
             int postCount = entitySet.Count;
             for (int i = preCount; i < postCount; ++i)
             {
-                DBObject obj = (DBObject)entitySet[i];
+                DBObject obj = entitySet[i];
                 if (obj is Autodesk.AutoCAD.DatabaseServices.Entity)
                 {
-                    Autodesk.AutoCAD.DatabaseServices.Entity curve = obj as Autodesk.AutoCAD.DatabaseServices.Entity;
-                    curve.Color = this.Color;
-                    curve.LayerId = layerId;
+                    Autodesk.AutoCAD.DatabaseServices.Entity ent = obj as Autodesk.AutoCAD.DatabaseServices.Entity;
+                    ent.Color = this.Color;
+                    ent.LayerId = layerId;
                 }
             }
         }

@@ -199,13 +199,13 @@ namespace Telrarex.Entities {
 			Vector3d vOuter = cache.vDir.RotateBy(Math.PI/2, vNormal);
 			if (cache.dStartAlpha>0) {
 				Arc start = new Arc(Point3d.Origin, cache.dR, 0, cache.dStartAlpha);
-				Arc start3d = (Arc)start.Clone();
+				Arc startMiddleArc = (Arc)start.Clone();
 				start.TransformBy(Helpers.Geo.CSToWorld(cache.ptStart + cache.vDir*cache.dR, -cache.vDir, -vOuter, vNormal));
-				start3d.TransformBy(Helpers.Geo.CSToWorld(cache.ptBraceMiddle - cache.vDir*cache.dR, cache.vDir, vOuter, vNormal));
+				startMiddleArc.TransformBy(Helpers.Geo.CSToWorld(cache.ptBraceMiddle - cache.vDir*cache.dR, cache.vDir, vOuter, vNormal));
 				ents.Add(start);
-				ents.Add(start3d);
-				if (start.EndPoint!=start3d.EndPoint)
-					ents.Add(new Line(start.EndPoint, start3d.EndPoint));
+				ents.Add(startMiddleArc);
+				if (start.EndPoint!=startMiddleArc.EndPoint)
+					ents.Add(new Line(start.EndPoint, startMiddleArc.EndPoint));
 			}
 			else {
 				//full PI/2 - right angle
@@ -214,13 +214,13 @@ namespace Telrarex.Entities {
 
 			if (cache.dEndAlpha>0) {
 				Arc end = new Arc(Point3d.Origin, cache.dR, -cache.dEndAlpha, 0);
-				Arc end3d = (Arc)end.Clone();
+				Arc endMiddleArc = (Arc)end.Clone();
 				end.TransformBy(Helpers.Geo.CSToWorld(cache.ptEnd - cache.vDir*cache.dR, cache.vDir, vOuter, vNormal));
-				end3d.TransformBy(Helpers.Geo.CSToWorld(cache.ptBraceMiddle + cache.vDir*cache.dR, -cache.vDir, -vOuter, vNormal));
+				endMiddleArc.TransformBy(Helpers.Geo.CSToWorld(cache.ptBraceMiddle + cache.vDir*cache.dR, -cache.vDir, -vOuter, vNormal));
 				ents.Add(end);
-				ents.Add(end3d);
-				if (end.StartPoint!=end3d.StartPoint)
-					ents.Add(new Line(end.StartPoint, end3d.StartPoint));
+				ents.Add(endMiddleArc);
+				if (end.StartPoint!=endMiddleArc.StartPoint)
+					ents.Add(new Line(end.StartPoint, endMiddleArc.StartPoint));
 			}
 			else {
 				//full PI/2 - right angle
@@ -290,11 +290,11 @@ namespace Telrarex.Entities {
 			DBText DXText = null;
 			try {
 				double TextLength = 0;
-				double TextHeight = this.ScaledTextHeight;
+				double textHeight = this.ScaledTextHeight;
 				if (string.IsNullOrEmpty(this.FragmentName)==false) {
 					DXText = new DBText {
 						TextStyleId = this.TextStyle,
-						Height = TextHeight,
+						Height = textHeight,
 						TextString = this.FragmentName,
 						Position = Point3d.Origin,
 						Normal = Vector3d.ZAxis,
@@ -317,7 +317,7 @@ namespace Telrarex.Entities {
 									Vector3d vDir = new Vector3d(plane, Vector2d.XAxis).GetNormal();
 									Vector3d vNormal2 = vDir.RotateBy(Math.PI/2, plane.Normal);
 									double dHW = 2*dWhitespaceWidth + TextLength;
-									double dHH = 2*dWhitespaceHeight + TextHeight;
+									double dHH = 2*dWhitespaceHeight + textHeight;
 									Point3d ptMTextCS0 = cache.ptText - vDir*(dHW/2) - vNormal2*(dHH/2);
 									if (BBox!=null && DXText!=null) {
 										BBox.Add(ptMTextCS0);
@@ -326,7 +326,7 @@ namespace Telrarex.Entities {
 										BBox.Add(ptMTextCS0+dHH*vNormal2);
 									}
 									if (DXText!=null && Ents!=null) {
-										DXText.TransformBy(Helpers.Geo.CSToWorld(cache.ptText - vDir*(TextLength/2) - vNormal2*(TextHeight/2), vDir, vNormal2));
+										DXText.TransformBy(Helpers.Geo.CSToWorld(cache.ptText - vDir*(TextLength/2) - vNormal2*(textHeight/2), vDir, vNormal2));
 										Ents.Add(DXText);
 										DXText = null;
 									}
@@ -341,7 +341,7 @@ namespace Telrarex.Entities {
 							else {
 								Vector3d vDir = cache.vDir;
 								Vector3d vNormal2 = vNormal;
-								Point3d ptTextCenterOrigin = cache.ptBraceMiddle - vDir*(TextLength/2) - vNormal2*(TextHeight+dWhitespaceHeight);
+								Point3d ptTextCenterOrigin = cache.ptBraceMiddle - vDir*(TextLength/2) - vNormal2*(textHeight+dWhitespaceHeight);
 								bool bMirroredText = false;
 								Vector2d v2Dir = vDir.Convert2d(plane);
 								if (v2Dir.X < -Tolerance.Global.EqualPoint)
@@ -355,12 +355,12 @@ namespace Telrarex.Entities {
 								}
 								if (BBox!=null && DXText!=null) {
 									Point3d ptTextOrigin = ptTextCenterOrigin - vNormal2*dWhitespaceHeight - vDir*dWhitespaceWidth;
-									double dLongDisplacement = TextHeight + 2*dWhitespaceHeight;
-									double dLatDisplacement = TextLength + 2*dWhitespaceWidth;
+									double boxHeight = textHeight + 2*dWhitespaceHeight;
+									double boxWidth = TextLength + 2*dWhitespaceWidth;
 									BBox.Add(ptTextOrigin);
-									BBox.Add(ptTextOrigin+vDir*dLatDisplacement);
-									BBox.Add(ptTextOrigin+vDir*dLatDisplacement+vNormal2*dLongDisplacement);
-									BBox.Add(ptTextOrigin+vNormal2*dLongDisplacement);
+									BBox.Add(ptTextOrigin+vDir*boxWidth);
+									BBox.Add(ptTextOrigin+vDir*boxWidth+vNormal2*boxHeight);
+									BBox.Add(ptTextOrigin+vNormal2*boxHeight);
 								}
 								if (DXText!=null && Ents!=null) {
 									DXText.TransformBy(Helpers.Geo.CSToWorld(ptTextCenterOrigin, vDir, vNormal2));
@@ -563,12 +563,12 @@ namespace Telrarex.Entities {
 			if (mleader.TextHeight<=0)
 				mleader.TextHeight = 1;
 
-			mleader.TextAttachmentDirection = TextAttachmentDirection.Horizontal;
+			mleader.TextAttachmentDirection = TextAttachmentDirection.AttachmentHorizontal;
 			mleader.EnableDogleg = false;
 			mleader.EnableLanding = false;
 
-			mleader.SetTextAttachmentType(TextAttachmentType.TopOfTopLine, LeaderDirectionType.LeftLeader);
-			mleader.SetTextAttachmentType(TextAttachmentType.TopOfTopLine, LeaderDirectionType.RightLeader);
+			mleader.SetTextAttachmentType(TextAttachmentType.AttachmentTopOfTop, LeaderDirectionType.LeftLeader);
+			mleader.SetTextAttachmentType(TextAttachmentType.AttachmentTopOfTop, LeaderDirectionType.RightLeader);
 
 			{
 				List<int> Leaders = new List<int>(2);
@@ -584,16 +584,16 @@ namespace Telrarex.Entities {
 					Plane plane = mleader.GetPlane();
 					Vector3d vDir = new Vector3d(plane, Vector2d.XAxis).GetNormal();
 					Vector3d vNormal = new Vector3d(plane, Vector2d.YAxis).GetNormal();
-					double ScaledTextHeight = 1;
+					double unit = 1;
 					if (Leaders.Count==1) {
 						Point3d ptLeader = mleader.GetFirstVertex(Leaders[0]);
-						Leaders.Add(mleader.AddLeaderLine(ptLeader + 4*ScaledTextHeight*vDir));
+						Leaders.Add(mleader.AddLeaderLine(ptLeader + 4*unit*vDir));
 						
 					}
 					else if (Leaders.Count==0) {
-						Point3d ptRealLocation = mleader.TextLocation + ScaledTextHeight*vNormal;
-						Leaders.Add(mleader.AddLeaderLine(ptRealLocation - 2*ScaledTextHeight*vDir));
-						Leaders.Add(mleader.AddLeaderLine(ptRealLocation + 2*ScaledTextHeight*vDir));
+						Point3d ptRealLocation = mleader.TextLocation + unit*vNormal;
+						Leaders.Add(mleader.AddLeaderLine(ptRealLocation - 2*unit*vDir));
+						Leaders.Add(mleader.AddLeaderLine(ptRealLocation + 2*unit*vDir));
 					}
 				}
 			}

@@ -164,7 +164,7 @@ namespace Telrarex.Entities
     {
       CoordinateSystem3d ocs = BaseEntity.GetPlane().GetCoordinateSystem();
       Vector3d zAxis = ocs.Xaxis.CrossProduct(ocs.Yaxis);
-      double ang = new Vector3d(1,0,0).GetAngleTo(Direction.GetAsVector(), zAxis);
+      double ang = Vector3d.XAxis.GetAngleTo(Direction.GetAsVector(), zAxis);
       xAxis = ocs.Xaxis.RotateBy(ang, zAxis);
       yAxis = ocs.Yaxis.RotateBy(ang, zAxis);
     }
@@ -259,14 +259,14 @@ namespace Telrarex.Entities
         wd.SubEntityTraits.LineType = curLine;
         if (FillingType != HoleFillingType.None)
         {
-          double startAngle;
+          double sweepAngle;
           Vector3dCollection startVectors = new Vector3dCollection();
           FillType prevFT = wd.SubEntityTraits.FillType;
           wd.SubEntityTraits.FillType = FillType.FillAlways;
-          GetFillingQuarters(out startAngle, startVectors);
-          foreach(Vector3d sa in startVectors)
+          GetFillingQuarters(out sweepAngle, startVectors);
+          foreach(Vector3d startVector in startVectors)
           {
-            wd.Geometry.CircularArc(BaseEntity.Center, BaseEntity.Radius * OverallScale, BaseEntity.Normal, sa, startAngle, ArcType.ArcSector);
+            wd.Geometry.CircularArc(BaseEntity.Center, BaseEntity.Radius * OverallScale, BaseEntity.Normal, startVector, sweepAngle, ArcType.ArcSector);
           }
           wd.SubEntityTraits.FillType = prevFT;
         }
@@ -295,17 +295,17 @@ namespace Telrarex.Entities
         }
         if (FillingType != HoleFillingType.None)
         {
-          double startAngle;
+          double sweepAngle;
           Vector3dCollection startVectors = new Vector3dCollection();
-          GetFillingQuarters(out startAngle, startVectors);
-          foreach(Vector3d sa in startVectors)
+          GetFillingQuarters(out sweepAngle, startVectors);
+          foreach(Vector3d startVector in startVectors)
           {
             Hatch fillSector = new Hatch();
             HatchLoop sectorLoop = new HatchLoop(HatchLoopTypes.Polyline);
             sectorLoop.Polyline.Add(new BulgeVertex(BaseEntity.Center.Convert2d(new Plane()), 0));
-            Point3d pt = BaseEntity.Center + (sa * BaseEntity.Radius*OverallScale);
-            sectorLoop.Polyline.Add(new BulgeVertex(pt.Convert2d(new Plane()), Math.Tan(startAngle/4)));
-            pt = BaseEntity.Center + sa.RotateBy(startAngle, new Vector3d(0,0,1)) * BaseEntity.Radius * OverallScale;
+            Point3d pt = BaseEntity.Center + (startVector * BaseEntity.Radius*OverallScale);
+            sectorLoop.Polyline.Add(new BulgeVertex(pt.Convert2d(new Plane()), Math.Tan(sweepAngle/4)));
+            pt = BaseEntity.Center + startVector.RotateBy(sweepAngle, Vector3d.ZAxis) * BaseEntity.Radius * OverallScale;
             sectorLoop.Polyline.Add(new BulgeVertex(pt.Convert2d(new Plane()), 0));
             sectorLoop.Polyline.Add(new BulgeVertex(BaseEntity.Center.Convert2d(new Plane()), 0));
             fillSector.AppendLoop(sectorLoop);
@@ -316,7 +316,7 @@ namespace Telrarex.Entities
         }
         if (ShowScrew)
         {
-          double ang = hfStyle.ScrewAngle + (new Vector3d(1,0,0).GetAngleTo(Direction.GetAsVector(), BaseEntity.Normal));
+          double ang = hfStyle.ScrewAngle + (Vector3d.XAxis.GetAngleTo(Direction.GetAsVector(), BaseEntity.Normal));
           entity = new Arc(BaseEntity.Center, BaseEntity.Normal, (BaseEntity.Radius + ScrewOffset) * OverallScale, ang, ang + 3*Math.PI/2.0);
           entity.SetPropertiesFrom(BaseEntity);
           entitySet.Add(entity);

@@ -366,7 +366,7 @@ namespace Telrarex.Entities
             if (lStyle == null)
                 return;
 
-            double lOverallScale = new Vector3d(BaseEntity.GetPlane(), Vector2d.XAxis).Length;
+            double lPlaneScale = new Vector3d(BaseEntity.GetPlane(), Vector2d.XAxis).Length;
             Plane lPlane = new Plane(BaseEntity.GetPlane().PointOnPlane, BaseEntity.Normal);
 
             // direction from leader point to text position
@@ -389,7 +389,7 @@ namespace Telrarex.Entities
                 lProperVectorY = lVectorY;
             }
 
-            Line lSymbolContinuationLine = new Line(InsertionPoint, LeaderPoint - lPDir * lStyle.ContinueBaseLine * lOverallScale * OverallScale);
+            Line lSymbolContinuationLine = new Line(InsertionPoint, LeaderPoint - lPDir * lStyle.ContinueBaseLine * lPlaneScale * OverallScale);
             lSymbolContinuationLine.SetPropertiesFrom(BaseEntity);
             entitySet.Add(lSymbolContinuationLine);
 
@@ -399,15 +399,15 @@ namespace Telrarex.Entities
             entitySet.Add(lVerticalLine);
 
             //=========ARROW==========
-            double lArrowPoint = lStyle.ArrowWidth * lOverallScale * OverallScale * Math.Cos(Math.PI / 4);
+            double lArrowOffset = lStyle.ArrowWidth * lPlaneScale * OverallScale * Math.Cos(Math.PI / 4);
 
             Point2d lProjectedPoint = LeaderPoint.Convert2d(lPlane);
 
             Polyline lMarker = new Polyline();
             lMarker.SetPropertiesFrom(BaseEntity);
-            lMarker.AddVertexAt(0, lProjectedPoint + ArrowSize * lOverallScale * OverallScale * (lVectorYAsVector2d + lPDirVector2d) + lVectorYAsVector2d * lArrowPoint, 0D, lStyle.ArrowWidth * lOverallScale * OverallScale, lStyle.ArrowWidth * lOverallScale * OverallScale);
-            lMarker.AddVertexAt(1, lProjectedPoint + lVectorYAsVector2d * lArrowPoint, 0D, lStyle.ArrowWidth * lOverallScale * OverallScale, lStyle.ArrowWidth * lOverallScale * OverallScale);
-            lMarker.AddVertexAt(2, lProjectedPoint + ArrowSize * lOverallScale * OverallScale * (lVectorYAsVector2d - lPDirVector2d) + lVectorYAsVector2d * lArrowPoint, 0D, lStyle.ArrowWidth * lOverallScale * OverallScale, lStyle.ArrowWidth * lOverallScale * OverallScale);
+            lMarker.AddVertexAt(0, lProjectedPoint + ArrowSize * lPlaneScale * OverallScale * (lVectorYAsVector2d + lPDirVector2d) + lVectorYAsVector2d * lArrowOffset, 0D, lStyle.ArrowWidth * lPlaneScale * OverallScale, lStyle.ArrowWidth * lPlaneScale * OverallScale);
+            lMarker.AddVertexAt(1, lProjectedPoint + lVectorYAsVector2d * lArrowOffset, 0D, lStyle.ArrowWidth * lPlaneScale * OverallScale, lStyle.ArrowWidth * lPlaneScale * OverallScale);
+            lMarker.AddVertexAt(2, lProjectedPoint + ArrowSize * lPlaneScale * OverallScale * (lVectorYAsVector2d - lPDirVector2d) + lVectorYAsVector2d * lArrowOffset, 0D, lStyle.ArrowWidth * lPlaneScale * OverallScale, lStyle.ArrowWidth * lPlaneScale * OverallScale);
 
             CoordinateSystem3d cs = lPlane.GetCoordinateSystem();
             lMarker.TransformBy(Helpers.Geo.CSToWorld(cs.Origin, cs.Xaxis, cs.Yaxis));
@@ -427,7 +427,7 @@ namespace Telrarex.Entities
             lSymbolDisplayText.TextStyleId = BaseEntity.TextStyleId;
             lSymbolDisplayText.Height = TextHeight * OverallScale;
             Extents3d lSymbolDisplayTextExtents = lSymbolDisplayText.GeometricExtents;
-            double lXSymbolDisplayTextMaxPointer = lSymbolDisplayTextExtents.MaxPoint.X;
+            double lDisplayTextWidth = lSymbolDisplayTextExtents.MaxPoint.X;
 
             bool lDirectTextOutput = false;
             Vector3d lCrossingProduct = lProperVectorY.CrossProduct(lPDir);
@@ -437,31 +437,31 @@ namespace Telrarex.Entities
                 lDirectTextOutput = true;
             }
 
-            double lToRadian = 0D;
+            double lTextRotation = 0D;
             if (lDirectTextOutput == true)
             {
-                lToRadian = (-lPDirVector2d).GetAngleTo(Vector2d.XAxis);
+                lTextRotation = (-lPDirVector2d).GetAngleTo(Vector2d.XAxis);
 
                 if (cs.Xaxis.CrossProduct(-lPDir).DotProduct(lPlane.Normal) < 0)
-                    lToRadian = -lToRadian;
+                    lTextRotation = -lTextRotation;
             }
             else
             {
-                lToRadian = lPDirVector2d.GetAngleTo(Vector2d.XAxis);
+                lTextRotation = lPDirVector2d.GetAngleTo(Vector2d.XAxis);
                 if (cs.Xaxis.CrossProduct(lPDir).DotProduct(lPlane.Normal) < 0)
-                    lToRadian = -lToRadian;
+                    lTextRotation = -lTextRotation;
             }
 
             lSymbolDisplayText.Normal = lPlane.Normal;
-            lSymbolDisplayText.Rotation = lToRadian;
+            lSymbolDisplayText.Rotation = lTextRotation;
 
             if (lDirectTextOutput)
             {
-                lSymbolDisplayText.Position = TextPosition + lProperVectorY * lStyle.TextElevation * lOverallScale * OverallScale - lPDir * lStyle.TextIndent * lOverallScale * OverallScale;
+                lSymbolDisplayText.Position = TextPosition + lProperVectorY * lStyle.TextElevation * lPlaneScale * OverallScale - lPDir * lStyle.TextIndent * lPlaneScale * OverallScale;
             }
             else
             {
-                lSymbolDisplayText.Position = TextPosition + lProperVectorY * lStyle.TextElevation * lOverallScale * OverallScale - lPDir * (lStyle.TextIndent * lOverallScale * OverallScale + lXSymbolDisplayTextMaxPointer);
+                lSymbolDisplayText.Position = TextPosition + lProperVectorY * lStyle.TextElevation * lPlaneScale * OverallScale - lPDir * (lStyle.TextIndent * lPlaneScale * OverallScale + lDisplayTextWidth);
             }
             entitySet.Add(lSymbolDisplayText);
 
@@ -473,26 +473,26 @@ namespace Telrarex.Entities
                 lSymbolCommentText.TextString = CommentText;
                 lSymbolCommentText.TextStyleId = BaseEntity.TextStyleId;
 
-                lSymbolCommentText.Height = TextHeightSmall * OverallScale * lOverallScale;
+                lSymbolCommentText.Height = TextHeightSmall * OverallScale * lPlaneScale;
 
-                double lXSymbolDisplayCommentTextMaxPointer = lSymbolCommentText.GeometricExtents.MaxPoint.X;
+                double lCommentTextWidth = lSymbolCommentText.GeometricExtents.MaxPoint.X;
 
                 lSymbolCommentText.Normal = lPlane.Normal;
-                lSymbolCommentText.Rotation = lToRadian;
+                lSymbolCommentText.Rotation = lTextRotation;
 
                 if (lDirectTextOutput)
                 {
-                    lSymbolCommentText.Position = TextPosition - lProperVectorY * (lStyle.TextElevation * lOverallScale * OverallScale + TextHeightSmall * OverallScale * lOverallScale) - lPDir * lStyle.TextIndent * lOverallScale * OverallScale;
+                    lSymbolCommentText.Position = TextPosition - lProperVectorY * (lStyle.TextElevation * lPlaneScale * OverallScale + TextHeightSmall * OverallScale * lPlaneScale) - lPDir * lStyle.TextIndent * lPlaneScale * OverallScale;
                 }
                 else
                 {
-                    lSymbolCommentText.Position = TextPosition - lProperVectorY * (lStyle.TextElevation * lOverallScale * OverallScale + TextHeightSmall * lOverallScale * OverallScale) - lPDir * (lStyle.TextIndent * lOverallScale * OverallScale + lXSymbolDisplayCommentTextMaxPointer);
+                    lSymbolCommentText.Position = TextPosition - lProperVectorY * (lStyle.TextElevation * lPlaneScale * OverallScale + TextHeightSmall * lPlaneScale * OverallScale) - lPDir * (lStyle.TextIndent * lPlaneScale * OverallScale + lCommentTextWidth);
                 }
 
                 entitySet.Add(lSymbolCommentText);
             }
 
-            Line lHorizontalLine = new Line(TextPosition, TextPosition - lPDir * (lXSymbolDisplayTextMaxPointer + lStyle.TextIndent * lOverallScale * OverallScale + lStyle.ContinueLeg * lOverallScale * OverallScale));
+            Line lHorizontalLine = new Line(TextPosition, TextPosition - lPDir * (lDisplayTextWidth + lStyle.TextIndent * lPlaneScale * OverallScale + lStyle.ContinueLeg * lPlaneScale * OverallScale));
             lHorizontalLine.SetPropertiesFrom(BaseEntity);
             entitySet.Add(lHorizontalLine);
         }

@@ -14,7 +14,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
 {
     #region private_members
         private double _value;
-        private LevelMarkOnPlaneBorderType _breakingType;
+        private LevelMarkOnPlaneBorderType _borderType;
         private bool _showPlusSign;
 
         private Point3d GetClosest(Point3d p, Point3d p1, Point3d p2, Point3d p3, Point3d p4)
@@ -39,10 +39,10 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                 {
                     int leaderLine = (int)obj2;
 
-                    Point3d foo = BaseEntity.GetFirstVertex(leaderLine);
+                    Point3d leaderStart = BaseEntity.GetFirstVertex(leaderLine);
                     if (num == numLeader)
                     {
-                        return foo;
+                        return leaderStart;
                     }
                     num++;
                 }
@@ -114,11 +114,11 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
         {
             get
             {
-                double withSign = Value;
+                double levelValue = Value;
 
                 String signPrefix = String.Empty;
                 
-                if (withSign > 0 && ShowPlusSign)
+                if (levelValue > 0 && ShowPlusSign)
                     signPrefix = "+";
             
                 string decimalSeparator = null;   
@@ -126,7 +126,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                 decimalSeparator = (this.Style as LevelMarkOnPlanStyle).DecimalSeparator;
                 var culture = MLeaderWrapper.GetCultureInfo(decimalSeparator);
                 
-                return signPrefix + String.Format(culture, "{0:0.000}", withSign);
+                return signPrefix + String.Format(culture, "{0:0.000}", levelValue);
             }
         }
 
@@ -142,12 +142,12 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
             get
             {
                 OnProperty();
-                return _breakingType;
+                return _borderType;
             }
             set
             {
                 OnProperty();
-                _breakingType = value;
+                _borderType = value;
             }
         }
 
@@ -210,7 +210,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
 
             CoordinateSystem3d cs = graphPlane.GetCoordinateSystem();
 
-            if (snapMode == ObjectSnapModes.SnapEndpoint)
+            if (snapMode == ObjectSnapModes.ModeEnd)
             {
                 DBText text = new DBText();
                 text.TextString = DisplayValue;
@@ -269,10 +269,10 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
             Plane graphPlane = BaseEntity.GetPlane();
             CoordinateSystem3d cs = graphPlane.GetCoordinateSystem();
 
-            double escaleOwner = new Vector3d(graphPlane, Vector2d.XAxis).Length;
+            double planeScale = new Vector3d(graphPlane, Vector2d.XAxis).Length;
 
-            double gap = (this.Style as LevelMarkOnPlanStyle).Gap * escaleOwner * OverallScale;
-            double markerRadius = (this.Style as LevelMarkOnPlanStyle).MarkerRadius * escaleOwner * OverallScale;
+            double gap = (this.Style as LevelMarkOnPlanStyle).Gap * planeScale * OverallScale;
+            double markerRadius = (this.Style as LevelMarkOnPlanStyle).MarkerRadius * planeScale * OverallScale;
 
             wd.SubEntityTraits.SetSelectionMarker(new IntPtr(15001));
 
@@ -327,7 +327,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                 l1.Dispose();
              }
             
-            FillType defoultFillType = wd.SubEntityTraits.FillType;
+            FillType oldFillType = wd.SubEntityTraits.FillType;
             wd.SubEntityTraits.FillType = FillType.FillAlways;
 
             foreach (object obj in BaseEntity.GetLeaderIndexes())
@@ -337,18 +337,18 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                 {
                     int leaderLine = (int)obj2;
                     
-                    Point3d foo = BaseEntity.GetFirstVertex(leaderLine);
+                    Point3d leaderStart = BaseEntity.GetFirstVertex(leaderLine);
                     wd.SubEntityTraits.SetSelectionMarker(new IntPtr(5001 + leaderLine));
-                    wd.Geometry.Circle(foo, markerRadius, graphPlane.Normal);
+                    wd.Geometry.Circle(leaderStart, markerRadius, graphPlane.Normal);
 
                     Line l1 = null;
                     if (BorderType == LevelMarkOnPlaneBorderType.Box)
                     {
-                        l1 = new Line(foo, GetClosest(foo, bp, v1, v2, v3));
+                        l1 = new Line(leaderStart, GetClosest(leaderStart, bp, v1, v2, v3));
                     }
                     else
                     {
-                        l1 = new Line(foo, GetClosest(foo, bp, bp, v1, v1));
+                        l1 = new Line(leaderStart, GetClosest(leaderStart, bp, bp, v1, v1));
                     }
                     
                     l1.SetPropertiesFrom(BaseEntity);
@@ -358,7 +358,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
 
             }
 
-            wd.SubEntityTraits.FillType = defoultFillType;
+            wd.SubEntityTraits.FillType = oldFillType;
 
             return true;
         }
@@ -370,10 +370,10 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
             CoordinateSystem3d cs = BaseEntity.GetPlane().GetCoordinateSystem();
             CoordinateSystem3d baseCS = BaseEntity.GetPlane().GetCoordinateSystem();
 
-            double escaleOwner = new Vector3d(graphPlane, Vector2d.XAxis).Length;
+            double planeScale = new Vector3d(graphPlane, Vector2d.XAxis).Length;
 
-            double gap = (this.Style as LevelMarkOnPlanStyle).Gap * escaleOwner * OverallScale;
-            double markerRadius = (this.Style as LevelMarkOnPlanStyle).MarkerRadius * escaleOwner * OverallScale;
+            double gap = (this.Style as LevelMarkOnPlanStyle).Gap * planeScale * OverallScale;
+            double markerRadius = (this.Style as LevelMarkOnPlanStyle).MarkerRadius * planeScale * OverallScale;
 
             DBText text = new DBText();
             text.SetPropertiesFrom(BaseEntity);
@@ -427,15 +427,15 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                 {
                     int leaderLine = (int)obj2;
                     
-                    Point3d foo = BaseEntity.GetFirstVertex(leaderLine);
+                    Point3d leaderStart = BaseEntity.GetFirstVertex(leaderLine);
 
                     Hatch hatch = new Hatch();
                     hatch.SetPropertiesFrom(BaseEntity);
                     var hatchLoop = new HatchLoop(HatchLoopTypes.Default | HatchLoopTypes.Polyline);
 
-                    hatchLoop.Polyline.Add(new BulgeVertex((foo - baseCS.Xaxis * markerRadius).Convert2d(BaseEntity.GetPlane()), 1));
-                    hatchLoop.Polyline.Add(new BulgeVertex((foo + baseCS.Xaxis * markerRadius).Convert2d(BaseEntity.GetPlane()), 1));
-                    hatchLoop.Polyline.Add(new BulgeVertex((foo - baseCS.Xaxis * markerRadius).Convert2d(BaseEntity.GetPlane()), 1));
+                    hatchLoop.Polyline.Add(new BulgeVertex((leaderStart - baseCS.Xaxis * markerRadius).Convert2d(BaseEntity.GetPlane()), 1));
+                    hatchLoop.Polyline.Add(new BulgeVertex((leaderStart + baseCS.Xaxis * markerRadius).Convert2d(BaseEntity.GetPlane()), 1));
+                    hatchLoop.Polyline.Add(new BulgeVertex((leaderStart - baseCS.Xaxis * markerRadius).Convert2d(BaseEntity.GetPlane()), 1));
 
                     hatch.AppendLoop(hatchLoop);
                     hatch.SetHatchPattern(HatchPatternType.PreDefined, "SOLID"); 
@@ -449,11 +449,11 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                     Line l1 = null;
                     if (BorderType == LevelMarkOnPlaneBorderType.Box)
                     {
-                        l1 = new Line(foo, GetClosest(foo, bp, v1, v2, v3));
+                        l1 = new Line(leaderStart, GetClosest(leaderStart, bp, v1, v2, v3));
                     }
                     else
                     {
-                        l1 = new Line(foo, GetClosest(foo, bp, bp, v1, v1));
+                        l1 = new Line(leaderStart, GetClosest(leaderStart, bp, bp, v1, v1));
                     }
                     l1.SetPropertiesFrom(BaseEntity);
                     entitySet.Add(l1);

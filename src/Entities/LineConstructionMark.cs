@@ -560,23 +560,23 @@ namespace Telrarex.Entities
             Point3d start = StartPoint;
             Vector3d ax = end - start;
 
-            double prev = ax.Length;
+            double baseLength = ax.Length;
             if (ax.IsZeroLength(Tolerance.Global))
             {
                 ax = Vector3d.XAxis;
             }
             double num2 = 1.0 / ax.Length;
-            Vector3d multiplyBy = ax.MultiplyBy(num2);
+            Vector3d unitAxis = ax.MultiplyBy(num2);
             Vector3d d = pt - end;
-            double offset = multiplyBy.DotProduct(d) / OverallScale;
-            if (offset >= (-prev / 2))
+            double offset = unitAxis.DotProduct(d) / OverallScale;
+            if (offset >= (-baseLength / 2))
             {
                 m_endOffset = offset;
                 m_fromEnd = true;
             }
             else
             {
-                m_endOffset = -offset - prev;
+                m_endOffset = -offset - baseLength;
                 m_fromEnd = false;
             }
         }
@@ -589,25 +589,25 @@ namespace Telrarex.Entities
             Point3d end = context.end;
             Point3d start = context.start;
             Vector3d ax = end - start;
-            double prev = ax.Length;
+            double baseLength = ax.Length;
             if (ax.IsZeroLength(Tolerance.Global))
             {
                 ax = Vector3d.XAxis;
             }
             double num2 = 1.0 / ax.Length;
-            Vector3d multiplyBy = ax.MultiplyBy(num2);
+            Vector3d unitAxis = ax.MultiplyBy(num2);
 
             Vector3d d = pt.TransformBy(context.transform.Inverse) - end;
-            double num4 = multiplyBy.DotProduct(d);
+            double num4 = unitAxis.DotProduct(d);
             double offset = num4 + textMidOffset;
-            if (offset >= (-prev / 2))
+            if (offset >= (-baseLength / 2))
             {
                 m_endOffset = offset;
                 m_fromEnd = true;
             }
             else
             {
-                m_endOffset = -num4 - prev + textMidOffset;
+                m_endOffset = -num4 - baseLength + textMidOffset;
                 m_fromEnd = false;
             }
         }
@@ -1005,8 +1005,8 @@ namespace Telrarex.Entities
             m_tr = context.textTransform;
             if (text != null)
             {
-                double shtmpTS = -t1Size/2;
-                sx = tx + shtmpTS;
+                double halfWidthShift = -t1Size/2;
+                sx = tx + halfWidthShift;
 
                 text.Position = new Point3d(sx, sy + textVOffset, sz);
                 
@@ -1015,8 +1015,8 @@ namespace Telrarex.Entities
             }
             if (text2 != null)
             {
-                double shtmpTS = -t2Size/2;
-                sx = tx + shtmpTS;
+                double halfWidthShift = -t2Size/2;
+                sx = tx + halfWidthShift;
 
                 text2.Position = new Point3d(sx, sy - TextHeight - textVOffset, sz);
 
@@ -1033,8 +1033,8 @@ namespace Telrarex.Entities
             if (text.Bounds != null)
             {
                 Extents3d extents = text.Bounds.Value;
-                double shtmpTS = extents.MaxPoint.X - extents.MinPoint.X;
-                return shtmpTS;
+                double width = extents.MaxPoint.X - extents.MinPoint.X;
+                return width;
             }
             return 0;
         }

@@ -38,7 +38,7 @@ namespace Telrarex.Entities
 			set
 			{
 				OnProperty();
-				if (value <= 4.94E-324)
+				if (value <= double.Epsilon)
 				{
 					throw new global::Autodesk.AutoCAD.Runtime.Exception((ErrorStatus)151);
 				}
@@ -174,12 +174,12 @@ namespace Telrarex.Entities
 			}
 		}
 
-		protected internal void Set2TextParts(string a, string b)
+		protected internal void Set2TextParts(string mainText, string secondaryText)
 		{
 			string contents = TextHelper.ComposeTextContents(new string[]
 			{
-				a,
-				b
+				mainText,
+				secondaryText
 			});
 			MText mText = BaseEntity.MText;
 			try
@@ -191,7 +191,7 @@ namespace Telrarex.Entities
 			{
 				if (mText != null)
 				{
-					((IDisposable)mText).Dispose();
+					mText.Dispose();
 				}
 			}
 		}

@@ -20,13 +20,13 @@ using System.Linq;
     {
       grips.Add(new GripPoints.TelrarexGripData() { Id = 0, GripPoint = NodeCenter });
       grips.Add(new GripPoints.TelrarexGripData() { Id = 1, GripPoint = ContentsPosition });
-      Plane p = ((Entity)BaseEntity).GetPlane();
+      Plane p = BaseEntity.GetPlane();
       grips.Add(new GripPoints.TelrarexGripData() { Id = 2, GripPoint = NodeCenter + new Vector3d(p, new Vector2d(NodeXRadius, NodeYRadius)), AlternateBasePoint = NodeCenter });
       grips.Add(new GripPoints.TelrarexGripData() { Id = 3, GripPoint = GetTextBlockHelper().GetEndPoint(), AlternateBasePoint = ContentsPosition });
     }
     internal bool AdjustContentsAttachment(Vector3d vNewLeader, Vector3d vOldLeader)
     {
-		Plane p = ((Entity)BaseEntity).GetPlane();
+		Plane p = BaseEntity.GetPlane();
 		Vector2d v = vOldLeader.Convert2d(p);
 		Vector2d vnew = vNewLeader.Convert2d(p);
 		if (vnew.X > 0 && v.X <= 0 && System.Math.Cos(ContentsRotation) >= 0)
@@ -48,23 +48,23 @@ using System.Linq;
         {
           case 0:
             {
-				Point3d p0 = NodeCenter + (Vector3d)offset;
+				Point3d p0 = NodeCenter + offset;
 				AdjustContentsAttachment(p0 - ContentsPosition, NodeCenter - ContentsPosition);
 				NodeCenter = p0;
 			}
             break;
           case 1:
             {
-				Point3d p1 = ContentsPosition + (Vector3d)offset;
+				Point3d p1 = ContentsPosition + offset;
 				AdjustContentsAttachment(NodeCenter - p1, NodeCenter - ContentsPosition);
             ContentsPosition = p1;
 			}
             break;
           case 2:
             {
-              Point3d p2 = (((Point3d?)(grip.AlternateBasePoint)) ?? grip.GripPoint) + offset;
+              Point3d p2 = (grip.AlternateBasePoint ?? grip.GripPoint) + offset;
               Vector3d v2 = p2 - NodeCenter;
-              Vector2d vBnd = v2.Convert2d(((Entity)BaseEntity).GetPlane());
+              Vector2d vBnd = v2.Convert2d(BaseEntity.GetPlane());
               vBnd = DoNodeSnap(vBnd, System.Math.PI / 36);
               NodeXRadius = vBnd.X;
               NodeYRadius = vBnd.Y;
@@ -72,8 +72,8 @@ using System.Linq;
             break;
           case 3:
             {
-              Point3d p2 = (((Point3d?)(grip.AlternateBasePoint)) ?? grip.GripPoint) + offset;
-              Vector2d v2 = (p2 - ContentsPosition).Convert2d(((Entity)BaseEntity).GetPlane());
+              Point3d p2 = (grip.AlternateBasePoint ?? grip.GripPoint) + offset;
+              Vector2d v2 = (p2 - ContentsPosition).Convert2d(BaseEntity.GetPlane());
               if (v2.X >= 0)
                 ContentsRotation = 0;
               else
@@ -122,7 +122,7 @@ using System.Linq;
       Point3d p2 = NodeCenter;
       Point3d pFrom = ContentsPosition;
       Point3d pTo = p2;
-      Polyline nodeGeometry = GetNodeGeometry(((Entity)BaseEntity).GetPlane(), p2, NodeXRadius, NodeYRadius);
+      Polyline nodeGeometry = GetNodeGeometry(BaseEntity.GetPlane(), p2, NodeXRadius, NodeYRadius);
       if (nodeGeometry != null)
       {
         Ray3d r = new Ray3d(p2, pFrom);
@@ -193,14 +193,14 @@ using System.Linq;
     }
     internal static Polyline GetNodeGeometry(Plane P, Point3d ptCenter, double dXRadius, double dYRadius)
     {
-      Polyline nodeGeometyr = GetNodeGeometry2d(dXRadius, dYRadius);
-      if (nodeGeometyr != null && P != null)
+      Polyline nodeGeometry = GetNodeGeometry2d(dXRadius, dYRadius);
+      if (nodeGeometry != null && P != null)
       {
         CoordinateSystem3d cs3 = P.GetCoordinateSystem();
         Matrix3d trf = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, ptCenter, cs3.Xaxis, cs3.Yaxis, cs3.Xaxis.CrossProduct(cs3.Yaxis));
-        nodeGeometyr.TransformBy(trf);
+        nodeGeometry.TransformBy(trf);
       }
-      return nodeGeometyr;
+      return nodeGeometry;
     }
     internal static Polyline GetNodeGeometry2d(double dXRadius, double dYRadius)
     {

@@ -216,14 +216,14 @@ namespace Telrarex.Entities
 		/// </remarks>
 		internal Point3d CorrectContentsPosition(Point3d newContentsPosition)
 		{
-			Point3d StartPoint = this.StartPoint;
-			Point3d EndPoint = this.EndPoint;
-			Point3d newPosition = TextualLeader.GetProjectedPoint(newContentsPosition,EndPoint,StartPoint,BaseEntity.Normal);
+			Point3d oldStart = this.StartPoint;
+			Point3d oldEnd = this.EndPoint;
+			Point3d newPosition = TextualLeader.GetProjectedPoint(newContentsPosition,oldEnd,oldStart,BaseEntity.Normal);
 
-			double shelf = EndPoint.DistanceTo(StartPoint);
-			Vector3d leader = (ContentsPosition - EndPoint).GetNormal();
+			double shelf = oldEnd.DistanceTo(oldStart);
+			Vector3d leader = (ContentsPosition - oldEnd).GetNormal();
 			// В параметрах проекции
-			double proj = leader.DotProduct(newPosition - EndPoint);
+			double proj = leader.DotProduct(newPosition - oldEnd);
 			// Выравнивание подписи вдоль полки
 			if (proj > 0)
 			{
@@ -239,11 +239,11 @@ namespace Telrarex.Entities
 					proj = -ScaledTextLocationIndent;
 
 				// Обмен точек StartPoint и EndPoint
-				this.StartPoint = EndPoint;
-				this.EndPoint = StartPoint;
+				this.StartPoint = oldEnd;
+				this.EndPoint = oldStart;
 			}
 			// результат
-			ContentsPosition = EndPoint + leader * proj;
+			ContentsPosition = oldEnd + leader * proj;
 			return this.ContentsPosition;
 		}
 
@@ -319,11 +319,11 @@ namespace Telrarex.Entities
 		internal void ExplodeLeaderLine(DBObjectCollection entitySet)
 		{
 			Vector3d normRev;
-			double bandLength;
+			double scale;
 			normRev = EndPoint - ContentsPosition;
 			normRev = normRev.GetNormal();
-			bandLength = new Vector3d(BaseEntity.GetPlane(), Vector2d.XAxis).Length;
-			Line line = new Line(StartPoint - normRev * bandLength * ScaledTextLocationIndent, ContentsPosition);
+			scale = new Vector3d(BaseEntity.GetPlane(), Vector2d.XAxis).Length;
+			Line line = new Line(StartPoint - normRev * scale * ScaledTextLocationIndent, ContentsPosition);
 			line.SetPropertiesFrom(BaseEntity);
 			entitySet.Add(line);
 		}
@@ -400,12 +400,12 @@ namespace Telrarex.Entities
 			Plane plane = BaseEntity.GetPlane();
 			plane.GetCoordinateSystem();
 
-			double bandLength = new Vector3d(plane, Vector2d.XAxis).Length;
-			shift = 0.5 * bandLength * ScaledLineThickness * normRev;
+			double scale = new Vector3d(plane, Vector2d.XAxis).Length;
+			shift = 0.5 * scale * ScaledLineThickness * normRev;
 
 			Point3d LeaderPoint = EndPoint,
-				MainPoint = LeaderPoint - norm*bandLength*(ScaledLineLength-ScaledLineOutdent),
-				EdgePoint = LeaderPoint + norm*bandLength*ScaledLineOutdent;
+				MainPoint = LeaderPoint - norm*scale*(ScaledLineLength-ScaledLineOutdent),
+				EdgePoint = LeaderPoint + norm*scale*ScaledLineOutdent;
 
 			// верхний сегмент штриха в случае discrete
 			if (DashType == NodalSecantLeaderDashType.Discrete)
@@ -416,9 +416,9 @@ namespace Telrarex.Entities
 			points.Add(EdgePoint - shift);
 			points.Add(EdgePoint + shift);
 
-			Point3d newContentsPosition = StartPoint;
-			MainPoint = newContentsPosition - norm*bandLength*ScaledLineOutdent;
-			EdgePoint = newContentsPosition + norm*bandLength*(ScaledLineLength-ScaledLineOutdent);
+			Point3d startPoint = StartPoint;
+			MainPoint = startPoint - norm*scale*ScaledLineOutdent;
+			EdgePoint = startPoint + norm*scale*(ScaledLineLength-ScaledLineOutdent);
 
 			// нижний сегмент штриха в случае discrete
 			points.Add(MainPoint + shift);
@@ -740,7 +740,7 @@ namespace Telrarex.Entities
 		/// <summary>
 		/// Тип пунктира линии выноски
 		/// </summary>
-		[XProperty((short)1070, NodalSecantLeaderDashType.Discrete)]
+		[XProperty(1070, NodalSecantLeaderDashType.Discrete)]
 		public NodalSecantLeaderDashType DashType
 		{
 			get

@@ -297,12 +297,12 @@ namespace Telrarex.Entities
             {
                 // Для начала нужно узнать координаты первых осей
 
-                AxisProps lastHAxis = GetHAxis(0);
-                if (lastHAxis == null)
-                    lastHAxis = new AxisProps();
-                AxisProps lastVAxis = GetVAxis(0);
-                if (lastVAxis == null)
-                    lastVAxis = new AxisProps();
+                AxisProps firstHAxis = GetHAxis(0);
+                if (firstHAxis == null)
+                    firstHAxis = new AxisProps();
+                AxisProps firstVAxis = GetVAxis(0);
+                if (firstVAxis == null)
+                    firstVAxis = new AxisProps();
 
                 // Смещаем положение текстовых меток размерных линий для каждой вертикальной оси в соответствии со свойствами стиля
                 if (_verticalAxisCount > 1)
@@ -316,12 +316,12 @@ namespace Telrarex.Entities
                             if (i == 0)
                             {
                                 ap2 = this.GetVAxis(_verticalAxisCount - 1);
-                                ap.DimYTextMarker = lastHAxis.Offset - style.DimensionOffset * curScale - style.DimensionStep * curScale;
+                                ap.DimYTextMarker = firstHAxis.Offset - style.DimensionOffset * curScale - style.DimensionStep * curScale;
                             }
                             else
                             {
                                 ap2 = this.GetVAxis(i - 1);
-                                ap.DimYTextMarker = lastHAxis.Offset - style.DimensionOffset * curScale;
+                                ap.DimYTextMarker = firstHAxis.Offset - style.DimensionOffset * curScale;
                             }
                             ap.DimXTextMarker = (ap.Offset + ap2.Offset) / 2;
 
@@ -342,12 +342,12 @@ namespace Telrarex.Entities
                             if (i == 0)
                             {
                                 ap2 = this.GetHAxis(_horizontalAxisCount - 1);
-                                ap.DimXTextMarker = lastVAxis.Offset - style.DimensionOffset * curScale - style.DimensionStep * curScale;
+                                ap.DimXTextMarker = firstVAxis.Offset - style.DimensionOffset * curScale - style.DimensionStep * curScale;
                             }
                             else
                             {
                                 ap2 = this.GetHAxis(i - 1);
-                                ap.DimXTextMarker = lastVAxis.Offset - style.DimensionOffset * curScale;
+                                ap.DimXTextMarker = firstVAxis.Offset - style.DimensionOffset * curScale;
                             }
                             ap.DimYTextMarker = (ap.Offset + ap2.Offset) / 2;
 
@@ -412,12 +412,12 @@ namespace Telrarex.Entities
                             // Попадаем сюда, когда у нас закончились оси. Дальнейшие объекты описывают
                             // линии размеров
 
-                            AxisProps lastHAxis = GetHAxis(0);
-                            if (lastHAxis == null)
-                                lastHAxis = new AxisProps();
-                            AxisProps lastVAxis = GetVAxis(0);
-                            if (lastVAxis == null)
-                                lastVAxis = new AxisProps();
+                            AxisProps firstHAxis = GetHAxis(0);
+                            if (firstHAxis == null)
+                                firstHAxis = new AxisProps();
+                            AxisProps firstVAxis = GetVAxis(0);
+                            if (firstVAxis == null)
+                                firstVAxis = new AxisProps();
 
                             int dimIndex = i - (_verticalAxisCount + _horizontalAxisCount);
                             if (_verticalAxisCount == 1 || _verticalAxisCount == 2)
@@ -437,9 +437,9 @@ namespace Telrarex.Entities
                                 {
                                     firstAxis = this.GetVAxis(0);
                                     lastAxis = this.GetVAxis(_verticalAxisCount - 1);
-                                    dim.XLine1Point = new Point3d(firstAxis.Offset, lastHAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, 0);
-                                    dim.XLine2Point = new Point3d(lastAxis.Offset, lastHAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, 0);
-                                    dim.DimLinePoint = new Point3d(firstAxis.Offset, lastHAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, 0);
+                                    dim.XLine1Point = new Point3d(firstAxis.Offset, firstHAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, 0);
+                                    dim.XLine2Point = new Point3d(lastAxis.Offset, firstHAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, 0);
+                                    dim.DimLinePoint = new Point3d(firstAxis.Offset, firstHAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, 0);
                                 }
                                 // Остальные размерные линии соединяют текущую ось с соседней
                                 else
@@ -447,9 +447,9 @@ namespace Telrarex.Entities
                                     firstAxis = this.GetVAxis(dimIndex);
                                     lastAxis = this.GetVAxis(dimIndex - 1);
 
-                                    dim.XLine1Point = new Point3d(firstAxis.Offset, lastHAxis.Offset - ogs.DimensionOffset * currentScale, 0);
-                                    dim.XLine2Point = new Point3d(lastAxis.Offset, lastHAxis.Offset - ogs.DimensionOffset * currentScale, 0);
-                                    dim.DimLinePoint = new Point3d(firstAxis.Offset, lastHAxis.Offset - ogs.DimensionOffset * currentScale, 0);
+                                    dim.XLine1Point = new Point3d(firstAxis.Offset, firstHAxis.Offset - ogs.DimensionOffset * currentScale, 0);
+                                    dim.XLine2Point = new Point3d(lastAxis.Offset, firstHAxis.Offset - ogs.DimensionOffset * currentScale, 0);
+                                    dim.DimLinePoint = new Point3d(firstAxis.Offset, firstHAxis.Offset - ogs.DimensionOffset * currentScale, 0);
                                 }
                                 dim.TextPosition = new Point3d(firstAxis.DimXTextMarker, firstAxis.DimYTextMarker, 0);
                                 dim.RecomputeDimensionBlock(true);
@@ -463,16 +463,16 @@ namespace Telrarex.Entities
                                 if (dimIndex == _verticalAxisCount)
                                 {
                                     AxisProps lastAxis = this.GetHAxis(_horizontalAxisCount - 1);
-                                    dim.XLine1Point = new Point3d(lastVAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, firstAxis.Offset, 0);
-                                    dim.XLine2Point = new Point3d(lastVAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, lastAxis.Offset, 0);
-                                    dim.DimLinePoint = new Point3d(lastVAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, firstAxis.Offset, 0);
+                                    dim.XLine1Point = new Point3d(firstVAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, firstAxis.Offset, 0);
+                                    dim.XLine2Point = new Point3d(firstVAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, lastAxis.Offset, 0);
+                                    dim.DimLinePoint = new Point3d(firstVAxis.Offset - ogs.DimensionOffset * currentScale - ogs.DimensionStep * currentScale, firstAxis.Offset, 0);
                                 }
                                 else
                                 {
                                     AxisProps lastAxis = this.GetHAxis(dimIndex - 1 - _verticalAxisCount);
-                                    dim.XLine1Point = new Point3d(lastVAxis.Offset - ogs.DimensionOffset * currentScale, firstAxis.Offset, 0);
-                                    dim.XLine2Point = new Point3d(lastVAxis.Offset - ogs.DimensionOffset * currentScale, lastAxis.Offset, 0);
-                                    dim.DimLinePoint = new Point3d(lastVAxis.Offset - ogs.DimensionOffset * currentScale, firstAxis.Offset, 0);
+                                    dim.XLine1Point = new Point3d(firstVAxis.Offset - ogs.DimensionOffset * currentScale, firstAxis.Offset, 0);
+                                    dim.XLine2Point = new Point3d(firstVAxis.Offset - ogs.DimensionOffset * currentScale, lastAxis.Offset, 0);
+                                    dim.DimLinePoint = new Point3d(firstVAxis.Offset - ogs.DimensionOffset * currentScale, firstAxis.Offset, 0);
                                 }
                                 dim.TextPosition = new Point3d(firstAxis.DimXTextMarker, firstAxis.DimYTextMarker, 0);
                                 dim.RecomputeDimensionBlock(true);
@@ -623,7 +623,7 @@ namespace Telrarex.Entities
                 return retn;
             }
 
-            string EncodeString(char[] s)
+            string DecodeString(char[] s)
             {
                 string r = string.Empty;
                 foreach (char c in s)
@@ -691,41 +691,41 @@ namespace Telrarex.Entities
 
                 // Параметры приставки
                 chrs = Encoding.GetEncoding(1251).GetChars(arr, curbuf, MAXNAMECHARS);
-                Prefix1 = EncodeString(chrs);
+                Prefix1 = DecodeString(chrs);
                 curbuf += MAXNAMECHARS;
 
                 chrs = Encoding.GetEncoding(1251).GetChars(arr, curbuf, MAXNAMECHARS);
-                Name1 = EncodeString(chrs);
+                Name1 = DecodeString(chrs);
                 curbuf += MAXNAMECHARS;
 
                 chrs = Encoding.GetEncoding(1251).GetChars(arr, curbuf, MAXNAMECHARS);
-                Suffix1 = EncodeString(chrs);
+                Suffix1 = DecodeString(chrs);
                 curbuf += MAXNAMECHARS;
 
                 // Параметры префикса
                 chrs = Encoding.GetEncoding(1251).GetChars(arr, curbuf, MAXNAMECHARS);
-                Prefix2 = EncodeString(chrs);
+                Prefix2 = DecodeString(chrs);
                 curbuf += MAXNAMECHARS;
 
                 chrs = Encoding.GetEncoding(1251).GetChars(arr, curbuf, MAXNAMECHARS);
-                Name2 = EncodeString(chrs);
+                Name2 = DecodeString(chrs);
                 curbuf += MAXNAMECHARS;
 
                 chrs = Encoding.GetEncoding(1251).GetChars(arr, curbuf, MAXNAMECHARS);
-                Suffix2 = EncodeString(chrs);
+                Suffix2 = DecodeString(chrs);
                 curbuf += MAXNAMECHARS;
 
                 // Параметры псевдонима
                 chrs = Encoding.GetEncoding(1251).GetChars(arr, curbuf, MAXNAMECHARS);
-                Prefix3 = EncodeString(chrs);
+                Prefix3 = DecodeString(chrs);
                 curbuf += MAXNAMECHARS;
 
                 chrs = Encoding.GetEncoding(1251).GetChars(arr, curbuf, MAXNAMECHARS);
-                Name3 = EncodeString(chrs);
+                Name3 = DecodeString(chrs);
                 curbuf += MAXNAMECHARS;
 
                 chrs = Encoding.GetEncoding(1251).GetChars(arr, curbuf, MAXNAMECHARS);
-                Suffix3 = EncodeString(chrs);
+                Suffix3 = DecodeString(chrs);
                 curbuf += MAXNAMECHARS;
 
                 if (arr[curbuf] == 0)
@@ -773,20 +773,20 @@ namespace Telrarex.Entities
             {
                 if (gripType == GripType.Edit)
                 {
-                    CoordinateSystem3d xfrmObject = GetECS(entityId);
-                    Point2d tmp = worldDraw.Viewport.GetNumPixelsInUnitSquare(GripPoint);
-                    double uiPixelConversionX = (double)gripSizeInPixels / tmp.X;
+                    CoordinateSystem3d ecs = GetECS(entityId);
+                    Point2d pixelsPerUnit = worldDraw.Viewport.GetNumPixelsInUnitSquare(GripPoint);
+                    double uiPixelConversionX = (double)gripSizeInPixels / pixelsPerUnit.X;
 
                     Point3dCollection pts = new Point3dCollection();
-                    pts.Add(GripPoint - uiPixelConversionX * xfrmObject.Xaxis + (uiPixelConversionX + uiPixelConversionX / 2) * xfrmObject.Yaxis);
-                    pts.Add(GripPoint - uiPixelConversionX * xfrmObject.Xaxis + (uiPixelConversionX + uiPixelConversionX) * xfrmObject.Yaxis);
-                    pts.Add(GripPoint + uiPixelConversionX * xfrmObject.Xaxis + (uiPixelConversionX + uiPixelConversionX) * xfrmObject.Yaxis);
-                    pts.Add(GripPoint + uiPixelConversionX * xfrmObject.Xaxis + (uiPixelConversionX + uiPixelConversionX / 2) * xfrmObject.Yaxis);
+                    pts.Add(GripPoint - uiPixelConversionX * ecs.Xaxis + (uiPixelConversionX + uiPixelConversionX / 2) * ecs.Yaxis);
+                    pts.Add(GripPoint - uiPixelConversionX * ecs.Xaxis + (uiPixelConversionX + uiPixelConversionX) * ecs.Yaxis);
+                    pts.Add(GripPoint + uiPixelConversionX * ecs.Xaxis + (uiPixelConversionX + uiPixelConversionX) * ecs.Yaxis);
+                    pts.Add(GripPoint + uiPixelConversionX * ecs.Xaxis + (uiPixelConversionX + uiPixelConversionX / 2) * ecs.Yaxis);
 
                     Point3dCollection arrow = new Point3dCollection();
-                    arrow.Add(GripPoint - uiPixelConversionX * xfrmObject.Xaxis + uiPixelConversionX * xfrmObject.Yaxis);
-                    arrow.Add(GripPoint + uiPixelConversionX * xfrmObject.Xaxis + uiPixelConversionX * xfrmObject.Yaxis);
-                    arrow.Add(GripPoint - uiPixelConversionX * xfrmObject.Yaxis);
+                    arrow.Add(GripPoint - uiPixelConversionX * ecs.Xaxis + uiPixelConversionX * ecs.Yaxis);
+                    arrow.Add(GripPoint + uiPixelConversionX * ecs.Xaxis + uiPixelConversionX * ecs.Yaxis);
+                    arrow.Add(GripPoint - uiPixelConversionX * ecs.Yaxis);
 
                     worldDraw.SubEntityTraits.FillType = FillType.FillAlways;
                     worldDraw.Geometry.Polygon(arrow);
@@ -876,7 +876,7 @@ namespace Telrarex.Entities
 
         #region IScalableEntity Members
 
-        [XProperty((short)1040, 1.0)]
+        [XProperty(1040, 1.0)]
         public override double OverallScale
         {
             get
@@ -1038,10 +1038,10 @@ namespace Telrarex.Entities
                         Entity ent = (Entity)tr.GetObject(id, OpenMode.ForRead);
                         if (ent is MLeader)
                         {
-                            SeparateAxis ml = new SeparateAxis(ent);
-                            if (ml != null)
+                            SeparateAxis axis = new SeparateAxis(ent);
+                            if (axis != null)
                             {
-                                ret = ml.TextHeight;
+                                ret = axis.TextHeight;
                                 break;
                             }
                         }
@@ -1070,11 +1070,11 @@ namespace Telrarex.Entities
                         Entity ent = (Entity)tr.GetObject(id, OpenMode.ForWrite);
                         if (ent is MLeader)
                         {
-                            SeparateAxis ml = new SeparateAxis(ent);
-                            if (ml != null)
+                            SeparateAxis axis = new SeparateAxis(ent);
+                            if (axis != null)
                             {
-                                ml.TextHeight = value;
-                                ml.SaveXProp();
+                                axis.TextHeight = value;
+                                axis.SaveXProp();
                             }
                         }
                     }
@@ -1098,8 +1098,8 @@ namespace Telrarex.Entities
                         Entity ent = (Entity)tr.GetObject(id, OpenMode.ForRead);
                         if (ent is RotatedDimension)
                         {
-                            RotatedDimension ml = (RotatedDimension)ent;
-                            ret = ml.DimensionStyle;
+                            RotatedDimension dim = (RotatedDimension)ent;
+                            ret = dim.DimensionStyle;
                             break;
                         }
                     }
@@ -1123,8 +1123,8 @@ namespace Telrarex.Entities
                         Entity ent = (Entity)tr.GetObject(id, OpenMode.ForWrite);
                         if (ent is RotatedDimension)
                         {
-                            RotatedDimension ml = (RotatedDimension)ent;
-                            ml.DimensionStyle = value;
+                            RotatedDimension dim = (RotatedDimension)ent;
+                            dim.DimensionStyle = value;
                         }
                     }
                     tr.Commit();
@@ -1189,9 +1189,8 @@ namespace Telrarex.Entities
                     insP2 = h.Offset;
                 Vector3d normal = BaseEntity.GetPlane().Normal;
                 CoordinateSystem3d ecs = BaseEntity.GetPlane().GetCoordinateSystem();
-                Point3d p = BaseEntity.Position + ecs.Xaxis.RotateBy(BaseEntity.Rotation, normal) * insP +
+                return BaseEntity.Position + ecs.Xaxis.RotateBy(BaseEntity.Rotation, normal) * insP +
                     ecs.Yaxis.RotateBy(BaseEntity.Rotation, normal) * insP2;
-                return p;
             }
             set
             {
@@ -1285,9 +1284,9 @@ namespace Telrarex.Entities
 
         static void _acadEnt_Modified(object sender, EventArgs e)
         {
-            OrthogonalGridPlan sender2 = EntityWrapper.GetWrapper(sender as Entity) as OrthogonalGridPlan;
-            if (sender2 != null)
-                sender2.Data.MapToBlock(sender2.BaseEntity, sender2.OverallScale);
+            OrthogonalGridPlan grid = EntityWrapper.GetWrapper(sender as Entity) as OrthogonalGridPlan;
+            if (grid != null)
+                grid.Data.MapToBlock(grid.BaseEntity, grid.OverallScale);
         }
 
         public override bool WorldDraw(WorldDraw wd)
@@ -1659,52 +1658,52 @@ namespace Telrarex.Entities
                     if (ogpGripData.gripType == OrthogonalGridPlanGripData.GripType.Axis)
                     {
                         // номер оси (сначала вертикальные, затем горизонтальные)
-                        int prop_sch = ogpGripData.Id / 4;
+                        int axisIndex = ogpGripData.Id / 4;
                         // номер ручки оси
-                        int prop_c = ogpGripData.Id % 4;
-                        bool isv = true;
-                        if (prop_sch >= Data.VerticalAxisCount)
+                        int gripIndex = ogpGripData.Id % 4;
+                        bool isVertical = true;
+                        if (axisIndex >= Data.VerticalAxisCount)
                         {
-                            isv = false;
-                            prop_sch = prop_sch - Data.VerticalAxisCount;
+                            isVertical = false;
+                            axisIndex = axisIndex - Data.VerticalAxisCount;
                         }
                         AxisProps p = null;
-                        if (isv)
-                            p = Data.GetVAxis(prop_sch);
+                        if (isVertical)
+                            p = Data.GetVAxis(axisIndex);
                         else
-                            p = Data.GetHAxis(prop_sch);
-                        switch (prop_c)
+                            p = Data.GetHAxis(axisIndex);
+                        switch (gripIndex)
                         {
                             case 0:
                                 // начало оси
-                                if (isv)
+                                if (isVertical)
                                     p.StartElevation += offset.Y;
                                 else
                                     p.StartElevation += offset.X;
                                 break;
                             case 1:
                                 // конец оси
-                                if (isv)
+                                if (isVertical)
                                     p.EndElevation += offset.Y;
                                 else
                                     p.EndElevation += offset.X;
                                 break;
                             case 2:
                                 // маркер оси
-                                if (isv)
+                                if (isVertical)
                                     p.MarkerOffset += offset.X;
                                 else
                                     p.MarkerOffset += offset.Y;
                                 break;
                             case 3:
                                 // положение оси
-                                if (isv)
+                                if (isVertical)
                                 {
                                     if (Data.VerticalAxisCount > 1)
                                     {
-                                        if (prop_sch == 0)
+                                        if (axisIndex == 0)
                                         {
-                                            if (p.Offset + offset.X > Data.GetVAxis(prop_sch + 1).Offset - ogps.MinAxesStep)
+                                            if (p.Offset + offset.X > Data.GetVAxis(axisIndex + 1).Offset - ogps.MinAxesStep)
                                                 break;
                                             else
                                                 for (int i = 0; i < Data.HorizontalAxisCount; i++)
@@ -1716,9 +1715,9 @@ namespace Telrarex.Entities
                                         }
                                             
                                         else
-                                            if (prop_sch == Data.VerticalAxisCount - 1)
+                                            if (axisIndex == Data.VerticalAxisCount - 1)
                                             {
-                                                if (p.Offset + offset.X < Data.GetVAxis(prop_sch - 1).Offset + ogps.MinAxesStep)
+                                                if (p.Offset + offset.X < Data.GetVAxis(axisIndex - 1).Offset + ogps.MinAxesStep)
                                                     break;
                                                 else
                                                     for (int i = 0; i < Data.HorizontalAxisCount; i++)
@@ -1730,9 +1729,9 @@ namespace Telrarex.Entities
                                             }
                                         else
                                         {
-                                            if (p.Offset + offset.X > Data.GetVAxis(prop_sch + 1).Offset - ogps.MinAxesStep)
+                                            if (p.Offset + offset.X > Data.GetVAxis(axisIndex + 1).Offset - ogps.MinAxesStep)
                                                 break;
-                                            if (p.Offset + offset.X < Data.GetVAxis(prop_sch - 1).Offset + ogps.MinAxesStep)
+                                            if (p.Offset + offset.X < Data.GetVAxis(axisIndex - 1).Offset + ogps.MinAxesStep)
                                                 break;
                                         }
                                     }
@@ -1750,9 +1749,9 @@ namespace Telrarex.Entities
                                 {
                                     if (Data.HorizontalAxisCount > 1)
                                     {
-                                        if (prop_sch == 0)
+                                        if (axisIndex == 0)
                                         {
-                                            if (p.Offset + offset.Y > Data.GetHAxis(prop_sch + 1).Offset - ogps.MinAxesStep)
+                                            if (p.Offset + offset.Y > Data.GetHAxis(axisIndex + 1).Offset - ogps.MinAxesStep)
                                                 break;
                                             else
                                                 for (int i = 0; i < Data.VerticalAxisCount; i++)
@@ -1763,9 +1762,9 @@ namespace Telrarex.Entities
                                                 }
                                         }
                                         else
-                                            if (prop_sch == Data.HorizontalAxisCount - 1)
+                                            if (axisIndex == Data.HorizontalAxisCount - 1)
                                             {
-                                                if (p.Offset + offset.Y < Data.GetHAxis(prop_sch - 1).Offset + ogps.MinAxesStep)
+                                                if (p.Offset + offset.Y < Data.GetHAxis(axisIndex - 1).Offset + ogps.MinAxesStep)
                                                     break;
                                                 else
                                                     for (int i = 0; i < Data.VerticalAxisCount; i++)
@@ -1777,9 +1776,9 @@ namespace Telrarex.Entities
                                             }
                                         else
                                         {
-                                            if (p.Offset + offset.Y > Data.GetHAxis(prop_sch + 1).Offset - ogps.MinAxesStep)
+                                            if (p.Offset + offset.Y > Data.GetHAxis(axisIndex + 1).Offset - ogps.MinAxesStep)
                                                 break;
-                                            if (p.Offset + offset.Y < Data.GetHAxis(prop_sch - 1).Offset + ogps.MinAxesStep)
+                                            if (p.Offset + offset.Y < Data.GetHAxis(axisIndex - 1).Offset + ogps.MinAxesStep)
                                                 break;
                                         }
                                     }
@@ -1795,10 +1794,10 @@ namespace Telrarex.Entities
                                 }
                                 break;
                         }
-                        if (isv)
-                            Data.SetVAxis(p, prop_sch);
+                        if (isVertical)
+                            Data.SetVAxis(p, axisIndex);
                         else
-                            Data.SetHAxis(p, prop_sch);
+                            Data.SetHAxis(p, axisIndex);
 
                         Data.RecalculateDimTextPoints(ogps, OverallScale);
                     }
@@ -1806,14 +1805,14 @@ namespace Telrarex.Entities
                     {
 
                         int ind = ogpGripData.Id;
-                        bool isx = false;
+                        bool isHorizontal = false;
                         if (ind >= Data.VerticalAxisCount)
                         {
-                            isx = true;
+                            isHorizontal = true;
                             ind = ind - Data.VerticalAxisCount;
                         }
                         AxisProps p = null;
-                        if (!isx)
+                        if (!isHorizontal)
                         {
                             p = Data.GetVAxis(ind);
                             p.DimIsModified = true;

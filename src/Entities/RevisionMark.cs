@@ -203,8 +203,8 @@ namespace Telrarex.Entities
 
 				var plane = this.BaseEntity.GetPlane();
 				var cs = plane.GetCoordinateSystem();
-				var xDir = cs.Yaxis.GetNormal();
-				var yDir = cs.Xaxis.GetNormal();
+				var yDir = cs.Yaxis.GetNormal();
+				var xDir = cs.Xaxis.GetNormal();
 				var scale = new Vector3d(plane, Vector2d.XAxis).Length;
 
 				var result = this.ContentsPosition;
@@ -212,8 +212,8 @@ namespace Telrarex.Entities
 				{
 					var commentSize = (this.CommentIndent + this.CommentWidth + this.ScaledHorizontalCommentIndent);
 					commentSize *= scale;
-					result -= (commentSize + horzSize) * yDir;
-					result += halfHeight * xDir;
+					result -= (commentSize + horzSize) * xDir;
+					result += halfHeight * yDir;
 				}
 				else
 				{
@@ -223,19 +223,19 @@ namespace Telrarex.Entities
 					switch (direction)
 					{
 						case 0:
-							result += yDir * -horzSize + xDir * halfHeight;
+							result += xDir * -horzSize + yDir * halfHeight;
 							break;
 
 						case 1:
-							result += yDir * vertSize + xDir * halfHeight;
+							result += xDir * vertSize + yDir * halfHeight;
 							break;
 
 						case 2:
-							result += yDir * horzSize + xDir * -halfHeight;
+							result += xDir * horzSize + yDir * -halfHeight;
 							break;
 
 						case 3:
-							result += yDir * -vertSize + xDir * -halfHeight;
+							result += xDir * -vertSize + yDir * -halfHeight;
 							break;
 					}
 				}
@@ -337,8 +337,7 @@ namespace Telrarex.Entities
 				var vector = new Vector3d(this.BaseEntity.GetPlane(), directions[firstLeaderDirection]).GetNormal();
 				var rootPoint = this.BaseEntity.GetFirstVertex(firstLeaderIndex);
 
-				var result = rootPoint + vector * (point - rootPoint).DotProduct(vector);
-				return result;
+				return rootPoint + vector * (point - rootPoint).DotProduct(vector);
 			}
 
 			return point;
@@ -367,9 +366,7 @@ namespace Telrarex.Entities
 
 			var vector = new Vector3d(this.BaseEntity.GetPlane(), newVector).GetNormal();
 
-			var result = this.ContentsPosition + vector * searchVector.DotProduct(vector);
-
-			return result;
+			return this.ContentsPosition + vector * searchVector.DotProduct(vector);
 		}
 
 		public override bool WorldDraw(WorldDraw wd)
@@ -416,14 +413,14 @@ namespace Telrarex.Entities
 			}
 
 			var endPoint = this.ContentsPosition;
-			foreach (int numLeaders in this.BaseEntity.GetLeaderIndexes())
+			foreach (int leaderIndex in this.BaseEntity.GetLeaderIndexes())
 			{
-				foreach (int numLines in this.BaseEntity.GetLeaderLineIndexes(numLeaders))
+				foreach (int leaderLineIndex in this.BaseEntity.GetLeaderLineIndexes(leaderIndex))
 				{
-					var firstVertex = this.BaseEntity.GetFirstVertex(numLines);
+					var firstVertex = this.BaseEntity.GetFirstVertex(leaderLineIndex);
 
 					var sampleEntity = new Line(endPoint, firstVertex);
-					wd.SubEntityTraits.SetSelectionMarker(new IntPtr(5001 + numLines));
+					wd.SubEntityTraits.SetSelectionMarker(new IntPtr(5001 + leaderLineIndex));
 
 					sampleEntity.WorldDraw(wd);
 					sampleEntity.Dispose();
@@ -443,12 +440,12 @@ namespace Telrarex.Entities
 				ExplodeText(entitySet, centerPoint);
 			}
 
-			foreach (int numLeaders in this.BaseEntity.GetLeaderIndexes())
+			foreach (int leaderIndex in this.BaseEntity.GetLeaderIndexes())
 			{
-				foreach (int numLines in this.BaseEntity.GetLeaderLineIndexes(numLeaders))
+				foreach (int leaderLineIndex in this.BaseEntity.GetLeaderLineIndexes(leaderIndex))
 				{
 					var endPoint = this.BaseEntity.ConnectionPoint(new Vector3d(this.BaseEntity.GetPlane(), -Vector2d.XAxis).GetNormal());
-					var firstVertex = this.BaseEntity.GetFirstVertex(numLines);
+					var firstVertex = this.BaseEntity.GetFirstVertex(leaderLineIndex);
 
 					var line = new Line(endPoint, firstVertex);
 					line.SetPropertiesFrom(this.BaseEntity);
@@ -644,11 +641,11 @@ namespace Telrarex.Entities
 		private Point3d GetLeaderVertex(int numLeader)
 		{
 			var index = 0;
-			foreach (int numLeaders in this.BaseEntity.GetLeaderIndexes())
+			foreach (int leaderIndex in this.BaseEntity.GetLeaderIndexes())
 			{
-				foreach (int numLines in this.BaseEntity.GetLeaderLineIndexes(numLeaders))
+				foreach (int leaderLineIndex in this.BaseEntity.GetLeaderLineIndexes(leaderIndex))
 				{
-					var firstVertex = this.BaseEntity.GetFirstVertex(numLines);
+					var firstVertex = this.BaseEntity.GetFirstVertex(leaderLineIndex);
 					if (index == numLeader)
 					{
 						return firstVertex;
@@ -663,13 +660,13 @@ namespace Telrarex.Entities
 		private void SetLeaderVertex(int numLeader, Point3d p)
 		{
 			var index = 0;
-			foreach (int numLeaders in this.BaseEntity.GetLeaderIndexes())
+			foreach (int leaderIndex in this.BaseEntity.GetLeaderIndexes())
 			{
-				foreach (int numLines in this.BaseEntity.GetLeaderLineIndexes(numLeaders))
+				foreach (int leaderLineIndex in this.BaseEntity.GetLeaderLineIndexes(leaderIndex))
 				{
 					if (index == numLeader)
 					{
-						this.BaseEntity.SetFirstVertex(numLines, p);
+						this.BaseEntity.SetFirstVertex(leaderLineIndex, p);
 						return;
 					}
 
@@ -681,9 +678,9 @@ namespace Telrarex.Entities
 		private int GetNumLeaders()
 		{
 			var result = 0;
-			foreach (int numLeaders in this.BaseEntity.GetLeaderIndexes())
+			foreach (int leaderIndex in this.BaseEntity.GetLeaderIndexes())
 			{
-				result += this.BaseEntity.GetLeaderLineIndexes(numLeaders).Count;
+				result += this.BaseEntity.GetLeaderLineIndexes(leaderIndex).Count;
 			}
 
 			return result;

@@ -52,7 +52,7 @@ namespace Telrarex.Entities
 		 {
 				str = m.Contents;
 		 }
-         string[] parts = str.Split(new string[] {"\\P"}, StringSplitOptions.None);
+         string[] parts = str.Split(new string[] {MText.LineBreak}, StringSplitOptions.None);
 
          string[] retVal = new string[9];
             for (int i = 0; i < 9; i++)
@@ -62,7 +62,7 @@ namespace Telrarex.Entities
          return retVal;
       }
 
-      private string SetParts(string[] strs)
+      private string JoinParts(string[] strs)
       {
          if (strs.Length == 0)
             return String.Empty;
@@ -71,7 +71,7 @@ namespace Telrarex.Entities
 
          string retStr = String.Empty;
          for (int i = 0; i < strs.Length - 1; i++)
-            retStr += strs[i] + "\\P";
+            retStr += strs[i] + MText.LineBreak;
          retStr += strs[strs.Length - 1];
 
          return retStr;
@@ -92,7 +92,7 @@ namespace Telrarex.Entities
 			{
 				string[] parts = GetParts();
 				parts[0] = val;
-				m.Contents = SetParts(parts);
+				m.Contents = JoinParts(parts);
 				BaseEntity.MText = m;
 			}
             
@@ -113,7 +113,7 @@ namespace Telrarex.Entities
 			{				
 				string[] parts = GetParts();
 				parts[3] = val;
-				m.Contents = SetParts(parts);
+				m.Contents = JoinParts(parts);
 				BaseEntity.MText = m;
 			}
             
@@ -134,7 +134,7 @@ namespace Telrarex.Entities
 			{				
 				string[] parts = GetParts();
 				parts[6] = val;
-				m.Contents = SetParts(parts);
+				m.Contents = JoinParts(parts);
 				BaseEntity.MText = m;
 			}
             
@@ -155,7 +155,7 @@ namespace Telrarex.Entities
 			{				
 				string[] parts = GetParts();
 				parts[2] = val;
-				m.Contents = SetParts(parts);
+				m.Contents = JoinParts(parts);
 				BaseEntity.MText = m;
 			}
             
@@ -176,7 +176,7 @@ namespace Telrarex.Entities
 			{				
 				string[] parts = GetParts();
 				parts[5] = val;
-				m.Contents = SetParts(parts);
+				m.Contents = JoinParts(parts);
 				BaseEntity.MText = m;
 			}
             
@@ -197,7 +197,7 @@ namespace Telrarex.Entities
 			{				
 				string[] parts = GetParts();
 				parts[8] = val;
-				m.Contents = SetParts(parts);
+				m.Contents = JoinParts(parts);
 				BaseEntity.MText = m;
 			}
             
@@ -221,7 +221,7 @@ namespace Telrarex.Entities
 
 				string[] parts = GetParts();
 				parts[1] = val;
-				m.Contents = SetParts(parts);
+				m.Contents = JoinParts(parts);
 				BaseEntity.MText = m;
 			}
             
@@ -249,7 +249,7 @@ namespace Telrarex.Entities
 
 				string[] parts = GetParts();
 				parts[4] = val;
-				m.Contents = SetParts(parts);
+				m.Contents = JoinParts(parts);
 				BaseEntity.MText = m;
 			}
             
@@ -277,7 +277,7 @@ namespace Telrarex.Entities
 
 				string[] parts = GetParts();
 				parts[7] = val;
-				m.Contents = SetParts(parts);
+				m.Contents = JoinParts(parts);
 				BaseEntity.MText = m;
 			}
             
@@ -538,9 +538,9 @@ namespace Telrarex.Entities
 
                   normalComp = vec.DotProduct(normal);
                   double markerOffset = SecondPoint.GetVectorTo(newMarkerPoint).Length * normalComp;
-                  double markerRadius = markerOffset - style.MarkerOffset - style.MarkerRadius * OverallScale;
+                  double excessOffset = markerOffset - style.MarkerOffset - style.MarkerRadius * OverallScale;
 
-                  newMarkerPoint = MarkerPoint + offset - markerRadius * normal;
+                  newMarkerPoint = MarkerPoint + offset - excessOffset * normal;
                   MarkerPoint = newMarkerPoint;
                }
             }
@@ -577,11 +577,9 @@ namespace Telrarex.Entities
 
          double normalComp = normal.DotProduct(direction);
          double markerOffset = (SecondPoint.GetVectorTo(MarkerPoint).Length * normalComp);
-         double markerRadius = markerOffset - style.MarkerOffset * OverallScale * scale - style.MarkerRadius * OverallScale * scale;
+         double excessOffset = markerOffset - style.MarkerOffset * OverallScale * scale - style.MarkerRadius * OverallScale * scale;
 
-         Point3d retPoint = MarkerPoint - markerRadius * direction;
-
-         return retPoint;
+         return MarkerPoint - excessOffset * direction;
       }
 
       private void DrawMarker(DBObjectCollection entitySet, Point3d position, double circleRadius, string text)
@@ -639,7 +637,7 @@ namespace Telrarex.Entities
          ISeparateAxisStyle style = Style as ISeparateAxisStyle;
 
          Plane plane = BaseEntity.GetPlane();
-         double scale = ((Vector3d)new Vector3d(plane, Vector2d.XAxis)).Length;
+         double scale = new Vector3d(plane, Vector2d.XAxis).Length;
 
          Vector3d normal = SecondPoint.GetVectorTo(markerPoint);
          normal /= normal.Length;
@@ -660,7 +658,7 @@ namespace Telrarex.Entities
       public override bool WorldDraw(WorldDraw wd)
       {
          Plane plane = BaseEntity.GetPlane();
-         double scale = ((Vector3d)new Vector3d(plane, Vector2d.XAxis)).Length;
+         double scale = new Vector3d(plane, Vector2d.XAxis).Length;
 
          Point3d markerPoint = GetCorrectedMarkerPoint(scale);
 
@@ -703,7 +701,7 @@ namespace Telrarex.Entities
       public override void Explode(DBObjectCollection entitySet)
       {
          Plane plane = BaseEntity.GetPlane();
-         double scale = ((Vector3d)new Vector3d(plane, Vector2d.XAxis)).Length;
+         double scale = new Vector3d(plane, Vector2d.XAxis).Length;
 
          Point3d markerPoint = GetCorrectedMarkerPoint(scale);
 

@@ -20,7 +20,7 @@ namespace Telrarex.Entities
   public class StageLeader : TextualLeader, IStageLeader
   {
     private ArrowHeadType _arrowType = ArrowHeadType.Arrow;
-    private Layers _textLines;
+    private TextLineCollection _textLines;
     private ContentAttachmentType _contType = ContentAttachmentType.Last;
     private bool _showFirstRowBoundary = false;
     private double _currentScale = 1.0;
@@ -28,13 +28,13 @@ namespace Telrarex.Entities
 
     public StageLeader(Entity acadEnt) : base(acadEnt)
     {
-      _textLines = new Layers(this);
+      _textLines = new TextLineCollection(this);
     }
 
     internal StageLeader(Entity acadEnt, Overrule overrule)
       : base(acadEnt, overrule)
     {
-      _textLines = new Layers(this);
+      _textLines = new TextLineCollection(this);
     }
 
     public override string EntityName
@@ -240,11 +240,11 @@ namespace Telrarex.Entities
 
     #region TextLines
 
-    private class Layers : CollectionBase
+    private class TextLineCollection : CollectionBase
     {
       private StageLeader _owner;
 
-      public Layers(StageLeader owner)
+      public TextLineCollection(StageLeader owner)
       {
         _owner = owner;
       }
@@ -336,11 +336,11 @@ namespace Telrarex.Entities
       }
       double totalWidth = maxWidth + 2*hoffset;
       var dir = new Vector3d(plane, Vector2d.XAxis.RotateBy(ContentsRotation)).GetNormal();
-      Vector3d normal = (dir*totalWidth);
+      Vector3d widthVector = (dir*totalWidth);
 
       if (Ents == null && Lines == null && BBox == null)
       {
-        return normal; //Save some CPU time if there are no lines, texts or bbox to generate
+        return widthVector; //Save some CPU time if there are no lines, texts or bbox to generate
       }
       int startRow = 0;
       if (ContentAttachment == ContentAttachmentType.Last)
@@ -356,7 +356,7 @@ namespace Telrarex.Entities
       }
       Point3d start = ContentsPosition + lineHeight*startRow*normalVert;
       if (isContentsRotated)
-        start += normal;
+        start += widthVector;
       if (BBox != null)
       {
         if (lineCount > 0)
@@ -408,11 +408,11 @@ namespace Telrarex.Entities
           double dX = hoffset;
           if (align != TextAlignmentType.LeftAlignment)
           {
-            double dMaxWith = dbText.GeometricExtents.MaxPoint.X;
+            double textWidth = dbText.GeometricExtents.MaxPoint.X;
             if (align == TextAlignmentType.RightAlignment)
-              dX += maxWidth - dMaxWith;
+              dX += maxWidth - textWidth;
             else
-              dX += 0.5*(maxWidth - dMaxWith);
+              dX += 0.5*(maxWidth - textWidth);
           }
           dbText.Position = new Point3d(dX, dY, 0);
           dbText.TransformBy(mat);
@@ -421,7 +421,7 @@ namespace Telrarex.Entities
         Ents.RemoveAll(e => e == null);
       }
 
-      return normal;
+      return widthVector;
     }
 
     private void ExplodeTextBlock(DBObjectCollection entitySet)
@@ -452,7 +452,7 @@ namespace Telrarex.Entities
 
       ExplodeTextBlock(entitySet);
       //Arrow
-      var tmp =
+      var arrow =
         new ArrowHelper
           {
             Owner = BaseEntity,
@@ -462,7 +462,7 @@ namespace Telrarex.Entities
             HeadPoint = ConnectionPoint,
             TailPoint = ContentsPosition
           };
-      tmp.Explode(entitySet);
+      arrow.Explode(entitySet);
     }
 
     private double UpdateCurrentScale(double dAnnoScale)

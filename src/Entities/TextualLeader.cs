@@ -46,7 +46,7 @@ namespace Telrarex.Entities
 			set
 			{
 				OnProperty();
-				if (value <= 4.94E-324)
+				if (value <= double.Epsilon)
 				{
 					throw new global::Autodesk.AutoCAD.Runtime.Exception((ErrorStatus)151);
 				}
@@ -65,7 +65,7 @@ namespace Telrarex.Entities
 			set
 			{
 				OnProperty();
-				if (_contRotation != -1.0 && Math.Cos(_contRotation) * Math.Cos(value) < -4.94E-324)
+				if (_contRotation != -1.0 && Math.Cos(_contRotation) * Math.Cos(value) < -double.Epsilon)
 				{
 					TextAlignment = TextBlockHelper.ToggleAlignmentLeftRight(TextAlignment);
 				}
@@ -177,19 +177,19 @@ namespace Telrarex.Entities
 			{
 				return false;
 			}
-			MLeader obj = BaseEntity;
+			MLeader mleader = BaseEntity;
 			
-			obj.EnableDogleg = false;
-			obj.DoglegLength = 1.0;
-			obj.EnableLanding = false;
-			obj.LandingGap = 0.0;
+			mleader.EnableDogleg = false;
+			mleader.DoglegLength = 1.0;
+			mleader.EnableLanding = false;
+			mleader.LandingGap = 0.0;
 			
-			if (obj.ContentType != ContentType.MTextContent)
+			if (mleader.ContentType != ContentType.MTextContent)
 			{
-				obj.ContentType = ContentType.MTextContent;
+				mleader.ContentType = ContentType.MTextContent;
 				using (MText mText = new MText())
 				{
-					obj.MText = mText;
+					mleader.MText = mText;
 				}
 			}
 			else
@@ -197,12 +197,12 @@ namespace Telrarex.Entities
 				MText mText = null;
 				try
 				{
-					mText = obj.MText;
+					mText = mleader.MText;
 				}
 				catch (System.Exception)
 				{
 					mText = new MText();
-					obj.MText = mText;
+					mleader.MText = mText;
 				}
 				finally
 				{
@@ -212,37 +212,37 @@ namespace Telrarex.Entities
 					}
 				}
 			}
-			if (obj.TextHeight <= 0.0)
+			if (mleader.TextHeight <= 0.0)
 			{
-				obj.TextHeight = 1.0;
+				mleader.TextHeight = 1.0;
 			}
 			
 			bool isMultiLeader = this is IMultiLeader;
 			{
 				bool allowsNoLeader = isMultiLeader || (this is LevelMarkOnPlan) || (this is RevisionMark);
 				{
-					ArrayList leaderIndexes = obj.GetLeaderIndexes();
+					ArrayList leaderIndexes = mleader.GetLeaderIndexes();
 					if (!isMultiLeader)
 					{
 						for (var i = 1; i < leaderIndexes.Count; i++)
 						{
-							obj.RemoveLeader((int)leaderIndexes[i]);
+							mleader.RemoveLeader((int)leaderIndexes[i]);
 						}
 					}
 					
 					if (leaderIndexes.Count == 0 && !allowsNoLeader)
 					{
-						leaderIndexes.Add(obj.AddLeader());
+						leaderIndexes.Add(mleader.AddLeader());
 					}
 					
 					if (leaderIndexes.Count > 0)
 					{
 						int leaderIndex = (int)leaderIndexes[0];
-						ArrayList leaderLineIndexes = obj.GetLeaderLineIndexes(leaderIndex);
+						ArrayList leaderLineIndexes = mleader.GetLeaderLineIndexes(leaderIndex);
 						
 						if (leaderLineIndexes.Count == 0 && !allowsNoLeader)
 						{
-							leaderLineIndexes.Add(obj.AddLeaderLine(leaderIndex));
+							leaderLineIndexes.Add(mleader.AddLeaderLine(leaderIndex));
 						}
 						
 						if (leaderLineIndexes.Count > 0)
@@ -252,15 +252,15 @@ namespace Telrarex.Entities
 							{
 								for (i = 1; i < leaderLineIndexes.Count; i++)
 								{
-									obj.RemoveLeaderLine((int)leaderLineIndexes[i]);
+									mleader.RemoveLeaderLine((int)leaderLineIndexes[i]);
 								}
 							}
 							int leaderLineIndex = (int)leaderLineIndexes[0];
-							int verticesCount = obj.VerticesCount(leaderLineIndex);
+							int verticesCount = mleader.VerticesCount(leaderLineIndex);
 							if (verticesCount < 2)
 							{
-								obj.AddLastVertex(leaderLineIndex, global::Autodesk.AutoCAD.Geometry.Point3d.Origin);
-								obj.AddLastVertex(leaderLineIndex, global::Autodesk.AutoCAD.Geometry.Point3d.Origin + Vector3d.XAxis);
+								mleader.AddLastVertex(leaderLineIndex, global::Autodesk.AutoCAD.Geometry.Point3d.Origin);
+								mleader.AddLastVertex(leaderLineIndex, global::Autodesk.AutoCAD.Geometry.Point3d.Origin + Vector3d.XAxis);
 							}
 						}
 					}
@@ -271,8 +271,7 @@ namespace Telrarex.Entities
 
 		public override void GetObjectSnapPoints(ObjectSnapModes snapMode, IntPtr gsSelectionMark, global::Autodesk.AutoCAD.Geometry.Point3d pickPoint, global::Autodesk.AutoCAD.Geometry.Point3d lastPoint, Matrix3d viewTransform, global::Autodesk.AutoCAD.Geometry.Point3dCollection snapPoints, IntegerCollection geometryIds)
 		{
-			ObjectSnapModes mode = snapMode;
-			switch (mode)
+			switch (snapMode)
 			{
 			case ObjectSnapModes.ModeEnd:
 				if (this is IMultiLeader)
@@ -318,16 +317,16 @@ namespace Telrarex.Entities
 		protected internal TextBlockHelper implGetTextBlockHelper(bool bUseSmallHeight, string sText1, string sText2)
 		{
 			global::Autodesk.AutoCAD.Geometry.Plane plane = BaseEntity.GetPlane();
-			var n = OverallScale * new Vector3d(plane, Vector2d.XAxis).Length;
-			double num = TextHeight * this._overallScale;
-			double num2 = bUseSmallHeight ? this.TextHeightSmall * n : num;
+			var scale = OverallScale * new Vector3d(plane, Vector2d.XAxis).Length;
+			double textHeight = TextHeight * this._overallScale;
+			double smallTextHeight = bUseSmallHeight ? this.TextHeightSmall * scale : textHeight;
 			var textBlock = new TextBlockHelper
 			{
 			    Text = sText1,
 			    Text2 = sText2,
 			    TextStyle = TextStyle,
-			    TextHeight = num,
-			    TextHeight2 = num2,
+			    TextHeight = textHeight,
+			    TextHeight2 = smallTextHeight,
 			    Alignment = TextAlignment,
 			    MaskBackground = MaskBackground,
 			    Plane = plane,
@@ -341,13 +340,13 @@ namespace Telrarex.Entities
 				var offsetsSubStyle = style as ITextualOffsetsSubStyle;
 				if (offsetsSubStyle != null)
 				{
-					textBlock.HorizontalOffset = offsetsSubStyle.HorizontalTextOffset * n;
-					textBlock.VerticalOffset = offsetsSubStyle.VerticalTextOffset * n;
+					textBlock.HorizontalOffset = offsetsSubStyle.HorizontalTextOffset * scale;
+					textBlock.VerticalOffset = offsetsSubStyle.VerticalTextOffset * scale;
 				}
 				var itextualGapSubStyle = style as ITextualGapSubStyle;
 				if (itextualGapSubStyle != null)
 				{
-					textBlock.HorizontalGap = itextualGapSubStyle.HorizontalTextGap * n;
+					textBlock.HorizontalGap = itextualGapSubStyle.HorizontalTextGap * scale;
 				}
 			}
 			return textBlock;

@@ -50,7 +50,7 @@ namespace Telrarex.Entities
 			set
 			{
 				OnProperty();
-				if (value <= 4.94E-324)
+				if (value <= double.Epsilon)
 				{
 					throw new global::Autodesk.AutoCAD.Runtime.Exception((ErrorStatus)151);
 				}

@@ -680,21 +680,21 @@ namespace Telrarex.Entities {
 			double sd = 1;
 			if (side) sd = -1;
 
-			double abs = sd * GetAbsBulgeForArc(points3[0], points1[1], arc1.Center);
-			pline.AddVertexAt(pline.NumberOfVertices, points3[0].Convert2d(plane), abs, 0.0, 0.0);
-			abs = -(sd * GetAbsBulgeForArc(points1[1], points2[0], midCircle.Center));
-			pline.AddVertexAt(pline.NumberOfVertices, points1[1].Convert2d(plane), abs, 0.0, 0.0);
+			double bulge = sd * GetAbsBulgeForArc(points3[0], points1[1], arc1.Center);
+			pline.AddVertexAt(pline.NumberOfVertices, points3[0].Convert2d(plane), bulge, 0.0, 0.0);
+			bulge = -(sd * GetAbsBulgeForArc(points1[1], points2[0], midCircle.Center));
+			pline.AddVertexAt(pline.NumberOfVertices, points1[1].Convert2d(plane), bulge, 0.0, 0.0);
 
 			if (grapple) {
-				abs = (sd * GetAbsBulgeForArc(points2[0], points3[0], arc2.Center));
-				pline.AddVertexAt(pline.NumberOfVertices, points2[0].Convert2d(plane), abs, 0.0, 0.0);
-				abs = (side2 * GetAbsBulgeForArc(points3[0], points3[1], grapplePoint));
-				pline.AddVertexAt(pline.NumberOfVertices, points3[0].Convert2d(plane), abs, 0.0, 0.0);
+				bulge = (sd * GetAbsBulgeForArc(points2[0], points3[0], arc2.Center));
+				pline.AddVertexAt(pline.NumberOfVertices, points2[0].Convert2d(plane), bulge, 0.0, 0.0);
+				bulge = (side2 * GetAbsBulgeForArc(points3[0], points3[1], grapplePoint));
+				pline.AddVertexAt(pline.NumberOfVertices, points3[0].Convert2d(plane), bulge, 0.0, 0.0);
 				finalPoint = points3[0];
 			}
 			else {
-				abs = (sd * GetAbsBulgeForArc(points2[0], points3[1], arc2.Center));
-				pline.AddVertexAt(pline.NumberOfVertices, points2[0].Convert2d(plane), abs, 0.0, 0.0);
+				bulge = (sd * GetAbsBulgeForArc(points2[0], points3[1], arc2.Center));
+				pline.AddVertexAt(pline.NumberOfVertices, points2[0].Convert2d(plane), bulge, 0.0, 0.0);
 				finalPoint = points3[1];
 			}
 		}
@@ -709,13 +709,13 @@ namespace Telrarex.Entities {
 			if (points == null || points.Length != 1) return;
 
 			Point3d finalPoint2 = points[0] + (segment.Direction * line1.Length);
-			Point3d points2 = circle.Center + (segment.Direction * circle.Radius);
+			Point3d arcPoint = circle.Center + (segment.Direction * circle.Radius);
 
 			pline.AddVertexAt(pline.NumberOfVertices, points[0].Convert2d(plane), 0.0, 0.0, 0.0);
-			double abs = sd * GetAbsBulgeForArc(finalPoint2, points2, line1.StartPoint);
-			pline.AddVertexAt(pline.NumberOfVertices, finalPoint2.Convert2d(plane), abs, 0.0, 0.0);
-			abs = -(sd * GetAbsBulgeForArc(points2, points[0], circle.Center));
-			pline.AddVertexAt(pline.NumberOfVertices, points2.Convert2d(plane), abs, 0.0, 0.0);
+			double bulge = sd * GetAbsBulgeForArc(finalPoint2, arcPoint, line1.StartPoint);
+			pline.AddVertexAt(pline.NumberOfVertices, finalPoint2.Convert2d(plane), bulge, 0.0, 0.0);
+			bulge = -(sd * GetAbsBulgeForArc(arcPoint, points[0], circle.Center));
+			pline.AddVertexAt(pline.NumberOfVertices, arcPoint.Convert2d(plane), bulge, 0.0, 0.0);
 			finalPoint = points[0];
 		}
 
@@ -737,10 +737,10 @@ namespace Telrarex.Entities {
 				point2 = segment.EndPoint;
 			}
 			Point3d point3 = segment.EndPoint + dir2;
-			double abs = Math.Tan(WELDANGLE / 4);
-			if (side) abs = -abs;
+			double bulge = Math.Tan(WELDANGLE / 4);
+			if (side) bulge = -bulge;
 			pline.AddVertexAt(pline.NumberOfVertices, start.Convert2d(plane), 0.0, 0.0, 0.0);
-			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), abs, 0.0, 0.0);
+			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), bulge, 0.0, 0.0);
 			pline.AddVertexAt(pline.NumberOfVertices, point3.Convert2d(plane), 0.0, 0.0, 0.0);
 		}
 
@@ -754,10 +754,10 @@ namespace Telrarex.Entities {
 			dir2 = dir2 / -dir2.Length;
 			if (side) dir2 = -dir2;
 			Point3d point3 = segment.EndPoint + (dir2 * dir1.Length);
-			double abs = Math.Tan(WELDANGLE / 4);
-			if (side) abs = -abs;
+			double bulge = Math.Tan(WELDANGLE / 4);
+			if (side) bulge = -bulge;
 			pline.AddVertexAt(pline.NumberOfVertices, start.Convert2d(plane), 0.0, 0.0, 0.0);
-			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), abs, 0.0, 0.0);
+			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), bulge, 0.0, 0.0);
 			pline.AddVertexAt(pline.NumberOfVertices, point3.Convert2d(plane), 0.0, 0.0, 0.0);
 		}
 
@@ -767,10 +767,10 @@ namespace Telrarex.Entities {
 			Vector3d dir1 = -segment.Direction.CrossProduct(plane.Normal);
 			if (side) dir1 = -dir1;
 			Point3d point3 = segment.EndPoint + (dir1 * radius);
-			double abs = Math.Tan(WELDANGLE / 4);
-			if (side) abs = -abs;
+			double bulge = Math.Tan(WELDANGLE / 4);
+			if (side) bulge = -bulge;
 			pline.AddVertexAt(pline.NumberOfVertices, start.Convert2d(plane), 0.0, 0.0, 0.0);
-			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), abs, 0.0, 0.0);
+			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), bulge, 0.0, 0.0);
 			pline.AddVertexAt(pline.NumberOfVertices, point3.Convert2d(plane), 0.0, 0.0, 0.0);
 			pline.AddVertexAt(pline.NumberOfVertices, start.Convert2d(plane), 0.0, 0.0, 0.0);
 		}
@@ -781,10 +781,10 @@ namespace Telrarex.Entities {
 			Vector3d dir1 = -segment.Direction.CrossProduct(plane.Normal);
 			if (side) dir1 = -dir1;
 			Point3d point3 = segment.EndPoint + (dir1 * segment.Length);
-			double abs = Math.Tan(WELDANGLE / 4);
-			if (side) abs = -abs;
+			double bulge = Math.Tan(WELDANGLE / 4);
+			if (side) bulge = -bulge;
 			pline.AddVertexAt(pline.NumberOfVertices, start.Convert2d(plane), 0.0, 0.0, 0.0);
-			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), abs, 0.0, 0.0);
+			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), bulge, 0.0, 0.0);
 			pline.AddVertexAt(pline.NumberOfVertices, point3.Convert2d(plane), 0.0, 0.0, 0.0);
 			pline.AddVertexAt(pline.NumberOfVertices, start.Convert2d(plane), 0.0, 0.0, 0.0);
 		}
@@ -792,10 +792,10 @@ namespace Telrarex.Entities {
 		private static void ConstructPolylineForSector(Polyline pline, PlanarEntity plane, Point3d start, Vector3d firstDirection, Vector3d secondDirection, double length) {
 			Point3d point2 = start + (firstDirection * length);
 			Point3d point3 = start + (secondDirection * length);
-			double abs = Math.Tan(firstDirection.GetAngleTo(secondDirection) / 4);
-			if (!firstDirection.CrossProduct(secondDirection).IsCodirectionalTo(plane.Normal)) abs = -abs;
+			double bulge = Math.Tan(firstDirection.GetAngleTo(secondDirection) / 4);
+			if (!firstDirection.CrossProduct(secondDirection).IsCodirectionalTo(plane.Normal)) bulge = -bulge;
 			pline.AddVertexAt(pline.NumberOfVertices, start.Convert2d(plane), 0.0, 0.0, 0.0);
-			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), abs, 0.0, 0.0);
+			pline.AddVertexAt(pline.NumberOfVertices, point2.Convert2d(plane), bulge, 0.0, 0.0);
 			pline.AddVertexAt(pline.NumberOfVertices, point3.Convert2d(plane), 0.0, 0.0, 0.0);
 		}
 
@@ -1006,13 +1006,13 @@ namespace Telrarex.Entities {
 				Polyline pline = picked as Polyline;
 				LineSegment3d[] segments = GetRectangleSegments(pline);
 				if (segments != null) {
-					bool wrong = true;
+					bool isRectangle = true;
 					Vector3d dir1 = segments[0].Direction;
-					if (!dir1.IsParallelTo(segments[2].Direction)) wrong = false;
+					if (!dir1.IsParallelTo(segments[2].Direction)) isRectangle = false;
 					Vector3d dir2 = segments[1].Direction;
-					if (!dir2.IsParallelTo(segments[3].Direction)) wrong = false;
-					if (!segments[0].Direction.IsPerpendicularTo(segments[1].Direction)) wrong = false;
-					if (wrong) return pline;
+					if (!dir2.IsParallelTo(segments[3].Direction)) isRectangle = false;
+					if (!segments[0].Direction.IsPerpendicularTo(segments[1].Direction)) isRectangle = false;
+					if (isRectangle) return pline;
 					else return null;
 				}
 				else return null;

@@ -376,7 +376,7 @@ namespace Telrarex.Entities
             return 0;
         }
 
-        private double GetIntervalLength()
+        private double GetSeriesLength()
         {
             if (IsInvisible() || IsDiscrete())
             {
@@ -428,8 +428,8 @@ namespace Telrarex.Entities
 
         private void AddBasePolylineToEntitySet(DBObjectCollection entitySet)
         {
-            Polyline baseEntity = PolylineHelper.ConstructPolylineFromBasePolyline(BaseEntity);
-            entitySet.Add(baseEntity);
+            Polyline basePolyline = PolylineHelper.ConstructPolylineFromBasePolyline(BaseEntity);
+            entitySet.Add(basePolyline);
         }
 
         private void DrawWeld(DBObjectCollection entitySet)
@@ -443,7 +443,7 @@ namespace Telrarex.Entities
             offset *= GetStripeDirection(segmentIndex);
             double step = GetStep();
             double spaceLength = GetSpaceLength();
-            double seriesLength = GetIntervalLength();
+            double seriesLength = GetSeriesLength();
 
             bool isButt = IsButt();
             if (isButt)
@@ -586,7 +586,7 @@ namespace Telrarex.Entities
 
                 prevCurve = curCurve;
                 curCurve = nextCurve;
-                int lastIndex = i;
+                int segmentIndex = i;
                 if (i == lastSegment)
                 {
                     if (!baseEntity.Closed)
@@ -616,14 +616,14 @@ namespace Telrarex.Entities
                 Point2d startPoint = curCurve.GetClosestPointTo(start).Point;
                 Point2d endPoint = curCurve.GetClosestPointTo(end).Point;
 
-                double startLength = PolylineHelper.GetLengthOfSegments(baseEntity, lastIndex);
+                double startLength = PolylineHelper.GetLengthOfSegments(baseEntity, segmentIndex);
                 double startParam = curCurve.GetParameterOf(startPoint);
                 double endParam = curCurve.GetParameterOf(endPoint);
 
                 double distStart = startLength + curCurve.GetLength(0, startParam);
                 double distEnd = startLength + curCurve.GetLength(0, endParam);
 
-                DrawWeldSegment(entitySet, distStart, distEnd, offset, lastIndex);
+                DrawWeldSegment(entitySet, distStart, distEnd, offset, segmentIndex);
             }
         }
 
@@ -679,13 +679,13 @@ namespace Telrarex.Entities
                 else
                 {
                     // Intersect current segment with opposit side of stripe
-                    Vector2d ortformerdir = -PolylineHelper.GetSegmentsOrthoVector(prevCurve, false) * prevDir;
-                    double similarity = ortoldir.DotProduct(ortformerdir);
-                    double curdir = (ortformerdir.X * ortoldir.Y - ortformerdir.Y * ortoldir.X) * curDir;
+                    Vector2d neighbourOrthoDir = -PolylineHelper.GetSegmentsOrthoVector(prevCurve, false) * prevDir;
+                    double similarity = ortoldir.DotProduct(neighbourOrthoDir);
+                    double curdir = (neighbourOrthoDir.X * ortoldir.Y - neighbourOrthoDir.Y * ortoldir.X) * curDir;
                     if (similarity > 0 && curdir > 0)
                     {
-                        Curve2d cur = GetOffsetCurve(prevCurve, -offset, cw1);
-                        BulgeVertex edge = PolylineHelper.GetOffsetSegment(cur, curCurve, Point2d.Origin, offset, cw1, cw2);
+                        Curve2d offsetNeighbour = GetOffsetCurve(prevCurve, -offset, cw1);
+                        BulgeVertex edge = PolylineHelper.GetOffsetSegment(offsetNeighbour, curCurve, Point2d.Origin, offset, cw1, cw2);
                         if (edge != null)
                         {
                             start = edge.Vertex;
@@ -710,13 +710,13 @@ namespace Telrarex.Entities
                 else
                 {
                     // Intersect current segment with opposit side of stripe
-                    Vector2d ortformerdir = -PolylineHelper.GetSegmentsOrthoVector(nextCurve, true) * nextDir;
-                    double similarity = ortodir.DotProduct(ortformerdir);
-                    double curdir = (ortodir.X * ortformerdir.Y - ortodir.Y * ortformerdir.X) * curDir;
+                    Vector2d neighbourOrthoDir = -PolylineHelper.GetSegmentsOrthoVector(nextCurve, true) * nextDir;
+                    double similarity = ortodir.DotProduct(neighbourOrthoDir);
+                    double curdir = (ortodir.X * neighbourOrthoDir.Y - ortodir.Y * neighbourOrthoDir.X) * curDir;
                     if (similarity > 0 && curdir > 0)
                     {
-                        Curve2d cur = GetOffsetCurve(nextCurve, -offset, cw3);
-                        BulgeVertex edge = PolylineHelper.GetOffsetSegment(curCurve, cur, Point2d.Origin, offset, cw2, cw3);
+                        Curve2d offsetNeighbour = GetOffsetCurve(nextCurve, -offset, cw3);
+                        BulgeVertex edge = PolylineHelper.GetOffsetSegment(curCurve, offsetNeighbour, Point2d.Origin, offset, cw2, cw3);
                         if (edge != null)
                         {
                             end = edge.Vertex;

@@ -254,11 +254,11 @@ namespace Telrarex.Entities
             Point3d point3d2 = geomPoly.GetPoint3dAt(1);
             Point3d point3d3 = geomPoly.GetPoint3dAt(2);
 
-            Vector3d forwardVec = (point3d2 - point3d1).GetNormal();
-            Vector3d backwardVec = (point3d3 - point3d1).GetNormal();
+            Vector3d firstLegDir = (point3d2 - point3d1).GetNormal();
+            Vector3d secondLegDir = (point3d3 - point3d1).GetNormal();
 
-            Point3d newPoint2 = point3d1 + forwardVec*ScaledLegLength;
-            Point3d newPoint3 = point3d1 + backwardVec*ScaledLegLength;
+            Point3d newPoint2 = point3d1 + firstLegDir*ScaledLegLength;
+            Point3d newPoint3 = point3d1 + secondLegDir*ScaledLegLength;
             
             geomPoly.SetPointAt(1, geomPoly.Convert3dPoint(newPoint2));
             geomPoly.SetPointAt(2, geomPoly.Convert3dPoint(newPoint3));
