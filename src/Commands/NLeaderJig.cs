@@ -158,8 +158,8 @@ namespace Telrarex.Commands
                     Autodesk.AutoCAD.DatabaseServices.Database db = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
 
                     //Turn ortho mode off
-                    bool dump = db.Orthomode;
-                    if (dump)
+                    bool orthoWasOn = db.Orthomode;
+                    if (orthoWasOn)
                     {
                         db.Orthomode = false;
                     }
@@ -172,12 +172,12 @@ namespace Telrarex.Commands
                      });
 
                     //Restore AutoCAD Dump
-                    if (dump)
+                    if (orthoWasOn)
                     {
-                        db.Orthomode = dump;
+                        db.Orthomode = orthoWasOn;
                     }
 
-                    Point3d dump1 = _ptBound;
+                    Point3d previousBound = _ptBound;
                     _ptBound = ppr.Value;
 
                     Plane plane = _mleader.GetPlane();
@@ -186,7 +186,7 @@ namespace Telrarex.Commands
 
                     _ptBound = _ptCenter + new Autodesk.AutoCAD.Geometry.Vector3d(plane, vector);
 
-                    if (dump1.IsEqualTo(_ptBound))
+                    if (previousBound.IsEqualTo(_ptBound))
                         return SamplerStatus.NoChange;
                     break;
                 default:

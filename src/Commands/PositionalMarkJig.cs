@@ -29,7 +29,7 @@ namespace Telrarex.Commands
 			pML.MText = txt;
 
 			pML.LeaderLineType = LeaderType.InVisibleLeader;
-			pML.TextAttachmentDirection = TextAttachmentDirection.Horizontal;
+			pML.TextAttachmentDirection = TextAttachmentDirection.AttachmentHorizontal;
 			pML.EnableDogleg = false;
 			pML.EnableLanding = false;
 			pML.SetTextAttachmentType(

@@ -429,10 +429,10 @@ namespace Telrarex.Commands
                     return mLeader;
                 }
 
-                const int _sym_en_a = (int)'A';
-                const int _sym_en_z = (int)'Z';
-                const int _sym_en_A = (int)'a';
-                const int _sym_en_Z = (int)'z';
+                const int _sym_en_A = (int)'A';
+                const int _sym_en_Z = (int)'Z';
+                const int _sym_en_a = (int)'a';
+                const int _sym_en_z = (int)'z';
                 const int _sym_ru_A = (int)'А';
                 const int _sym_ru_Ya = (int)'Я';
                 const int _sym_ru_a = (int)'а';
@@ -442,19 +442,19 @@ namespace Telrarex.Commands
                 {
                     char nextSym = (char)((int)symbol + 1);
 
-                    int retIntVal = (int)symbol;
+                    int symbolCode = (int)symbol;
                     int small_ru_a = _sym_ru_a;
                     int small_ru_ya = _sym_ru_ya;
-                    int small_en_a = _sym_en_A;
-                    int small_en_z = _sym_en_Z;
-                    int big_en_a = _sym_en_a;
-                    int big_en_z = _sym_en_z;
+                    int small_en_a = _sym_en_a;
+                    int small_en_z = _sym_en_z;
+                    int big_en_a = _sym_en_A;
+                    int big_en_z = _sym_en_Z;
                     int big_ru_a = _sym_ru_A;
                     int big_ru_ya = _sym_ru_Ya;
-                    if (((retIntVal >= small_ru_a) && (retIntVal < small_ru_ya)) ||
-                        ((retIntVal >= big_ru_a) && (retIntVal < big_ru_ya)) ||
-                        ((retIntVal >= small_en_a) && (retIntVal < small_en_z)) ||
-                        ((retIntVal >= big_en_a) && (retIntVal < big_en_z)))
+                    if (((symbolCode >= small_ru_a) && (symbolCode < small_ru_ya)) ||
+                        ((symbolCode >= big_ru_a) && (symbolCode < big_ru_ya)) ||
+                        ((symbolCode >= small_en_a) && (symbolCode < small_en_z)) ||
+                        ((symbolCode >= big_en_a) && (symbolCode < big_en_z)))
                     {
                         while (NotAcceptAxisSymbols.Contains(nextSym.ToString()))
                             nextSym = (char)((int)nextSym + 1);
@@ -464,25 +464,25 @@ namespace Telrarex.Commands
                             return GetNextSym((char)big_en_z);
                     }
                     else
-                        if (retIntVal == small_ru_ya)
+                        if (symbolCode == small_ru_ya)
                         {
                             char ch = (char)small_ru_a;
                             return ch.ToString() + ((char)small_ru_a).ToString();
                         }
                         else
-                            if (retIntVal == big_ru_ya)
+                            if (symbolCode == big_ru_ya)
                             {
                                 char ch = (char)big_ru_a;
                                 return ch.ToString() + ((char)big_ru_a).ToString();
                             }
                             else
-                                if (retIntVal == small_en_z)
+                                if (symbolCode == small_en_z)
                                 {
                                     char ch = (char)small_en_a;
                                     return ch.ToString() + ((char)small_en_a).ToString();
                                 }
                                 else
-                                    if (retIntVal == big_en_z)
+                                    if (symbolCode == big_en_z)
                                     {
                                         char ch = (char)big_en_a;
                                         return ch.ToString() + ((char)big_en_a).ToString();
@@ -512,13 +512,13 @@ namespace Telrarex.Commands
                             int big_ru_a = _sym_ru_A;
                             int big_ru_ya = _sym_ru_Ya;
 
-                            int importantCode = s[0];
-                            if (((importantCode >= small_ru_a) && (importantCode <= small_ru_ya)) ||
-                            ((importantCode >= big_ru_a) && (importantCode <= big_ru_ya)) ||
-                            ((importantCode >= small_en_a) && (importantCode <= small_en_z)) ||
-                            ((importantCode >= big_en_a) && (importantCode <= big_en_z)))
+                            int firstCharCode = s[0];
+                            if (((firstCharCode >= small_ru_a) && (firstCharCode <= small_ru_ya)) ||
+                            ((firstCharCode >= big_ru_a) && (firstCharCode <= big_ru_ya)) ||
+                            ((firstCharCode >= small_en_a) && (firstCharCode <= small_en_z)) ||
+                            ((firstCharCode >= big_en_a) && (firstCharCode <= big_en_z)))
                             {
-                                if (NotAcceptAxisSymbols.Contains(((char)(importantCode)).ToString()))
+                                if (NotAcceptAxisSymbols.Contains(((char)(firstCharCode)).ToString()))
                                     return false;
                             }
                             else
@@ -582,9 +582,8 @@ namespace Telrarex.Commands
                     get
                     {
                         Point3d markerPoint = GetMarkerPoint();
-                        MLeader mLeader = GetBaseMLeader(_startPoint, _endPoint,
+                        return GetBaseMLeader(_startPoint, _endPoint,
                             markerPoint, AxisPrefix + @"\P" + AxisNextValue + @"\P" + AxisSuffix, dashDotStyle, _plane);
-                        return mLeader;
                     }
                 }
 
@@ -613,20 +612,20 @@ namespace Telrarex.Commands
 					using (Transaction tr = doc.TransactionManager.StartTransaction())
 					{
 						LinetypeTable lttb = (LinetypeTable)db.LinetypeTableId.GetObject(OpenMode.ForRead);
-						string shpFile = "Russia-GOST_Topo.lin";
+						string linFile = "Russia-GOST_Topo.lin";
 
-						string shxStyleName = "DASHDOT_axis";
-						if (lttb.Has(shxStyleName))
-							lineId = lttb[shxStyleName];
+						string linetypeName = "DASHDOT_axis";
+						if (lttb.Has(linetypeName))
+							lineId = lttb[linetypeName];
 
 						if (lineId.IsNull)
 						{
 							try
 							{
-								db.LoadLineTypeFile(shxStyleName, shpFile);
-								if (lttb.Has(shxStyleName))
+								db.LoadLineTypeFile(linetypeName, linFile);
+								if (lttb.Has(linetypeName))
 								{
-									lineId = lttb[shxStyleName];
+									lineId = lttb[linetypeName];
 									tr.Commit();
 								}
 							}

@@ -289,13 +289,11 @@ namespace Telrarex.Commands
                 PromptResult stringResult = editor.GetString(Resources.InputFirstString);
                 if (stringResult.Status == PromptStatus.OK)
                 {
-                    string str = stringResult.StringResult;
-                    m_mark.MainText = str;
+                    m_mark.MainText = stringResult.StringResult;
                     stringResult = editor.GetString(Resources.InputSecondString);
                     if (stringResult.Status == PromptStatus.OK)
                     {
-                        string str2 = stringResult.StringResult;
-                        m_mark.SecondaryText = str2;
+                        m_mark.SecondaryText = stringResult.StringResult;
                     }
                 }
 

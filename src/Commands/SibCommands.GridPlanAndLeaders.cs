@@ -74,11 +74,11 @@ namespace Telrarex.Commands
             xCountOpts.LowerLimit = 0;
             xCountOpts.UpperLimit = 90;
 
-            PromptIntegerResult xCountPt = acDocEd.GetInteger(xCountOpts);
-            if (xCountPt.Status != PromptStatus.OK)
+            PromptIntegerResult countResult = acDocEd.GetInteger(xCountOpts);
+            if (countResult.Status != PromptStatus.OK)
                 return;
 
-            int xCount = xCountPt.Value;
+            int xCount = countResult.Value;
 
             PromptDoubleOptions cellOpts = new PromptDoubleOptions(Resources.Step);
             {
@@ -90,25 +90,25 @@ namespace Telrarex.Commands
             //Выбор дистанция между осями
             if (xCount > 1)
             {
-                PromptDoubleResult cellPt = acDocEd.GetDouble(cellOpts);
-                if (cellPt.Status != PromptStatus.OK)
+                PromptDoubleResult stepResult = acDocEd.GetDouble(cellOpts);
+                if (stepResult.Status != PromptStatus.OK)
                     return;
-                cellY = cellPt.Value;
+                cellY = stepResult.Value;
             }
             xCountOpts.Message = Resources.HorizontalCount;
-            xCountPt = acDocEd.GetInteger(xCountOpts);
+            countResult = acDocEd.GetInteger(xCountOpts);
 
-            if (xCountPt.Status != PromptStatus.OK)
+            if (countResult.Status != PromptStatus.OK)
                 return;
-            int yCount = xCountPt.Value;
+            int yCount = countResult.Value;
 
             //Выбор дистанция между осями
             if (yCount > 1)
             {
-                PromptDoubleResult cellPt = acDocEd.GetDouble(cellOpts);
-                if (cellPt.Status != PromptStatus.OK)
+                PromptDoubleResult stepResult = acDocEd.GetDouble(cellOpts);
+                if (stepResult.Status != PromptStatus.OK)
                     return;
-                cellX = cellPt.Value;
+                cellX = stepResult.Value;
             }
 
 
@@ -241,17 +241,17 @@ namespace Telrarex.Commands
             Database acCurDb = acDoc.Database;
             PromptPointOptions ptOpts = new PromptPointOptions(Resources.EnterNodeCenter);
             ptOpts.AllowNone = true;
-            PromptPointResult ptEnd = acDocEd.GetPoint(ptOpts);
+            PromptPointResult centerResult = acDocEd.GetPoint(ptOpts);
 
             DWGTemplateManager.Instance.UseTemplateStyles(acCurDb, DWGStyleType.TextStyle, "*");
             EntityWrapper.InitLayer(acDoc.Database, StyleManager.GetDefaultStyle(typeof(NodalLeader)));
 
 
-            while (ptEnd.Status == PromptStatus.OK)
+            while (centerResult.Status == PromptStatus.OK)
             {
-                Autodesk.AutoCAD.Geometry.Point3d coordFrom = acCurDb.Ucsorg + ptEnd.Value.X * acCurDb.Ucsxdir + ptEnd.Value.Y * acCurDb.Ucsydir;
-                NLeaderJig lj = new NLeaderJig(coordFrom);
-                lj.Mleader.SetPlane(new Plane(coordFrom, acCurDb.Ucsxdir, acCurDb.Ucsydir));
+                Autodesk.AutoCAD.Geometry.Point3d nodeCenter = acCurDb.Ucsorg + centerResult.Value.X * acCurDb.Ucsxdir + centerResult.Value.Y * acCurDb.Ucsydir;
+                NLeaderJig lj = new NLeaderJig(nodeCenter);
+                lj.Mleader.SetPlane(new Plane(nodeCenter, acCurDb.Ucsxdir, acCurDb.Ucsydir));
                 lj.NodeName = NodalLeader.NodalLeaderNodeName;
                 lj.SheetNumber = NodalLeader.NodalLeaderSheetNumber;
                 lj.NodeAddress = NodalLeader.NodalLeaderNodeAddress;
@@ -343,7 +343,7 @@ namespace Telrarex.Commands
                     acCurDb.TransactionManager.QueueForGraphicsFlush();
                 }
 
-                ptEnd = acDocEd.GetPoint(ptOpts);
+                centerResult = acDocEd.GetPoint(ptOpts);
             }
         }
 
@@ -494,8 +494,8 @@ namespace Telrarex.Commands
                     using (Transaction tr = acCurDb.TransactionManager.StartTransaction())
                     {
                         // Open current space for write
-                        BlockTableRecord bt = (BlockTableRecord)tr.GetObject(acCurDb.CurrentSpaceId, OpenMode.ForWrite);
-                        id = bt.AppendEntity(ml);
+                        BlockTableRecord currentSpace = (BlockTableRecord)tr.GetObject(acCurDb.CurrentSpaceId, OpenMode.ForWrite);
+                        id = currentSpace.AppendEntity(ml);
                         tr.AddNewlyCreatedDBObject(ml, true);
                         tr.Commit();
                     }

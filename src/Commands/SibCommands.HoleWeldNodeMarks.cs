@@ -41,7 +41,7 @@ namespace Telrarex.Commands
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
             Database db = doc.Database;
-            Plane wcsPlane = new Plane(doc.Database.Ucsorg, doc.Database.Ucsxdir, doc.Database.Ucsydir);
+            Plane ucsPlane = new Plane(doc.Database.Ucsorg, doc.Database.Ucsxdir, doc.Database.Ucsydir);
             double r = 5.0;
             bool showScrew = false;
             double screwOffset = 0.5;
@@ -67,15 +67,15 @@ namespace Telrarex.Commands
                         Circle c = new Circle();
                         c.Center = ppr.Value;
                         c.Radius = r;
-                        c.TransformBy(Matrix3d.PlaneToWorld(wcsPlane));
-                        HoleFilling prefab = new HoleFilling(c);
-                        prefab.Direction = new Point3d(1, 0, 0);
-                        prefab.ShowScrew = showScrew; 
-                        prefab.ScrewOffset = screwOffset;
-                        prefab.FillingType = filType;
-                        prefab.OverallScale = overallScale;
-                        prefab.LoadDefaultsFromStyle();
-                        prefab.SaveXProp();
+                        c.TransformBy(Matrix3d.PlaneToWorld(ucsPlane));
+                        HoleFilling holeFilling = new HoleFilling(c);
+                        holeFilling.Direction = new Point3d(1, 0, 0);
+                        holeFilling.ShowScrew = showScrew; 
+                        holeFilling.ScrewOffset = screwOffset;
+                        holeFilling.FillingType = filType;
+                        holeFilling.OverallScale = overallScale;
+                        holeFilling.LoadDefaultsFromStyle();
+                        holeFilling.SaveXProp();
                         using (Transaction trans = tm.StartTransaction())
                         {
                             BlockTableRecord blr = (BlockTableRecord)tm.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
@@ -114,13 +114,13 @@ namespace Telrarex.Commands
                                     ResultBuffer rb = circle.GetXDataForApplication(TelrarexApp.AppName);
                                     if (rb == null)
                                     {
-                                        HoleFilling prefab = new HoleFilling(circle);
-                                        prefab.ShowScrew = showScrew;
-                                        prefab.ScrewOffset = screwOffset;
-                                        prefab.FillingType = filType;
-                                        prefab.Diameter = prefab.Diameter / overallScale;
-                                        prefab.OverallScale = overallScale;
-                                        prefab.SaveXProp();
+                                        HoleFilling holeFilling = new HoleFilling(circle);
+                                        holeFilling.ShowScrew = showScrew;
+                                        holeFilling.ScrewOffset = screwOffset;
+                                        holeFilling.FillingType = filType;
+                                        holeFilling.Diameter = holeFilling.Diameter / overallScale;
+                                        holeFilling.OverallScale = overallScale;
+                                        holeFilling.SaveXProp();
                                     }
                                     else
                                     {
@@ -349,9 +349,9 @@ namespace Telrarex.Commands
                                     {
                                         Polyline temp_poly = Telrarex.Helpers.PolylineHelper.ConstructPolylineFromBasePolyline(weldJoint.BaseEntity);
                                         temp_poly.Color = Autodesk.AutoCAD.Colors.Color.FromRgb(
-                                               (byte)(255 ^ weldJoint.BaseEntity.Color.Red),
-                                               (byte)(255 ^ weldJoint.BaseEntity.Color.Green),
-                                               (byte)(255 ^ weldJoint.BaseEntity.Color.Blue));
+                                               (byte)(byte.MaxValue ^ weldJoint.BaseEntity.Color.Red),
+                                               (byte)(byte.MaxValue ^ weldJoint.BaseEntity.Color.Green),
+                                               (byte)(byte.MaxValue ^ weldJoint.BaseEntity.Color.Blue));
                                         BlockTableRecord blr = (BlockTableRecord)tm.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                                         blr.AppendEntity(temp_poly);
                                         tm.AddNewlyCreatedDBObject(temp_poly, true);
@@ -463,8 +463,8 @@ namespace Telrarex.Commands
             while (true)
             {
                 string nodeMarkName = NodeMark.nodeMarkName.ToString();
-                string comment = "";
-                NodeMarkJig jig = new NodeMarkJig(doc.Database, nodeMarkName, comment, modelplane);
+                string sheet = "";
+                NodeMarkJig jig = new NodeMarkJig(doc.Database, nodeMarkName, sheet, modelplane);
                 PromptResult pr = ed.Drag(jig);
                 if (pr.Status != PromptStatus.OK)
                     break;
@@ -476,12 +476,12 @@ namespace Telrarex.Commands
                 using (Transaction blockAddTrans = tm.StartTransaction())
                 {
                     // место вставки блока хранится в текущем пространстве чертежа
-                    BlockTableRecord br2 = (BlockTableRecord)tm.GetObject(
+                    BlockTableRecord currentSpace = (BlockTableRecord)tm.GetObject(
                             db.CurrentSpaceId,
                             OpenMode.ForWrite
                         );
 
-                    br2.AppendEntity(newEnt);
+                    currentSpace.AppendEntity(newEnt);
                     tm.AddNewlyCreatedDBObject(newEnt, true);
                     NodeMark.nodeMarkName++;
                     blockAddTrans.Commit();
@@ -517,23 +517,23 @@ namespace Telrarex.Commands
                 mtext.Contents = "0.000";
                 ml.MText = mtext;
             }
-            ml.TextAttachmentDirection = TextAttachmentDirection.Horizontal;
+            ml.TextAttachmentDirection = TextAttachmentDirection.AttachmentHorizontal;
             ml.EnableDogleg = false;
             ml.EnableLanding = false;
             ml.SetTextAttachmentType(TextAttachmentType.AttachmentBottomOfTop, LeaderDirectionType.LeftLeader);
             ml.SetTextAttachmentType(TextAttachmentType.AttachmentBottomOfTop, LeaderDirectionType.RightLeader);
             ml.SetPlane(modelplane);
 
-            LevelMarkOnPlan prefab = new LevelMarkOnPlan(ml);
-            prefab.ContentsPosition = new Point3d(modelplane, new Point2d(ppr.Value.X, ppr.Value.Y));
-            prefab.OverallScale = overallScale;
+            LevelMarkOnPlan levelMark = new LevelMarkOnPlan(ml);
+            levelMark.ContentsPosition = new Point3d(modelplane, new Point2d(ppr.Value.X, ppr.Value.Y));
+            levelMark.OverallScale = overallScale;
             using (Transaction trans = doc.TransactionManager.StartTransaction())
             {
                 BlockTableRecord blr = (BlockTableRecord)trans.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                 blr.AppendEntity(ml);
                 trans.AddNewlyCreatedDBObject(ml, true);
-                prefab.LoadDefaultsFromStyle();
-                prefab.SaveXProp();
+                levelMark.LoadDefaultsFromStyle();
+                levelMark.SaveXProp();
                 trans.Commit();
             }
         }

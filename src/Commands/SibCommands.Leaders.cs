@@ -21,8 +21,8 @@ namespace Telrarex.Commands
                 if (PointsReady)
                 {
                     // Финишируем
-                    int nLLN = GetPointsCount();
-                    if (nLLN <= 1)
+                    int leaderLineCount = GetPointsCount();
+                    if (leaderLineCount <= 1)
                     {
                         chain.MoveContentsSmart(LastPoint, 0.0);
                     }
@@ -50,14 +50,14 @@ namespace Telrarex.Commands
                     // Итерация
 
                     // Количество фиксированных выносок
-                    int nLLN = GetPointsCount();
+                    int leaderLineCount = GetPointsCount();
                     if (_lastLLIndex >= 0)
-                        nLLN--;
+                        leaderLineCount--;
 
                     double r = chain.ArrowHeadSize * 1.5;
 
                     // Если на данный момент нет ни одной окончательно определённой выноски
-                    if (nLLN <= 0)
+                    if (leaderLineCount <= 0)
                     {
                         if (_lastLLIndex < 0)
                             _lastLLIndex = chain.BaseEntity.AddLeaderLine(LastPoint);
@@ -69,7 +69,7 @@ namespace Telrarex.Commands
                     else
                     {
                         // По умолчанию - чтобы первая выноска совпадала с центром текста
-                        double textMove = nLLN > 1 ? Double.MaxValue : 0.0;
+                        double textMove = leaderLineCount > 1 ? Double.MaxValue : 0.0;
                         chain.MoveContentsSmart(LastPoint, textMove);
 
                         if(_lastLLIndex < 0)
@@ -170,8 +170,8 @@ namespace Telrarex.Commands
                     polyline.SetBulgeAt(polyline.NumberOfVertices - 1, bulge);
                 }
 
-                Point2d crossingPoint = PolylineHelper.Convert3dPoint(polyline, point);
-                polyline.AddVertexAt(polyline.NumberOfVertices, crossingPoint, 0.0, 0.0, 0.0);
+                Point2d vertex2d = PolylineHelper.Convert3dPoint(polyline, point);
+                polyline.AddVertexAt(polyline.NumberOfVertices, vertex2d, 0.0, 0.0, 0.0);
             }
 
             public void AddLastVertex()
@@ -186,8 +186,8 @@ namespace Telrarex.Commands
                 {
                     polyline.SetBulgeAt(polyline.NumberOfVertices - 2, m_lastBulge);
                 }
-                Point2d crossingPoint = PolylineHelper.Convert3dPoint(polyline, m_currentPoint);
-                polyline.SetPointAt(polyline.NumberOfVertices - 1, crossingPoint);
+                Point2d vertex2d = PolylineHelper.Convert3dPoint(polyline, m_currentPoint);
+                polyline.SetPointAt(polyline.NumberOfVertices - 1, vertex2d);
             }
 
             public void RemoveLastVertex()

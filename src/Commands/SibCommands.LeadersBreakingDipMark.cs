@@ -66,12 +66,12 @@ namespace Telrarex.Commands
                 switch (res.Status)
                 {
                     case PromptStatus.Keyword:
-                        switch ((string)res.StringResult)
+                        switch (res.StringResult)
                         {
                             case "LeaderAngle":
-                                PromptResult kwoLA = ed.GetKeywords(new PromptKeywordOptions(Resources.SelectLeaderAngleStep15304590, "15 30 45 90") { AllowNone = true });
-                                if (kwoLA.Status == PromptStatus.OK)
-                                    switch ((string)kwoLA.StringResult)
+                                PromptResult leaderAngleResult = ed.GetKeywords(new PromptKeywordOptions(Resources.SelectLeaderAngleStep15304590, "15 30 45 90") { AllowNone = true });
+                                if (leaderAngleResult.Status == PromptStatus.OK)
+                                    switch (leaderAngleResult.StringResult)
                                     {
                                         case "15":
                                             jig.LeaderAngle = AngleConstraint.Degrees015;
@@ -91,9 +91,9 @@ namespace Telrarex.Commands
                                     }
                                 break;
                             case "CRestAngle":
-                                PromptResult kwoCA = ed.GetKeywords(new PromptKeywordOptions(Resources.SelectCrestDirectionHorizontalVertical, "Horizontal Vertical") { AllowNone = true });
-                                if (kwoCA.Status == PromptStatus.OK)
-                                    switch ((string)kwoCA.StringResult)
+                                PromptResult crestAngleResult = ed.GetKeywords(new PromptKeywordOptions(Resources.SelectCrestDirectionHorizontalVertical, "Horizontal Vertical") { AllowNone = true });
+                                if (crestAngleResult.Status == PromptStatus.OK)
+                                    switch (crestAngleResult.StringResult)
                                     {
                                         case "Horizontal":
                                             jig.CrestAngle = 0;
@@ -232,8 +232,8 @@ namespace Telrarex.Commands
             PromptPointResult pr;
             do
             {
-                PromptPointOptions ppr = new PromptPointOptions(Resources.EnterFirstPointOrTypeLines, "Type Lines Masktype") { AllowNone = true };
-                pr = ed.GetPoint(ppr);
+                PromptPointOptions ppo = new PromptPointOptions(Resources.EnterFirstPointOrTypeLines, "Type Lines Masktype") { AllowNone = true };
+                pr = ed.GetPoint(ppo);
                 if (pr.Status == PromptStatus.OK)
                 {
                     BreakingJig jig = new BreakingJig(new Point3d(plane, new Point2d(pr.Value.X, pr.Value.Y)), type, lines, maskingType, overallScale, plane);
@@ -430,7 +430,7 @@ namespace Telrarex.Commands
             {
                 DWGTemplateManager.Instance.UseTemplateStyles(db, DWGStyleType.TextStyle, "*");
                 Autodesk.AutoCAD.DatabaseServices.TransactionManager tm = db.TransactionManager;
-                Vector3d normal;
+                Vector3d tangent;
                 Point3d point;
                 using (Transaction tr = new OpenCloseTransaction())
                 {
@@ -444,10 +444,10 @@ namespace Telrarex.Commands
                         ed.WriteMessage(Resources.EntityIsLocatedOnDifferentPlane);
                         break;
                     }
-                    normal = DipKey.GetTangentLineAtPickedPoint(obj, per.PickedPoint, out point);
+                    tangent = DipKey.GetTangentLineAtPickedPoint(obj, per.PickedPoint, out point);
                 }
 
-                DipKeyJig jig = new DipKeyJig(db, plane, point, normal);
+                DipKeyJig jig = new DipKeyJig(db, plane, point, tangent);
                 PromptResult pres = ed.Drag(jig);
                 if (pres.Status == PromptStatus.OK)
                 {

@@ -24,7 +24,7 @@ namespace Telrarex.Commands
             Document document 	= Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             Editor editor 		= document.Editor;
             Database database 	= document.Database;
-            Plane WCSplane = new Plane(database.Ucsorg, database.Ucsxdir, database.Ucsydir);
+            Plane ucsPlane = new Plane(database.Ucsorg, database.Ucsxdir, database.Ucsydir);
 
             double overallScale = GetOverallScale(database);
 
@@ -53,8 +53,8 @@ namespace Telrarex.Commands
 
                     if (ppr.Status == PromptStatus.OK)
                     {
-                        Point3d curPoint = new Point3d(WCSplane, new Point2d(ppr.Value.X, ppr.Value.Y));
-                        LevelMarkJig jig = new LevelMarkJig(WCSplane, curPoint, scale, overallScale);
+                        Point3d curPoint = new Point3d(ucsPlane, new Point2d(ppr.Value.X, ppr.Value.Y));
+                        LevelMarkJig jig = new LevelMarkJig(ucsPlane, curPoint, scale, overallScale);
                         jig.Step = 0;
                         PromptResult result = editor.Drag(jig);
                         if (result.Status != PromptStatus.OK)
@@ -118,10 +118,10 @@ namespace Telrarex.Commands
                             {
                                 try
                                 {
-                                    ResultBufferEnumerator bt = buffer.GetEnumerator();
-                                    if (!bt.MoveNext() || !bt.MoveNext()) throw new System.Exception();
+                                    ResultBufferEnumerator xdataEnum = buffer.GetEnumerator();
+                                    if (!xdataEnum.MoveNext() || !xdataEnum.MoveNext()) throw new System.Exception();
 
-                                    string id = bt.Current.Value as string;
+                                    string id = xdataEnum.Current.Value as string;
                                     if (id != "LevelMark")
                                     {
                                         editor.WriteMessage(Telrarex.Properties.Resources.EntityIsNotLevelMark);
@@ -130,7 +130,7 @@ namespace Telrarex.Commands
                                     }
                                     LevelMark existing = new LevelMark(mLeader);
                                     Point3d curPoint = existing.BasePoint;
-                                    LevelMarkJig jig = new LevelMarkJig(WCSplane, curPoint, existing.MeasurementScale, overallScale);
+                                    LevelMarkJig jig = new LevelMarkJig(ucsPlane, curPoint, existing.MeasurementScale, overallScale);
                                     jig.Step = 0;
                                     PromptResult result = editor.Drag(jig);
                                     if (result.Status != PromptStatus.OK)
@@ -263,9 +263,9 @@ namespace Telrarex.Commands
 					else if (result.StringResult == "Multiplicity")
 					{
 						string keys = Format.GetValidMultiplicityString(number, "", "/", false);
-						string keysals = Format.GetValidMultiplicityString(number, " ", false);
+						string keywordList = Format.GetValidMultiplicityString(number, " ", false);
 						prompt = multiplicity + Telrarex.Properties.Resources.OrSpecify + keys + "]:";
-						PromptKeywordOptions pko = new PromptKeywordOptions(prompt, keysals) { AllowNone = true };
+						PromptKeywordOptions pko = new PromptKeywordOptions(prompt, keywordList) { AllowNone = true };
 						var res = editor.GetKeywords(pko);
 						if (res.Status == PromptStatus.OK)
 						{
@@ -331,7 +331,7 @@ namespace Telrarex.Commands
 							BlockTable blockTable = (BlockTable)transaction1.GetObject(db.BlockTableId, OpenMode.ForRead, false);
 							BlockTableRecord blockTableRecord = (BlockTableRecord)transaction1.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead, false);
 		                    
-							double titleLength = 0;
+							double titleHeight = 0;
 							while (res.Status == PromptStatus.OK)
 							{
 								string tableParams;
@@ -359,7 +359,7 @@ namespace Telrarex.Commands
 										position = format1.InnerTopRight;
 										break;
 									case BasicInscriptionAnchorType.BottomLeftShifted:
-										position = format1.InnerBottomLeft + new Vector3d(0, titleLength, 0);
+										position = format1.InnerBottomLeft + new Vector3d(0, titleHeight, 0);
 										break;
 									case BasicInscriptionAnchorType.TopLeftShifted:
 										position = format1.InnerBottomLeft + new Vector3d(0, 287 * GetOverallScale(database), 0);
@@ -392,7 +392,7 @@ namespace Telrarex.Commands
 
 								if (inscription.AttachmentPoint == BasicInscriptionAnchorType.BottomLeft)
 								{
-									titleLength = inscription.GetHeight();
+									titleHeight = inscription.GetHeight();
 								}
 
 								res = editor.GetKeywords(pko);

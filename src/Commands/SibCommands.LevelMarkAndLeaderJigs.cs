@@ -434,10 +434,10 @@ namespace Telrarex.Commands
                 if (res >= 0 && GetPointsCount() == 1)
                 {
                     var myml = Entity as MLeader;
-                    var plane = myml.GetPlane().GetCoordinateSystem();
+                    var cs = myml.GetPlane().GetCoordinateSystem();
                     Point3d pt = myml.GetFirstVertex(res);
                     Point3d pp = myml.TextLocation;
-                    myml.SetPlane(new Plane(pt, plane.Xaxis, plane.Yaxis));
+                    myml.SetPlane(new Plane(pt, cs.Xaxis, cs.Yaxis));
                     myml.SetFirstVertex(res, pt);
                     myml.TextLocation = pp;
                 }
@@ -639,10 +639,10 @@ namespace Telrarex.Commands
                 if (res >= 0 && GetPointsCount() == 1)
                 {
                     var myml = Entity as MLeader;
-                    var plane = myml.GetPlane().GetCoordinateSystem();
+                    var cs = myml.GetPlane().GetCoordinateSystem();
                     Point3d pt = myml.GetFirstVertex(res);
                     Point3d pp = myml.TextLocation;
-                    myml.SetPlane(new Plane(pt, plane.Xaxis, plane.Yaxis));
+                    myml.SetPlane(new Plane(pt, cs.Xaxis, cs.Yaxis));
                     myml.SetFirstVertex(res, pt);
                     myml.TextLocation = pp;
                 }
@@ -797,9 +797,9 @@ namespace Telrarex.Commands
                         cl.BaseEntity.SetFirstVertex(_lastLLIndex, LastPoint);
                     }
 
-                    double scale = cl.ArrowHeadSize * 1.5;
+                    double offset = cl.ArrowHeadSize * 1.5;
                     Vector3d unitVec = new Vector3d(cl.BaseEntity.GetPlane(), Vector2d.XAxis.RotateBy(cl.LeadersDirection));
-                    cl.ContentsPosition = LastPoint + unitVec * scale;
+                    cl.ContentsPosition = LastPoint + unitVec * offset;
                     cl.SaveXProp();
                 }
 

@@ -67,7 +67,7 @@ namespace Telrarex.Commands
 		}
 
 		[CommandMethod ("TELRAREX", "sibPositionalLeader", "sibPositionalLeader_id", CommandFlags.Modal,
-			HelpFileName = "SPDSExtension.chm", HelpId = "Html\\Positional Leader")]
+			HelpFileName = "SPDSExtension.chm", HelpTopic = "Html\\Positional Leader")]
 		public static void CreatePositionalLeader()
 		{
 			Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -176,7 +176,7 @@ namespace Telrarex.Commands
 		}
 
 		[CommandMethod ("TELRAREX", "sibEndMarker", "sibEndMarker_id", CommandFlags.Modal,
-			HelpFileName="SPDSExtension.chm", HelpId="Html\\Final Markers")]
+			HelpFileName="SPDSExtension.chm", HelpTopic="Html\\Final Markers")]
 		public static void CreateEndMarker()
 		{
 			Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -223,7 +223,7 @@ namespace Telrarex.Commands
 		#region Document commands
 
 		[CommandMethod ("TELRAREX", "sibAllocationRange", "sibAllocationRange_id", CommandFlags.Modal,
-			HelpFileName="SPDSExtension.chm", HelpId="Html\\Allocation Range")]
+			HelpFileName="SPDSExtension.chm", HelpTopic="Html\\Allocation Range")]
 		public static void CreateAllocationRange()
 		{
 			Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -295,7 +295,7 @@ namespace Telrarex.Commands
 		}
 
 		[CommandMethod ("TELRAREX", "sibWeldLeg", "sibWeldLeg_id", CommandFlags.Modal,
-			HelpFileName="SPDSExtension.chm", HelpId="Html\\Weld Leg")]
+			HelpFileName="SPDSExtension.chm", HelpTopic="Html\\Weld Leg")]
 		public static void CreateWeldLeg()
 		{
 			Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -325,12 +325,12 @@ namespace Telrarex.Commands
 				TransactionManager tm = db.TransactionManager;
 				using (Transaction t = tm.StartTransaction())
 				{
-					DBObject closeline1 = tm.GetObject(res.ObjectId, OpenMode.ForRead, false);
+					DBObject edgeObject = tm.GetObject(res.ObjectId, OpenMode.ForRead, false);
 					Point3d pickPoint = res.PickedPoint;
 					Point3d pickPoint1 = PolylineHelper.Convert2dPointToPlane (
-							new Point2d (pickPoint.X, res.PickedPoint.Y), plane, (closeline1 as Entity).GetPlane ());
+							new Point2d (pickPoint.X, res.PickedPoint.Y), plane, (edgeObject as Entity).GetPlane ());
 
-					Line line1 = PolylineHelper.GetLineSegmentAtPickedPoint (t, closeline1, pickPoint1);
+					Line line1 = PolylineHelper.GetLineSegmentAtPickedPoint (t, edgeObject, pickPoint1);
 					if (line1 == null)
 					{
 						ed.WriteMessage (Resources.EntityIsNotLinear);
@@ -342,11 +342,11 @@ namespace Telrarex.Commands
 					res = ed.GetEntity(peo);
 					if (res.Status == PromptStatus.OK)
 					{
-						closeline1 = tm.GetObject(res.ObjectId, OpenMode.ForRead, false);
+						edgeObject = tm.GetObject(res.ObjectId, OpenMode.ForRead, false);
 						pickPoint = res.PickedPoint;
 						Point3d pickPoint2 = PolylineHelper.Convert2dPointToPlane (
-							new Point2d (pickPoint.X, res.PickedPoint.Y), plane, (closeline1 as Entity).GetPlane ());
-						Line line2 = PolylineHelper.GetLineSegmentAtPickedPoint (t, closeline1, pickPoint2);
+							new Point2d (pickPoint.X, res.PickedPoint.Y), plane, (edgeObject as Entity).GetPlane ());
+						Line line2 = PolylineHelper.GetLineSegmentAtPickedPoint (t, edgeObject, pickPoint2);
 						if (line2 == null)
 						{
 							ed.WriteMessage (Resources.EntityIsNotLinear);
@@ -354,18 +354,18 @@ namespace Telrarex.Commands
 							break;
 						}
 
-						Polyline tube = WeldLeg.CreatePolylineForWeldLeg (line1, line2, pickPoint1, pickPoint2);
-						if (tube == null)
+						Polyline weldLegPolyline = WeldLeg.CreatePolylineForWeldLeg (line1, line2, pickPoint1, pickPoint2);
+						if (weldLegPolyline == null)
 						{
 							ed.WriteMessage (Resources.CannotCreateWeldLeg);
 							t.Commit();
 							break;
 						}
 						BlockTableRecord currentSpace = (BlockTableRecord) tm.GetObject (db.CurrentSpaceId, OpenMode.ForWrite, false);
-						currentSpace.AppendEntity(tube);
-						tm.AddNewlyCreatedDBObject(tube, true);
+						currentSpace.AppendEntity(weldLegPolyline);
+						tm.AddNewlyCreatedDBObject(weldLegPolyline, true);
 
-						WeldLeg weldLeg = new WeldLeg (tube) {OverallScale = overallScale};
+						WeldLeg weldLeg = new WeldLeg (weldLegPolyline) {OverallScale = overallScale};
 						weldLeg.LoadDefaultsFromStyle();
 						weldLeg.SaveXProp();
 						line2.Dispose ();
@@ -403,7 +403,7 @@ namespace Telrarex.Commands
 		#region Supporting commands (Styles commands)
 
 		[CommandMethod ("TELRAREX", "sibStyles", "sibStyles_id", CommandFlags.Modal,
-			HelpFileName="SPDSExtension.chm", HelpId="Html\\Style Editor")]
+			HelpFileName="SPDSExtension.chm", HelpTopic="Html\\Style Editor")]
 		public static void StylesForm ()
 		{
 			try
@@ -426,7 +426,7 @@ namespace Telrarex.Commands
 		#region Revision marker methods
 
 		[CommandMethod ("TELRAREX", "sibRevisionMark", "sibRevisionMark_id", CommandFlags.Modal,
-			HelpFileName="SPDSExtension.chm", HelpId="Html\\Revision Marker")]
+			HelpFileName="SPDSExtension.chm", HelpTopic="Html\\Revision Marker")]
 		public static void CreateRevisionMark ()
 		{
 			Document doc = Application.DocumentManager.MdiActiveDocument;

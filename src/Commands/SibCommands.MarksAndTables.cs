@@ -86,7 +86,7 @@ namespace Telrarex.Commands
 					ml.MText = mt;
 				}
 
-				ml.TextAttachmentDirection = TextAttachmentDirection.Horizontal;
+				ml.TextAttachmentDirection = TextAttachmentDirection.AttachmentHorizontal;
 				ml.EnableDogleg = false;
 				ml.EnableLanding = false;
 				ml.SetTextAttachmentType(TextAttachmentType.AttachmentTopOfTop, LeaderDirectionType.LeftLeader);
@@ -125,13 +125,13 @@ namespace Telrarex.Commands
 			TransactionManager tm = db.TransactionManager;
 
 			const string file = "Russia-GOST_Topo.lin";
-            string line = "*";
+            string linetypeName = "*";
 
 			using (Transaction tr = tm.StartTransaction())
 			{
 				try
 				{
-					db.LoadLineTypeFile(line, file);
+					db.LoadLineTypeFile(linetypeName, file);
 				}
 				catch (ApplicationException)
 				{
@@ -143,25 +143,25 @@ namespace Telrarex.Commands
                 if (ltype_diag.ShowDialog() == DialogResult.OK)
                 {
                     LinetypeTableRecord ltr = (LinetypeTableRecord)tr.GetObject(ltype_diag.Linetype, OpenMode.ForRead);
-                    line = ltr.Name;
+                    linetypeName = ltr.Name;
                 }
 
                 tr.Abort();
 			}
 
             // abort if linetype is not selected.
-            if ( line.Equals("*") ) return;
+            if ( linetypeName.Equals("*") ) return;
 
 			// set the current linetype, retrieving it from the
 			// already loaded linetype table.
 			using (Transaction tr = tm.StartTransaction())
 			{
 				LinetypeTable lttbl = (LinetypeTable)db.LinetypeTableId.GetObject(OpenMode.ForRead);
-				if (!lttbl.Has(line))
+				if (!lttbl.Has(linetypeName))
 				{
 					try
 					{
-						db.LoadLineTypeFile(line, file);
+						db.LoadLineTypeFile(linetypeName, file);
 					}
 					catch (ApplicationException)
 					{
@@ -172,7 +172,7 @@ namespace Telrarex.Commands
 				foreach (ObjectId ltid in lttbl)
 				{
 					LinetypeTableRecord ltr = (LinetypeTableRecord)tr.GetObject(ltid, OpenMode.ForRead);
-					if (line.Equals(ltr.Name))
+					if (linetypeName.Equals(ltr.Name))
 					{
 						db.Celtype = ltid;
 						break;
@@ -298,7 +298,7 @@ namespace Telrarex.Commands
 			double scale = GetOverallScale(db);
             TransactionManager tm = db.TransactionManager;
 
-			string tname;
+			string tableDescription;
 			using (Database db2 = new Database(false, true))
 			{
 				string curPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
@@ -312,7 +312,7 @@ namespace Telrarex.Commands
                     DWGTemplateManager.Instance.UseTemplateStyles(db, DWGStyleType.TextStyle, "*");
 					BlockTable btbl = (BlockTable)tr2.GetObject(db2.BlockTableId, OpenMode.ForRead, false);
 					BlockTableRecord btr = (BlockTableRecord)tr2.GetObject(btbl[BlockTableRecord.ModelSpace], OpenMode.ForRead, false);
-					ObjectId id = GetSelectedTable(ed, btr, out tname);
+					ObjectId id = GetSelectedTable(ed, btr, out tableDescription);
 					if (!id.IsNull)
 					{
 
@@ -324,8 +324,7 @@ namespace Telrarex.Commands
 						{
 							// draw table.
 
-							string tn = tname;
-							string[] ar = tn.Split(new char[] { ';' });
+							string[] ar = tableDescription.Split(new char[] { ';' });
 
 							IdMapping idMap = new IdMapping();
 							ObjectIdCollection idc = new ObjectIdCollection();
@@ -462,22 +461,22 @@ namespace Telrarex.Commands
 				i++;
 			}
 			string s = "[";
-			string ki = "";
+			string keywords = "";
 			for (int j = 1; j <= lst.Count; j++)
 			{
-				string kl = lst[j-1].Substring(0, lst[j-1].IndexOf(";"));
+				string label = lst[j-1].Substring(0, lst[j-1].IndexOf(";"));
 				if (j > 1)
 				{
 					s += "/";
-					ki += " ";
+					keywords += " ";
 				}
-				ki += j.ToString("D2");
-				s += j.ToString("D2") + "=" + kl;
+				keywords += j.ToString("D2");
+				s += j.ToString("D2") + "=" + label;
 			}
 			s += "]: ";
 
 
-            PromptKeywordOptions opt = new PromptKeywordOptions(Telrarex.Properties.Resources.SpecifyInscriptionType + s, ki);
+            PromptKeywordOptions opt = new PromptKeywordOptions(Telrarex.Properties.Resources.SpecifyInscriptionType + s, keywords);
             PromptResult pr = ed.GetKeywords(opt);
 
 			if (pr.Status == PromptStatus.OK)

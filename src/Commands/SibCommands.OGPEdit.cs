@@ -67,11 +67,11 @@ namespace Telrarex.Commands
                     horNum = ogpCell.Data.GetAxisCount(OrthogonalGridPlan.AxisOrientation.Horizontal);
 
                     Point3d insertPoint = ogpCell.InsertionPoint;
-                    ISeparateAxisStyle sad = ogpCell.GetSAStyle();
+                    ISeparateAxisStyle axisStyle = ogpCell.GetSAStyle();
                     double overallScale;
-                    if (sad != null)
+                    if (axisStyle != null)
                     {
-                        double sadRadius = sad.MarkerRadius;
+                        double axisMarkerRadius = axisStyle.MarkerRadius;
                         overallScale = ogpCell.OverallScale;
                     }
                     else
@@ -153,8 +153,8 @@ namespace Telrarex.Commands
                 #endregion
                 #region 3 step edit chosen option
                 string keyword = string.Empty;
-                string akw = SeparateAxisJig.AxisNextValue;
-                    SeparateAxisJig.AxisNextValue = akw;
+                string currentAxisValue = SeparateAxisJig.AxisNextValue;
+                    SeparateAxisJig.AxisNextValue = currentAxisValue;
                     if (GetMarkersCount(orien, axisIndex, oldHorMarkCount, oldVertMarkCount) == 3)
                     {
                         pKwOpts = new PromptKeywordOptions(Telrarex.Properties.Resources.OGPChooseAxis, "01 02 03 04 05 06 07 08 09 10 11");
@@ -198,7 +198,7 @@ namespace Telrarex.Commands
                             {
                                 OrthogonalGridPlan.AxisProps curAxis = ogpCell.Data.GetAxis(orien, axisIndex - 1);
                                 OrthogonalGridPlan.AxisProps curAxis2 = ogpCell.Data.GetAxis(orien, axisIndex);
-                                double odbew = pDblRes.Value - (curAxis2.Offset - curAxis.Offset);
+                                double offsetDelta = pDblRes.Value - (curAxis2.Offset - curAxis.Offset);
                                     curAxis2.Offset = curAxis.Offset + pDblRes.Value;
                                     ogpCell.Data.SetAxis(orien, curAxis2, axisIndex);
 
@@ -206,14 +206,14 @@ namespace Telrarex.Commands
                                 for (int i = axisIndex + 1; i < ogpCell.Data.GetAxisCount(orien); i++)
                                 {
                                     OrthogonalGridPlan.AxisProps remainders = ogpCell.Data.GetAxis(orien, i);
-                                    remainders.Offset = remainders.Offset + odbew;
+                                    remainders.Offset = remainders.Offset + offsetDelta;
                                     ogpCell.Data.SetAxis(orien, remainders, i);
                                 }
 
                                 for (int i = 0; i < ogpCell.Data.GetAxisCount(opOrien); i++)
                                 {
                                     OrthogonalGridPlan.AxisProps remainders = ogpCell.Data.GetAxis(opOrien, i);
-                                    remainders.StartElevation = remainders.StartElevation + odbew;
+                                    remainders.StartElevation = remainders.StartElevation + offsetDelta;
                                     ogpCell.Data.SetAxis(opOrien, remainders, i);
                                 }
                             }

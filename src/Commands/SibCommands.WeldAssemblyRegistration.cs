@@ -158,7 +158,7 @@ namespace Telrarex.Commands
                                 ed.WriteMessage(Resources.EntityIsNotPlate);
                                 return;
                             }
-                            bool need = true;
+                            bool sideSpecified = true;
                             Point3d sidePoint = new Point3d();
 
                             if (weldAssemblyType == WeldAssemblyType.Lap1SideBolts ||
@@ -184,11 +184,11 @@ namespace Telrarex.Commands
                                 }
                                 else
                                 {
-                                    need = false;
+                                    sideSpecified = false;
                                 }
                             }
 
-                            if (need)
+                            if (sideSpecified)
                             {
                                 pko =
                                     new PromptKeywordOptions(
@@ -201,12 +201,12 @@ namespace Telrarex.Commands
                                     using (Transaction tr1 = tm.StartTransaction())
                                     {
 
-                                        Polyline weldAssemblyTirePline =
+                                        Polyline weldAssemblyPolyline =
                                             WeldAssembly.CreatePolylineForWeldAssembly(weldAssemblyType,
                                                                                        picked1,
                                                                                        picked2, sidePoint);
 
-                                        if (weldAssemblyTirePline == null || weldAssemblyTirePline.NumberOfVertices < 2)
+                                        if (weldAssemblyPolyline == null || weldAssemblyPolyline.NumberOfVertices < 2)
                                         {
                                             ed.WriteMessage(
                                                 Resources.CannotCreateWeldAssemblyForSpecifiedObjects);
@@ -217,11 +217,11 @@ namespace Telrarex.Commands
                                         BlockTableRecord space =
                                             (BlockTableRecord)
                                             tm.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-                                        space.AppendEntity(weldAssemblyTirePline);
-                                        tr1.AddNewlyCreatedDBObject(weldAssemblyTirePline, true);
+                                        space.AppendEntity(weldAssemblyPolyline);
+                                        tr1.AddNewlyCreatedDBObject(weldAssemblyPolyline, true);
 
                                         WeldAssembly weldAssembly =
-                                            new WeldAssembly(weldAssemblyTirePline)
+                                            new WeldAssembly(weldAssemblyPolyline)
                                                 {Type = weldAssemblyType};
                                         weldAssembly.LoadDefaultsFromStyle();
                                         weldAssembly.SaveXProp();
@@ -346,7 +346,7 @@ namespace Telrarex.Commands
         /// Вывести панель настройки стилей.
         /// </summary>
         [CommandMethod("TELRAREX", "sibProperties", "sibProperties_id", CommandFlags.Modal, HelpFileName = "SPDSExtension.chm", HelpTopic = @"Html\Style Palette")]
-        public static void PropertyGrid()
+        public static void ShowStylesPalette()
         {
             try
             {

@@ -329,7 +329,7 @@ namespace Telrarex.Commands
                                 {
                                     // If bounding form data found, create new resbuf
                                     ResultBuffer buffer = new ResultBuffer();
-                                    buffer.Add(new TypedValue(1001, TelrarexApp.RegAppName(db)));
+                                    buffer.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, TelrarexApp.RegAppName(db)));
                                     resbuf = buffer;
                                     polyline.XData = resbuf;
                                 }
@@ -358,15 +358,15 @@ namespace Telrarex.Commands
                             inputMode = true;
                             break;
                         case "Type":
-                            var tmrkeyOpts =
+                            var typeKeywordOpts =
                                 new PromptKeywordOptions(
                                     Properties.Resources.SpecifyBoundingFormTypeWaterproofingGroundBoundaryBoundingFormingThermoInsulationHatchStrip,
                                     "Waterproofing Groundboundary Boundaryhatching Thermoinsulation Hatchstrip");
-                            PromptResult tmrkeyResult = editor.GetKeywords(tmrkeyOpts);
-                            if (tmrkeyResult.Status != PromptStatus.OK)
+                            PromptResult typeResult = editor.GetKeywords(typeKeywordOpts);
+                            if (typeResult.Status != PromptStatus.OK)
                                 return;
                             BoundingForm.BoundingFormType =
-                                BoundingForm.GetBoundingFormTypeFromInput(tmrkeyResult.StringResult);
+                                BoundingForm.GetBoundingFormTypeFromInput(typeResult.StringResult);
                             break;
                     }
                 }
@@ -425,8 +425,8 @@ namespace Telrarex.Commands
                                                       StyleManager.SeparateAxis, overallScale, plane);
 
             // Drag jig
-            PromptResult drageResult = editor.Drag(jig);
-            if (drageResult.Status != PromptStatus.OK)
+            PromptResult dragResult = editor.Drag(jig);
+            if (dragResult.Status != PromptStatus.OK)
                 return;
 
             Entity jigEntity = jig.BaseEntity;
