@@ -89,7 +89,7 @@ namespace Telrarex
          }
 
          DrawableOverruleEx oDrOverrule = new DrawableOverruleEx();
-         GripOverruleEx paramsOverrule = new GripOverruleEx();
+         GripOverruleEx gripOverrule = new GripOverruleEx();
          TransformOverruleEx transformOverrule = new TransformOverruleEx();
          ObjectOverruleEx oObjOverrule = new ObjectOverruleEx();
          PropertiesOverruleEx oPropOverrule = new PropertiesOverruleEx();
@@ -110,7 +110,7 @@ namespace Telrarex
          foreach (Type t in aTypesToOverrule)
          {
             _aOverrules.Add(new KeyValuePair<Type, Overrule>(t, oDrOverrule));
-            _aOverrules.Add(new KeyValuePair<Type, Overrule>(t, paramsOverrule));
+            _aOverrules.Add(new KeyValuePair<Type, Overrule>(t, gripOverrule));
             _aOverrules.Add(new KeyValuePair<Type, Overrule>(t, transformOverrule));
             _aOverrules.Add(new KeyValuePair<Type, Overrule>(t, oPropOverrule));
             _aOverrules.Add(new KeyValuePair<Type, Overrule>(t, oGeomOverrule));

@@ -38,8 +38,8 @@ namespace Telrarex.GripPoints
             CoordinateSystem3d ecs = GetECS(entityId);
 
             // Calculate the grip size in drawing units.
-            Point2d ptGripSquareSize = worldDraw.Viewport.GetNumPixelsInUnitSquare(GripPoint);
-            double dGripSize = gripSizeInPixels/ptGripSquareSize.X;
+            Point2d pixelsPerUnit = worldDraw.Viewport.GetNumPixelsInUnitSquare(GripPoint);
+            double dGripSize = gripSizeInPixels/pixelsPerUnit.X;
 
             Vector3d zAxis = ecs.Xaxis.CrossProduct(ecs.Yaxis);
             Vector3d perp = Direction.CrossProduct(zAxis);

@@ -97,11 +97,11 @@ namespace Telrarex.Helpers
                 if (attrs.Length > 0)
                 {
 					var at = (ArrowHeadType)f.GetRawConstantValue();
-					var aat = (ArrowHeadAttribute)attrs[0];
+					var headAttr = (ArrowHeadAttribute)attrs[0];
 
-                    _arrowDataByType.Add(at, new ArrowData() { _blockName = aat.PredefinedBlockName, _scale = aat.ScaleFactor });
-                    if (aat.PredefinedBlockName != null)
-                        _arrowTypeByName.Add(aat.PredefinedBlockName, at);
+                    _arrowDataByType.Add(at, new ArrowData() { _blockName = headAttr.PredefinedBlockName, _scale = headAttr.ScaleFactor });
+                    if (headAttr.PredefinedBlockName != null)
+                        _arrowTypeByName.Add(headAttr.PredefinedBlockName, at);
                 }
             }
         }
@@ -254,11 +254,11 @@ namespace Telrarex.Helpers
             }
             if (aPolygon != null)
             {
-                Solid pLine = DrawHelper.CreateSolid(aPolygon);
+                Solid solid = DrawHelper.CreateSolid(aPolygon);
 
                 if (Owner != null)
-                    pLine.SetPropertiesFrom(Owner);
-                entitySet.Add(pLine);
+                    solid.SetPropertiesFrom(Owner);
+                entitySet.Add(solid);
             }
         }
 

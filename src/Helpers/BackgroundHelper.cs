@@ -26,13 +26,11 @@ namespace Telrarex.Helpers
             }
 
             UInt32 bgcolor = (tilemode_model) ? CS.dwGfxModelBkColor : CS.dwGfxLayoutBkColor;
-            var res = new EntityColor(
+            return new EntityColor(
                 (byte)(bgcolor & 0x000000FF),
                 (byte)((bgcolor & 0x0000ff00) >> 8),
                 (byte)((bgcolor & 0x00ff0000) >> 16)
             );
-
-            return res;
         }
 
         private struct AcColorSettings

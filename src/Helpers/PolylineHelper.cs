@@ -238,14 +238,12 @@ namespace Telrarex.Helpers
                 SegmentType segmType = pline.GetSegmentType(startIndex);
                 if (segmType == SegmentType.Line)
                 {
-                    LineSegment2d line = pline.GetLineSegment2dAt(startIndex);
-                    segment = line;
+                    segment = pline.GetLineSegment2dAt(startIndex);
                     return startIndex;
                 }
                 else if (segmType == SegmentType.Arc)
                 {
-                    CircularArc2d arc = pline.GetArcSegment2dAt(startIndex);
-                    segment = arc;
+                    segment = pline.GetArcSegment2dAt(startIndex);
                     return startIndex;
                 }
                 startIndex++;
@@ -262,14 +260,12 @@ namespace Telrarex.Helpers
                 SegmentType segmType = pline.GetSegmentType(startIndex);
                 if (segmType == SegmentType.Line)
                 {
-                    LineSegment2d line = pline.GetLineSegment2dAt(startIndex);
-                    segment = line;
+                    segment = pline.GetLineSegment2dAt(startIndex);
                     return startIndex;
                 }
                 else if (segmType == SegmentType.Arc)
                 {
-                    CircularArc2d arc = pline.GetArcSegment2dAt(startIndex);
-                    segment = arc;
+                    segment = pline.GetArcSegment2dAt(startIndex);
                     return startIndex;
                 }
                 startIndex--;
@@ -421,21 +417,21 @@ namespace Telrarex.Helpers
             Curve2d curCurve, Curve2d nextCurve, ref Point2d startPoint, bool addStart, double offset, int curClockwise, int nextClockwise)
         {
             CircularArc2d arcBetweenSegm = new CircularArc2d(curCurve.EndPoint, 0);
-            BulgeVertex Offset1 = GetOffsetSegment(curCurve, arcBetweenSegm, startPoint, offset, curClockwise, 1);
-            if (Offset1 == null)
-                return Offset1;
+            BulgeVertex firstOffsetVertex = GetOffsetSegment(curCurve, arcBetweenSegm, startPoint, offset, curClockwise, 1);
+            if (firstOffsetVertex == null)
+                return firstOffsetVertex;
             if (addStart)
-                loop.Add(new BulgeVertex(startPoint, Offset1.Bulge));
-            startPoint = Offset1.Vertex;
-            BulgeVertex Offset2 = GetOffsetSegment(arcBetweenSegm, nextCurve, startPoint, offset, 1, nextClockwise);
-            if (Offset2 == null)
-                return Offset2;
-            Point2d endPoint = Offset2.Vertex;
+                loop.Add(new BulgeVertex(startPoint, firstOffsetVertex.Bulge));
+            startPoint = firstOffsetVertex.Vertex;
+            BulgeVertex secondOffsetVertex = GetOffsetSegment(arcBetweenSegm, nextCurve, startPoint, offset, 1, nextClockwise);
+            if (secondOffsetVertex == null)
+                return secondOffsetVertex;
+            Point2d endPoint = secondOffsetVertex.Vertex;
             Vector2d start = (startPoint - arcBetweenSegm.Center);
             Vector2d end = (endPoint - arcBetweenSegm.Center);
             if (start.IsCodirectionalTo(end))
             {
-                Offset2.Bulge = 0;
+                secondOffsetVertex.Bulge = 0;
             }
             else
             {
@@ -452,9 +448,9 @@ namespace Telrarex.Helpers
                 {
                     angle = 2 * Math.PI - angle;
                 }
-                Offset2.Bulge = Math.Tan(angle / 4) * roundingVertexClock;
+                secondOffsetVertex.Bulge = Math.Tan(angle / 4) * roundingVertexClock;
             }
-            return Offset2;
+            return secondOffsetVertex;
         }
 
         public static double GetBulgeToPoint(Polyline pline, int vertexNo, Point3d newPoint, bool IsArc)
@@ -753,18 +749,18 @@ namespace Telrarex.Helpers
                 int nextClockwise = IsArcClockwise(baseEntity, nextInd);
 
                 //trying to draw offset form
-                BulgeVertex Offset = GetOffsetSegment(prevCurve, curCurve, startPoint, offset, curClockwise, nextClockwise);
+                BulgeVertex offsetVertex = GetOffsetSegment(prevCurve, curCurve, startPoint, offset, curClockwise, nextClockwise);
                 
                 Point2d startIntPr = prevCurve.GetClosestPointTo(startPoint).Point;
                 Point2d endIntPr;
                 //if it doesn't can be done
-                if (Offset == null)
+                if (offsetVertex == null)
                 {
                     //trying to make rounding between segments
-                    Offset = ConstructRounding(entitySet, loop, prevCurve, curCurve,
+                    offsetVertex = ConstructRounding(entitySet, loop, prevCurve, curCurve,
                         ref startPoint, true, offset, curClockwise, nextClockwise);
                     //if impossible
-                    if (Offset == null)
+                    if (offsetVertex == null)
                     {
                         continue;
                     }
@@ -772,9 +768,9 @@ namespace Telrarex.Helpers
                 }
                 else
                 {
-                    endIntPr = prevCurve.GetClosestPointTo(Offset.Vertex).Point;
+                    endIntPr = prevCurve.GetClosestPointTo(offsetVertex.Vertex).Point;
                 }
-                endPoint = Offset.Vertex;
+                endPoint = offsetVertex.Vertex;
 
                 //draw segment number in DWG file if directed 
                 if (segmentMethod != null)
@@ -787,7 +783,7 @@ namespace Telrarex.Helpers
                     segmentMethod(entitySet, totalLengthStart, totalLengthEnd, offset, curInd);
                 }
                 //drawing segment
-                loop.Add(new BulgeVertex(startPoint, Offset.Bulge));
+                loop.Add(new BulgeVertex(startPoint, offsetVertex.Bulge));
             }
             //drawing last point of horizon
             loop.Add(new BulgeVertex(endPoint, 0));
@@ -859,18 +855,18 @@ namespace Telrarex.Helpers
                 int nextClockwise = IsArcClockwise(baseEntity, nextInd);
 
                 //trying to draw offset form
-                BulgeVertex Offset = GetOffsetSegment(curCurve, nextCurve, startPoint, offset, nextClockwise, curClockwise);
+                BulgeVertex offsetVertex = GetOffsetSegment(curCurve, nextCurve, startPoint, offset, nextClockwise, curClockwise);
 
                 Point2d startIntPr = nextCurve.GetClosestPointTo(startPoint).Point;
                 Point2d endIntPr;
                 //if it doesn't can be done
-                if (Offset == null)
+                if (offsetVertex == null)
                 {
                     //trying to make rounding between segments
-                    Offset = ConstructRounding(entitySet, loop, curCurve, nextCurve,
+                    offsetVertex = ConstructRounding(entitySet, loop, curCurve, nextCurve,
                         ref startPoint, true, offset, nextClockwise, curClockwise);
                     //if impossible
-                    if (Offset == null)
+                    if (offsetVertex == null)
                     {
                         continue;
                     }
@@ -878,9 +874,9 @@ namespace Telrarex.Helpers
                 }
                 else
                 {
-                    endIntPr = nextCurve.GetClosestPointTo(Offset.Vertex).Point;
+                    endIntPr = nextCurve.GetClosestPointTo(offsetVertex.Vertex).Point;
                 }
-                endPoint = Offset.Vertex;
+                endPoint = offsetVertex.Vertex;
 
                 //draw segment number in DWG file if directed 
                 if (segmentMethod != null)
@@ -892,7 +888,7 @@ namespace Telrarex.Helpers
                     segmentMethod(entitySet, totalLengthStart, totalLengthEnd, offset, nextInd);
                 }
                 //drawing segment
-                loop.Add(new BulgeVertex(startPoint, Offset.Bulge));
+                loop.Add(new BulgeVertex(startPoint, offsetVertex.Bulge));
             }
             //drawing last point of horizon
             loop.Add(new BulgeVertex(endPoint, 0));

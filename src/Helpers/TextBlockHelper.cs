@@ -38,11 +38,11 @@ namespace Telrarex.Helpers {
 
     public static TextAlignmentType ToggleAlignmentLeftRight(TextAlignmentType TA) {
       switch(TA) {
-        case TextAlignmentType.Left:
-          TA = TextAlignmentType.Right;
+        case TextAlignmentType.LeftAlignment:
+          TA = TextAlignmentType.RightAlignment;
           break;
-        case TextAlignmentType.Right:
-          TA = TextAlignmentType.Left;
+        case TextAlignmentType.RightAlignment:
+          TA = TextAlignmentType.LeftAlignment;
           break;
       }
       return TA;
@@ -205,7 +205,7 @@ namespace Telrarex.Helpers {
               out Point3d ptEndPoint,
               out Point3d[] aBBox) {
       aBBox = null;
-      Autodesk.AutoCAD.DatabaseServices.Line AA = null;
+      Autodesk.AutoCAD.DatabaseServices.Line baseLine = null;
       DBText[] aTXT = new DBText[3];
       try {
         double[] aTXTLEN = new double[3];
@@ -239,7 +239,7 @@ namespace Telrarex.Helpers {
 
         bool fCosR = Math.Cos(Rotation) < 0;
         if(!_drawOnlyTexts)
-          AA = new Autodesk.AutoCAD.DatabaseServices.Line(
+          baseLine = new Autodesk.AutoCAD.DatabaseServices.Line(
             ptStart,
             ptStart + entityLEN * vecLENDIR);
         if(fCosR) {
@@ -266,12 +266,12 @@ namespace Telrarex.Helpers {
           double[] aLenOffset = new double[3];
 
           switch(Alignment) {
-            case TextAlignmentType.Left:
+            case TextAlignmentType.LeftAlignment:
             aLenOffset[0] =
             aLenOffset[2] = HorizontalOffset;
             aLenOffset[1] = aLenOffset[0] + aTXTLEN[0] + (bA ? HorizontalGap : 0);
             break;
-            case TextAlignmentType.Right:
+            case TextAlignmentType.RightAlignment:
             aLenOffset[0] =
             aLenOffset[1] =
             aLenOffset[2] = HorizontalOffset + TXTfullMAXlen;
@@ -279,7 +279,7 @@ namespace Telrarex.Helpers {
             aLenOffset[1] -= aTXTLEN[1];
             aLenOffset[2] -= aTXTFULLLEN[1];
             break;
-            case TextAlignmentType.Center:
+            case TextAlignmentType.CenterAlignment:
             aLenOffset[0] =
             aLenOffset[1] =
             aLenOffset[2] = HorizontalOffset + TXTfullMAXlen / 2;
@@ -308,9 +308,9 @@ namespace Telrarex.Helpers {
             ents.Add(aTXT[i]);
             aTXT[i] = null;
           }
-          if(AA != null) {
-            ents.Add(AA);
-            AA = null;
+          if(baseLine != null) {
+            ents.Add(baseLine);
+            baseLine = null;
           }
           //copy properties of the owner to the new entities.
           if(Owner != null) {
@@ -323,8 +323,8 @@ namespace Telrarex.Helpers {
         for(int i = 0; i < aTXT.Length; i++)
           if(aTXT[i] != null)
             aTXT[i].Dispose();
-        if(AA != null)
-          AA.Dispose();
+        if(baseLine != null)
+          baseLine.Dispose();
       }
     }
     #endregion

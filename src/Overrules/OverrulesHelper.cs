@@ -67,7 +67,7 @@ namespace Telrarex.Overrules
         {                        
             public string TypeName {get; set;}
             public int Version {get; set;}
-            public System.Guid Style { get; set; }
+            public System.Guid StyleId { get; set; }
         }
 
         public static EntityHeader GetEntityHeader(DBObject dbO)
@@ -104,7 +104,7 @@ namespace Telrarex.Overrules
                 return new EntityHeader {
                     TypeName = s1,
                     Version = v,
-                    Style = style
+                    StyleId = style
                 };
             }
             catch

@@ -29,8 +29,8 @@ namespace Telrarex.Proxies
 				return;
 			try
 			{
-				string sDBX = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\SPDSExtProxy.dll";
-				Autodesk.AutoCAD.Runtime.ExtensionLoader.Load(sDBX);
+				string proxyAssemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\SPDSExtProxy.dll";
+				Autodesk.AutoCAD.Runtime.ExtensionLoader.Load(proxyAssemblyPath);
 				UnsafeStart();
 			}
 			catch (Exception ex)

@@ -226,7 +226,7 @@ namespace Telrarex.Reactors
                         {
                             dbo.UpgradeOpen();
                         }
-                        dbo.XData = new ResultBuffer(new TypedValue(1001, TelrarexApp.AppName));
+                        dbo.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, TelrarexApp.AppName));
                     }
                     catch
                     {
@@ -246,7 +246,7 @@ namespace Telrarex.Reactors
                     {
                         dbo.UpgradeOpen();
                     }
-                    dbo.XData = new ResultBuffer(new TypedValue(1001, TelrarexApp.AppName));
+                    dbo.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, TelrarexApp.AppName));
                 }
                 catch
                 {
@@ -259,7 +259,7 @@ namespace Telrarex.Reactors
             {
                 if (StyleDBManager.Instance != null)
                 {
-                    StyleDBManager.Instance.UseStyle(dbo.Database, eh.Style);
+                    StyleDBManager.Instance.UseStyle(dbo.Database, eh.StyleId);
                 }
 
                 if (ew is SeparateAxis && Autodesk.AutoCAD.Internal.Utils.IsCommandActive("EXPLODE"))

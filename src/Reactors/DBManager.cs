@@ -85,21 +85,21 @@ namespace Telrarex.Reactors
         {
             if (doc == null || doc.Database == null) return;
 
-            DBEvents se;
-            if (_DBEvents.TryGetValue(doc.Database, out se) && se != null)
+            DBEvents dbEvents;
+            if (_DBEvents.TryGetValue(doc.Database, out dbEvents) && dbEvents != null)
             {
-                se.DocumentCreated(doc);
+                dbEvents.DocumentCreated(doc);
                 return;
             }
 
             lock (_DBEvents)
             {
-                se = DBEvents.Create(doc);
+                dbEvents = DBEvents.Create(doc);
 
-                if (se != null)
+                if (dbEvents != null)
                 {
-                    se.DBDestroyed += new EventHandler(OnDatabaseToBeDestroyed);
-                    _DBEvents.Add(doc.Database, se);
+                    dbEvents.DBDestroyed += new EventHandler(OnDatabaseToBeDestroyed);
+                    _DBEvents.Add(doc.Database, dbEvents);
                 }
             }
         }
@@ -225,7 +225,7 @@ namespace Telrarex.Reactors
 
             try
             {
-                Database db = ((DBObject)ew.BaseEntity).Database;
+                Database db = ew.BaseEntity.Database;
                 if (db == null)
                 {
                     Trace.WriteLine("Warning: non-db entity EXPLODEd.");

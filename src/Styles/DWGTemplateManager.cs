@@ -162,16 +162,16 @@ namespace Telrarex.Styles
             {
                 using (Database dbTemplate = new Database(false, true))
                 {
-                    dbTemplate.ReadDwgFile(this.TempateDWGName, FileShare.Read, true, "");
+                    dbTemplate.ReadDwgFile(this.TemplateDWGName, FileShare.Read, true, "");
 
                     if (_TemplateNames == null)
                     {
                         LoadAvailableStyleNames(dbTemplate, false);
                     }
 
-                    using (Transaction oct1 = dbTemplate.TransactionManager.StartTransaction())
+                    using (Transaction trTemplate = dbTemplate.TransactionManager.StartTransaction())
                     {
-                        using (Transaction oct2 = db.TransactionManager.StartTransaction())
+                        using (Transaction trDest = db.TransactionManager.StartTransaction())
                         {
                             foreach (KeyValuePair<DWGStyleType, List<string>> pair in styles)
                             {
@@ -186,26 +186,26 @@ namespace Telrarex.Styles
                                     ObjectIdCollection insertIds = new ObjectIdCollection();
 
                                     ObjectId containerId = GetContainerId(dbTemplate, pair.Key);
-                                    DBObject? container = containerId.IsNull ? null : oct1.GetObject(containerId, OpenMode.ForRead);
-                                    SymbolTable? tempTable = container as SymbolTable;
-                                    DBDictionary? tempDict = container as DBDictionary;
-                                    if (tempTable != null)
+                                    DBObject? container = containerId.IsNull ? null : trTemplate.GetObject(containerId, OpenMode.ForRead);
+                                    SymbolTable? templateTable = container as SymbolTable;
+                                    DBDictionary? templateDict = container as DBDictionary;
+                                    if (templateTable != null)
                                     {
                                         foreach (string sName in pair.Value)
                                         {
-                                            if (tempTable.Has(sName))
+                                            if (templateTable.Has(sName))
                                             {
-                                                insertIds.Add(tempTable[sName]);
+                                                insertIds.Add(templateTable[sName]);
                                             }
                                         }
                                     }
-                                    else if (tempDict != null)
+                                    else if (templateDict != null)
                                     {
                                         foreach (string sName in pair.Value)
                                         {
-                                            if (tempDict.Contains(sName))
+                                            if (templateDict.Contains(sName))
                                             {
-                                                insertIds.Add(tempDict.GetAt(sName));
+                                                insertIds.Add(templateDict.GetAt(sName));
                                             }
                                         }
                                     }
@@ -224,10 +224,10 @@ namespace Telrarex.Styles
                                 }
                             }
 
-                            oct2.Commit();
+                            trDest.Commit();
                         }
 
-                        oct1.Commit();
+                        trTemplate.Commit();
                     }
                 }
             }
@@ -237,12 +237,11 @@ namespace Telrarex.Styles
             }
         }
 
-        public string TempateDWGName
+        public string TemplateDWGName
         {
             get
             {
-                string sDWGName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Template\DWGTemplates.dwg";
-                return sDWGName;
+                return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Template\DWGTemplates.dwg";
             }
         }
 
@@ -257,7 +256,7 @@ namespace Telrarex.Styles
             {
                 try
                 {
-                    db.ReadDwgFile(this.TempateDWGName, FileShare.Read, true, "");
+                    db.ReadDwgFile(this.TemplateDWGName, FileShare.Read, true, "");
                     LoadAvailableStyleNames(db, true);
                 }
                 catch (Exception ex)

@@ -84,7 +84,7 @@ namespace Telrarex.Styles
 			}
 			set
 			{
-				if (value > 4.94065645841247E-324)
+				if (value > double.Epsilon)
 				{
 					this._textHeightSmall = value;
 				}

@@ -552,8 +552,7 @@ namespace Telrarex.Styles
                     if (reader == null) {
                         return null;
                     }
-                    var style = (Style)serializer.Deserialize(reader);
-                    return style;
+                    return (Style)serializer.Deserialize(reader);
                 }
             }
         }
@@ -600,20 +599,17 @@ namespace Telrarex.Styles
 
         public string GetHashString(StyleSerializationFlags flags) {
             byte[] bytes = GetHashBytes(flags);
-            string str = GetBytesString(bytes);
-            return str;
+            return GetBytesString(bytes);
         }
 
         public string GetHashString() {
             byte[] bytes = GetHashBytes();
-            string str = GetBytesString(bytes);
-            return str;
+            return GetBytesString(bytes);
         }
 
         protected byte[] StyleToBytes(StyleSerializationFlags flags) {
             string str = Serialize(flags);
-            byte[] bytes = TextToBytes(str);
-            return bytes;
+            return TextToBytes(str);
         }
 
         protected static byte[] TextToBytes(string text) {
@@ -667,9 +663,7 @@ namespace Telrarex.Styles
             string name = groupType.Name;
             string s = name.Substring(0, name.Length - "Style".Length);
 
-            Type type = groupType.Assembly.GetType("Telrarex.Entities." + s);
-
-            return type;
+            return groupType.Assembly.GetType("Telrarex.Entities." + s);
         }
 
         internal static int GetNameSuffix(string name) {

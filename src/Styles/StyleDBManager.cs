@@ -35,8 +35,7 @@ namespace Telrarex.Styles
                         ResultBufferEnumerator rbe = xrec.Data.GetEnumerator();
                         if (rbe.MoveNext())
                         {
-                            TypedValue rbTmp = rbe.Current;
-                            if (rbTmp.TypeCode == (short)DxfCode.XTextString)
+                            if (rbe.Current.TypeCode == (short)DxfCode.XTextString)
                             {
                                 Style styleX = Style.Deserialize(rbe.Current.Value as string);
                                 if (styleX != null)
@@ -611,8 +610,8 @@ namespace Telrarex.Styles
                                 Overrules.OverrulesHelper.EntityHeader eh = Overrules.OverrulesHelper.GetEntityHeader(dbObj);
                                 if (eh == null)
                                     continue;
-                                if (eh.Style != Guid.Empty)
-                                    Used.Add(eh.Style);
+                                if (eh.StyleId != Guid.Empty)
+                                    Used.Add(eh.StyleId);
                             }
                             catch (System.Exception)
                             {
@@ -655,7 +654,7 @@ namespace Telrarex.Styles
                                 Overrules.OverrulesHelper.EntityHeader eh = Overrules.OverrulesHelper.GetEntityHeader(dbObj);
                                 if (eh == null)
                                     continue;
-                                if (eh.Style == gStyle)
+                                if (eh.StyleId == gStyle)
                                     Objs.Add(idObj);
                             }
                             catch (System.Exception EX)
@@ -790,24 +789,21 @@ namespace Telrarex.Styles
             DatabaseStyleCache SX = AddDB(db);
             if (SX == null)
                 return null;
-            Style S = SX.GetStyle(guid);
-            return S;
+            return SX.GetStyle(guid);
         }
         public Style UseStyle(Database db, Guid guid)
         {
             DatabaseStyleCache SX = AddDB(db);
             if (SX == null)
                 return null;
-            Style S = SX.UseStyle(guid, null);
-            return S;
+            return SX.UseStyle(guid, null);
         }
         public Style UseStyle(Database db, Style SNew)
         {
             DatabaseStyleCache SX = AddDB(db);
             if (SX == null)
                 return null;
-            Style S = SX.UseStyle(SNew.Id, SNew);
-            return S;
+            return SX.UseStyle(SNew.Id, SNew);
         }
         public void LoadStyles(bool bForceReload)
         {
@@ -856,10 +852,10 @@ namespace Telrarex.Styles
         {
             if (db == null || NewStyle == null)
                 return;
-            Style SX = this.UseStyle(db, NewStyle);
-            if (SX == null)
+            Style usedStyle = this.UseStyle(db, NewStyle);
+            if (usedStyle == null)
                 return;
-            if (SX.Id == gOldID)
+            if (usedStyle.Id == gOldID)
                 return;
             List<ObjectId> objs = FindEntities(db, gOldID);
             if (objs.Count == 0)
@@ -875,7 +871,7 @@ namespace Telrarex.Styles
                         Entities.EntityWrapper entW = Overrules.OverrulesHelper.GetWrapper(dbO, null);
                         if (entW != null)
                         {
-                            entW.Style = SX;
+                            entW.Style = usedStyle;
                             entW.SaveXProp();
                             entW.BaseEntity.RecordGraphicsModified(true);
                         }

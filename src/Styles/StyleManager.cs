@@ -153,8 +153,7 @@ namespace Telrarex.Styles
         Type predefinedStyleType = aType.Assembly.GetType(predefinedStyleTypeName);
         if (predefinedStyleType != null)
         {
-          Guid id = PredefinedStyleId(predefinedStyleType);
-          return id;
+          return PredefinedStyleId(predefinedStyleType);
         }
         return Guid.Empty;
       }
@@ -754,10 +753,10 @@ namespace Telrarex.Styles
 
       public virtual bool AddIfAbsent(Style style)
       {
-        Style imposter;
-        if (TryGetValue(style.Id, out imposter))
+        Style existing;
+        if (TryGetValue(style.Id, out existing))
         {
-          imposter.IsObsolete = false;
+          existing.IsObsolete = false;
           return false;
         }
         else

@@ -89,9 +89,7 @@ namespace Telrarex.UI
             {
                 try
                 {
-                    string value = m_picker.Text;                    
-                    LineWeight lw = (LineWeight)m_converter.ConvertFrom(value);
-                    return lw;
+                    return (LineWeight)m_converter.ConvertFrom(m_picker.Text);
                 }
                 catch (System.Exception e)
                 {
@@ -101,14 +99,13 @@ namespace Telrarex.UI
             }
             set
             {                
-                string val = (string)m_converter.ConvertTo(value, typeof(string));
-                m_picker.Text = val;                
+                m_picker.Text = (string)m_converter.ConvertTo(value, typeof(string));
             }
         }
 
         private LineWeightConverter m_converter = new LineWeightConverter();
         private Autodesk.AutoCAD.Internal.LineWeightPicker m_picker = new Autodesk.AutoCAD.Internal.LineWeightPicker();
-        private object m_lineWeight = (object)1;
+        private object m_lineWeight = 1;
         System.Reflection.MethodInfo m_wndProc;
         
         public LineWeightCtrl()

@@ -114,10 +114,10 @@ namespace Telrarex.UI
                 {
                     var ed = doc.Editor;
                     var db = doc.Database;
-                    var ms = db.TransactionManager;
+                    var tm = db.TransactionManager;
 
                     //Транзакция чтбы в случае ошибки/отмены все откатывалось назад
-                    using (var trns = ms.StartTransaction())
+                    using (var trns = tm.StartTransaction())
                     {
                         for (int i = 0; i < m_changers.Length; ++i)
                         {
@@ -186,7 +186,7 @@ namespace Telrarex.UI
                                 var ids = sset.Value.GetObjectIds();
                                 foreach (var id in ids)
                                 {
-                                    var wrapper = StyleSelector.Open(ms, id, OpenMode.ForWrite);
+                                    var wrapper = StyleSelector.Open(tm, id, OpenMode.ForWrite);
                                     if (wrapper != null
                                         && wrapper.Style != null)
                                     {

@@ -55,7 +55,7 @@ namespace Telrarex.UI
         {
             InitializeComponent();
             ShowNoSelectedStyles();
-            StyleSelector.SelectionSetUpdated += StyleSelector_SelectionSetChanged;
+            StyleSelector.SelectionSetUpdated += StyleSelector_SelectionSetUpdated;
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace Telrarex.UI
         {
             if (disposing)
             {
-                StyleSelector.SelectionSetUpdated -= StyleSelector_SelectionSetChanged;
+                StyleSelector.SelectionSetUpdated -= StyleSelector_SelectionSetUpdated;
             }
             base.Dispose(disposing);
         }
@@ -88,7 +88,7 @@ namespace Telrarex.UI
         /// Набор выбранных объектов изменился: обновление откладывается
         /// до обработки сообщений, чтобы не замедлять команды
         /// </summary>
-        private void StyleSelector_SelectionSetChanged(object sender, EventArgs e)
+        private void StyleSelector_SelectionSetUpdated(object sender, EventArgs e)
         {
             if (m_saving)
             {

@@ -236,9 +236,7 @@ namespace Telrarex.UI
         {
             try
             {
-                var obj = propertyGrid as Control;
-                var tool = obj.Controls[3];
-                var toolStripProp = (ToolStrip)tool;
+                var toolStripProp = (ToolStrip)propertyGrid.Controls[3];
 
                 toolStripProp.Items.RemoveAt(4);
                 toolStripProp.Items.RemoveAt(3);
@@ -305,9 +303,7 @@ namespace Telrarex.UI
         {
             try
             {
-                var obj = propertyGrid as Control;
-                var tool = obj.Controls[3];
-                var toolStripProp = (ToolStrip)tool;
+                var toolStripProp = (ToolStrip)propertyGrid.Controls[3];
 
                 int count = toolStripProp.Items.Count;
                 for (int i = 4; i < count; ++i)
@@ -448,11 +444,11 @@ namespace Telrarex.UI
         {
             try 
             {
-                int yoffset = this.toolStripComboBox_Entity.Size.Height;
+                int comboHeight = this.toolStripComboBox_Entity.Size.Height;
                 int newWidth = Math.Max(this.Width - 110, 50);
                 this.toolStripComboBox_Entity.DropDownWidth = newWidth;
                 this.toolStripComboBox_Entity.Size = 
-                    new Size(newWidth, yoffset);
+                    new Size(newWidth, comboHeight);
 
                 //Если активен режим сузенного окна свойств
                 if (m_smallSize)

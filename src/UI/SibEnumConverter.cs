@@ -45,8 +45,7 @@ namespace Telrarex.UI
             string enumValue;
             if (value is string && m_map.TryGetValue((string)value, out enumValue))
             {
-                object val = Enum.Parse(m_enumType, enumValue);
-                return val;
+                return Enum.Parse(m_enumType, enumValue);
             }
             return base.ConvertFrom(context, culture, value);
         }

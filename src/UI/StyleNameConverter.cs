@@ -34,8 +34,7 @@ namespace Telrarex.UI
                     // at least try to parse string as a guid
                     try
                     {
-                        Guid id = new Guid(strName);
-                        return id;
+                        return new Guid(strName);
                     }
                     catch
                     {

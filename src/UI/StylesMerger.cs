@@ -17,15 +17,15 @@ namespace Telrarex.UI
         {
             Style result;
 
-            string zip = style.ContentHash;
+            string contentHash = style.ContentHash;
 
-            if (m_map.TryGetValue(zip, out result))
+            if (m_map.TryGetValue(contentHash, out result))
             {
                 return result;
             }
             else
             {
-                m_map.Add(zip, style);
+                m_map.Add(contentHash, style);
                 return style;
             }
         }
