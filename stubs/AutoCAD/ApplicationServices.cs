@@ -157,7 +157,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         static readonly Dictionary<string, object> _sysvars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
             { "MENUNAME", Path.ChangeExtension(AcadMenuGroups.MainFile, null) }, { "ANNOALLVISIBLE", (short)1 }, { "VPMAXIMIZEDSTATE", (short)0 }, { "WSCURRENT", "Drafting & Annotation" },
-            { "CMDNAMES", "" }, { "INSUNITS", (short)4 }, { "CELTYPE", "ByLayer" }, { "CLAYER", "0" }, { "OSMODE", (short)0 },
+            { "CMDNAMES", "" }, { "INSUNITS", (short)UnitsValue.Millimeters }, { "CELTYPE", "ByLayer" }, { "CLAYER", "0" }, { "OSMODE", (short)0 },
         };
         internal static readonly List<AcadPopupMenu> MenuBarItems = new List<AcadPopupMenu>();
         internal static readonly List<(RXClass cls, Windows.ContextMenuExtension menu)> ContextMenus = new List<(RXClass, Windows.ContextMenuExtension)>();

@@ -240,7 +240,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             List<TypedValue> cur = null;
             foreach (TypedValue tv in rb)
             {
-                if (tv.TypeCode == 1001) d[(string)tv.Value] = cur = new List<TypedValue>();
+                if (tv.TypeCode == (short)DxfCode.ExtendedDataRegAppName) d[(string)tv.Value] = cur = new List<TypedValue>();
                 cur?.Add(tv);
             }
             return d;

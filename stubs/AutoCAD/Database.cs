@@ -51,16 +51,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             MLeaderStyleDictionaryId = nod.SetAt("ACAD_MLEADERSTYLE", new DBDictionary());
             TableStyleDictionaryId = nod.SetAt("ACAD_TABLESTYLE", new DBDictionary());
             var ms = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
-            ((SymbolTable)bt).Add(ms); CurrentSpaceId = ms.ObjectId;
-            var ps = new BlockTableRecord { Name = BlockTableRecord.PaperSpace }; ((SymbolTable)bt).Add(ps);
+            bt.Add(ms); CurrentSpaceId = ms.ObjectId;
+            var ps = new BlockTableRecord { Name = BlockTableRecord.PaperSpace }; bt.Add(ps);
             // the layouts: Model, and one sheet, ISO A3 landscape with the printer's margins
             var layouts = new DBDictionary(); LayoutDictionaryId = nod.SetAt("ACAD_LAYOUT", layouts);
             layouts.SetAt("Model", new Layout { LayoutName = "Model", BlockTableRecordId = ms.ObjectId });
             layouts.SetAt("Layout1", new Layout { LayoutName = "Layout1", BlockTableRecordId = ps.ObjectId, PaperSize = new Point2d(420, 297), PlotPaperMargins = new Extents2d(5, 10, 5, 10) });
             var lt = (SymbolTable)LinetypeTableId.Obj;
             foreach (var n in new[] { "ByBlock", "ByLayer", "Continuous" }) lt.Add(new LinetypeTableRecord { Name = n });
-            Celtype = ((LinetypeTable)lt)["ByLayer"];
-            var layer0 = new LayerTableRecord { Name = "0", LinetypeObjectId = ((LinetypeTable)lt)["Continuous"] };
+            Celtype = lt["ByLayer"];
+            var layer0 = new LayerTableRecord { Name = "0", LinetypeObjectId = lt["Continuous"] };
             ((SymbolTable)LayerTableId.Obj).Add(layer0); Clayer = layer0.ObjectId;
             var st = new TextStyleTableRecord { Name = "Standard" }; ((SymbolTable)TextStyleTableId.Obj).Add(st); Textstyle = st.ObjectId;
             var ds = new DimStyleTableRecord { Name = "Standard", Dimtxsty = st.ObjectId }; ((SymbolTable)DimStyleTableId.Obj).Add(ds); Dimstyle = ds.ObjectId;

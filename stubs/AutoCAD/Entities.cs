@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override double EndParam => 2 * Math.PI;
         Vector3d RefX => Normal.GetPerpendicularVector().GetNormal();
         public override Point3d GetPointAtParameter(double v) => Center + RefX.RotateBy(v, Normal) * Radius;
-        public override double GetParameterAtPoint(Point3d p) { var a = Angles.Between(RefX, p - Center, Normal); return a; }
+        public override double GetParameterAtPoint(Point3d p) => Angles.Between(RefX, p - Center, Normal);
         public override double GetDistanceAtParameter(double v) => v * Radius;
         public override double GetParameterAtDistance(double d) => d / Radius;
         public override Vector3d GetFirstDerivative(double v) => Normal.CrossProduct(RefX.RotateBy(v, Normal)) * Radius;
@@ -483,7 +483,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         protected internal override Point3d[] GripPointsOf() => new[] { Location };
         protected internal override void SubMoveGripPointsAt(IntegerCollection idx, Vector3d off) { if (idx.Count > 0) Location += off; }
-        protected internal override IEnumerable<Point3d> ExtentPoints() => GetBoundingPoints().Cast<Point3d>();
+        protected internal override IEnumerable<Point3d> ExtentPoints() => GetBoundingPoints();
         protected internal override void SubTranslateIds(Func<ObjectId, ObjectId> map) { TextStyleId = map(TextStyleId); }
         protected internal override void SubSetDatabaseDefaults(Database db) { TextStyleId = db.Textstyle; }
     }
@@ -652,7 +652,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The boundary's points lie in the plane of the normal; pixels are that plane's units.</summary>
         public void SetFrom(Point2dCollection points, Vector3d normal)
         {
-            _pixelToModel = Matrix3d.PlaneToWorld(normal.GetNormal()); _clip = points.Cast<Point2d>().ToList();
+            _pixelToModel = Matrix3d.PlaneToWorld(normal.GetNormal()); _clip = points.ToList();
         }
         protected internal override bool SubWorldDraw(WorldDraw wd)
         {

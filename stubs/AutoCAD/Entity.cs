@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
     public enum AnnotativeStates { NotApplicable = 0, False = 1, True = 2 }
     public enum Intersect { OnBothOperands = 0, ExtendThis = 1, ExtendArgument = 2, ExtendBoth = 3 }
-    [Flags] public enum ObjectSnapModes { ModeEnd = 1, SnapEndpoint = 1, ModeMid = 2, ModeCenter = 4, ModeNode = 8, ModeQuad = 16, ModeIns = 64, ModePerpendicular = 128, ModeTangent = 256, ModeNear = 512 }
+    [Flags] public enum ObjectSnapModes { ModeEnd = 1, ModeMid = 2, ModeCenter = 4, ModeNode = 8, ModeQuad = 16, ModeIns = 64, ModePerpendicular = 128, ModeTangent = 256, ModeNear = 512 }
     [Flags] public enum GetGripPointsFlags { GripPointsOnly = 1, CheckGripPointsDelta = 2, GlobalGrips = 4 }
     [Flags] public enum MoveGripPointsFlags { Osnapped = 1, Polar = 2, Otrack = 4, Zdir = 8, Keyboard = 16, DragDropOrPasteOrMove = 32 }
     public enum GripStatus { GripsDone = 0, GripsToBeDeleted = 1, DimFocusChanged = 2, GripStart = 3, GripEnd = 4, GripAbort = 5 }

@@ -62,38 +62,38 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         readonly CommonDraw _owner;
         internal Geometry(CommonDraw owner) { _owner = owner; }
-        internal static string F(Point3d p) => Math.Abs(p.Z) < 1e-9 ? F2(p.X) + "," + F2(p.Y) : F2(p.X) + "," + F2(p.Y) + "," + F2(p.Z);
-        internal static string F2(double d) { var s = d.ToString("0.000", CultureInfo.InvariantCulture); return s == "-0.000" ? "0.000" : s; }
+        internal static string FormatPoint(Point3d p) => Math.Abs(p.Z) < 1e-9 ? FormatNumber(p.X) + "," + FormatNumber(p.Y) : FormatNumber(p.X) + "," + FormatNumber(p.Y) + "," + FormatNumber(p.Z);
+        internal static string FormatNumber(double d) { var s = d.ToString("0.000", CultureInfo.InvariantCulture); return s == "-0.000" ? "0.000" : s; }
         void Add(string s, Func<Point3d, double> dist) => _owner.Primitives.Add(new Primitive { Text = s, DistanceTo = dist });
 
         public bool Polyline(Point3dCollection points, Vector3d normal, IntPtr subEntityMarker)
         {
-            var pts = points.Cast<Point3d>().ToArray();
-            Add((pts.Length == 2 ? "line " : "pline ") + string.Join(" ", pts.Select(F)), p => Primitive.ToPath(pts, p));
+            var pts = points.ToArray();
+            Add((pts.Length == 2 ? "line " : "pline ") + string.Join(" ", pts.Select(FormatPoint)), p => Primitive.DistanceToPath(pts, p));
             return true;
         }
         public bool Polygon(Point3dCollection points)
         {
-            var pts = points.Cast<Point3d>().ToArray();
-            Add("polygon " + string.Join(" ", pts.Select(F)) + (_owner.SubEntityTraits.FillType == FillType.FillAlways ? " filled" : ""),
-                p => Primitive.Inside(pts, p) ? 0 : Primitive.ToPath(pts.Concat(pts.Take(1)).ToArray(), p));
+            var pts = points.ToArray();
+            Add("polygon " + string.Join(" ", pts.Select(FormatPoint)) + (_owner.SubEntityTraits.FillType == FillType.FillAlways ? " filled" : ""),
+                p => Primitive.Inside(pts, p) ? 0 : Primitive.DistanceToPath(pts.Concat(pts.Take(1)).ToArray(), p));
             return true;
         }
-        public bool Circle(Point3d center, double radius, Vector3d normal) { Add("circle " + F(center) + " r=" + F2(radius) + (_owner.SubEntityTraits.FillType == FillType.FillAlways ? " filled" : ""), p => Math.Abs(Primitive.Flat(center).DistanceTo(p) - radius)); return true; }
+        public bool Circle(Point3d center, double radius, Vector3d normal) { Add("circle " + FormatPoint(center) + " r=" + FormatNumber(radius) + (_owner.SubEntityTraits.FillType == FillType.FillAlways ? " filled" : ""), p => Math.Abs(Primitive.Flat(center).DistanceTo(p) - radius)); return true; }
         public bool CircularArc(Point3d center, double radius, Vector3d normal, Vector3d startVector, double sweepAngle, ArcType arcType)
         {
             var sv = startVector.GetNormal();
             var start = center + sv * radius;
             var end = center + sv.RotateBy(sweepAngle, normal) * radius;
             var pts = Enumerable.Range(0, 33).Select(i => center + sv.RotateBy(sweepAngle * i / 32, normal) * radius).ToArray();
-            Add("arc " + F(center) + " r=" + F2(radius) + " from " + F(start) + " to " + F(end) + (arcType == ArcType.ArcSector ? " sector" : ""), p => Primitive.ToPath(pts, p));
+            Add("arc " + FormatPoint(center) + " r=" + FormatNumber(radius) + " from " + FormatPoint(start) + " to " + FormatPoint(end) + (arcType == ArcType.ArcSector ? " sector" : ""), p => Primitive.DistanceToPath(pts, p));
             return true;
         }
         internal void Text(string text, Point3d position, double height)
         {
             var w = Math.Max(1, text.Length) * height * 0.7;
             var box = new[] { position, position + new Vector3d(w, 0, 0), position + new Vector3d(w, height, 0), position + new Vector3d(0, height, 0) };
-            Add("text \"" + text + "\" at " + F(position) + " h=" + F2(height), p => Primitive.Inside(box, p) ? 0 : Primitive.ToPath(box.Concat(box.Take(1)).ToArray(), p));
+            Add("text \"" + text + "\" at " + FormatPoint(position) + " h=" + FormatNumber(height), p => Primitive.Inside(box, p) ? 0 : Primitive.DistanceToPath(box.Concat(box.Take(1)).ToArray(), p));
         }
         public bool Draw(Drawable value) => value.WorldDraw(_owner as WorldDraw ?? new WorldDraw(_owner));
     }
@@ -104,7 +104,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         internal string Text;
         internal Func<Point3d, double> DistanceTo;
         internal static Point3d Flat(Point3d p) => new Point3d(p.X, p.Y, 0);
-        internal static double ToPath(Point3d[] pts, Point3d p)
+        internal static double DistanceToPath(Point3d[] pts, Point3d p)
         {
             if (pts.Length == 1) return Flat(pts[0]).DistanceTo(p);
             double best = double.MaxValue;

@@ -14,14 +14,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum ContentType { NoneContent = 0, BlockContent = 1, MTextContent = 2, ToleranceContent = 3 }
     public enum LeaderType { InVisibleLeader = 0, StraightLeader = 1, SplineLeader = 2 }
     public enum LeaderDirectionType { UnknownLeader = 0, LeftLeader = 1, RightLeader = 2, TopLeader = 3, BottomLeader = 4 }
-    public enum TextAttachmentDirection { AttachmentHorizontal = 0, Horizontal = 0, AttachmentVertical = 1, Vertical = 1 }
+    public enum TextAttachmentDirection { AttachmentHorizontal = 0, AttachmentVertical = 1 }
     public enum TextAttachmentType
     {
-        AttachmentTopOfTop = 0, TopOfTopLine = 0, AttachmentMiddleOfTop = 1, AttachmentBottomOfTop = 2, AttachmentBottomOfTopLine = 3,
+        AttachmentTopOfTop = 0, AttachmentMiddleOfTop = 1, AttachmentBottomOfTop = 2, AttachmentBottomOfTopLine = 3,
         AttachmentMiddle = 4, AttachmentMiddleOfBottom = 5, AttachmentBottomOfBottom = 6, AttachmentBottomLine = 7, AttachmentAllLine = 8,
         AttachmentCenter = 9, AttachmentLinedCenter = 10
     }
-    public enum TextAlignmentType { LeftAlignment = 0, Left = 0, CenterAlignment = 1, Center = 1, RightAlignment = 2, Right = 2 }
+    public enum TextAlignmentType { LeftAlignment = 0, CenterAlignment = 1, RightAlignment = 2 }
     public enum AngleConstraint { DegreesAny = 0, Degrees015 = 1, Degrees030 = 2, Degrees045 = 3, Degrees060 = 4, Degrees090 = 6, DegreesHorz = 12 }
 
     public class MLeader : Entity
@@ -190,7 +190,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         void Arrow(WorldDraw wd, Point3d tip, Point3d toward)
         {
-            var d = (toward - tip); if (d.Length < 1e-9) return; d = d.GetNormal();
+            var d = toward - tip; if (d.Length < 1e-9) return; d = d.GetNormal();
             var s = ArrowSize * Scale; var p = Normal.CrossProduct(d) * (s / 6);
             if (ArrowSymbolId.Obj is BlockTableRecord block)
             {
@@ -236,7 +236,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override IEnumerable<Point3d> ExtentPoints()
         {
             var pts = _leaders.SelectMany(c => c.Lines.SelectMany(l => l.V)).ToList();
-            if (_mtext != null && ContentType == ContentType.MTextContent) pts.AddRange(Placed().GetBoundingPoints().Cast<Point3d>());
+            if (_mtext != null && ContentType == ContentType.MTextContent) pts.AddRange(Placed().GetBoundingPoints());
             return pts;
         }
         protected internal override void SubTranslateIds(Func<ObjectId, ObjectId> map)

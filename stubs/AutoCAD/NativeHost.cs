@@ -35,9 +35,9 @@ namespace Autodesk.AutoCAD.Runtime
                 Add(0, new ColorsFn(p => { Marshal.WriteInt32(p, 0, (int)ModelBackground); Marshal.WriteInt32(p, 4, (int)LayoutBackground); return 1; }));
                 Add(1, new EditMTextFn(EditMText));
                 Add(2, new NameToIntFn(n => Arrows.IsBuiltIn(Str(n)) ? 1 : 0));
-                Add(3, new NameToNameFn(n => Ret(Arrows.BlockName(Str(n)))));
-                Add(4, new NameToNameFn(n => Ret(Arrows.BlockName(Str(n)))));
-                Add(5, new NameToNameFn(id => Ret((new ObjectId(id).Obj as BlockTableRecord)?.Name ?? "")));
+                Add(3, new NameToNameFn(n => NativeString(Arrows.BlockName(Str(n)))));
+                Add(4, new NameToNameFn(n => NativeString(Arrows.BlockName(Str(n)))));
+                Add(5, new NameToNameFn(id => NativeString((new ObjectId(id).Obj as BlockTableRecord)?.Name ?? "")));
                 Add(6, new ArrowIdFn((IntPtr n, ref IntPtr id, IntPtr db) => ArrowId(Str(n), ref id, db, true)));
                 Add(7, new ArrowIdFn((IntPtr n, ref IntPtr id, IntPtr db) => ArrowId(Str(n), ref id, db, false)));
             }
@@ -45,7 +45,7 @@ namespace Autodesk.AutoCAD.Runtime
         }
         static void Add(int slot, Delegate d) { _keep.Add(d); acadstub_register(slot, d); }
         static string Str(IntPtr p) => p == IntPtr.Zero ? "" : Marshal.PtrToStringUni(p);
-        static IntPtr Ret(string s) => Marshal.StringToCoTaskMemUni(s);
+        static IntPtr NativeString(string s) => Marshal.StringToCoTaskMemUni(s);
 
         /// <summary>In-place MText editing: the next input line is the new text (\P for a new paragraph).</summary>
         static int EditMText(IntPtr p, int useNewUI, int allowTabs)

@@ -27,7 +27,6 @@ namespace Autodesk.AutoCAD.Runtime
         public CommandFlags Flags { get; }
         public string HelpFileName { get; set; }
         public string HelpTopic { get; set; }
-        public string HelpId { get; set; }
     }
 
     public enum ErrorStatus { OK = 0, InvalidInput = 5, WrongObjectType = 8, NotOpenForWrite = 80, AccessDenied = 113, BadInput = 90, MissingDxfField = 101, BadDxfValue = 102, OtherVersionData = 134, StandardStyle = 200, KeyNotFound = 3, DuplicateKey = 4, WasErased = 86, NullObjectId = 6, FileNotFound = 14, NotApplicable = 3000 }

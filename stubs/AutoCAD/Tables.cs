@@ -82,7 +82,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<ObjectId> Entities = new List<ObjectId>();
         internal readonly List<ObjectId> References = new List<ObjectId>();
         public Point3d Origin { get; set; }
-        public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
+        public bool IsLayout => Name.StartsWith(ModelSpace, StringComparison.OrdinalIgnoreCase) || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
         public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
         public bool IsFromExternalReference => false;
         public bool IsFromOverlayReference => false;

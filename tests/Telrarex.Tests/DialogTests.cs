@@ -20,7 +20,7 @@ namespace Telrarex.Tests
         readonly string _oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         readonly object _options;
         readonly Dictionary<PropertyInfo, object> _oldOptions = new Dictionary<PropertyInfo, object>();
-        readonly object _oldDefaultStyle = DefaultLevelMarkStyle;
+        readonly object _oldDefaultStyle = DefaultLevelMarkOnPlanStyle;
 
         public DialogTests(HostFixture f)
         {
@@ -41,7 +41,7 @@ namespace Telrarex.Tests
             Directory.Delete(_dir, true);
         }
 
-        static object DefaultLevelMarkStyle => Type.GetType("Telrarex.Styles.StyleManager, Telrarex", true)
+        static object DefaultLevelMarkOnPlanStyle => Type.GetType("Telrarex.Styles.StyleManager, Telrarex", true)
             .GetMethod("GetDefaultStyle").Invoke(null, new object[] { Type.GetType("Telrarex.Entities.LevelMarkOnPlan, Telrarex", true) });
         static Type OptionsType => Type.GetType("Telrarex.Common.UserOptions, Telrarex", true);
 
@@ -92,8 +92,8 @@ namespace Telrarex.Tests
             return space.Cast<ObjectId>().Select(id => (Entity)id.GetObject(OpenMode.ForRead)).Last();
         }
 
-        /// <summary>Creates a level mark (after what <paramref name="first"/> draws), opens the palette with sibProperties and selects the mark; returns the shown palette.</summary>
-        Form OpenPaletteOnNewLevelMark(string first = "")
+        /// <summary>Creates a level mark on plan (after what <paramref name="first"/> draws), opens the palette with sibProperties and selects the mark; returns the shown palette.</summary>
+        Form OpenPaletteOnNewLevelMarkOnPlan(string first = "")
         {
             _f.Run(first + "sibLevelMarkOnPlan\n10,10\nsibProperties\nSELECT\nL\n\n");
             for (int i = 0; i < 10; i++) Application.DoEvents();
@@ -122,7 +122,7 @@ namespace Telrarex.Tests
         [Fact]
         public void PropertiesPaletteShowsTheStyleOfTheSelectedEntityAndSavesAChangeToIt()
         {
-            var palette = OpenPaletteOnNewLevelMark("sibNodeMark\n50,10\n*cancel*\nsibNodeMark\n80,10\n*cancel*\n");
+            var palette = OpenPaletteOnNewLevelMarkOnPlan("sibNodeMark\n50,10\n*cancel*\nsibNodeMark\n80,10\n*cancel*\n");
             var combo = (ToolStripComboBox)Find<ToolStrip>(palette, "toolStrip").Items["toolStripComboBox_Entity"];
             Assert.Equal("Level mark on plan", combo.Text);
             var shown = Assert.Single(Find<PropertyGrid>(palette, "propertyGrid").SelectedObjects);
@@ -149,7 +149,7 @@ namespace Telrarex.Tests
         [Fact]
         public void StylesEditorSavesAChangedStyleToTheEntitiesOfThatStyle()
         {
-            SaveGapInPalette(OpenPaletteOnNewLevelMark(), "2"); // the mark gets a style of the drawing (gap 2)
+            SaveGapInPalette(OpenPaletteOnNewLevelMarkOnPlan(), "2"); // the mark gets a style of the drawing (gap 2)
             var output = RunWithForm("sibStyles\n", "StylesForm", form =>
             {
                 var tree = Find<TreeView>(form, "treeView");
@@ -169,7 +169,7 @@ namespace Telrarex.Tests
         public void WblockAndInsertCarryTheDrawingStylesOfALevelMarkAndAChainLeader()
         {
             // the mark's style of its own (from the palette) edited in sibStyles to gap 3; with a chain leader, WBLOCK to a file
-            SaveGapInPalette(OpenPaletteOnNewLevelMark(), "2");
+            SaveGapInPalette(OpenPaletteOnNewLevelMarkOnPlan(), "2");
             var mark = new Guid((string)LastEntity(_f.Host.Document.Database).GetXDataForApplication("Telrarex").AsArray()[3].Value);
             RunWithForm("sibStyles\n", "StylesForm", form =>
             {

@@ -106,7 +106,7 @@ namespace Telrarex.Tests
         public void OsnapListAndExtentsOfALeader()
         {
             var o = _f.Run(Chain + "OSNAP\nL\nLIST\nL\n");
-            Assert.Contains("SnapEndpoint: 0.000,0.000 10.000,0.000 20.000,0.000", o);
+            Assert.Contains("ModeEnd: 0.000,0.000 10.000,0.000 20.000,0.000", o);
             Assert.Contains("extents: 0.000,-0.500 - 25.450,4.400", o);
             Assert.Contains("MLEADER  Layer: \"0\"", o);
         }

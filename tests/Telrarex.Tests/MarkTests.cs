@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Telrarex.Tests
 {
-    /// <summary>Mark and axis commands (issue #11) and sibDipMark (issue #4), run on typed input through the host.</summary>
+    /// <summary>Mark and axis commands and sibDipMark, run on typed input through the host.</summary>
     [Collection("host")]
     public class MarkTests
     {

@@ -130,16 +130,16 @@ namespace Telrarex.Tests
             var dir = Path.Combine(Path.GetTempPath(), "telrarex-help-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var viewer = Path.Combine(dir, "viewer.sh");
-            var args = Path.Combine(dir, "args");
-            File.WriteAllText(viewer, "#!/bin/sh\nprintf '%s' \"$@\" > \"" + args + ".tmp\" && mv \"" + args + ".tmp\" \"" + args + "\"\n");
+            var argsFile = Path.Combine(dir, "args");
+            File.WriteAllText(viewer, "#!/bin/sh\nprintf '%s' \"$@\" > \"" + argsFile + ".tmp\" && mv \"" + argsFile + ".tmp\" \"" + argsFile + "\"\n");
             System.Diagnostics.Process.Start("chmod", "+x \"" + viewer + "\"").WaitForExit();
             var old = Environment.GetEnvironmentVariable("MONO_HELP_VIEWER");
             Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", viewer);
             try
             {
                 var output = _f.Run(script);
-                for (int i = 0; i < 100 && !File.Exists(args); i++) Thread.Sleep(100);
-                return (output, File.ReadAllText(args));
+                for (int i = 0; i < 100 && !File.Exists(argsFile); i++) Thread.Sleep(100);
+                return (output, File.ReadAllText(argsFile));
             }
             finally { Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", old); Directory.Delete(dir, true); }
         }
