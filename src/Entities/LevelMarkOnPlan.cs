@@ -14,7 +14,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
 {
     #region private_members
         private double _value;
-        private LevelMarkOnPlaneBorderType _borderType;
+        private LevelMarkOnPlanBorderType _borderType;
         private bool _showPlusSign;
 
         private Point3d GetClosest(Point3d p, Point3d p1, Point3d p2, Point3d p3, Point3d p4)
@@ -136,8 +136,8 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
             set { ContentsPosition = value; }
         }
 
-        [XProperty(1070, LevelMarkOnPlaneBorderType.Box)]
-        public LevelMarkOnPlaneBorderType BorderType
+        [XProperty(1070, LevelMarkOnPlanBorderType.Box)]
+        public LevelMarkOnPlanBorderType BorderType
         {
             get
             {
@@ -297,7 +297,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
             Point3d v3 = v2 - cs.Xaxis.GetNormal() * (textWidth + 2 * gap);
             text.Dispose();
 
-            if (BorderType == LevelMarkOnPlaneBorderType.Box)
+            if (BorderType == LevelMarkOnPlanBorderType.Box)
             {
                 Line l1 = new Line(bp, v1);
                 l1.SetPropertiesFrom(BaseEntity);
@@ -319,7 +319,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                 l4.WorldDraw(wd);
                 l4.Dispose();
             }
-            else if (BorderType == LevelMarkOnPlaneBorderType.Underline)
+            else if (BorderType == LevelMarkOnPlanBorderType.Underline)
             {                
                 Line l1 = new Line(bp, v1);
                 l1.SetPropertiesFrom(BaseEntity);
@@ -342,7 +342,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                     wd.Geometry.Circle(leaderStart, markerRadius, graphPlane.Normal);
 
                     Line l1 = null;
-                    if (BorderType == LevelMarkOnPlaneBorderType.Box)
+                    if (BorderType == LevelMarkOnPlanBorderType.Box)
                     {
                         l1 = new Line(leaderStart, GetClosest(leaderStart, bp, v1, v2, v3));
                     }
@@ -396,7 +396,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
             Point3d v2 = v1 + cs.Yaxis.GetNormal() * (textHeight + 2 * gap);
             Point3d v3 = v2 - cs.Xaxis.GetNormal() * (textWidth + 2 * gap);
 
-            if (BorderType == LevelMarkOnPlaneBorderType.Box)
+            if (BorderType == LevelMarkOnPlanBorderType.Box)
             {
                 Line l1 = new Line(bp, v1);
                 l1.SetPropertiesFrom(BaseEntity);
@@ -413,7 +413,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                 l4.SetPropertiesFrom(BaseEntity);
                 entitySet.Add(l4);
             }
-            else if (BorderType == LevelMarkOnPlaneBorderType.Underline)
+            else if (BorderType == LevelMarkOnPlanBorderType.Underline)
             { 
                 Line l1 = new Line(bp, v1);
                 l1.SetPropertiesFrom(BaseEntity);
@@ -447,7 +447,7 @@ public class LevelMarkOnPlan : TextualLeader, ILevelMarkOnPlan, IMoniker
                     entitySet.Add(hatch);
 
                     Line l1 = null;
-                    if (BorderType == LevelMarkOnPlaneBorderType.Box)
+                    if (BorderType == LevelMarkOnPlanBorderType.Box)
                     {
                         l1 = new Line(leaderStart, GetClosest(leaderStart, bp, v1, v2, v3));
                     }

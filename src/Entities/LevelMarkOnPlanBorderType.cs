@@ -3,7 +3,7 @@ namespace Telrarex.Entities
     /// <summary>
     /// Варианты изображения обрамления для символа отметки уровня на плане этажа
     /// </summary>
-    public enum LevelMarkOnPlaneBorderType
+    public enum LevelMarkOnPlanBorderType
     {
         /// <summary>
         /// Символ не обрамлен

@@ -10,6 +10,6 @@ namespace Telrarex.Styles {
         WithoutIsDefault   = 16,
         WithoutNameInDrawing = 32,
 
-        ForHash = 28
+        ForHash = WithoutName | WithoutHash | WithoutIsDefault
     }
 }

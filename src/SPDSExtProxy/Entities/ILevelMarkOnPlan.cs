@@ -22,7 +22,7 @@ namespace Telrarex.Entities
         /// <summary>
         /// Тип обрамления символа
         /// </summary>
-        LevelMarkOnPlaneBorderType BorderType { get; set; }
+        LevelMarkOnPlanBorderType BorderType { get; set; }
 
         /// <summary>
         /// Наименование стиля текста в чертеже
