@@ -253,24 +253,7 @@ namespace Telrarex.Helpers
 
         public static int GetLastSegment(Polyline pline, out Curve2d segment)
         {
-            segment = null;
-            int startIndex = GetSegmentsNumber(pline) - 1;
-            while (startIndex >= 0)
-            {
-                SegmentType segmType = pline.GetSegmentType(startIndex);
-                if (segmType == SegmentType.Line)
-                {
-                    segment = pline.GetLineSegment2dAt(startIndex);
-                    return startIndex;
-                }
-                else if (segmType == SegmentType.Arc)
-                {
-                    segment = pline.GetArcSegment2dAt(startIndex);
-                    return startIndex;
-                }
-                startIndex--;
-            }
-            return startIndex;
+            return GetPrevSegment(pline, GetSegmentsNumber(pline) - 1, out segment);
         }
 
         private static int GetPrevSegment(Polyline pline, int startIndex, out Curve2d segment)
