@@ -44,11 +44,6 @@ namespace Telrarex.Entities
       public Extents3d BB;
       public Matrix3d Transform;
       private bool m_empty;
-      public Mask(Extents3d bb, Matrix3d tr)
-      {
-        BB = bb;
-        Transform = tr;
-      }
       public Mask(Matrix3d tr)
       {
         BB = new Extents3d();
